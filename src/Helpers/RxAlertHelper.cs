@@ -1,0 +1,17 @@
+using JALRONO.Helpers.Enums;
+
+namespace JALRONO.Helpers;
+
+public static class RxAlertHelper
+{
+	public static async Task ShowAlertAsync(string titulo, string mensaje, RxAlertType tipo = RxAlertType.Success)
+	{
+		// Falls back to the first window's page when there is no Shell. With no page, nothing is
+		// shown.
+		Page? page = Shell.Current?.CurrentPage
+					?? Application.Current?.Windows.FirstOrDefault()?.Page;
+
+		if (page != null)
+			await page.DisplayAlertAsync(titulo, mensaje, "Aceptar");
+	}
+}

@@ -1,0 +1,10 @@
+namespace JALRONO.Models.Responses
+{
+    public class CrearPrestamoResponse
+    {
+        /// <summary>
+        /// Id the server assigned to the newly created loan.
+        /// </summary>
+        public int IdPrestamo { get; set; }
+    }
+}

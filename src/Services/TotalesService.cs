@@ -1,0 +1,36 @@
+using Newtonsoft.Json;
+using System.Text;
+using JALRONO.Models;
+using JALRONO.Models.Responses;
+
+namespace JALRONO.Services
+{
+    public class TotalesService
+    {
+        private static readonly HttpClient httpClient = new HttpClient();
+
+        protected string EndPointObtenerTotales { get; set; } = $"{App.BaseUrl}obtenerTotalesPorFechasYIdCobrador";
+
+
+        public async Task<BaseResponse<TotalesModel>?> ObtenerTotalesPorFechasYIdCobrador(string codigoUsuarioCreador, int idCobrador, string fechaDesde, string fechaHasta)
+        {
+            var request = new
+            {
+                CodigoUsuarioCreador = codigoUsuarioCreador,
+                IdCobrador = idCobrador,
+                FechaDesde = fechaDesde,
+                FechaHasta = fechaHasta
+            };
+
+            string xserializar = JsonConvert.SerializeObject(request);
+            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+
+            using (var response = await httpClient.PostAsync(new Uri(EndPointObtenerTotales), json).ConfigureAwait(false))
+            {
+                string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<TotalesModel>?>(respuesta);
+                return objRespuesta;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using JALRONO.ViewModels;
+
+namespace JALRONO.Views
+{
+    public partial class ClienteView : ContentPage
+    {
+        public ClienteView(ClienteViewModel viewModel)
+        {
+            InitializeComponent();
+            // The XAML's compiled bindings (x:DataType) expect a ClienteViewModel here.
+            BindingContext = viewModel;
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using CommunityToolkit.Maui.Views;
+using JALRONO.Models;
+using JALRONO.Services;
+using JALRONO.Views.Popups;
+using JALRONO.ViewModels;
+
+#if ANDROID
+using Android.App;
+#endif
+namespace JALRONO.Views;
+
+public partial class RptListaGastosView : ContentPage
+{
+
+
+
+
+    //==================================================
+    //Construcion Inicial
+
+    public RptListaGastosView(RptListaGastosViewModel viewModel)
+    {
+        InitializeComponent();
+        BindingContext = viewModel;
+        LoadMenu(viewModel);
+    }
+
+    void LoadMenu(RptListaGastosViewModel cartasViewModel)
+    {
+        var sampleTask = cartasViewModel.LoadMenu();
+    }
+
+
+
+}
