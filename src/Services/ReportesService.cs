@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using JALRONO.Models;
-using JALRONO.Models.Auth;
 using JALRONO.Models.Excel;
 using JALRONO.Models.Responses;
 

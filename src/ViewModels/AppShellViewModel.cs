@@ -5,7 +5,6 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 using JALRONO.Helpers;
 using JALRONO.Helpers.Enums.RX.Helpers;
-using RX.Health;
 using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.Services;

@@ -11,7 +11,6 @@ using JALRONO.Models;
 using JALRONO.Models.Responses;
 using JALRONO.Resources.Languages;
 using JALRONO.Services;
-using JALRONO.Services.Interfaces;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Microsoft.Maui.ApplicationModel;

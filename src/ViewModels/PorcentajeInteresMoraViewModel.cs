@@ -6,7 +6,6 @@ using JALRONO.Models;
 using JALRONO.Models.Responses;
 using JALRONO.Resources.Languages;
 using JALRONO.Services;
-using JALRONO.Services.Interfaces;
 using System;
 using System.Threading.Tasks;
 

@@ -9,6 +9,7 @@ using JALRONO.Services;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using JALRONO.Helpers;
+using Enums = JALRONO.Helpers.Enums;
 
 namespace JALRONO.ViewModels;
 

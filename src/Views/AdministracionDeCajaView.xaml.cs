@@ -1,9 +1,3 @@
-using JALRONO.Controls.Buttons;
-using JALRONO.Controls.Containers;
-using JALRONO.Controls.Dropdowns;
-using JALRONO.Controls.Entries;
-using JALRONO.Controls.Tables;
-using JALRONO.Controls.Topbars;
 using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.ViewModels;

@@ -1,4 +1,3 @@
-using RX.Essentials;
 using JALRONO.ViewModels;
 using System.ComponentModel;
 namespace JALRONO.Views;

@@ -1,4 +1,3 @@
-using RX.Behaviors;
 using JALRONO.Models;
 using JALRONO.ViewModels;
 using System;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Views;
 using JALRONO.Models;
 using JALRONO.Services;
-using JALRONO.Views.Popups;
 using JALRONO.ViewModels;
 
 #if ANDROID

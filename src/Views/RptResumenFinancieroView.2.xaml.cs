@@ -1,5 +1,4 @@
 using JALRONO.Models;
-using RX.SDK;
 using JALRONO.ViewModels;
 using Syncfusion.Maui.Charts;
 

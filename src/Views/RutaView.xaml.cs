@@ -1,9 +1,6 @@
 using JALRONO.Models;
-using RX.SDK;
 using JALRONO.ViewModels;
 using Syncfusion.Maui.Popup;
-using WindowModal = JALRONO.Views.Principal.Ventanas.WindowsModals.WindowModal;
-using ModalPlaceholder = JALRONO.Views.Principal.Ventanas.WindowsModals.ModalPlaceholder;
 
 namespace JALRONO.Views;
 

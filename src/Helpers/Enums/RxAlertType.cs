@@ -1,6 +1,6 @@
 namespace JALRONO.Helpers.Enums
 { 
-    namespace JALRONO.Helpers
+    namespace RX.Helpers
     {
         public enum RxAlertType
         {

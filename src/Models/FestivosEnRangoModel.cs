@@ -1,0 +1,6 @@
+namespace JALRONO.Models;
+
+public class FestivosEnRangoModel
+{
+    public List<FestivoDelCreditoModel> Festivos { get; set; } = [];
+}

@@ -1,0 +1,7 @@
+namespace JALRONO.Models.Responses
+{
+    public class UsuarioWrapperResponse
+    {
+        public UsuarioModel? Usuario { get; set; }
+    }
+}
