@@ -8,12 +8,6 @@ namespace JALRONO.Views;
 
 public partial class CierreCajaView : ContentPage
 {
-    public CierreCajaView(CierreCajaViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
     /// <summary>
     /// Builds the whole page in code. Every binding is a string path resolved against the view
     /// model assigned in the constructor, so renaming a view-model property breaks its binding

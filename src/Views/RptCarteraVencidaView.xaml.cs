@@ -5,10 +5,18 @@ namespace JALRONO.Views;
 
 public partial class RptCarteraVencidaView : ContentPage
 {
-    public RptCarteraVencidaView()
+    readonly RptCarteraVencidaViewModel _viewModel;
+
+    public RptCarteraVencidaView(RptCarteraVencidaViewModel vm)
     {
-        // Compiled bindings expect a RptCarteraVencidaViewModel BindingContext; this page never
-        // assigns one.
         InitializeComponent();
+        _viewModel = vm;
+        BindingContext = vm;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _viewModel.ComandoInicialCommand.Execute(null);
     }
 }

@@ -1,5 +1,3 @@
-using JALRONO.Helpers.Common;
-using JALRONO.Helpers.Window;
 using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.ViewModels;
@@ -10,20 +8,11 @@ public partial class RptListaGastosView : ContentPage
 {
     private readonly RptListaGastosViewModel _viewModel;
 
-    public RptListaGastosView()
+    public RptListaGastosView(RptListaGastosViewModel viewModel)
     {
         InitializeComponent();
-        _viewModel = new RptListaGastosViewModel(
-            new JALRONO.Services.ReportesService()
-        );
+        _viewModel = viewModel;
         BindingContext = _viewModel;
-    }
-
-    protected override void OnHandlerChanged()
-    {
-        base.OnHandlerChanged();
-        // Done here because the platform handler does not exist yet in the constructor.
-        this.ConfigurarBarraPersonalizada();
     }
 
     protected override void OnAppearing()
@@ -31,6 +20,6 @@ public partial class RptListaGastosView : ContentPage
         base.OnAppearing();
         // Runs on every appearance, so returning to the page reloads; the task is not awaited, so
         // the page shows before loading finishes.
-        _ = _viewModel.LoadDataCommand.ExecuteAsync(null);
+        _ = _viewModel.ComandoInicialCommand.ExecuteAsync(null);
     }
 }

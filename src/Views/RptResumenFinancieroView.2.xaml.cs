@@ -1,6 +1,5 @@
 using JALRONO.Models;
 using JALRONO.ViewModels;
-using Syncfusion.Maui.Charts;
 
 namespace JALRONO.Views;
 

@@ -24,8 +24,8 @@ public partial class RptResumenFinancieroView : ContentPage
         {
             // Skips the load when the command reports it cannot run, for example while a previous
             // load is still in progress.
-            if (vm.CargarReporteCommand.CanExecute(null))
-                await vm.CargarReporteCommand.ExecuteAsync(null);
+            if (vm.ComandoInicialCommand.CanExecute(null))
+                await vm.ComandoInicialCommand.ExecuteAsync(null);
         }
     }
 
@@ -75,7 +75,7 @@ public partial class RptResumenFinancieroView : ContentPage
         periodos.Add(CrearBotonPeriodo("Hoy"));
         periodos.Add(CrearBotonPeriodo("Semana"));
         periodos.Add(CrearBotonPeriodo("Mes"));
-        periodos.Add(CrearBotonPeriodo("Rango"));
+        periodos.Add(CrearBotonPeriodo("Personalizado"));
 
         var fechaInicial = new DatePicker();
         fechaInicial.SetBinding(DatePicker.DateProperty, nameof(RptResumenFinancieroViewModel.FechaInicial), BindingMode.TwoWay);
@@ -123,7 +123,7 @@ public partial class RptResumenFinancieroView : ContentPage
         {
             Content = new VerticalStackLayout
             {
-                Children = { indicador, encabezado, panelFiltro, tarjetas }
+                Children = { indicador, encabezado, panelFiltro, tarjetas, CrearIndicadoresResumen() }
             }
         };
     }

@@ -45,13 +45,17 @@ public class Db
         lock (_lock) File.WriteAllText(Path.Combine(Dir, name + ".json"), JsonConvert.SerializeObject(Set(name), Formatting.Indented));
     }
 
-    /// <summary>Adds a record, giving it the next integer id in idField; returns the id.</summary>
+    /// <summary>Adds a record, giving it the next integer id in idField (never one used before); returns the id.</summary>
     public int Insert(string name, JObject record, string idField)
     {
         lock (_lock)
         {
             var set = Set(name);
-            int id = set.Select(r => r.I(idField)).DefaultIfEmpty(0).Max() + 1;
+            var seq = Set("_ids").FirstOrDefault() ?? new JObject();
+            if (!Set("_ids").Contains(seq)) Set("_ids").Add(seq);
+            int id = Math.Max(seq.I(name), set.Select(r => r.I(idField)).DefaultIfEmpty(0).Max()) + 1;
+            seq[name] = id;
+            Save("_ids");
             record[idField] = id;
             set.Add(record);
             Save(name);
