@@ -12,4 +12,8 @@ public partial class App : Application
 	{
 		InitializeComponent();
 	}
+
+	/// <summary>The first window opens on the login screen, as the code's own "back to login" paths do.</summary>
+	protected override Window CreateWindow(IActivationState? activationState)
+		=> new Window(new NavigationPage(new LoginView(new ViewModels.LoginViewModel())));
 }

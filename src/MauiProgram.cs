@@ -160,6 +160,10 @@ public static class MauiProgram
 		builder.Services.AddSingleton<IDeviceService, Platforms.MaciOS.DeviceService>();
 		builder.Services.AddSingleton<IFileOperations, Platforms.MaciOS.FileOperations>();
 		builder.Services.AddSingleton<IDocumentService, Services.DocumentService>();
+		#else
+		builder.Services.AddSingleton<IDeviceService, Platforms.Net.DeviceService>();
+		builder.Services.AddSingleton<IFileOperations, Platforms.Net.FileOperations>();
+		builder.Services.AddSingleton<IDocumentService, Services.DocumentService>();
 		#endif
 
 		return builder.Build();

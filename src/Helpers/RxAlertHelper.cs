@@ -4,7 +4,7 @@ namespace JALRONO.Helpers;
 
 public static class RxAlertHelper
 {
-	public static async Task ShowAlertAsync(string titulo, string mensaje, RxAlertType tipo = RxAlertType.Success)
+	public static async Task ShowAlertAsync(string title, string message, RxAlertType type = RxAlertType.Success)
 	{
 		// Falls back to the first window's page when there is no Shell. With no page, nothing is
 		// shown.
@@ -12,6 +12,6 @@ public static class RxAlertHelper
 					?? Application.Current?.Windows.FirstOrDefault()?.Page;
 
 		if (page != null)
-			await page.DisplayAlertAsync(titulo, mensaje, "Aceptar");
+			await page.DisplayAlertAsync(title, message, "Aceptar");
 	}
 }

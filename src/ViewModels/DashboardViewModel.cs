@@ -697,8 +697,8 @@ public partial class DashboardViewModel : BaseViewModel
             int? idRuta = RutaSeleccionada?.IdRuta > 0 ? RutaSeleccionada.IdRuta : (int?)null;
 
             var response = await _reporteService.ObtenerCuotasAtrasadas(
-                codUser: codUser,
-                idRuta: idRuta
+                CodigoUsuarioCreador: codUser,
+                IdRuta: idRuta
             );
 
             if (response.Success && response.Data != null)

@@ -221,7 +221,7 @@ namespace JALRONO.ViewModels
                     // service, so the list holds the new coordinates.
                     _cliente.Latitud = location.Latitude;
                     _cliente.Longitud = location.Longitude;
-                    BaseResponse<ClienteModel> response = await _clienteService.CrearActualizarCliente(_cliente);
+                    BaseResponse<CrearClienteResponse> response = await _clienteService.CrearActualizarCliente(_cliente);
 
                     await RxAlertHelper.ShowAlertAsync(AppResources.Ubicación_Actual ?? "", $"La ubicación actual del cliente fué almacenada correctamente.\n\nLatitud: {location.Latitude}\nLongitud: {location.Longitude} \n\nAhora puedes ver este punto en el mapa mediante el botón 'Mapa'." + $"\n\nSi ves que el punto en el mapa no es muy exacto, puedes volver a marcar la coordenada para mejorar su exactitud.", RxAlertType.Success);
                 }

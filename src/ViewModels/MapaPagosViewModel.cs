@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Controls.Maps;
 using Microsoft.Maui.Maps;
+using Map = Microsoft.Maui.Controls.Maps.Map;
 using System.Collections.ObjectModel;
 using JALRONO.Models;
 using JALRONO.Helpers;

@@ -258,7 +258,7 @@ namespace JALRONO.ViewModels
         {
             // The terms screen is mandatory exactly when the terms are not yet accepted; this flag
             // stays false until a successful load sets it.
-            await Microsoft.Maui.Controls.Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidos.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidos.ProgramaReferidosDashboardView)}/{nameof(JALRONO.Views.ProgramaReferidos.ProgramaReferidosTerminosView)}?origen=Dashboard&obligatorio={(!_terminosAceptados ? "true" : "false")}&aceptado={(_terminosAceptados ? "true" : "false")}");
+            await Microsoft.Maui.Controls.Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosDashboardView)}/{nameof(JALRONO.Views.ProgramaReferidosTerminosView)}?origen=Dashboard&obligatorio={(!_terminosAceptados ? "true" : "false")}&aceptado={(_terminosAceptados ? "true" : "false")}");
         }
     }
 }

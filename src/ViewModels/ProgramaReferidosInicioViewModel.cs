@@ -70,11 +70,11 @@ namespace JALRONO.ViewModels
             // page in mandatory mode.
             if (!_terminosAceptados)
             {
-                await Shell.Current.GoToAsync($"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosTerminosView)}?origen=Inicio&obligatorio=true");
+                await Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosTerminosView)}?origen=Inicio&obligatorio=true");
                 return;
             }
 
-            await Shell.Current.GoToAsync($"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosDashboardView)}");
+            await Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosDashboardView)}");
         }
 
         /// <summary>
@@ -83,6 +83,6 @@ namespace JALRONO.ViewModels
         /// </summary>
         [RelayCommand]
         private async Task VerTerminos()
-            => await Shell.Current.GoToAsync($"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosTerminosView)}?origen=Inicio&obligatorio={(!_terminosAceptados ? "true" : "false")}&aceptado={(_terminosAceptados ? "true" : "false")}");
+            => await Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosTerminosView)}?origen=Inicio&obligatorio={(!_terminosAceptados ? "true" : "false")}&aceptado={(_terminosAceptados ? "true" : "false")}");
     }
 }

@@ -73,8 +73,8 @@ namespace JALRONO.ViewModels
         private async Task Cerrar()
         {
             var ruta = _origen == "Inicio"
-                ? $"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}"
-                : $"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosDashboardView)}";
+                ? $"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}"
+                : $"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosDashboardView)}";
 
             // If this navigation throws, Cerrar falls back to the intro root.
             try
@@ -83,7 +83,7 @@ namespace JALRONO.ViewModels
             }
             catch
             {
-                await Shell.Current.GoToAsync($"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}");
+                await Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}");
             }
         }
 
@@ -133,7 +133,7 @@ namespace JALRONO.ViewModels
                     return;
                 }
 
-                await Shell.Current.GoToAsync($"//{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.ProgramaReferidos.Views.ProgramaReferidosDashboardView)}");
+                await Shell.Current.GoToAsync($"//{nameof(JALRONO.Views.ProgramaReferidosInicioView)}/{nameof(JALRONO.Views.ProgramaReferidosDashboardView)}");
             }
             catch (System.Exception ex)
             {

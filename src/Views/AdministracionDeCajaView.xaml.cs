@@ -1,16 +1,21 @@
 using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.ViewModels;
-using Syncfusion.Maui.Core.Carousel;
 
 namespace JALRONO.Views;
 
 public partial class AdministracionDeCajaView : ContentPage{
+    readonly AdministracionDeCajaViewModel _viewModel;
+
+    /// <summary>The page's title bar: the view model's title in place of the logo.</summary>
+    readonly Label TituloPaginaAdministracionDeCaja = new Label { VerticalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold };
+
     public AdministracionDeCajaView(AdministracionDeCajaViewModel administracionDeCajaViewModel){
         try{
             InitializeComponent();
 
-            this.BindingContext = administracionDeCajaViewModel;
+            this.BindingContext = _viewModel = administracionDeCajaViewModel;
+            TituloPaginaAdministracionDeCaja.SetBinding(Label.TextProperty, nameof(AdministracionDeCajaViewModel.Title));
 
             // Replaces the logo title view set inside InitializeComponent, because the last
             // SetTitleView call wins.
@@ -18,8 +23,13 @@ public partial class AdministracionDeCajaView : ContentPage{
         }catch(Exception ex){
             // The returned task is discarded, so construction does not wait on it, and the page is
             // still returned with whatever content was built.
-            _ = ex.ExcetpionAsync();
+            _ = ManejoErrores.MostrarMensajeErrorAsync(ex);
         }
+    }
+
+    protected override void OnAppearing(){
+        base.OnAppearing();
+        _viewModel.ComandoInicialCommand.Execute(null);
     }
 
     /// <summary>

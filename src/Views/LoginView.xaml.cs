@@ -11,6 +11,26 @@ using Syncfusion.Maui.Inputs;
 namespace JALRONO.Views;
 
 public partial class LoginView : ContentPage {
+	readonly LoginViewModel _viewModel;
+
+	public LoginView(LoginViewModel vm) {
+		InitializeComponent();
+		_viewModel = vm;
+		BindingContext = vm;
+	}
+
+	protected override async void OnAppearing() {
+		base.OnAppearing();
+		await _viewModel.ComandoInicialCommand.ExecuteAsync(null);
+		await _viewModel.RevisarContrasenaGuardadaAsync();
+	}
+
+	/// <summary>Ticking "remember" offers the saved password again when one is stored.</summary>
+	private async void OnRecordarAccesoCheckedChanged(object? sender, CheckedChangedEventArgs e) {
+		if (e.Value)
+			await _viewModel.RevisarContrasenaGuardadaAsync();
+	}
+
 	/// <summary>
 	/// Throws if the key is missing, so every key used here must be in the application resources
 	/// before this page is built.

@@ -44,7 +44,7 @@ public partial class RptResumenFinancieroView : ContentPage
         indicadores.Children.Add(CrearIndicador("Salidas de caja", nameof(RptResumenFinancieroViewModel.TotalSalidasCaja), lblSalidasCaja));
 
         var btnExportarExcel = new Button { Text = "Exportar a Excel" };
-        btnExportarExcel.SetBinding(Button.CommandProperty, static (RptResumenFinancieroViewModel vm) => vm.ExportarExcelCommand);
+        btnExportarExcel.SetBinding(Button.CommandProperty, static (RptResumenFinancieroViewModel vm) => (System.Windows.Input.ICommand)vm.ExportarExcelCommand);
         indicadores.Children.Add(btnExportarExcel);
 
         return indicadores;
@@ -59,7 +59,7 @@ public partial class RptResumenFinancieroView : ContentPage
         // it to tell which indicator was tapped, so renaming a property changes the string it
         // gets.
         var btnInformacion = new Button { Text = "i", CommandParameter = parametro };
-        btnInformacion.SetBinding(Button.CommandProperty, static (RptResumenFinancieroViewModel vm) => vm.InformacionCommand);
+        btnInformacion.SetBinding(Button.CommandProperty, static (RptResumenFinancieroViewModel vm) => (System.Windows.Input.ICommand)vm.InformacionCommand);
 
         var indicador = new HorizontalStackLayout { Spacing = 8 };
         indicador.Children.Add(new Label { Text = titulo });
