@@ -14,9 +14,19 @@ namespace JALRONO.Views;
 
 public partial class RptListaPagosView : ContentPage
 {
-    public RptListaPagosView()
+    readonly RptListaPagosViewModel _viewModel;
+
+    public RptListaPagosView(RptListaPagosViewModel vm)
     {
         InitializeComponent();
+        _viewModel = vm;
+        BindingContext = vm;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _viewModel.ComandoInicialCommand.Execute(null);
     }
 
     private void InitializeComponent()

@@ -3,13 +3,13 @@ using JALRONO.Interfaces;
 namespace JALRONO.Platforms.Net
 {
     /// <summary>
-    /// Saves generated files in the app's data folder on plain net10.0 and returns their full path.
+    /// Saves generated files in the app's cache folder on plain net10.0 and returns their full path.
     /// </summary>
     public class FileOperations : IFileOperations
     {
         public string Save(string fileName, string contentType, MemoryStream sm)
         {
-            string path = Path.Combine(FileSystem.AppDataDirectory, fileName);
+            string path = Path.Combine(FileSystem.CacheDirectory, fileName);
             File.WriteAllBytes(path, sm.ToArray());
             return path;
         }
