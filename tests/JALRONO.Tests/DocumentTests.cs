@@ -5,7 +5,8 @@ using UglyToad.PdfPig;
 namespace JALRONO.Tests;
 
 /// <summary>The PDF and Excel files the app makes hold what it writes into them.</summary>
-public class DocumentTests
+[Collection("App")]
+public class DocumentTests(AppFixture app)
 {
     static string PdfText(byte[] pdf)
     {
@@ -43,5 +44,29 @@ public class DocumentTests
         Assert.Contains("1170000", text);
         Assert.Contains("0", text.Split('\n').Last());
         Assert.Contains("40/12/2026", text);
+    }
+
+    [Fact]
+    public void Clients_excel_report_holds_every_row_and_the_balance_total()
+    {
+        var documents = app.Host.MauiContext.Services.GetRequiredService<JALRONO.Interfaces.IDocumentService>();
+        var clientes = new List<ClienteModel>
+        {
+            new() { NombresCliente = "Ana", ApellidosCliente = "Pérez", NumDocCliente = "101", NombreRuta = "Centro", Saldo = 150000 },
+            new() { NombresCliente = "Luis", ApellidosCliente = "Gómez", NumDocCliente = "102", NombreRuta = "Centro", Saldo = 75000.5m },
+        };
+        app.Host.Invoke(() => { _ = documents.CrearReporteClientesExcel("clientes-test.xlsx", clientes); });
+        string screen = app.Do("");
+        string path = Path.Combine(app.Host.CacheDirectory, "clientes-test.xlsx");
+        Assert.Contains(path, screen);
+        app.Do("1");
+
+        using var book = new ClosedXML.Excel.XLWorkbook(path);
+        var sheet = book.Worksheet(1);
+        Assert.Equal("Listado de clientes", sheet.Cell("B1").GetString());
+        Assert.Equal("Ana Pérez", sheet.Cell("A4").GetString());
+        Assert.Equal("102", sheet.Cell("B5").GetString());
+        Assert.Equal("Total", sheet.Cell("A7").GetString());
+        Assert.Equal(225000.5, sheet.Cell("F7").GetDouble());
     }
 }
