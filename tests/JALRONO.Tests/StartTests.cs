@@ -55,4 +55,13 @@ public class StartTests(AppFixture app)
             Assert.True(page.BindingContext is not null, type.Name);
         }
     }
+
+    [Fact]
+    public void Owner_behind_the_login_sees_the_owner_menu()
+    {
+        app.LogInAsJefe("menujefe");
+        string menu = app.Do("menu");
+        foreach (var item in new[] { "Mis rutas", "Mis clientes", "Reportes", "Mis cobradores", "Mis supervisores" })
+            Assert.Contains(item, menu);
+    }
 }
