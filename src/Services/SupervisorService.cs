@@ -17,6 +17,8 @@ namespace JALRONO.Services
 
         protected string BaseUrlBorrarDeviceSupervisor { get; set; } = $"{App.BaseUrl}borrarDeviceSupervisor";
 
+        protected string BaseUrlEliminarSupervisor { get; set; } = $"{App.BaseUrl}eliminarSupervisor";
+
         private static readonly HttpClient httpClient = new HttpClient();
        
 
@@ -105,6 +107,19 @@ namespace JALRONO.Services
                 return objRespuesta!;
             }
 
+        }
+
+        public async Task<BaseResponse> EliminarSupervisor(SupervisorModel miSupervisor)
+        {
+            var xserializar = JsonConvert.SerializeObject(miSupervisor);
+            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+
+            using (var response = await httpClient.PostAsync(BaseUrlEliminarSupervisor, json).ConfigureAwait(false))
+            {
+                string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
+                return objRespuesta!;
+            }
         }
 
     }

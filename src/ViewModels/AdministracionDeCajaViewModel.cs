@@ -618,8 +618,8 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                 };
 
                 var response = await _movimientoCajaService.CrearMovimientoCaja(movimiento);
-                // The service response is put into the message text as it is returned.
-                await RxAlertHelper.ShowAlertAsync(AppResources.Registrar_entrada_de_dinero, response + "\n\n" + AppResources.Puedes_ver_este_valor_reflejado, RxAlertType.Success);
+                // The service's message is put into the alert text.
+                await RxAlertHelper.ShowAlertAsync(AppResources.Registrar_entrada_de_dinero, response.Message + "\n\n" + AppResources.Puedes_ver_este_valor_reflejado, RxAlertType.Success);
                 Valor = string.Empty;
                 Nota = string.Empty;
                 // After a successful save, the screen moves to the movement history so the new
@@ -706,7 +706,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                 };
 
                 var response = await _movimientoCajaService.CrearMovimientoCaja(movimiento);
-                await RxAlertHelper.ShowAlertAsync(AppResources.Registrar_salida_de_dinero, response + "\n\n" + AppResources.Puedes_ver_este_valor_reflejado, RxAlertType.Success);
+                await RxAlertHelper.ShowAlertAsync(AppResources.Registrar_salida_de_dinero, response.Message + "\n\n" + AppResources.Puedes_ver_este_valor_reflejado, RxAlertType.Success);
                 Valor = string.Empty;
                 Nota = string.Empty;
                 await IrAHistorialDeMovimientos();

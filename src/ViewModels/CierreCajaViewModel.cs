@@ -593,8 +593,10 @@ public partial class CierreCajaViewModel : BaseViewModel
                 return;
             }
 
-            // The new closing date is kept locally for later reads.
-            Preferences.Set("PreFechaUltimoCierreDeCaja", response.Data.FechaBase);
+            // The new closing date is kept locally for later reads, as the signed-in user's own (the login reads it from
+            // the user's own box): a boss who closes a collector's box keeps his own.
+            if (!esJefe || idCobradorACerrar == 0)
+                Preferences.Set("PreFechaUltimoCierreDeCaja", response.Data.FechaBase);
 
             await RxAlertHelper.ShowAlertAsync(
                 title: AppResources.Confirmación,

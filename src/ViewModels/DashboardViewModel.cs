@@ -469,6 +469,8 @@ public partial class DashboardViewModel : BaseViewModel
         try
         {
             BaseResponse<List<RutaModel>> response = await _rutaService.ObtenerRutasPorCodigoUsuarioCreador(codUser);
+            // Runs on every appearance of the dashboard: the list is rebuilt, not appended to.
+            ListaRutas.Clear();
             if (response.Success && response.Data != null)
             {
                 // The aggregate entry with id -1 is offered only when there is more than one

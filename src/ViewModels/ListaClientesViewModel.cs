@@ -737,6 +737,8 @@ public partial class ListaClientesViewModel : BaseViewModel
             #region bloque try-catch
             try
             {
+                ClienteSeleccionado = miCliente;
+
                 DialogService.ShowLoading(AppResources.Verificando_saldos__ ?? "");
 
                 BaseResponse<SaldoModel> depSaldo =

@@ -69,6 +69,36 @@ namespace JALRONO.ViewModels
         [RelayCommand]
         async Task EliminarSupervisor(SupervisorModel miSupervisor)
         {
+            try
+            {
+                if (await Shell.Current.DisplayAlertAsync(AppResources.Confirmación ?? "", $"¿Realmente deseas eliminar el supervisor {miSupervisor.NombreSupervisor} ?", AppResources.Si ?? "", AppResources.No ?? ""))
+                {
+                    DialogService.ShowLoading(AppResources.Un_momento_por_favor__ ?? "");
+                    // A supervisor who still watches a route is not deleted until that route is
+                    // given to another supervisor or to the boss.
+                    var response = await _rutaService.ObtenerRutasPorIdSupervisor(miSupervisor.IdSupervisor);
+                    if (response.Success)
+                    {
+                        await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", "Para eliminar este supervisor, primero debes ir al módulo \"Mis rutas\" y asociar sus rutas a otro supervisor o al jefe.", RxAlertType.Success);
+                    }
+                    else
+                    {
+                        var result = await _supervisorService.EliminarSupervisor(miSupervisor);
+
+                        await RxAlertHelper.ShowAlertAsync(AppResources.Información ?? "", result.Message, RxAlertType.Success);
+
+                        ListaSupervisores.Remove(miSupervisor);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                await ManejoErrores.MostrarMensajeErrorAsync(ex);
+            }
+            finally
+            {
+                DialogService.HideLoading();
+            }
         }
 
         [RelayCommand]

@@ -1685,9 +1685,8 @@ namespace JALRONO.ViewModels
 
                     await _configuracionGeneralService.CrearConfiguracionGeneral(configuracionGeneral);
 
-                    // Stored as the integer 0 here, while the success path stores the value as a
-                    // string.
-                    Preferences.Set("PrePorcentajeInteresPorAtraso", 0);
+                    // Stored as text, as the success path and every reader keep it.
+                    Preferences.Set("PrePorcentajeInteresPorAtraso", "0");
                 }
                 else
                 {

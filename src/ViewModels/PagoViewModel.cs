@@ -413,7 +413,7 @@ public partial class PagoViewModel : BaseViewModel
         }
         else
         {
-            ValorPago = MoraCuotasAtrasadas.Substring(1);
+            ValorPago = decimal.Parse(MoraCuotasAtrasadas, System.Globalization.NumberStyles.Currency).ToString();
             Nota = "Pago de interés de mora";
             IsEnabledNota = false;
             IsVisibleMensajePagoMora = true;

@@ -4,6 +4,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using JALRONO.Helpers;
 using JALRONO.Helpers.Enums.RX.Helpers;
+using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.Views;
 using System;
@@ -103,6 +104,14 @@ namespace JALRONO.ViewModels
             await RxAlertHelper.ShowAlertAsync(AppResources.Reportes_Proximamente ?? "", AppResources.Reportes_Proximamente_Mensaje ?? "", RxAlertType.Success);
         }
 
+        /// <summary>
+        /// Both client lists read their route from "miRuta"; from the hub it is the "all routes" entry (IdRuta -1).
+        /// </summary>
+        static Dictionary<string, object> TodasLasRutas() => new()
+        {
+            { "miRuta", new RutaModel { IdRuta = -1, NombreRuta = AppResources.Todas_las_rutas ?? "" } }
+        };
+
         [RelayCommand]
         async Task VerListaClientesCuotasAtrasadas()
         {
@@ -117,7 +126,7 @@ namespace JALRONO.ViewModels
                     return;
                 }
 
-                await Shell.Current.GoToAsync($"{nameof(ListaClientesConCuotasAtrasadasView)}", true);
+                await Shell.Current.GoToAsync($"{nameof(ListaClientesConCuotasAtrasadasView)}", true, TodasLasRutas());
             }
             catch (Exception ex)
             {
@@ -137,7 +146,7 @@ namespace JALRONO.ViewModels
                     return;
                 }
 
-                await Shell.Current.GoToAsync($"{nameof(ListaClientesConCreditosVencidosView)}", true);
+                await Shell.Current.GoToAsync($"{nameof(ListaClientesConCreditosVencidosView)}", true, TodasLasRutas());
             }
             catch (Exception ex)
             {

@@ -178,7 +178,7 @@ public partial class TutorialesViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    private async Task AbrirTutorialAsync(TutorialModel? tutorial)
+    private async Task AbrirVideoAsync(TutorialModel? tutorial)
     {
         if (tutorial == null)
         {

@@ -10,5 +10,11 @@ namespace JALRONO.Views
             // The XAML's compiled bindings (x:DataType) expect a ClienteViewModel here.
             BindingContext = viewModel;
         }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ((ClienteViewModel)BindingContext).ComandoInicialCommand.Execute(null);
+        }
     }
 }

@@ -15,9 +15,6 @@ public partial class DashboardView : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        // The start-up command appends the routes to ListaRutas without clearing it, so it runs
-        // only while the list is empty.
-        if (_vm.ListaRutas.Count == 0)
-            _vm.ComandoInicialCommand.Execute(null);
+        _vm.ComandoInicialCommand.Execute(null);
     }
 }

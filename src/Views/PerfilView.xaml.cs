@@ -11,10 +11,18 @@ namespace JALRONO.Views;
 
 public partial class PerfilView : ContentPage
 {
+    private readonly PerfilViewModel _vm;
+
     public PerfilView(PerfilViewModel viewModel)
     {
         InitializeComponent();  
-        BindingContext = viewModel;
+        BindingContext = _vm = viewModel;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _vm.ComandoInicialCommand.Execute(null);
     }
 
     private void InitializeComponent()

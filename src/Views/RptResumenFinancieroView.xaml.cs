@@ -1,3 +1,4 @@
+using JALRONO.Models;
 using JALRONO.ViewModels;
 
 namespace JALRONO.Views;
@@ -82,7 +83,7 @@ public partial class RptResumenFinancieroView : ContentPage
         var fechaFinal = new DatePicker();
         fechaFinal.SetBinding(DatePicker.DateProperty, nameof(RptResumenFinancieroViewModel.FechaFinal), BindingMode.TwoWay);
 
-        var rutas = new Picker { Title = "Ruta" };
+        var rutas = new Picker { Title = "Ruta", ItemDisplayBinding = new Binding(nameof(RutaModel.NombreRuta)) };
         rutas.SetBinding(IsVisibleProperty, nameof(RptResumenFinancieroViewModel.IsVisibleRutas), BindingMode.TwoWay);
         rutas.SetBinding(Picker.ItemsSourceProperty, nameof(RptResumenFinancieroViewModel.ListaRutas));
         rutas.SetBinding(Picker.SelectedItemProperty, nameof(RptResumenFinancieroViewModel.RutaSeleccionada), BindingMode.TwoWay);

@@ -20,6 +20,7 @@ public sealed class ConsoleDriver(HostPlatform host)
 		  tap N             tap a button, label, image, list item or anything with a tap gesture; pull a RefreshView
 		  tick N            tick or untick a check box or switch, choose a radio button
 		  pick N option     choose an option of a picker, by its number or its text
+		  drag N M          drag element N (e.g. a list item) and drop it on element M
 		  back              the phone's back button
 		  menu              list the Shell's flyout menu;  menu N  opens item N
 		  help              this text
@@ -29,6 +30,8 @@ public sealed class ConsoleDriver(HostPlatform host)
 		""";
 
 	static readonly MethodInfo sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+	static readonly MethodInfo sendDragStarting = typeof(DragGestureRecognizer).GetMethod("SendDragStarting", BindingFlags.Instance | BindingFlags.NonPublic)!;
+	static readonly MethodInfo sendDrop = typeof(DropGestureRecognizer).GetMethod("SendDrop", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
 	readonly ConditionalWeakTable<ItemsView, Dictionary<object, (DataTemplate? Template, View View)>> realised = new();
 	readonly List<Element> shown = new();
@@ -130,6 +133,8 @@ public sealed class ConsoleDriver(HostPlatform host)
 				return (Pick(picker, rest), true);
 			case "pick":
 				return ("(that element is no picker)\n", false);
+			case "drag" when target is not null && Find(rest) is { } onto:
+				return (Drag(target, onto), true);
 			default:
 				return ($"(unknown command: {line}; try help)\n", false);
 		}
@@ -225,6 +230,12 @@ public sealed class ConsoleDriver(HostPlatform host)
 			case Image image when image.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
 				Add(image, $"Image: {image.Source}");
 				return;
+			case Microsoft.Maui.Controls.Maps.Map map:
+				// No tiles are drawn: the map shows as its type, visible region and pins.
+				Add(map, $"Map: {map.MapType}, region {(map.VisibleRegion is { } region ? FormattableString.Invariant($"{region.Center.Latitude},{region.Center.Longitude} radius {region.Radius.Kilometers} km") : "(none)")}, {map.Pins.Count} pin(s)");
+				foreach (var pin in map.Pins)
+					screen.Append(FormattableString.Invariant($"     {new string(' ', indent * 3)}   pin: {pin.Label} | {pin.Address} | {pin.Location.Latitude},{pin.Location.Longitude}\n"));
+				return;
 			case ItemsView list:
 				WalkItems(list);
 				return;
@@ -245,7 +256,7 @@ public sealed class ConsoleDriver(HostPlatform host)
 	void WalkItems(ItemsView list)
 	{
 		if (list is StructuredItemsView { Header: { } header })
-			WalkSupplement(header);
+			WalkSupplement(list, header);
 		var source = list.ItemsSource?.Cast<object>().ToList() ?? [];
 		var views = realised.GetOrCreateValue(list);
 		var seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
@@ -267,15 +278,20 @@ public sealed class ConsoleDriver(HostPlatform host)
 			views.Remove(gone);
 		}
 		if (source.Count == 0 && list.EmptyView is { } empty)
-			WalkSupplement(empty);
+			WalkSupplement(list, empty);
 		if (list is StructuredItemsView { Footer: { } footer })
-			WalkSupplement(footer);
+			WalkSupplement(list, footer);
 	}
 
-	void WalkSupplement(object supplement)
+	void WalkSupplement(ItemsView list, object supplement)
 	{
 		if (supplement is View view)
+		{
+			// As the platform's list does, a header, footer or empty view joins the list and takes its binding context.
+			if (view.Parent is null)
+				list.AddLogicalChild(view);
 			Walk(view);
+		}
 		else
 			screen.Append($"     {new string(' ', indent * 3)}{supplement}\n");
 	}
@@ -323,10 +339,18 @@ public sealed class ConsoleDriver(HostPlatform host)
 
 	string Type(Element target, string text)
 	{
+		// A disabled field takes no input, as on the phone.
+		if (target is VisualElement { IsEnabled: false })
+			return "(disabled)\n";
 		switch (target)
 		{
 			case InputView input:
-				input.Text = text;
+				// As a keyboard types: the old text goes, then one character at a time (a page may refuse pastes).
+				input.Text = "";
+				foreach (var c in text.Take(input.MaxLength < 0 ? int.MaxValue : input.MaxLength)) // the platform stops at MaxLength
+					input.Text += c;
+				// The cursor stays after the typed text, as the platform reports it.
+				input.CursorPosition = input.Text.Length;
 				return "";
 			case DatePicker date when DateTime.TryParse(text, out var day):
 				date.Date = day;
@@ -396,6 +420,28 @@ public sealed class ConsoleDriver(HostPlatform host)
 		}
 	}
 
+	/// <summary>A drag and drop: the drag gesture of <paramref name="from"/> (or of its nearest parent that has one) starts, then the drop gesture of <paramref name="onto"/> (or of its parent) gets the drag over it and the drop.</summary>
+	static string Drag(Element from, Element onto)
+	{
+		static (View? View, T? Gesture) Find<T>(Element? element) where T : class, IGestureRecognizer
+		{
+			for (; element is not null and not Page; element = element.Parent)
+				if (element is View view && view.GestureRecognizers.OfType<T>().FirstOrDefault() is { } gesture)
+					return (view, gesture);
+			return (null, null);
+		}
+		var (source, drag) = Find<DragGestureRecognizer>(from);
+		var (_, drop) = Find<DropGestureRecognizer>(onto);
+		if (drag is null || drop is null)
+			return "(nothing there can be dragged, or dropped on)\n";
+		var started = (DragStartingEventArgs)sendDragStarting.Invoke(drag, [source, null, null])!;
+		if (started.Cancel)
+			return "";
+		drop.SendDragOver(new DragEventArgs(started.Data));
+		_ = (Task)sendDrop.Invoke(drop, [new DropEventArgs(started.Data.View)])!;
+		return "";
+	}
+
 	static string Tick(Element target)
 	{
 		switch (target)
@@ -446,15 +492,16 @@ public sealed class ConsoleDriver(HostPlatform host)
 		var entries = ((IShellController)shell).GenerateFlyoutGrouping().SelectMany(g => g).Cast<Element>().ToList();
 		var text = new StringBuilder("== menu\n");
 		for (int i = 0; i < entries.Count; i++)
-			text.Append($"{i + 1,3}. {(entries[i] is BaseShellItem item ? item.Title : ((MenuItem)entries[i]).Text)}\n");
+			text.Append($"{i + 1,3}. {(entries[i] is BaseShellItem item ? item.Title + Marks(item) : ((MenuItem)entries[i]).Text)}\n");
 		foreach (var view in new[] { shell.FlyoutHeader, shell.FlyoutFooter }.OfType<View>())
 			foreach (var button in Descendants(view).Where(e => e is Button or ImageButton || e is View { GestureRecognizers.Count: > 0 }))
 			{
 				entries.Add(button);
 				text.Append($"{entries.Count,3}. {(button is Button b ? b.Text : button is Label l ? l.Text : button.GetType().Name)}\n");
 			}
-		if (number is null)
-			return text.ToString();
+		if (number is null) // the header's texts (name, cut-off date) show as on an open flyout
+			return text.ToString() + (shell.FlyoutHeader is View header ? $"  header: {string.Join(" | ", Descendants(header).OfType<Label>()
+				.Where(l => l.IsVisible && !string.IsNullOrEmpty(l.Text)).Select(l => l.Text))}\n" : "");
 		var names = text.ToString().Split('\n').Skip(1).ToList();
 		int index = int.TryParse(number, out var n) ? n - 1 : names.FindIndex(l => l.Contains(number, StringComparison.OrdinalIgnoreCase));
 		if (index < 0 || index >= entries.Count)
@@ -466,6 +513,15 @@ public sealed class ConsoleDriver(HostPlatform host)
 			return Tap(chosen);
 		shell.FlyoutIsPresented = false;
 		return "";
+	}
+
+	/// <summary>What an item's own flyout template shows besides its title (a mark such as "Nuevo"), as the flyout draws it.</summary>
+	static string Marks(BaseShellItem item)
+	{
+		if (Shell.GetItemTemplate(item)?.CreateContent() is not View view)
+			return "";
+		view.BindingContext = item;
+		return string.Concat(Descendants(view).OfType<Label>().Where(l => l.IsVisible && !string.IsNullOrEmpty(l.Text) && l.Text != item.Title).Select(l => "  [" + l.Text + "]"));
 	}
 
 	static IEnumerable<Element> Descendants(Element element) =>

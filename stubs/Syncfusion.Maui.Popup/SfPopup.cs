@@ -23,6 +23,7 @@ public class SfPopup : ContentView
 		BindableProperty.Create(nameof(ContentTemplate), typeof(DataTemplate), typeof(SfPopup), null);
 
 	PopupPage? _page;
+	Shell? _shell;
 	bool _opening;
 
 	public SfPopup()
@@ -98,15 +99,35 @@ public class SfPopup : ContentView
 			return;
 		Content ??= ContentTemplate?.CreateContent() as View;
 		_page = await PopupPage.ShowAsync(this, () => { if (!StaysOpen) IsOpen = false; });
+		if (_page is not null && Shell.Current is { } shell)
+			(_shell = shell).Navigating += OnShellNavigating;
 		if (_page is not null && !IsOpen)
 			Close();
 	}
 
-	async void Close()
+	async void Close() => await HideAsync();
+
+	async Task HideAsync()
 	{
 		var page = _page;
 		_page = null;
+		if (_shell is not null)
+			_shell.Navigating -= OnShellNavigating;
+		_shell = null;
 		if (page is not null)
 			await page.HideAsync();
+	}
+
+	// On a phone the popup is drawn over the window, outside the navigation, so Shell's ".." goes back on the pages beneath it.
+	// Here it is the top modal page: such a ".." is taken off it and run beneath, then the popup shows on top again.
+	async void OnShellNavigating(object? sender, ShellNavigatingEventArgs e)
+	{
+		if (e.Source != ShellNavigationSource.Pop || !e.CanCancel || sender is not Shell shell || _page is null || shell.Navigation.ModalStack.LastOrDefault() != _page)
+			return;
+		e.Cancel();
+		await HideAsync();
+		await shell.GoToAsync("..");
+		if (IsOpen)
+			Push();
 	}
 }

@@ -19,15 +19,14 @@ public static class ClienteEndpoints
             int id = db.Insert("clientes", cliente, "IdCliente");
             return Json.Ok(new JObject { ["IdCliente"] = id }, "Cliente registrado correctamente");
         });
-        // Update answers Data=null. Creator, balance (from loans) and a photo not sent are kept.
+        // Update answers Data=null. Creator, balance (from loans) and photo are kept: the photo changes only through
+        // subirImagenCliente/eliminarImagenCliente (the list sends it back with its cache-busting query when it saves a location).
         app.MapPost("/actualizarCliente", async (HttpRequest req) =>
         {
             var body = await Json.Body(req);
             var cliente = Rules.Client(db, body.I("IdCliente"));
             if (cliente == null) return Json.Fail("El cliente no existe");
-            var values = Rules.Values(body, Computed);
-            if (string.IsNullOrWhiteSpace(values.S("ImagenCliente"))) values.Remove("ImagenCliente");
-            db.Update("clientes", cliente, values, "IdCliente", "CodigoUsuarioCreador", "IdCobrador", "Saldo");
+            db.Update("clientes", cliente, Rules.Values(body, Computed), "IdCliente", "CodigoUsuarioCreador", "IdCobrador", "Saldo", "ImagenCliente");
             return Json.Ok(null, "Cliente actualizado correctamente");
         });
         app.MapGet("/obtenerClientesPorCodigoUsuarioCreador", (HttpRequest req) =>
@@ -35,9 +34,12 @@ public static class ClienteEndpoints
         app.MapGet("/obtenerClientesPorIdRuta", (HttpRequest req) => List(db, db.Set("clientes").Where(c => c.I("IdRuta") == req.QI("IdRuta"))));
         app.MapGet("/obtenerClientesPorNumeroDocumento", (HttpRequest req) =>
             List(db, db.Set("clientes").Where(c => Boss(c, req.Q("CodigoUsuarioCreador")) && c.S("NumDocCliente").Trim() == req.Q("NumDocCliente").Trim())));
-        // Always Data: the callers read Data.MiSaldo unchecked.
-        app.MapGet("/obtenerSaldoDelCliente", (HttpRequest req) =>
-            Json.Ok(new JObject { ["MiSaldo"] = Rules.Num(db.Tx(() => Rules.ClientSaldo(db, req.QI("IdCliente")))) }));
+        // Always Data: the callers read Data.MiSaldo unchecked. Computed from the loans and their payments (RecalcLoan's
+        // formula), not from the stored balances, which the callers verify and write back with it.
+        app.MapGet("/obtenerSaldoDelCliente", (HttpRequest req) => Json.Ok(new JObject
+        {
+            ["MiSaldo"] = Rules.Num(db.Tx(() => Rules.Loans(db, req.QI("IdCliente")).Sum(l => Math.Max(0m, Rules.TotalPagar(l) - Rules.PagadoCuota(db, l)))))
+        }));
         app.MapPost("/actualizarSaldoEnCliente", async (HttpRequest req) => await SetField(db, req, "Saldo"));
         app.MapPost("/actualizarPosicionCliente", async (HttpRequest req) => await SetField(db, req, "PosicionCliente"));
         app.MapGet("/obtenerClientesConPagosHoy", (HttpRequest req) => List(db, db.Tx(() =>
@@ -54,9 +56,9 @@ public static class ClienteEndpoints
         // Moving it later: PosicionVieja < Posicion ≤ PosicionNueva, descending.
         app.MapGet("/obtenerClientesDesdePosicionNuevaDescendentePorRuta", (HttpRequest req) => Json.Ok(new JArray(Join(db,
             db.Set("clientes").Where(c => c.I("IdRuta") == req.QI("IdRuta") && c.I("PosicionCliente") > req.QI("PosicionVieja") && c.I("PosicionCliente") <= req.QI("PosicionNueva"))).Reverse())));
-        // Clients of the route with a loan past its due date that still has a balance.
+        // Clients of the route (IdRuta ≤ 0: all the boss's routes, the reports hub's "all routes") with a loan past its due date that still has a balance.
         app.MapGet("/obtenerClientesMorososPorCodigoUsuarioCreadorYIdRuta", (HttpRequest req) => List(db, db.Tx(() =>
-            db.Set("clientes").Where(c => Boss(c, req.Q("CodigoUsuarioCreador")) && c.I("IdRuta") == req.QI("IdRuta")
+            db.Set("clientes").Where(c => Boss(c, req.Q("CodigoUsuarioCreador")) && (req.QI("IdRuta") <= 0 || c.I("IdRuta") == req.QI("IdRuta"))
                 && Rules.Loans(db, c.I("IdCliente")).Any(l => Rules.Active(l) && l.D("Saldo") > 0 && l.Dt("FechaVencimiento") is DateTime v && v.Date < DateTime.Today)).ToList())));
         // Cascade: the client, its loans, their payments, schedules and exceptions. Refused while the client has payments today.
         app.MapPost("/eliminarClientePrestamosYPagos", async (HttpRequest req) =>
@@ -91,15 +93,17 @@ public static class ClienteEndpoints
             db.Update("clientes", cliente, new JObject { ["ImagenCliente"] = Rules.BaseUrl(req) + rel });
             return Json.Ok(new JObject { ["RutaImagen"] = rel }, "Imagen subida correctamente");
         });
-        // Body {idCliente, nombreArchivo}: deletes the file and puts the default avatar back.
+        // Body {idCliente, nombreArchivo}: deletes the file and puts the default avatar back. Deleting a client, the list
+        // removes the photo after the client is gone: the file still goes.
         app.MapPost("/eliminarImagenCliente", async (HttpRequest req) =>
         {
             var body = await Json.Body(req);
             var cliente = Rules.Client(db, body.I("idCliente"));
             string name = Path.GetFileName(body.S("nombreArchivo"));
-            if (cliente == null || name == "" || name == "iconocliente.png") return Json.Fail("No se pudo eliminar la imagen", new JObject { ["Success"] = false, ["Error"] = "Imagen no encontrada" });
-            File.Delete(Path.Combine(db.FilesDir, "Clientes", name));
-            db.Update("clientes", cliente, new JObject { ["ImagenCliente"] = Rules.BaseUrl(req) + Avatar });
+            string file = Path.Combine(db.FilesDir, "Clientes", name);
+            if (name == "" || name == "iconocliente.png" || cliente == null && !File.Exists(file)) return Json.Fail("No se pudo eliminar la imagen", new JObject { ["Success"] = false, ["Error"] = "Imagen no encontrada" });
+            File.Delete(file);
+            if (cliente != null) db.Update("clientes", cliente, new JObject { ["ImagenCliente"] = Rules.BaseUrl(req) + Avatar });
             return Json.Ok(new JObject { ["Success"] = true, ["Error"] = null }, "Imagen eliminada correctamente");
         });
         app.MapGet("/verificarPagosHoy", (HttpRequest req) => Json.Ok(new JObject

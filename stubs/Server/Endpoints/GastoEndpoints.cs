@@ -22,7 +22,10 @@ public static class GastoEndpoints
             var gasto = db.Set("gastos").FirstOrDefault(g => g.I("IdGasto") == body.I("IdGasto"));
             if (gasto == null) return Json.Fail("El gasto no existe");
             if (Rules.CierreHoy(db, gasto.S("CodigoUsuarioCreador"), gasto.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
-            db.Update("gastos", gasto, Rules.Values(body), "IdGasto", "FechaCreacion");
+            // GastoView edits the date, value and description only; the expense keeps its owner, collector and route
+            // (the form sends the editor's own and no route).
+            var valores = new JObject { ["FechaGasto"] = body.Get("FechaGasto"), ["ValorGasto"] = body.Get("ValorGasto"), ["DetalleGasto"] = body.Get("DetalleGasto") };
+            db.Update("gastos", gasto, valores);
             return Json.Ok(null, "Gasto actualizado correctamente");
         });
         app.MapPost("/eliminarGasto", async (HttpRequest req) =>

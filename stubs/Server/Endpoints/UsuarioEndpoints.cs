@@ -94,7 +94,7 @@ public static class UsuarioEndpoints
                 string nuevo = b.S("EmailNuevo").Trim();
                 if (db.Set("usuarios").Any(o => o != u && EnUso(o, nuevo)))
                     return Json.Fail("El correo electrónico ya se encuentra registrado.");
-                string codigo = NuevoCodigo();
+                string codigo = NuevoCodigo(4); // PerfilView asks for a 4-digit code and its field takes 4
                 db.Update("usuarios", u, new JObject { ["_EmailNuevo"] = nuevo, ["_CodigoEmail"] = codigo });
                 db.Mail(nuevo, "Código de verificación", $"Hola {u.S("NombreUsuario")}, tu código para confirmar el cambio de correo electrónico es {codigo}.");
                 return Json.Ok(null, "Te enviamos un código de verificación a tu nuevo correo electrónico.");
@@ -174,10 +174,13 @@ public static class UsuarioEndpoints
             string codigo = r?.S("Codigo") ?? "";
             var terminos = r ?? Premio;
             var movimientos = (r?.Get("Movimientos") as JArray ?? new JArray()).OfType<JObject>().ToList();
-            // Referred users are those who registered with the owner's code: "registrado" (pending) until their licence is paid.
+            // Referred users are those who registered with the owner's code: "registrado" (pending) until their licence is paid, then "premiado".
+            var referidos = db.Set("usuarios").Where(o => Igual(o.S("CodigoReferido"), codigo)).ToList();
             var porEstado = new JObject();
-            foreach (var g in db.Set("usuarios").Where(o => Igual(o.S("CodigoReferido"), codigo)).GroupBy(o => o.S("TipoLicencia") == "pago" ? "pendiente_premiado" : "registrado"))
+            foreach (var g in referidos.GroupBy(o => o.S("TipoLicencia") == "pago" ? "premiado" : "registrado"))
                 porEstado[g.Key] = g.Count();
+            // Each paid referral credits the fixed prize ("abono"); the stored movements hold the withdrawals support paid out ("redencion").
+            movimientos.AddRange(referidos.Where(o => o.S("TipoLicencia") == "pago").Select(o => new JObject { ["Tipo"] = "abono", ["Monto"] = terminos.D("PremioFijoCOP"), ["Fecha"] = o.S("FechaCreacion") }));
             return Json.Ok(new JObject
             {
                 ["TieneCodigo"] = codigo.Length > 0,
@@ -234,7 +237,7 @@ public static class UsuarioEndpoints
     static JObject Publico(JObject u) => new(u.Properties().Where(p => !p.Name.StartsWith('_')).Select(p => new JProperty(p.Name, p.Value.DeepClone())));
     static JObject Campos(JObject b, params string[] nombres) =>
         new(nombres.Where(n => b.Get(n) != null).Select(n => new JProperty(n, b.Get(n)!.DeepClone())));
-    static string NuevoCodigo() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+    static string NuevoCodigo(int digitos = 6) => RandomNumberGenerator.GetInt32(0, (int)Math.Pow(10, digitos)).ToString("D" + digitos);
     static string NuevoCodigoReferido(List<JObject> set)
     {
         const string letras = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";

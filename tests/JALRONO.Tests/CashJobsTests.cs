@@ -1,0 +1,490 @@
+using System.Reflection;
+using System.Windows.Input;
+using JALRONO.Models;
+using JALRONO.Models.Responses;
+using JALRONO.Services;
+using JALRONO.ViewModels;
+
+namespace JALRONO.Tests;
+
+/// <summary>
+/// Expenses and cash (issue 10): expenses, the initial cash, entries and exits, the movement history and the cash closing,
+/// through the app's screens against the Server stand-in; then the rules they rest on (totals, the same-day gate, permissions).
+/// </summary>
+[Collection("App")]
+public class CashJobsTests(AppFixture app)
+{
+    static T Get<T>(Task<T> task) => task.GetAwaiter().GetResult();
+    static readonly DateTime Hoy = DateTime.Today;
+    static string Dia(DateTime d) => d.ToString("yyyy-MM-dd");
+
+    string Run(params string[] commands)
+    {
+        string screen = "";
+        foreach (var command in commands)
+            screen += app.Do(command);
+        return screen;
+    }
+
+    /// <summary>Answers every open dialog with its first choice; returns what they said.</summary>
+    string Answer()
+    {
+        string said = "";
+        while (app.Host.Question is { } question)
+        {
+            said += question.Text + "\n";
+            app.Do("1");
+        }
+        return said;
+    }
+
+    /// <summary>What the login does for the closing gate: PreFechaUltimoCierreDeCaja read again from the user's own box.</summary>
+    DateTime Relogin()
+    {
+        app.Host.Invoke(() =>
+        {
+            Preferences.Remove("PreFechaUltimoCierreDeCaja");
+            return (Task)typeof(LoginViewModel).GetMethod("ObtenerUltimoCierreDeCaja", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(new LoginViewModel(), null)!;
+        }).GetAwaiter().GetResult();
+        return app.Host.Invoke(() => Preferences.Get("PreFechaUltimoCierreDeCaja", DateTime.MinValue));
+    }
+
+    /// <summary>An owner behind the login, with the closing gate as his login reads it; returns his owner code.</summary>
+    string Owner(string usuario)
+    {
+        string codigo = app.LogInAsJefe(usuario).CodigoUsuario;
+        Answer();
+        Relogin();
+        return codigo;
+    }
+
+    static RutaModel Ruta(string codigo, int idCobrador = 0, int idSupervisor = 0)
+    {
+        var rutas = new RutaService();
+        Get(rutas.CrearActualizarRuta(new RutaModel { NombreRuta = "Ruta " + codigo, CodigoUsuarioCreador = codigo, IdCobrador = idCobrador, IdSupervisor = idSupervisor }));
+        return Get(rutas.ObtenerRutasPorCodigoUsuarioCreador(codigo)).Data.Last();
+    }
+
+    static CobradorModel Cobrador(string codigo, string usuario, string registraGastos = "Y")
+    {
+        Get(new CobradorService().CrearActualizarCobrador(new CobradorModel
+        {
+            NombreCobrador = "Cobrador " + usuario, UsuarioApp = usuario, PasswordApp = Behind.Hash(), TieneAcceso = "Y", CodigoJefe = codigo,
+            EditaCliente = "Y", EliminaPagosDiaActual = "Y", RegistraGastos = registraGastos, FechaCreacion = DateTime.Now, FechaCorte = Hoy.AddDays(7)
+        }));
+        return Get(new CobradorService().ObtenerCobradorPorUsuario(usuario)).Data;
+    }
+
+    static void Base(string codigo, int idCobrador, decimal valor, DateTime fecha, string tipo = "INICIAL") =>
+        Get(new BaseService().CrearBase(new BaseModel { ValorBase = valor, FechaBase = fecha, TipoBase = tipo, CodigoUsuarioCreador = codigo, IdCobrador = idCobrador }));
+    static List<BaseModel> Bases(string codigo) => Get(new BaseService().ObtenerBasesPorCodigoUsuarioCreador(codigo)).Data ?? [];
+    static void Gasto(string codigo, int idCobrador, decimal valor, string detalle, DateTime fecha, int idRuta = 0) =>
+        Get(new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = valor, DetalleGasto = detalle, FechaGasto = fecha, CodigoUsuarioCreador = codigo, IdCobrador = idCobrador, IdRuta = idRuta }));
+    static List<GastoModel> Gastos(string codigo) => Get(new GastoService().ObtenerGastosPorFechasYCodigoUsuarioCreador(codigo, "20000101", "20991231")).Data ?? [];
+    static BaseResponse Movimiento(string codigo, int idCobrador, string tipo, decimal valor, string nota, DateTime fecha) =>
+        Get(new MovimientoCajaService().CrearMovimientoCaja(new MovimientoCajaModel { Tipo = tipo, Valor = valor, Nota = nota, Fecha = fecha, CodigoUsuarioCreador = codigo, IdCobrador = idCobrador }));
+    static BaseResponse<CierreGuardadoModel> Cerrar(string codigo, int idCobrador, DateTime desde, DateTime hasta) =>
+        Get(new CierreCajaService().CrearBaseV2("Jefe", codigo, idCobrador, desde, hasta));
+    static TotalesCierreCajaModel Totales(string codigo, int idCobrador, DateTime desde, DateTime hasta) =>
+        Get(new CierreCajaService().CalcularCierreCaja("Jefe", codigo, idCobrador, desde, hasta)).Data;
+
+    /// <summary>Runs a command of a view model on the UI thread, as its button does, and returns the screen.</summary>
+    string Exec<TViewModel>(TViewModel vm, Func<TViewModel, ICommand> command, object? parameter = null)
+    {
+        app.Host.Invoke(() => command(vm).Execute(parameter));
+        return app.Do("");
+    }
+    TViewModel Current<TViewModel>() => app.Host.Invoke(() => (TViewModel)Shell.Current.CurrentPage.BindingContext);
+    TViewModel New<TViewModel>() where TViewModel : notnull => app.Host.Invoke(() => app.Host.MauiContext.Services.GetRequiredService<TViewModel>());
+    string Go(string route)
+    {
+        app.Host.Invoke(() => Shell.Current.GoToAsync(route));
+        return app.Do("");
+    }
+
+    /// <summary>The figure shown under a caption of the closing screen.</summary>
+    static string Figura(string screen, string caption)
+    {
+        var lines = screen.Split('\n');
+        int i = Array.FindLastIndex(lines, l => l.Contains(caption));
+        return lines[i + 1][(lines[i + 1].IndexOf("Label: ") + 7)..];
+    }
+
+    // ---- Expenses ----
+
+    [Fact]
+    public void Owner_creates_an_expense_on_a_route_and_edits_it_from_the_expense_list()
+    {
+        string codigo = Owner("h10gasto1");
+        var ruta = Ruta(codigo);
+        app.Do("menu rutas");
+        string form = Exec(Current<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta);
+        Assert.Contains("Nuevo gasto (GastoView)", form);
+        Assert.Contains("Ruta: Ruta " + codigo, form);
+        Assert.Contains("Debes ingresar el valor del gasto.", app.Do("tap Guardar") + Answer());
+        Assert.Contains("(ListaRutasView)", Run("type [Valor] 15000", "type [Descripción] Gasolina", "tap Guardar"));
+        var gasto = Assert.Single(Gastos(codigo));
+        Assert.Equal((15000m, "Gasolina", Hoy, 0, ruta.IdRuta), (gasto.ValorGasto, gasto.DetalleGasto, gasto.FechaGasto, gasto.IdCobrador, gasto.IdRuta));
+
+        Assert.Contains("Gasolina", Go("ListaGastosView"));
+        Assert.Contains("Actualizar gasto (GastoView)", Run("tap Editar", "type [Valor] 17500"));
+        Assert.Contains("¿Realmente deseas modificar los datos del gasto?", app.Do("tap Guardar"));
+        Assert.Contains("(ListaGastosView)", app.Do("1"));
+        Assert.Contains("17,500.00", app.Do(""));
+        gasto = Assert.Single(Gastos(codigo));
+        // The form edits the date, value and description; the expense keeps its route and owner.
+        Assert.Equal((17500m, ruta.IdRuta, 0), (gasto.ValorGasto, gasto.IdRuta, gasto.IdCobrador));
+    }
+
+    [Fact]
+    public void Owner_lists_expenses_by_dates_and_person()
+    {
+        string codigo = Owner("h10gasto2");
+        var c = Cobrador(codigo, "h10gcob2");
+        Gasto(codigo, c.IdCobrador, 8000, "Almuerzo cobrador", Hoy.AddDays(-3));
+        Gasto(codigo, 0, 3000, "Papelería jefe", Hoy);
+        Assert.Contains("Debes seleccionar una persona de la lista para consultar sus gastos.", Go("ListaGastosView") + Answer());
+        Assert.Contains("El cobrador seleccionado no tiene gastos registrados en el rango de fechas seleccionado.",
+            Run("pick [Seleccione Cobrador h10gcob2", "tap Consultar") + Answer());
+        string lista = Run($"type DatePicker: {Dia(Hoy.AddDays(-5))}", "tap Consultar");
+        Assert.Contains("Almuerzo cobrador", lista);
+        Assert.DoesNotContain("Papelería jefe", lista);
+        app.Do("pick [Seleccione Administrador");
+        lista = app.Do("tap Consultar");
+        Assert.Contains("Papelería jefe", lista);
+        Assert.DoesNotContain("Almuerzo cobrador", lista);
+        Assert.Contains("Registros en lista 1", lista);
+    }
+
+    [Fact]
+    public void Owner_deletes_an_expense_from_the_list()
+    {
+        string codigo = Owner("h10gasto3");
+        Gasto(codigo, 0, 3000, "Tinta", Hoy);
+        Go("ListaGastosView");
+        Assert.Contains("¿Seguro deseas eliminar este gasto?", app.Do("tap Eliminar"));
+        app.Do("2");
+        Assert.Single(Gastos(codigo));
+        app.Do("tap Eliminar");
+        Assert.Contains("Registros en lista 0", app.Do("1"));
+        Assert.Empty(Gastos(codigo));
+    }
+
+    // ---- Cash administration ----
+
+    [Fact]
+    public void Owner_registers_the_initial_cash_for_himself_and_for_a_collector()
+    {
+        string codigo = Owner("h10caja1");
+        var c = Cobrador(codigo, "h10ccob1");
+        Assert.Contains("Debes seleccionar una persona de la lista.", app.Do("menu Administración") + Answer());
+        Assert.Contains("El jefe aún no tiene caja registrada.", app.Do("pick options: Administrador") + Answer());
+        Assert.Contains("Debes ingresar el valor de la caja de Administrador", app.Do("tap Registrar caja") + Answer());
+        Assert.Contains("La caja de Administrador fué registrada satisfactoriamente", Run("type [Valor] 100000", "tap Registrar caja") + Answer());
+        Assert.Contains("El cobrador aún no tiene caja registrada.", app.Do("pick options: Cobrador h10ccob1") + Answer());
+        Assert.Contains("La caja inicial del cobrador Cobrador h10ccob1 fué registrada satisfactoriamente", Run("type [Valor] 50000", "tap Registrar caja") + Answer());
+        string screen = app.Do("");
+        Assert.Contains("Historial de cierres de caja de Cobrador h10ccob1", screen);
+        Assert.Contains("Eliminar la caja inicial de Cobrador h10ccob1", screen);
+
+        var bases = Bases(codigo);
+        Assert.Equal(new[] { (0, 100000m), (c.IdCobrador, 50000m) }, bases.Select(b => (b.IdCobrador, b.ValorBase)).OrderBy(b => b.Item1));
+        Assert.All(bases, b => Assert.Equal(("INICIAL", Hoy), (b.TipoBase, b.FechaBase)));
+        var movs = Get(new MovimientoCajaService().ObtenerMovimientosCajaPorCodigoUsuarioCreador(codigo)).Data;
+        Assert.Equal(2, movs.Count(m => m.Tipo == "ENTRADA" && m.Nota == "Caja inicial"));
+    }
+
+    [Fact]
+    public void Closings_history_shows_each_persons_bases_and_the_collector_sees_his_own()
+    {
+        string codigo = Owner("h10hist1");
+        var c = Cobrador(codigo, "h10hcob1");
+        Base(codigo, 0, 70000, Hoy.AddDays(-4));
+        Base(codigo, c.IdCobrador, 50000, Hoy.AddDays(-3));
+        Base(codigo, c.IdCobrador, 46000, Hoy.AddDays(-2), "CIERRE");
+        app.Do("menu Administración");
+        Answer();
+        string jefe = app.Do("pick options: Administrador");
+        Assert.Contains("70,000.00", jefe);
+        Assert.DoesNotContain("46,000.00", jefe);
+        Assert.Contains("Eliminar la caja inicial del jefe", jefe);
+        string cobrador = app.Do("pick options: Cobrador h10hcob1");
+        Assert.Contains("Historial de cierres de caja de Cobrador h10hcob1", cobrador);
+        Assert.True(cobrador.IndexOf("46,000.00") < cobrador.IndexOf("50,000.00"), cobrador);
+        Assert.Contains("Eliminar último cierre de caja de Cobrador h10hcob1", cobrador);
+
+        app.LogInAsCobrador(codigo, "h10hcob1");
+        Answer();
+        string propio = app.Do("menu HISTORIAL") + Answer();
+        Assert.Contains("Historial de cierres de caja", propio);
+        Assert.Contains("CIERRE", propio);
+        Assert.Contains("50,000.00", propio);
+        Assert.DoesNotContain("Eliminar", propio);
+    }
+
+    [Fact]
+    public void Owner_deletes_the_last_closing_and_then_the_initial_cash()
+    {
+        string codigo = Owner("h10borra1");
+        Base(codigo, 0, 90000, Hoy.AddDays(-2));
+        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy.AddDays(-1)).Success);
+        app.Do("menu Administración");
+        Assert.Contains("¿Realmente deseas eliminar el último cierre de caja de Admin?", app.Do("tap Eliminar"));
+        Assert.Contains("se eliminó correctamente.", app.Do("1") + Answer());
+        Assert.Equal("INICIAL", Assert.Single(Bases(codigo)).TipoBase);
+        Assert.Contains("¿Realmente deseas eliminar la caja inicial de Admin?", app.Do("tap Eliminar"));
+        Assert.Contains("La caja inicial de Admin se eliminó correctamente.", app.Do("1") + Answer());
+        Assert.Empty(Bases(codigo));
+        Assert.Contains("Registrar caja (Dinero en mano)", app.Do(""));
+    }
+
+    [Fact]
+    public void Owner_registers_a_cash_entry_and_a_cash_exit_and_sees_them_in_the_history()
+    {
+        string codigo = Owner("h10mov1");
+        Base(codigo, 0, 100000, Hoy);
+        app.Do("menu Administración");
+        Assert.Contains("Debes ingresar el valor para registrar la entrada de dinero en la caja de Admin", app.Do("tap entrada") + Answer());
+        string said = Run("type [Valor] 20000", "type [Nota Préstamo socio", "tap entrada");
+        Assert.Contains("Movimiento de caja registrado correctamente\n\nPuedes ver este valor reflejado en el cierre de caja.", said);
+        Assert.DoesNotContain("BaseResponse", said);
+        string historial = app.Do("1");
+        Assert.Contains("Historial de movimientos de caja (ListaMovimientosCajaView)", historial);
+        Assert.Contains("20,000.00", historial);
+        Assert.Contains("Préstamo socio", historial);
+        Run("back", "type [Valor] 5000", "type [Nota Arriendo");
+        Assert.Contains("Registrar salida de dinero", app.Do("tap salida"));
+        historial = app.Do("1");
+        Assert.True(historial.IndexOf("SALIDA") < historial.IndexOf("ENTRADA"), historial);
+        var movs = Get(new MovimientoCajaService().ObtenerMovimientosCajaPorCodigoUsuarioCreador(codigo)).Data;
+        Assert.Equal(new[] { ("SALIDA", 5000m, "Arriendo"), ("ENTRADA", 20000m, "Préstamo socio") }, movs.Select(m => (m.Tipo!, m.Valor, m.Nota!)));
+    }
+
+    [Fact]
+    public void Movement_history_lists_and_deletes_a_movement()
+    {
+        string codigo = Owner("h10mov2");
+        app.Do("menu Administración");
+        Assert.Contains("No se encontraron registros de movimientos de caja", app.Do("tap historial"));
+        Assert.Contains("(AdministracionDeCajaView)", app.Do("1"));
+        Movimiento(codigo, 0, "ENTRADA", 7000, "Aporte", Hoy);
+        Movimiento(codigo, 0, "SALIDA", 2000, "Taxi", Hoy);
+        string lista = app.Do("tap historial");
+        Assert.Contains("Registros en lista 2", lista);
+        Assert.Contains("no afecta la caja actual", app.Do("tap Eliminar"));
+        lista = app.Do("1");
+        Assert.Contains("Registros en lista 1", lista);
+        Assert.DoesNotContain("Taxi", lista);
+        Assert.Equal("Aporte", Assert.Single(Get(new MovimientoCajaService().ObtenerMovimientosCajaPorCodigoUsuarioCreador(codigo)).Data).Nota);
+    }
+
+    // ---- Cash closing ----
+
+    [Fact]
+    public void Owner_computes_the_days_totals_for_himself_and_for_a_collector()
+    {
+        string codigo = Owner("h10tot1");
+        var c = Cobrador(codigo, "h10tcob1");
+        Ruta(codigo);
+        Base(codigo, 0, 100000, Hoy);
+        Base(codigo, c.IdCobrador, 50000, Hoy);
+        Gasto(codigo, 0, 3000, "Papel", Hoy);
+        Gasto(codigo, c.IdCobrador, 4000, "Gasolina", Hoy);
+        Movimiento(codigo, 0, "ENTRADA", 20000, "Aporte", Hoy);
+        app.Do("menu Cierre");
+        Assert.Contains("Debes seleccionar una persona de la lista.", app.Do("tap Calcular") + Answer());
+        string jefe = Run("pick options: Administrador", "tap Calcular");
+        Assert.Equal(("¤3,000.00", "¤20,000.00", "¤117,000.00"), (Figura(jefe, "Total gastos"), Figura(jefe, "Total entradas"), Figura(jefe, "DEBES TENER")));
+        Assert.Contains("TU CAJA INICIAL ES", jefe);
+        string cobrador = Run("pick options: Cobrador h10tcob1", "tap Calcular");
+        Assert.Equal(("¤4,000.00", "¤0.00", "¤46,000.00"), (Figura(cobrador, "Total gastos"), Figura(cobrador, "Total entradas"), Figura(cobrador, "DEBES TENER")));
+        Assert.Contains("CERRAR CAJA", cobrador);
+    }
+
+    [Fact]
+    public void Owner_closes_his_cash_and_a_second_closing_the_same_day_is_refused()
+    {
+        string codigo = Owner("h10cierre1");
+        Base(codigo, 0, 100000, Hoy);
+        Movimiento(codigo, 0, "SALIDA", 5000, "Taxi", Hoy);
+        Assert.Contains("¤95,000.00", app.Do("menu Cierre"));
+        Assert.Contains("¿Realmente deseas cerrar caja?", app.Do("tap CERRAR"));
+        Assert.Contains($"Cierre de caja del {Hoy:dd-MM-yyyy} realizado correctamente", app.Do("1") + Answer());
+        var cierre = Bases(codigo).First();
+        Assert.Equal(("CIERRE", Hoy, 95000m), (cierre.TipoBase, cierre.FechaBase, cierre.ValorBase));
+        Assert.Equal(Hoy, app.Host.Invoke(() => Preferences.Get("PreFechaUltimoCierreDeCaja", DateTime.MinValue)));
+        string screen = app.Do("");
+        Assert.Contains("TU ÚLTIMO CIERRE DE CAJA", screen);
+        Assert.DoesNotContain("CERRAR CAJA", screen);
+
+        // A second closing the same day: the screen's own check, then the server's code.
+        Assert.Contains("Ya se realizó un cierre de caja en una fecha anterior", Exec(Current<CierreCajaViewModel>(), vm => vm.CerrarCajaCommand) + Answer());
+        var again = Cerrar(codigo, 0, Hoy, Hoy);
+        Assert.False(again.Success);
+        Assert.Equal(("CIERRE_YA_EXISTE", Hoy.AddDays(1)), (again.Data.Codigo, again.Data.FechaEsperada));
+        Assert.Equal(2, Bases(codigo).Count);
+    }
+
+    [Fact]
+    public void Collector_computes_his_totals_and_closes_his_cash()
+    {
+        string codigo = Owner("h10cierre2");
+        var c = app.LogInAsCobrador(codigo, "h10ccob2");
+        Answer();
+        Assert.Contains("tu jefe debe registrarte la caja inicial", app.Do("menu Cierre") + Answer());
+        Base(codigo, c.IdCobrador, 50000, Hoy);
+        Gasto(codigo, c.IdCobrador, 4000, "Gasolina", Hoy);
+        Relogin();
+        string screen = Run("menu HISTORIAL", "menu Cierre");
+        Assert.Equal("¤46,000.00", Figura(screen, "DEBES TENER"));
+        app.Do("tap CERRAR");
+        Assert.Contains("realizado correctamente", app.Do("1") + Answer());
+        var cierre = Bases(codigo).First();
+        Assert.Equal((c.IdCobrador, "CIERRE", 46000m), (cierre.IdCobrador, cierre.TipoBase, cierre.ValorBase));
+        Assert.Equal(Hoy, Relogin());
+    }
+
+    // ---- Rules ----
+
+    [Fact]
+    public void Closing_totals_count_each_figure_of_the_box_and_a_later_period_builds_on_the_closing()
+    {
+        string codigo = Owner("h10regla1");
+        var c = Cobrador(codigo, "h10rcob1");
+        Base(codigo, 0, 100000, Hoy.AddDays(-1));
+        Base(codigo, c.IdCobrador, 30000, Hoy.AddDays(-1));
+        int idPrestamo = Get(new PrestamoService().CrearActualizarPrestamo(new PrestamoModel
+        {
+            ValorPrestamo = 50000, Interes = 20, TotalPagarPrestamo = 60000, CuotaPrestamo = 6000, ValorSeguro = 2000, FechaPrestamo = Hoy.AddDays(-1),
+            CodigoUsuarioCreador = codigo, ModalidadPrestamo = "Diario"
+        })).Data.IdPrestamo;
+        foreach (var (tipo, valor, metodo) in new[] { ("Pago a cuota", 12000m, "Efectivo"), ("InteresMora", 1000m, "Transferencia") })
+            Get(new PagoService().CrearActualizarPago(new PagoModel { IdPrestamo = idPrestamo, TipoPago = tipo, ValorPago = valor, MetodoPago = metodo, FechaPago = Hoy.AddDays(-1), CodigoUsuarioCreador = codigo }));
+        Gasto(codigo, 0, 3000, "Papel", Hoy.AddDays(-1));
+        Gasto(codigo, c.IdCobrador, 4000, "Gasolina", Hoy.AddDays(-1));
+        Movimiento(codigo, 0, "ENTRADA", 20000, "Aporte", Hoy.AddDays(-1));
+        Movimiento(codigo, 0, "SALIDA", 5000, "Taxi", Hoy.AddDays(-1));
+
+        var t = Totales(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1));
+        Assert.Equal((100000m, 50000m, 12000m, 1000m, 2000m, 3000m, 20000m, 5000m), (t.CajaInicial, t.TotalPrestamos, t.TotalPagos, t.TotalPagosInteresMora, t.TotalSeguros, t.TotalGastos, t.TotalEntradasCaja, t.TotalSalidasCaja));
+        Assert.Equal((12000m, 1000m), (t.TotalEfectivo, t.TotalTransferencia));
+        // base + entries − exits − loans + installments − expenses + late interest + insurance
+        Assert.Equal(77000m, t.TotalNuevaCaja);
+        // A movement deleted from the history still counts ("no afecta la caja actual").
+        var taxi = Get(new MovimientoCajaService().ObtenerMovimientosCajaPorCodigoUsuarioCreador(codigo)).Data.Single(m => m.Nota == "Taxi");
+        Get(new MovimientoCajaService().EliminarMovimientoCaja(taxi));
+        Assert.Equal(77000m, Totales(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1)).TotalNuevaCaja);
+        // "Ver todo" (-1) adds every box of the owner.
+        Assert.Equal(77000m + 26000m, Totales(codigo, -1, Hoy.AddDays(-1), Hoy.AddDays(-1)).TotalNuevaCaja);
+
+        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1)).Success);
+        Movimiento(codigo, 0, "ENTRADA", 1000, "Hoy", Hoy);
+        t = Totales(codigo, 0, Hoy, Hoy);
+        Assert.Equal(("CIERRE", 77000m, 78000m), (t.TipoUltimaBase, t.CajaInicial, t.TotalNuevaCaja));
+    }
+
+    [Fact]
+    public void The_server_checks_the_closing_dates_with_the_codes_the_screen_reads()
+    {
+        string codigo = Owner("h10regla2");
+        Assert.Equal("CAJA_INICIAL_NO_REGISTRADA", Cerrar(codigo, 0, Hoy, Hoy).Data.Codigo);
+        Base(codigo, 0, 10000, Hoy.AddDays(-3));
+        var exacta = Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy);
+        Assert.Equal(("FECHA_INICIAL_DEBE_SER_EXACTA", Hoy.AddDays(-3)), (exacta.Data.Codigo, exacta.Data.FechaEsperada));
+        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-3), Hoy.AddDays(-2)).Success);
+        Assert.Equal("CIERRE_YA_EXISTE", Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy).Data.Codigo);
+        var siguiente = Cerrar(codigo, 0, Hoy, Hoy);
+        Assert.Equal(("FECHA_INICIAL_DEBE_SER_SIGUIENTE", Hoy.AddDays(-1)), (siguiente.Data.Codigo, siguiente.Data.FechaEsperada));
+        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-1), Hoy).Success);
+        Assert.Equal(3, Bases(codigo).Count);
+    }
+
+    [Fact]
+    public void After_the_days_closing_expenses_loans_payments_and_movements_are_refused_until_it_is_deleted()
+    {
+        string codigo = Owner("h10regla3");
+        var ruta = Ruta(codigo);
+        Base(codigo, 0, 10000, Hoy);
+        Assert.True(Cerrar(codigo, 0, Hoy, Hoy).Success);
+        Assert.Equal(Hoy, Relogin());
+        const string cerrado = "Ya se realizó el cierre de caja del día de hoy";
+        Assert.Contains(cerrado, Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta) + Answer());
+        Assert.Contains(cerrado, Exec(New<ListaPrestamosViewModel>(), vm => vm.IrANuevoPrestamoCommand) + Answer());
+        Assert.Contains(cerrado, Exec(New<PagoViewModel>(), vm => vm.CrearPagoCommand) + Answer());
+        var caja = New<AdministracionDeCajaViewModel>();
+        app.Host.Invoke(() => caja.ComandoInicialCommand.ExecuteAsync(null)).GetAwaiter().GetResult();
+        app.Host.Invoke(() => caja.Valor = "500");
+        Assert.Contains("no puedes registrar entradas ni salidas de dinero", Exec(caja, vm => vm.RegistrarEntradaDeCajaCommand) + Answer());
+        Assert.Contains("no se permite registrar", Get(new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 1, FechaGasto = Hoy, CodigoUsuarioCreador = codigo })).Message);
+        Assert.Contains("no se permite registrar", Get(new PrestamoService().CrearActualizarPrestamo(new PrestamoModel { ValorPrestamo = 1, FechaPrestamo = Hoy, CodigoUsuarioCreador = codigo })).Message);
+
+        // Deleting the closing in "Administración de caja", then logging in again, lifts it.
+        app.Do("menu Administración");
+        Run("tap Eliminar", "1");
+        Answer();
+        Assert.Equal(DateTime.MinValue, Relogin());
+        Assert.Contains("Nuevo gasto (GastoView)", Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta));
+        Assert.True(Get(new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 1, FechaGasto = Hoy, CodigoUsuarioCreador = codigo })).Success);
+    }
+
+    [Fact]
+    public void A_boss_closing_a_collectors_cash_keeps_his_own_day_open()
+    {
+        string codigo = Owner("h10regla4");
+        var c = Cobrador(codigo, "h10rcob4");
+        var ruta = Ruta(codigo, c.IdCobrador);
+        Base(codigo, c.IdCobrador, 50000, Hoy);
+        app.Do("menu Cierre");
+        Run("pick options: Cobrador h10rcob4", "tap Calcular", "tap CERRAR");
+        Assert.Contains("realizado correctamente", app.Do("1") + Answer());
+        Assert.Equal(DateTime.MinValue, app.Host.Invoke(() => Preferences.Get("PreFechaUltimoCierreDeCaja", DateTime.MinValue)));
+        Assert.Contains("Nuevo gasto (GastoView)", Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta));
+        // The collector finds his own day closed when he logs in.
+        app.LogInAsCobrador(codigo, "h10rcob4");
+        Answer();
+        Assert.Equal(Hoy, Relogin());
+    }
+
+    [Fact]
+    public void Supervisors_only_read_and_collectors_need_the_expense_permission_and_keep_todays_date()
+    {
+        string codigo = Owner("h10regla5");
+        var sinPermiso = Cobrador(codigo, "h10rcob5n", "N");
+        var ruta = Ruta(codigo, sinPermiso.IdCobrador);
+        Get(new SupervisorService().CrearActualizarSupervisor(new SupervisorModel
+        {
+            NombreSupervisor = "Supervisor h10", UsuarioApp = "svr_h10rsup5", PasswordApp = Behind.Hash(), TieneAcceso = "Y", CodigoJefe = codigo, FechaCorte = Hoy.AddDays(7)
+        }));
+        var s = Get(new SupervisorService().ObtenerSupervisorPorUsuario("svr_h10rsup5")).Data;
+        app.Host.Invoke(() =>
+        {
+            Preferences.Set("PreCodUsuarioLogueado", codigo);
+            Preferences.Set("PreIdUsuario", s.IdSupervisor);
+            Preferences.Set("PreRolLogueado", "Supervisor");
+            typeof(LoginViewModel).GetMethod("CrearMenuDinamicoRolSupervisor", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(new LoginViewModel { Rol = "Supervisor" }, null);
+        });
+        Answer();
+        const string sinAcceso = "No tienes permiso para usar esta funcionalidad.";
+        var caja = New<AdministracionDeCajaViewModel>();
+        foreach (var command in new Func<AdministracionDeCajaViewModel, ICommand>[] { vm => vm.GuardarBaseCommand, vm => vm.RegistrarEntradaDeCajaCommand, vm => vm.RegistrarSalidaDeCajaCommand, vm => vm.EliminarUltimoCierreDeCajaCommand, vm => vm.IrAHistorialDeMovimientosCommand })
+            Assert.Contains(sinAcceso, Exec(caja, command) + Answer());
+        Assert.Contains(sinAcceso, Exec(New<CierreCajaViewModel>(), vm => vm.CerrarCajaCommand) + Answer());
+        Assert.Contains(sinAcceso, Exec(New<ListaMovimientosCajaViewModel>(), vm => vm.EliminarMovimientoCajaCommand, new MovimientoCajaModel()) + Answer());
+        Assert.Contains(sinAcceso, Exec(New<ListaGastosViewModel>(), vm => vm.EliminarGastoCommand, new GastoModel()) + Answer());
+        Assert.Contains(sinAcceso, Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta) + Answer());
+
+        app.LogInAsCobrador(codigo, "h10rcob5n", registraGastos: "N");
+        Answer();
+        Relogin();
+        Assert.Contains("Para poder registrar gastos, debes solicitar al administrador que te habilite el permiso.",
+            Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta) + Answer());
+        app.Host.Invoke(() => Preferences.Set("PreRegistraGastos", "Y"));
+        string form = Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta);
+        Assert.Contains($"DatePicker: {Dia(Hoy)} (disabled)", form);
+        Assert.DoesNotContain("Ruta:", form);
+        Assert.Contains("(disabled)", app.Do($"type DatePicker: {Dia(Hoy.AddDays(-2))}"));
+        Assert.Contains("(ListaRutasView)", Run("type [Valor] 2500", "type [Descripción] Almuerzo", "tap Guardar"));
+        var gasto = Assert.Single(Gastos(codigo));
+        Assert.Equal((Hoy, sinPermiso.IdCobrador, ruta.IdRuta), (gasto.FechaGasto, gasto.IdCobrador, gasto.IdRuta));
+    }
+}
