@@ -29,6 +29,12 @@ static class HostEssentials
 		foreach (var holder in new[] { typeof(Launcher), typeof(Browser), typeof(Share), typeof(Clipboard), typeof(PhoneDialer), typeof(Sms), typeof(Map), typeof(Geolocation), typeof(MediaPicker), typeof(FilePicker) })
 			Set(holder, outside);
 		DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new HostFontSizes());
+		// The phone's pictures folder (Environment.SpecialFolder.MyPictures, where statements are saved as images) is the
+		// Host's output folder: .NET reads it from the XDG user-dirs file.
+		string config = Path.Combine(host.Folder, "config");
+		Directory.CreateDirectory(config);
+		File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), $"XDG_PICTURES_DIR=\"{host.CacheDirectory}\"\n");
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
 		Patch(host);
 	}
 
