@@ -12,31 +12,12 @@ namespace JALRONO.Tests;
 /// through the app's screens against the Server stand-in; then the rules they rest on (totals, the same-day gate, permissions).
 /// </summary>
 [Collection("App")]
-public class CashJobsTests(AppFixture app)
+public class CashJobsTests(AppFixture app) : AppTests(app)
 {
-    static T Get<T>(Task<T> task) => task.GetAwaiter().GetResult();
     static readonly DateTime Hoy = DateTime.Today;
     static string Dia(DateTime d) => d.ToString("yyyy-MM-dd");
 
-    string Run(params string[] commands)
-    {
-        string screen = "";
-        foreach (var command in commands)
-            screen += app.Do(command);
-        return screen;
-    }
 
-    /// <summary>Answers every open dialog with its first choice; returns what they said.</summary>
-    string Answer()
-    {
-        string said = "";
-        while (app.Host.Question is { } question)
-        {
-            said += question.Text + "\n";
-            app.Do("1");
-        }
-        return said;
-    }
 
     /// <summary>What the login does for the closing gate: PreFechaUltimoCierreDeCaja read again from the user's own box.</summary>
     DateTime Relogin()

@@ -10,13 +10,12 @@ namespace JALRONO.Tests;
 /// what a collector and a supervisor made here then see at the login and behind it.
 /// </summary>
 [Collection("App")]
-public class CollectorSupervisorJobsTests(AppFixture app)
+public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
 {
     const string Clave = "Clave123!";
 
-    static T Get<T>(Task<T> task) => task.GetAwaiter().GetResult();
 
-    string Run(params string[] commands)
+    new string Run(params string[] commands)
     {
         string screen = "";
         foreach (var command in commands)
@@ -24,17 +23,6 @@ public class CollectorSupervisorJobsTests(AppFixture app)
         return screen;
     }
 
-    /// <summary>Answers every open dialog with its first choice; returns what they said.</summary>
-    string Answer()
-    {
-        string said = "";
-        while (app.Host.Question is { } question)
-        {
-            said += question.Text + "\n";
-            app.Do("1");
-        }
-        return said;
-    }
 
     /// <summary>An owner behind the login, on one of his lists (a menu word); returns his owner code.</summary>
     string Owner(string usuario, string menu)

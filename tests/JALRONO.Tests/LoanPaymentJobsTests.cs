@@ -16,29 +16,10 @@ namespace JALRONO.Tests;
 /// payment lists, the payment screen and its popups, against the Server stand-in; then the rules they rest on.
 /// </summary>
 [Collection("App")]
-public class LoanPaymentJobsTests(AppFixture app)
+public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
 {
-    static T Get<T>(Task<T> task) => task.GetAwaiter().GetResult();
 
-    string Run(params string[] commands)
-    {
-        string screen = "";
-        foreach (var command in commands)
-            screen += app.Do(command);
-        return screen;
-    }
 
-    /// <summary>Answers every open dialog with its first choice; returns what they said.</summary>
-    string Answer()
-    {
-        string said = "";
-        while (app.Host.Question is { } question)
-        {
-            said += question.Text + "\n";
-            app.Do("1");
-        }
-        return said;
-    }
 
     /// <summary>An owner behind the login with one route and one client, on the route's client list; no closing, default day options.</summary>
     (string Codigo, RutaModel Ruta, ClienteModel Cliente) Owner(string usuario)

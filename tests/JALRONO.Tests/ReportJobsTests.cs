@@ -13,9 +13,8 @@ namespace JALRONO.Tests;
 /// filters, row actions and Excel export, through the Host against the Server stand-in; then the report rules.
 /// </summary>
 [Collection("App")]
-public class ReportJobsTests(AppFixture app)
+public class ReportJobsTests(AppFixture app) : AppTests(app)
 {
-    static T Get<T>(Task<T> task) => task.GetAwaiter().GetResult();
     static readonly DateTime T0 = DateTime.Today;
 
     /// <summary>An owner's book: routes Centro (owner) and Norte (collector Pedro), three clients, a loan each, today's payments and expenses.</summary>
