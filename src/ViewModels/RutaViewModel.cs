@@ -249,6 +249,7 @@ namespace JALRONO.ViewModels
             if (cobradoresResponse.Success && cobradoresResponse.Data != null)
             {
                 this.IsVisibleCobradores = true;
+                ListaCobradores.Clear();
                 // Placeholder at index 0 with id 0. Choosing it saves the route without a
                 // collector and skips the one-route check.
                 ListaCobradores.Add(new CobradorModel()
@@ -272,6 +273,7 @@ namespace JALRONO.ViewModels
             {
                 // Either list loading successfully makes the pickers visible.
                 this.IsVisibleCobradores = true;
+                ListaSupervisores.Clear();
                 // Placeholder with id 0, the same as the collector list.
                 ListaSupervisores.Add(new SupervisorModel()
                 {

@@ -156,6 +156,9 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         var screen = Answer(app.Do("menu Mis rutas"), "Aún no tienes rutas registradas");
         screen = Tap(screen, "Nueva ruta");
         screen = Answer(Tap(screen, "Guardar"), "Debes ingresar el nombre de la ruta");
+        // The form starts again each time it appears: its pickers are filled anew, not appended to.
+        app.Host.Invoke(() => ((ViewModels.RutaViewModel)Shell.Current.CurrentPage.BindingContext).ComandoInicialCommand.Execute(null));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(app.Do(""), "Cobrador h7rutascob"));
         Type(screen, "Nombre de la ruta", "Ruta Centro");
         app.Do($"pick {At(screen, "[Cobrador]")} Cobrador h7rutascob");
         app.Do($"pick {At(screen, "[Supervisor]")} Supervisor h7rutassup");
