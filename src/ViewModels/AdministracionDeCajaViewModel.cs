@@ -149,7 +149,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                     // catch below shows the error without saving anything.
                     var nuevaBase = new BaseModel()
                     {
-                        ValorBase = Convert.ToDecimal(Valor.Replace(",", ".")),
+                        ValorBase = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                         FechaBase = Fecha.Date,
                         TipoBase = "INICIAL",
                         CodigoUsuarioCreador = Preferences.Get("PreCodUsuarioLogueado", ""),
@@ -165,7 +165,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                     {
                         var nuevaBase = new BaseModel()
                         {
-                            ValorBase = Convert.ToDecimal(Valor.Replace(",", ".")),
+                            ValorBase = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                             FechaBase = Fecha.Date,
                             TipoBase = "INICIAL",
                             CodigoUsuarioCreador = Preferences.Get("PreCodUsuarioLogueado", ""),
@@ -180,7 +180,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                         miIdCobrador = CobradorSeleccionado.IdCobrador;
                         var nuevaBase = new BaseModel()
                         {
-                            ValorBase = Convert.ToDecimal(Valor.Replace(",", ".")),
+                            ValorBase = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                             FechaBase = Fecha.Date,
                             TipoBase = "INICIAL",
                             CodigoUsuarioCreador = Preferences.Get("PreCodUsuarioLogueado", ""),
@@ -198,7 +198,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                 var nuevoMovimiento = new MovimientoCajaModel()
                 {
                     Fecha = DateTime.MinValue,
-                    Valor = Convert.ToDecimal(Valor.Replace(",", ".")),
+                    Valor = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                     Tipo = "ENTRADA",
                     Nota = "Caja inicial",
                     CodigoUsuarioCreador = Preferences.Get("PreCodUsuarioLogueado", ""),
@@ -610,7 +610,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                 var movimiento = new MovimientoCajaModel()
                 {
                     Fecha = Fecha.Date,
-                    Valor = Convert.ToDecimal(Valor.Replace(",", ".")),
+                    Valor = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                     Tipo = "ENTRADA",
                     Nota = Nota,
                     CodigoUsuarioCreador = codUser,
@@ -698,7 +698,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                 var movimiento = new MovimientoCajaModel()
                 {
                     Fecha = Fecha.Date,
-                    Valor = Convert.ToDecimal(Valor.Replace(",", ".")),
+                    Valor = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                     Tipo = "SALIDA",
                     Nota = Nota,
                     CodigoUsuarioCreador = codUser,

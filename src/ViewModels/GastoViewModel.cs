@@ -126,7 +126,7 @@ namespace JALRONO.ViewModels
                 {
                     IdGasto = Gasto != null ? Gasto.IdGasto : 0,
                     FechaGasto = Fecha.Date,
-                    ValorGasto = Convert.ToDecimal(Valor.Replace(",", ".")),
+                    ValorGasto = Convert.ToDecimal(Valor.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                     DetalleGasto = Descripcion,
                     CodigoUsuarioCreador = Preferences.Get("PreRolLogueado", "") == "Jefe" ?
                             Preferences.Get("PreCodUsuarioLogueado", "") : Preferences.Get("PreCodigoJefe", ""),

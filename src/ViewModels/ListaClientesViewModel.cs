@@ -1154,7 +1154,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                 IdPrestamo = _prestamo.IdPrestamo,
                 FechaPago = DateTime.Now,
                 TipoPago = "Pago a cuota",
-                ValorPago = Convert.ToDecimal(monto.Replace(",", ".")),
+                ValorPago = Convert.ToDecimal(monto.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                 NotaPago = nota,
                 MetodoPago = metodoPago,
 

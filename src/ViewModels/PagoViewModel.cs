@@ -311,7 +311,7 @@ public partial class PagoViewModel : BaseViewModel
 					return;
 				}
 
-				if (IsCheckedPagoNormal && (ValorSaldo < Convert.ToDecimal(ValorPago.Replace(",", "."))))
+				if (IsCheckedPagoNormal && (ValorSaldo < Convert.ToDecimal(ValorPago.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture)))
 				{
 					await RxAlertHelper.ShowAlertAsync("Alerta!", "El valor del pago no puede ser mayor al saldo total del crédito", RxAlertType.Success);
 					return;
@@ -333,7 +333,7 @@ public partial class PagoViewModel : BaseViewModel
 					IdPrestamo = Prestamo.IdPrestamo,
 					FechaPago = FechaPago.Date,
 					TipoPago = tipoPago,
-					ValorPago = Convert.ToDecimal(ValorPago.Replace(",", ".")),
+					ValorPago = Convert.ToDecimal(ValorPago.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
 					NotaPago = Nota,
 					MetodoPago = MetodoPago,
 					CodigoUsuarioCreador = Preferences.Get("PreRolLogueado", "") == "Jefe" ? Preferences.Get("PreCodUsuarioLogueado", "") : Preferences.Get("PreCodigoJefe", ""),

@@ -724,7 +724,7 @@ public partial class PrestamoViewModel : BaseViewModel
             // limit.
             if (Preferences.Get("PreRolLogueado", "") == "Cobrador"
                    && !string.IsNullOrEmpty(Preferences.Get("PreValorMaximoPrestamo", ""))
-                   && Convert.ToDouble(Valor.Replace(",", ".")) > Convert.ToDouble(Preferences.Get("PreValorMaximoPrestamo", "").Replace(",", ".")))
+                   && Convert.ToDouble(Valor.Replace(",", "."), CultureInfo.InvariantCulture) > Convert.ToDouble(Preferences.Get("PreValorMaximoPrestamo", "").Replace(",", "."), CultureInfo.InvariantCulture))
             {
                 await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", AppResources.El_valor_del_crédito_supera_el_máximo_permitido_por_tu_jefe_ ?? "", RxAlertType.Success);
                 return;
@@ -754,8 +754,8 @@ public partial class PrestamoViewModel : BaseViewModel
             {
                 Preferences.Set(PreModalidadInteresCreditoNuevo, ModalidadInteresSeleccionada);
             }
-            prestamoParaGuardar.ValorPrestamo = Convert.ToDecimal(Valor.Replace(",", "."));
-            prestamoParaGuardar.Interes = Convert.ToDecimal(Interes.Replace(",", "."));
+            prestamoParaGuardar.ValorPrestamo = Convert.ToDecimal(Valor.Replace(",", "."), CultureInfo.InvariantCulture);
+            prestamoParaGuardar.Interes = Convert.ToDecimal(Interes.Replace(",", "."), CultureInfo.InvariantCulture);
             prestamoParaGuardar.CantidadCuotasPrestamo = Convert.ToInt32(CantidadCuotas);
             // cuota is kept unrounded during the calculation and rounded to cents only here.
             // TotalPagarPrestamo is stored unrounded.
@@ -769,7 +769,7 @@ public partial class PrestamoViewModel : BaseViewModel
                 ? 0
                 : Preferences.Get("PreIdCobradorLogueado", 0);
             prestamoParaGuardar.ProductoServicio = ProductoServicio;
-            prestamoParaGuardar.ValorSeguro = string.IsNullOrWhiteSpace(ValorSeguro) ? 0 : Convert.ToDecimal(ValorSeguro.Replace(",", "."));
+            prestamoParaGuardar.ValorSeguro = string.IsNullOrWhiteSpace(ValorSeguro) ? 0 : Convert.ToDecimal(ValorSeguro.Replace(",", "."), CultureInfo.InvariantCulture);
 
             // The remaining balance subtracts only payments of type "Pago a cuota". For example, a
             // new total of 1200 with 1250 paid gives -50, which the next block turns into a
@@ -995,9 +995,9 @@ public partial class PrestamoViewModel : BaseViewModel
         // int.Parse and Convert throw on bad text. CrearActualizarPrestamo validates Valor,
         // Interes and CantidadCuotas before calling this.
         int cuotas = int.Parse(CantidadCuotas);
-        decimal interesTotal = Convert.ToDecimal(Valor.Replace(",", ".")) * Convert.ToDecimal(Interes.Replace(",", ".")) / 100;
+        decimal interesTotal = Convert.ToDecimal(Valor.Replace(",", "."), CultureInfo.InvariantCulture) * Convert.ToDecimal(Interes.Replace(",", "."), CultureInfo.InvariantCulture) / 100;
         interesTotal *= FactorInteresPorModalidad(ModalidadInteresEfectiva, TipoCobroSeleccionado, cuotas);
-        totalPagar = Convert.ToDecimal(Valor.Replace(",", ".")) + interesTotal;
+        totalPagar = Convert.ToDecimal(Valor.Replace(",", "."), CultureInfo.InvariantCulture) + interesTotal;
         totalAPagar = totalPagar;
         cuota = totalPagar / cuotas;
     }

@@ -88,16 +88,6 @@ public static class Rules
     public static HashSet<int> RutasOfSupervisor(Db db, int idSupervisor) =>
         db.Set("rutas").Where(r => r.I("IdSupervisor") == idSupervisor).Select(r => r.I("IdRuta")).ToHashSet();
 
-    /// <summary>
-    /// The cash-closing gate as the app applies it (PreFechaUltimoCierreDeCaja): the person's latest CIERRE base (collection
-    /// bases) is dated today or later, so no movement may be made today. Returns that closing's date, or null when open.
-    /// </summary>
-    public static DateTime? CierreHoy(Db db, string code, int idCobrador) => db.Set("bases")
-        .Where(b => b.S("TipoBase") == "CIERRE" && b.I("IdCobrador") == idCobrador && b.S("CodigoUsuarioCreador").Equals(code, StringComparison.OrdinalIgnoreCase))
-        .Select(b => b.Dt("FechaBase")).Where(d => d?.Date >= DateTime.Today).Max();
-    public static string MsgCierre(DateTime cierre) =>
-        $"Ya se realizó el cierre de caja del {cierre:dd-MM-yyyy}, por tal motivo no se permite registrar, modificar ni eliminar movimientos hoy. Para hacerlo se debe eliminar el último cierre de caja en 'Administración de caja'.";
-
     /// <summary>A copy of a request body for storing: without the named (computed/joined) fields and without unset dates (0001-01-01).</summary>
     public static JObject Values(JObject body, params string[] drop)
     {

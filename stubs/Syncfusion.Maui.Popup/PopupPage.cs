@@ -6,6 +6,7 @@ namespace Syncfusion.Maui.Popup;
 internal sealed class PopupPage : ContentPage
 {
 	static readonly FieldInfo hasAppeared = typeof(Page).GetField("_hasAppeared", BindingFlags.Instance | BindingFlags.NonPublic)!;
+	static readonly PropertyInfo modalManager = typeof(Window).GetProperty("ModalNavigationManager", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
 	readonly View _popup;
 	INavigation? _navigation;
@@ -39,11 +40,23 @@ internal sealed class PopupPage : ContentPage
 		return page;
 	}
 
-	/// <summary>Pops the page when it is the top modal page, and frees the popup view for a later show.</summary>
+	/// <summary>
+	/// Takes the page off the modal stack wherever it stands, and frees the popup view for a later show. A page that the app
+	/// pushed while the popup was up lands above it; the page beneath the popup is taken out of the window's modal lists
+	/// (MAUI has no public call for it), so the pages above neither disappear nor appear again.
+	/// </summary>
 	public async Task HideAsync()
 	{
 		if (_navigation?.ModalStack.LastOrDefault() == this)
 			await _navigation.PopModalAsync(false);
+		else if (_navigation?.ModalStack.Contains(this) == true && Window is { } window)
+		{
+			var manager = modalManager.GetValue(window)!;
+			object Field(string name) => manager.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(manager)!;
+			var modalPages = Field("_modalPages");
+			modalPages.GetType().GetMethod("RemoveAt")!.Invoke(modalPages, [_navigation.ModalStack.ToList().IndexOf(this)]);
+			((List<Page>)Field("_platformModalPages")).Remove(this);
+		}
 		((Grid)Content).Remove(_popup);
 	}
 }

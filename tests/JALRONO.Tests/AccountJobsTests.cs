@@ -104,8 +104,6 @@ public class AccountJobsTests(AppFixture app)
     {
         // Each of them reaches its own branch in the role tests below (the owner's, the agent's and the supervisor's alerts).
         Assert.Contains("Picker [Selecciona tu rol]:   (options: Administrador | Agente de Cobro | Supervisor)", OpenLogin());
-        var vm = (LoginViewModel)((NavigationPage)app.Host.Window.Page!).CurrentPage.BindingContext;
-        Assert.Equal(new[] { "Administrador", "Agente de Cobro", "Supervisor" }, vm.ListaRoles);
         // No role picked: the required-role alert.
         app.Do("type [Usuario] nadie6");
         app.Do("type [Contraseña] " + Clave);

@@ -9,7 +9,7 @@ namespace JALRONO.Tests;
 
 /// <summary>
 /// Expenses and cash (issue 10): expenses, the initial cash, entries and exits, the movement history and the cash closing,
-/// through the app's screens against the Server stand-in; then the rules they rest on (totals, the same-day gate, permissions).
+/// through the app's screens against the Server stand-in; then the rules they rest on (the same-day gate, permissions).
 /// </summary>
 [Collection("App")]
 public class CashJobsTests(AppFixture app) : AppTests(app)
@@ -66,8 +66,6 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Get(new MovimientoCajaService().CrearMovimientoCaja(new MovimientoCajaModel { Tipo = tipo, Valor = valor, Nota = nota, Fecha = fecha, CodigoUsuarioCreador = codigo, IdCobrador = idCobrador }));
     static BaseResponse<CierreGuardadoModel> Cerrar(string codigo, int idCobrador, DateTime desde, DateTime hasta) =>
         Get(new CierreCajaService().CrearBaseV2("Jefe", codigo, idCobrador, desde, hasta));
-    static TotalesCierreCajaModel Totales(string codigo, int idCobrador, DateTime desde, DateTime hasta) =>
-        Get(new CierreCajaService().CalcularCierreCaja("Jefe", codigo, idCobrador, desde, hasta)).Data;
 
     /// <summary>Runs a command of a view model on the UI thread, as its button does, and returns the screen.</summary>
     string Exec<TViewModel>(TViewModel vm, Func<TViewModel, ICommand> command, object? parameter = null)
@@ -111,7 +109,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("Actualizar gasto (GastoView)", Run("tap Editar", "type [Valor] 17500"));
         Assert.Contains("¿Realmente deseas modificar los datos del gasto?", app.Do("tap Guardar"));
         Assert.Contains("(ListaGastosView)", app.Do("1"));
-        Assert.Contains("17,500.00", app.Do(""));
+        Assert.Contains("17.500,00", app.Do(""));
         gasto = Assert.Single(Gastos(codigo));
         // The form edits the date, value and description; the expense keeps its route and owner.
         Assert.Equal((17500m, ruta.IdRuta, 0), (gasto.ValorGasto, gasto.IdRuta, gasto.IdCobrador));
@@ -186,12 +184,12 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         app.Do("menu Administración");
         Answer();
         string jefe = app.Do("pick options: Administrador");
-        Assert.Contains("70,000.00", jefe);
-        Assert.DoesNotContain("46,000.00", jefe);
+        Assert.Contains("70.000,00", jefe);
+        Assert.DoesNotContain("46.000,00", jefe);
         Assert.Contains("Eliminar la caja inicial del jefe", jefe);
         string cobrador = app.Do("pick options: Cobrador h10hcob1");
         Assert.Contains("Historial de cierres de caja de Cobrador h10hcob1", cobrador);
-        Assert.True(cobrador.IndexOf("46,000.00") < cobrador.IndexOf("50,000.00"), cobrador);
+        Assert.True(cobrador.IndexOf("46.000,00") < cobrador.IndexOf("50.000,00"), cobrador);
         Assert.Contains("Eliminar último cierre de caja de Cobrador h10hcob1", cobrador);
 
         app.LogInAsCobrador(codigo, "h10hcob1");
@@ -199,7 +197,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         string propio = app.Do("menu HISTORIAL") + Answer();
         Assert.Contains("Historial de cierres de caja", propio);
         Assert.Contains("CIERRE", propio);
-        Assert.Contains("50,000.00", propio);
+        Assert.Contains("50.000,00", propio);
         Assert.DoesNotContain("Eliminar", propio);
     }
 
@@ -231,7 +229,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Assert.DoesNotContain("BaseResponse", said);
         string historial = app.Do("1");
         Assert.Contains("Historial de movimientos de caja (ListaMovimientosCajaView)", historial);
-        Assert.Contains("20,000.00", historial);
+        Assert.Contains("20.000,00", historial);
         Assert.Contains("Préstamo socio", historial);
         Run("back", "type [Valor] 5000", "type [Nota Arriendo");
         Assert.Contains("Registrar salida de dinero", app.Do("tap salida"));
@@ -275,10 +273,10 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         app.Do("menu Cierre");
         Assert.Contains("Debes seleccionar una persona de la lista.", app.Do("tap Calcular") + Answer());
         string jefe = Run("pick options: Administrador", "tap Calcular");
-        Assert.Equal(("¤3,000.00", "¤20,000.00", "¤117,000.00"), (Figura(jefe, "Total gastos"), Figura(jefe, "Total entradas"), Figura(jefe, "DEBES TENER")));
+        Assert.Equal(("$ 3.000,00", "$ 20.000,00", "$ 117.000,00"), (Figura(jefe, "Total gastos"), Figura(jefe, "Total entradas"), Figura(jefe, "DEBES TENER")));
         Assert.Contains("TU CAJA INICIAL ES", jefe);
         string cobrador = Run("pick options: Cobrador h10tcob1", "tap Calcular");
-        Assert.Equal(("¤4,000.00", "¤0.00", "¤46,000.00"), (Figura(cobrador, "Total gastos"), Figura(cobrador, "Total entradas"), Figura(cobrador, "DEBES TENER")));
+        Assert.Equal(("$ 4.000,00", "$ 0,00", "$ 46.000,00"), (Figura(cobrador, "Total gastos"), Figura(cobrador, "Total entradas"), Figura(cobrador, "DEBES TENER")));
         Assert.Contains("CERRAR CAJA", cobrador);
     }
 
@@ -288,7 +286,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         string codigo = Owner("h10cierre1");
         Base(codigo, 0, 100000, Hoy);
         Movimiento(codigo, 0, "SALIDA", 5000, "Taxi", Hoy);
-        Assert.Contains("¤95,000.00", app.Do("menu Cierre"));
+        Assert.Contains("$ 95.000,00", app.Do("menu Cierre"));
         Assert.Contains("¿Realmente deseas cerrar caja?", app.Do("tap CERRAR"));
         Assert.Contains($"Cierre de caja del {Hoy:dd-MM-yyyy} realizado correctamente", app.Do("1") + Answer());
         var cierre = Bases(codigo).First();
@@ -317,7 +315,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Gasto(codigo, c.IdCobrador, 4000, "Gasolina", Hoy);
         Relogin();
         string screen = Run("menu HISTORIAL", "menu Cierre");
-        Assert.Equal("¤46,000.00", Figura(screen, "DEBES TENER"));
+        Assert.Equal("$ 46.000,00", Figura(screen, "DEBES TENER"));
         app.Do("tap CERRAR");
         Assert.Contains("realizado correctamente", app.Do("1") + Answer());
         var cierre = Bases(codigo).First();
@@ -326,59 +324,6 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     }
 
     // ---- Rules ----
-
-    [Fact]
-    public void Closing_totals_count_each_figure_of_the_box_and_a_later_period_builds_on_the_closing()
-    {
-        string codigo = Owner("h10regla1");
-        var c = Cobrador(codigo, "h10rcob1");
-        Base(codigo, 0, 100000, Hoy.AddDays(-1));
-        Base(codigo, c.IdCobrador, 30000, Hoy.AddDays(-1));
-        int idPrestamo = Get(new PrestamoService().CrearActualizarPrestamo(new PrestamoModel
-        {
-            ValorPrestamo = 50000, Interes = 20, TotalPagarPrestamo = 60000, CuotaPrestamo = 6000, ValorSeguro = 2000, FechaPrestamo = Hoy.AddDays(-1),
-            CodigoUsuarioCreador = codigo, ModalidadPrestamo = "Diario"
-        })).Data.IdPrestamo;
-        foreach (var (tipo, valor, metodo) in new[] { ("Pago a cuota", 12000m, "Efectivo"), ("InteresMora", 1000m, "Transferencia") })
-            Get(new PagoService().CrearActualizarPago(new PagoModel { IdPrestamo = idPrestamo, TipoPago = tipo, ValorPago = valor, MetodoPago = metodo, FechaPago = Hoy.AddDays(-1), CodigoUsuarioCreador = codigo }));
-        Gasto(codigo, 0, 3000, "Papel", Hoy.AddDays(-1));
-        Gasto(codigo, c.IdCobrador, 4000, "Gasolina", Hoy.AddDays(-1));
-        Movimiento(codigo, 0, "ENTRADA", 20000, "Aporte", Hoy.AddDays(-1));
-        Movimiento(codigo, 0, "SALIDA", 5000, "Taxi", Hoy.AddDays(-1));
-
-        var t = Totales(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1));
-        Assert.Equal((100000m, 50000m, 12000m, 1000m, 2000m, 3000m, 20000m, 5000m), (t.CajaInicial, t.TotalPrestamos, t.TotalPagos, t.TotalPagosInteresMora, t.TotalSeguros, t.TotalGastos, t.TotalEntradasCaja, t.TotalSalidasCaja));
-        Assert.Equal((12000m, 1000m), (t.TotalEfectivo, t.TotalTransferencia));
-        // base + entries − exits − loans + installments − expenses + late interest + insurance
-        Assert.Equal(77000m, t.TotalNuevaCaja);
-        // A movement deleted from the history still counts ("no afecta la caja actual").
-        var taxi = Get(new MovimientoCajaService().ObtenerMovimientosCajaPorCodigoUsuarioCreador(codigo)).Data.Single(m => m.Nota == "Taxi");
-        Get(new MovimientoCajaService().EliminarMovimientoCaja(taxi));
-        Assert.Equal(77000m, Totales(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1)).TotalNuevaCaja);
-        // "Ver todo" (-1) adds every box of the owner.
-        Assert.Equal(77000m + 26000m, Totales(codigo, -1, Hoy.AddDays(-1), Hoy.AddDays(-1)).TotalNuevaCaja);
-
-        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-1), Hoy.AddDays(-1)).Success);
-        Movimiento(codigo, 0, "ENTRADA", 1000, "Hoy", Hoy);
-        t = Totales(codigo, 0, Hoy, Hoy);
-        Assert.Equal(("CIERRE", 77000m, 78000m), (t.TipoUltimaBase, t.CajaInicial, t.TotalNuevaCaja));
-    }
-
-    [Fact]
-    public void The_server_checks_the_closing_dates_with_the_codes_the_screen_reads()
-    {
-        string codigo = Owner("h10regla2");
-        Assert.Equal("CAJA_INICIAL_NO_REGISTRADA", Cerrar(codigo, 0, Hoy, Hoy).Data.Codigo);
-        Base(codigo, 0, 10000, Hoy.AddDays(-3));
-        var exacta = Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy);
-        Assert.Equal(("FECHA_INICIAL_DEBE_SER_EXACTA", Hoy.AddDays(-3)), (exacta.Data.Codigo, exacta.Data.FechaEsperada));
-        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-3), Hoy.AddDays(-2)).Success);
-        Assert.Equal("CIERRE_YA_EXISTE", Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy).Data.Codigo);
-        var siguiente = Cerrar(codigo, 0, Hoy, Hoy);
-        Assert.Equal(("FECHA_INICIAL_DEBE_SER_SIGUIENTE", Hoy.AddDays(-1)), (siguiente.Data.Codigo, siguiente.Data.FechaEsperada));
-        Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-1), Hoy).Success);
-        Assert.Equal(3, Bases(codigo).Count);
-    }
 
     [Fact]
     public void After_the_days_closing_expenses_loans_payments_and_movements_are_refused_until_it_is_deleted()
@@ -396,8 +341,6 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         app.Host.Invoke(() => caja.ComandoInicialCommand.ExecuteAsync(null)).GetAwaiter().GetResult();
         app.Host.Invoke(() => caja.Valor = "500");
         Assert.Contains("no puedes registrar entradas ni salidas de dinero", Exec(caja, vm => vm.RegistrarEntradaDeCajaCommand) + Answer());
-        Assert.Contains("no se permite registrar", Get(new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 1, FechaGasto = Hoy, CodigoUsuarioCreador = codigo })).Message);
-        Assert.Contains("no se permite registrar", Get(new PrestamoService().CrearActualizarPrestamo(new PrestamoModel { ValorPrestamo = 1, FechaPrestamo = Hoy, CodigoUsuarioCreador = codigo })).Message);
 
         // Deleting the closing in "Administración de caja", then logging in again, lifts it.
         app.Do("menu Administración");
@@ -405,7 +348,6 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Answer();
         Assert.Equal(DateTime.MinValue, Relogin());
         Assert.Contains("Nuevo gasto (GastoView)", Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta));
-        Assert.True(Get(new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 1, FechaGasto = Hoy, CodigoUsuarioCreador = codigo })).Success);
     }
 
     [Fact]

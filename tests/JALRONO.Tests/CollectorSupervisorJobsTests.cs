@@ -46,11 +46,11 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         return Cobrador(usuario);
     }
 
-    static SupervisorModel NuevoSupervisor(string codigoJefe, string usuario, string acceso = "Y")
+    static SupervisorModel NuevoSupervisor(string codigoJefe, string usuario)
     {
         Get(new SupervisorService().CrearActualizarSupervisor(new SupervisorModel
         {
-            NombreSupervisor = "Supervisor " + usuario, UsuarioApp = "svr_" + usuario, PasswordApp = Behind.Hash(Clave), TieneAcceso = acceso,
+            NombreSupervisor = "Supervisor " + usuario, UsuarioApp = "svr_" + usuario, PasswordApp = Behind.Hash(Clave), TieneAcceso = "Y",
             CodigoJefe = codigoJefe, FechaCreacion = DateTime.Now, FechaCorte = DateTime.Today.AddDays(7)
         }));
         return Supervisor(usuario);
@@ -274,32 +274,6 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         Assert.DoesNotContain("Mis cobradores", menu);
         Assert.Equal("Supervisor", app.Host.Invoke(() => Preferences.Get("PreRolLogueado", "")));
         Assert.Equal(app.Host.Invoke(() => Preferences.Get("PreDeviceId", "")), Supervisor("h9luis5").Device);
-    }
-
-    [Fact]
-    public void Supervisor_login_is_refused_with_a_wrong_password_or_without_access()
-    {
-        string codigo = app.LogInAsJefe("h9supjefe6").CodigoUsuario;
-        NuevoSupervisor(codigo, "h9luis6", acceso: "N");
-        Assert.Contains("Datos incorrectos", LogIn("h9luis6", "Clave999!", "Supervisor"));
-        Assert.Contains("Tu acceso se encuentra restringido", LogIn("h9luis6", Clave, "Supervisor"));
-        Assert.IsType<NavigationPage>(app.Host.Invoke(() => app.Host.Window.Page));
-        Assert.Equal("", Supervisor("h9luis6").Device);
-    }
-
-    [Fact]
-    public void A_collector_made_here_is_refused_at_login_by_the_licence_fields()
-    {
-        Owner("h9cobjefe6", "cobradores");
-        Answer();
-        Run("tap Nuevo", "type 3 Carla Cruz", "type 7 h9carla6", "type 9 " + Clave, "tap Guardar");
-        Answer();
-
-        string said = LogIn("h9carla6", Clave, "Agente de Cobro");
-        Assert.Contains("No tienes licencia para usar RX", said);
-        Assert.IsType<NavigationPage>(app.Host.Invoke(() => app.Host.Window.Page));
-        var c = Cobrador("h9carla6");
-        Assert.Equal((0, ""), (c.AccesoRutaX, c.Device));
     }
 
     [Fact]

@@ -112,7 +112,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
 
         Assert.Contains("27. Switch: on", Run("type [Valor 100000", "tick 27"));
         string popup = app.Do("tap específicos");
-        Assert.Contains("Tuesday 07/12/2027", popup);
+        Assert.Contains("martes 07/12/2027", popup);
         Run("tick 7", "tap Guardar");
         Assert.Contains("Se omiten los domingos", app.Do("tap omitidos"));
         app.Do("tap Cerrar");
@@ -121,7 +121,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains(AppResources.Crédito_registrado_correctamente, said);
         string pago = app.Do("");
         Assert.Contains("(PagoView)", pago);
-        Assert.Contains("0.00 de 10", pago);
+        Assert.Contains("0,00 de 10", pago);
 
         var p = Prestamo(cliente);
         Assert.Equal((120000m, 12000m, 100000m, codigo, 0), (p.TotalPagarPrestamo, p.CuotaPrestamo, p.ValorCapital, p.CodigoUsuarioCreador, p.IdCobrador));
@@ -164,8 +164,8 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         Clientes(ruta);
         string lista = Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
-        Assert.Contains("8 cuotas de 13,750.00", lista);
-        Assert.Contains("Saldo: 110,000.00", lista);
+        Assert.Contains("8 cuotas de 13.750,00", lista);
+        Assert.Contains("Saldo: 110.000,00", lista);
         app.Do("tap Fechas");
         Assert.Contains($"{DateTime.Today.AddDays(56):yyyy-MM-dd}", Answer());
         app.Do("tap rápido");
@@ -177,7 +177,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         var p = Prestamo(cliente);
         Assert.Equal(("mensual", 130000m, 12), (p.ModalidadInteres, p.TotalPagarPrestamo, Fechas(p.IdPrestamo).Count));
         Assert.Equal(DateTime.Today.AddDays(84), p.FechaVencimiento.Date);
-        Assert.Contains("Saldo: 130,000.00", app.Do(""));
+        Assert.Contains("Saldo: 130.000,00", app.Do(""));
         Assert.Equal(130000m, Saldo(ruta));
     }
 
@@ -260,12 +260,12 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.DoesNotContain(segunda, app.Do("tap plan"));
         string said = app.Do("tap Imprimir");
         string ticket = File.ReadAllText(Archivo(said, "[Printer]"));
-        foreach (var linea in new[] { "COTIZACION DE CREDITO", "Sr(a) Ana Pérez", "Total a pagar: ¤1,150,000.00", "3. " + tercera })
+        foreach (var linea in new[] { "COTIZACION DE CREDITO", "Sr(a) Ana Pérez", "Total a pagar: $ 1.150.000,00", "3. " + tercera })
             Assert.Contains(linea, ticket);
 
         string pdf = PdfText(Archivo(app.Do("tap Compartir"), "[Share]"));
         Assert.Contains("Pérez", pdf);
-        Assert.Contains("¤383,333.33", pdf);
+        Assert.Contains("$ 383.333,33", pdf);
         Assert.EndsWith(".pdf", Archivo(app.Do("tap PDF"), "[Launcher] open file"));
     }
 
@@ -281,7 +281,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Get(new EmpresaService().ActualizarPlantillaPagare(codigo, "PAGARÉ\nYo, {NOMBRE_CLIENTE}, con documento {NUMERO_DOCUMENTO_CLIENTE}, pagaré el crédito {ID_CREDITO} en {CANTIDAD_CUOTAS} cuotas de {CUOTA_CREDITO}."));
         int id = Prestamo(cliente).IdPrestamo;
         string pdf = PdfText(Archivo(app.Do("tap PDF"), "[Launcher] open file"));
-        foreach (var parte in new[] { "PAGARÉ", "Ana Pérez", "1020", $"crédito {id}", "¤13,750" })
+        foreach (var parte in new[] { "PAGARÉ", "Ana Pérez", "1020", $"crédito {id}", "$ 13.750" })
             Assert.Contains(parte, pdf);
         string word = Archivo(app.Do("tap Word"), "[Launcher] open file");
         Assert.EndsWith($"Pagare_{id}.docx", word);
@@ -296,12 +296,12 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     {
         var (_, ruta, cliente) = Owner("h8pay1");
         string pago = NuevoCredito(cliente, "Cobro diario", "100000", "20", "30", DateTime.Today.AddDays(-40));
-        Assert.Contains("30.00 = ¤120,000.00", pago);
-        Assert.Contains("¤12,000.00", pago);
+        Assert.Contains("30,00 = $ 120.000,00", pago);
+        Assert.Contains("$ 12.000,00", pago);
 
         string despues = app.Do("tap Registrar");
-        Assert.Contains("29.00 = ¤116,000.00", despues);
-        Assert.Contains("¤11,600.00", despues);
+        Assert.Contains("29,00 = $ 116.000,00", despues);
+        Assert.Contains("$ 11.600,00", despues);
         Assert.Equal(116000m, Saldo(ruta));
 
         Assert.Contains("Entry [Valor del pago]: 11600", app.Do("tick 29"));
@@ -310,6 +310,10 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.Equal(("InteresMora", 11600m, "Pago de interés de mora"), (mora.TipoPago, mora.ValorPago, mora.NotaPago));
         Assert.Equal(116000m, Prestamo(cliente).Saldo);
         Assert.Equal(116000m, Saldo(ruta));
+        // The statement image reads the late-interest payment's date back as the phone shows it.
+        string imagen = app.Do("tap (imagen)");
+        Assert.Matches(@"\[Launcher\] open file \S+estado_cuenta_rx\.png", imagen);
+        Assert.Contains("[Launcher] open https://wa.me/", imagen);
     }
 
     [Fact]
@@ -324,7 +328,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("Enviar estado de cuenta (Texto)", app.Host.Question!.Text);
         string said = app.Do("1");
         Assert.Contains("[Launcher] open https://api.whatsapp.com/send?phone=573001234567", said);
-        Assert.Contains("¤90,000.00", Uri.UnescapeDataString(said));
+        Assert.Contains("$ 90.000,00", Uri.UnescapeDataString(said));
         Assert.Equal(90000m, Saldo(ruta));
         Assert.Equal(90000m, Prestamo(cliente).Saldo);
     }
@@ -344,14 +348,14 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Run("type [Valor] 10000", "tick Transferencia");
         string said = app.Do("tap cambios");
         Assert.Contains("(ListaPagosView)", said);
-        Assert.Contains("Saldo actual: 86,250.00", said);
+        Assert.Contains("Saldo actual: 86.250,00", said);
         var p = Prestamo(cliente);
         Assert.Equal(("Transferencia", 10000m), (Pagos(p.IdPrestamo)[0].MetodoPago, Pagos(p.IdPrestamo)[0].ValorPago));
         Assert.Equal((86250m, 86250m), (p.Saldo, Saldo(ruta)));
 
         string report = PdfText(Archivo(app.Do("tap Compartir"), "[Share]"));
-        Assert.Contains("10,000.00", report);
-        Assert.Contains("13,750.00", report);
+        Assert.Contains("10.000,00", report);
+        Assert.Contains("13.750,00", report);
 
         app.Do("tap Eliminar");
         Assert.Contains("Registros en lista 1", app.Do("1"));
@@ -367,7 +371,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         app.Do("tap Registrar");
         string texto = app.Do("tap (texto)");
         Assert.Contains("[Launcher] open https://api.whatsapp.com/send?phone=573001234567&text=", texto);
-        Assert.Contains("Cuotas pagadas 1.00 de 8", Uri.UnescapeDataString(texto));
+        Assert.Contains("Cuotas pagadas 1,00 de 8", Uri.UnescapeDataString(texto));
         string imagen = app.Do("tap (imagen)");
         var png = File.ReadAllBytes(Regex.Match(imagen, @"\[Launcher\] open file (\S+\.png)").Groups[1].Value);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
@@ -375,7 +379,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("[Sms] to 573001234567: Sr(a) usuario(a), el estado de cuenta de su crédito No.", app.Do("tap SMS"));
         string ticket = File.ReadAllText(Archivo(app.Do("tap ticket"), "[Printer]"));
         Assert.Contains("ESTADO DE CUENTA", ticket);
-        Assert.Contains("Su nuevo saldo es ¤96,250.00.", ticket);
+        Assert.Contains("Su nuevo saldo es $ 96.250,00.", ticket);
 
         app.Host.Invoke(() => Preferences.Set("PreNombreImpresora", ""));
         Assert.Contains("seleccionar una impresora", app.Do("tap ticket") + Answer());

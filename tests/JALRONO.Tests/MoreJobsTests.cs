@@ -329,7 +329,7 @@ public class MoreJobsTests(AppFixture app)
         string screen = app.Do("tap FontImageSource");
         Assert.Contains("(MapaPagosView)", screen);
         Assert.Contains("Map: Street, region 4.62,-74.09 radius 2 km, 2 pin(s)", screen);
-        Assert.Matches(@"pin: Marta / .* \| Valor del pago: 10000(\.0)? \| 4\.611,-74\.081\n", screen);
+        Assert.Matches(@"pin: Marta / .* \| Valor del pago: 10000(,0)? \| 4\.611,-74\.081\n", screen);
         Assert.Contains("Map: Satellite,", app.Do("tap Satélite"));
     }
 }

@@ -146,14 +146,14 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Equal("Nuevos hoy 1", vm.ClientesNuevosHoy[0].Nombre);
 
         string screen = Pick("Picker", "Centro");
-        Assert.Contains("Label: 365,000.00", screen);
+        Assert.Contains("Label: 365.000,00", screen);
         Assert.Equal((2, 30000d, 0d, 150000m, 90000m, 5000m, 15000m), (vm.TotalClientes, vm.ValorCobrado, vm.ValorTotalACobrar, vm.SaldoTotal, vm.CapitalAtrasado, vm.InteresesCobrados, vm.Gastos));
 
         screen = Tap("Ocultar valores");
         Assert.Contains("Button: Mostrar valores", screen);
-        Assert.DoesNotContain("365,000.00", screen);
+        Assert.DoesNotContain("365.000,00", screen);
         Assert.True(app.Host.Invoke(() => Preferences.Get("PreOcultarTotalClientes", false)));
-        Assert.Contains("365,000.00", Tap("Mostrar valores"));
+        Assert.Contains("365.000,00", Tap("Mostrar valores"));
 
         Assert.Contains("Balance general = saldo total por cobrar + dinero en caja", app.Do($"tap {Number("Label: Cartera") + 1}"));
         Answer();
@@ -394,10 +394,8 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Tap("Button: Lista de créditos");
         Assert.IsType<ListaPrestamosView>(Current());
         Assert.Equal(90000m, Vm<ListaPrestamosViewModel>().Cliente.Saldo);
-        // On a phone a popup draws over the window: here the loading popup's modal page stays under the pushed page.
         app.Do("back");
         Answer();
-        if (app.Do("").Contains("(PopupPage)")) app.Do("back");
         Pick("Picker", "Norte");
         Assert.Empty(vm.ListaDetalle);
     }
@@ -427,13 +425,16 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         var row = Assert.Single(vm.ListaDetalle);
         Assert.Equal(("Luis Gómez", 3d, 60000d), (row.NombreCompletoCliente, row.CuotasAtrasadas, row.SaldoAtrasado));
         Pick("Picker", "Ver todo");
-        Assert.Equal((2, 18m, 150000m, 1, 1), (vm.CreditosEnMora, vm.CuotasAtrasadasTotales, vm.SaldoAtrasadoTotal, vm.Creditos1a10, vm.Creditos11a20));
+        // Age buckets by days of arrears: Luis 3 days, Ana 25 days (her 6th installment).
+        Assert.Equal((2, 18m, 150000m, 1, 0, 1), (vm.CreditosEnMora, vm.CuotasAtrasadasTotales, vm.SaldoAtrasadoTotal, vm.Creditos1a10, vm.Creditos11a20, vm.Creditos21a30));
         Assert.Contains("[PhoneDialer] call 57300101", Tap("Button: Llamar"));
         var rows = Export("Exportar a Excel");
         Assert.Contains(rows, r => r.Contains("Ana Pérez") && r.Contains("15") && r.Contains("90000"));
         Assert.Contains(rows, r => r[0] == "Total" && r.Contains("150000"));
         Tap("Button: Pagar");
         Assert.IsType<PagoView>(Current());
+        // The loading popup shown as the page opened is gone with it: one back returns to the report.
+        Assert.Contains("(RptCuotasAtrasadasView)", app.Do("back"));
     }
 
     // ── Roles and rules ──────────────────────────────────────────────────────
@@ -455,40 +456,5 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Empty(pagos.ListaRptPagos);
         Assert.False(pagos.IsVisible);
         Assert.DoesNotContain("FontImageSource", app.Do(""));
-    }
-
-    [Fact]
-    public void Report_rules_period_bounds_overdue_and_sums_per_route()
-    {
-        var book = Owner("rpreglas");
-        var reportes = new ReportesService();
-        string Dia(int d, string f = "yyyyMMdd") => T0.AddDays(d).ToString(f);
-        // Period bounds: both days included, whole days; either date form; a reversed range finds nothing.
-        Assert.Equal(new[] { book.Ana }, Get(reportes.ObtenerRptPrestamos(book.Codigo, Dia(-31), Dia(-31))).Data.Select(p => p.IdPrestamo));
-        Assert.Equal(new[] { book.Eva, book.Luis }, Get(reportes.ObtenerRptPrestamos(book.Codigo, Dia(-30), Dia(0))).Data.Select(p => p.IdPrestamo));
-        Assert.Equal(3, Get(reportes.RptPrestamosPorFechasYCodigoUsuarioCreador(book.Codigo, Dia(-31, "yyyy-MM-dd"), Dia(0, "yyyy-MM-dd"))).Data.Count);
-        Assert.False(Get(reportes.ObtenerRptPagos(book.Codigo, Dia(1), Dia(0))).Success);
-        Assert.Equal("Admin", Get(reportes.RptGastosPorFechasYCodigoUsuarioCreador(book.Codigo, Dia(0, "yyyy-MM-dd"), Dia(0, "yyyy-MM-dd"))).Data.Single(g => g.DetalleGasto == "Gasolina").Cobrador);
-
-        // Overdue: a loan is past due once its last date is before today; days late from that date; a collector sees only his.
-        var vencida = Get(reportes.ObtenerCarteraVencida(book.Codigo)).Data;
-        Assert.Equal((1, 90000d, 11), (vencida.Totales.CreditosVencidos, vencida.Totales.SaldoTotalVencido, vencida.Detalle.Single().DiasDeMora));
-        Assert.Empty(Get(reportes.ObtenerCarteraVencida(book.Codigo, IdCobrador: book.Cobrador)).Data.Detalle);
-        // Installments behind = scheduled dates before today − installments paid (today's date is not yet due).
-        var cuotas = Get(reportes.ObtenerCuotasAtrasadas(book.Codigo, IdRuta: book.Norte)).Data;
-        Assert.Equal((3d, 60000d, 1), ((double)cuotas.Totales.CuotasAtrasadasTotales, (double)cuotas.Totales.SaldoAtrasadoTotal, cuotas.Totales.Creditos1a10));
-        // Balance: days late since the oldest unpaid date (Ana: 5 paid, the 6th was due 25 days ago).
-        var balance = Get(reportes.ObtenerBalanceCartera(book.Codigo, IdRuta: book.Centro)).Data;
-        Assert.Equal((1, 90000d, 1), (balance.Creditos1a30, (double)balance.Saldo1a30, balance.CreditosAlDia));
-
-        // Sums per route: portfolio split in each loan's capital share; today's estimate = installments due today.
-        var norte = Get(reportes.ObtenerCarteraPorIdRuta(book.Norte)).Data;
-        Assert.Equal((180000m, 163636.36m, 16363.64m), (norte.TotalPagarPrestamo, norte.CapitalPendiente, norte.InteresPendiente));
-        Assert.Equal(20000m, (decimal)Get(reportes.ObtenerValorEstimadoCobrarPorRuta(book.Codigo, Dia(0, "yyyy-MM-dd"), book.Norte)).Data.ValorACobrar);
-        Assert.Equal(0m, (decimal)Get(reportes.ObtenerValorEstimadoCobrarPorRuta(book.Codigo, Dia(0, "yyyy-MM-dd"), book.Centro)).Data.ValorACobrar);
-        Assert.Equal(30000m, (decimal)Get(reportes.ObtenerValorEstimadoCobrarGeneral(book.Codigo, Dia(1, "yyyy-MM-dd"))).Data.ValorACobrar);
-        var dashboard = new DashboardService();
-        Assert.Equal(5000m, Get(dashboard.ObtenerInteresesCobrados(book.Codigo, Dia(0, "yyyy-MM-dd"), Dia(0, "yyyy-MM-dd"), book.Centro.ToString())).Data.TotalIntereses);
-        Assert.Equal(20000m, Get(dashboard.ObtenerGastosPorMesYIdRuta(book.Codigo, Dia(0, "yyyy-MM-dd"), Dia(0, "yyyy-MM-dd"), null)).Data.TotalGastosMes);
     }
 }

@@ -376,7 +376,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         {
             Environment.SetEnvironmentVariable("JALRONO_HOST_LOCATION", "4.6097,-74.0817");
             var screen = OpenClients();
-            Answer(Tap(screen, "Ubicación"), "Latitud: 4.6097");
+            Answer(Tap(screen, "Ubicación"), "Latitud: 4,6097");
             var stored = Stored(code, id);
             Assert.Equal((4.6097, -74.0817), (stored.Latitud, stored.Longitud));
             Assert.DoesNotContain("?", stored.ImagenCliente);
@@ -400,7 +400,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         string texto = Answer(Tap(screen, "WhatsApp"), "Enviar estado de cuenta (Texto)");
         Assert.Contains($"[Launcher] open https://api.whatsapp.com/send?phone={cliente.NumeroContactoCliente}&text=", texto);
         Assert.Contains("Wendy Ruiz", texto);
-        Assert.Contains(600m.ToString("C2"), texto);
+        Assert.Contains(600m.ToString("C2"), Uri.UnescapeDataString(texto));
         string imagen = Answer(Tap(screen, "WhatsApp"), "Enviar estado de cuenta (Imagen)", "2");
         string png = Regex.Match(imagen, @"\[Launcher\] open file (.+estado_cuenta_rx\.png)").Groups[1].Value;
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(png)[..4]);

@@ -179,7 +179,9 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Delete_account_asks_the_owner_password_then_ends_the_session()
     {
-        app.LogInAsJefe("h12borrar");
+        string codigo = app.LogInAsJefe("h12borrar").CodigoUsuario;
+        new RutaService().CrearActualizarRuta(new RutaModel { NombreRuta = "Ruta h12borrar", CodigoUsuarioCreador = codigo }).GetAwaiter().GetResult();
+        new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 100, FechaGasto = DateTime.Today, CodigoUsuarioCreador = codigo }).GetAwaiter().GetResult();
         Hub("Perfil");
         Tap("Eliminar mi cuenta");
         Assert.Contains("no es correcta", app.Do("Mala123"));
@@ -190,6 +192,9 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Contains("Cuenta eliminada", app.Do(Behind.Clave));
         Assert.Contains("(LoginView)", app.Do("1"));
         Assert.Null(Stored("usuarios", "NombreUsuario", "h12borrar"));
+        // The account's data goes with it.
+        Assert.Null(Stored("rutas", "CodigoUsuarioCreador", codigo));
+        Assert.Null(Stored("gastos", "CodigoUsuarioCreador", codigo));
         Assert.Equal("(none)", Pref("PreCodUsuarioLogueado"));
         Assert.Null(app.Host.Invoke(() => SecureStorage.Default.GetAsync("PrePasswordJefeLogueado").GetAwaiter().GetResult()));
     }
@@ -293,16 +298,16 @@ public class SettingsJobsTests(AppFixture app)
         string campo = N(screen, "Entry");
         Assert.Contains($"{campo}. Entry [0]: 0\n", screen);
 
-        app.Do($"type {campo} 5.5");
+        app.Do($"type {campo} 5,5");
         Assert.Contains("guardado correctamente", app.Do("tap Guardar"));
         app.Do("1");
         Assert.Equal(5.5m, (decimal)Stored("configGeneral", "CodigoUsuarioCreador", jefe.CodigoUsuario)!["InteresPorAtraso"]!);
 
         app.Host.Invoke(() => Preferences.Remove("PrePorcentajeInteresPorAtraso"));
         LoginStep("ObtenerInteresPorAtraso");
-        Assert.Equal("5.5", Pref("PrePorcentajeInteresPorAtraso"));
+        Assert.Equal("5,5", Pref("PrePorcentajeInteresPorAtraso"));
         app.Do("back");
-        Assert.Contains("Entry [0]: 5.5", Tap("Intereses de mora"));
+        Assert.Contains("Entry [0]: 5,5", Tap("Intereses de mora"));
     }
 
     [Fact]

@@ -17,9 +17,9 @@ public class StartTests(AppFixture app)
         Assert.Contains("Versión: 1.0", screen);
         foreach (var item in new[] { "Usuario", "Contraseña", "Administrador | Agente de Cobro | Supervisor", "Recordar acceso", "Iniciar sesión" })
             Assert.Contains(item, screen);
-        Assert.Equal("573001112233", app.Host.Invoke(() => Preferences.Get("PreLineaSoporte", "")));
-        Assert.Equal(20, app.Host.Invoke(() => Preferences.Get("PreLimiteClientesGratis", 0)));
-        Assert.Equal(DateTime.Today, app.Host.Invoke(() => Preferences.Get("PreFechaServidor", DateTime.MinValue)).Date);
+        var mensaje = new JALRONO.Services.MensajeService().ObtenerMensajesPorId("1").GetAwaiter().GetResult().Data;
+        Assert.Equal((mensaje.LineaSoporte, mensaje.LimiteClientesGratis, mensaje.FechaServidor.Date), app.Host.Invoke(() =>
+            (Preferences.Get("PreLineaSoporte", ""), Preferences.Get("PreLimiteClientesGratis", 0), Preferences.Get("PreFechaServidor", DateTime.MinValue).Date)));
     }
 
     [Fact]

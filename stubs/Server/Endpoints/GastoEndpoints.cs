@@ -10,7 +10,6 @@ public static class GastoEndpoints
         app.MapPost("/crearGasto", async (HttpRequest req) =>
         {
             var body = await Json.Body(req);
-            if (Rules.CierreHoy(db, body.S("CodigoUsuarioCreador"), body.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
             var gasto = Rules.Values(body, "IdGasto");
             gasto["FechaCreacion"] = Json.Fmt(DateTime.Now);
             db.Insert("gastos", gasto, "IdGasto");
@@ -21,7 +20,6 @@ public static class GastoEndpoints
             var body = await Json.Body(req);
             var gasto = db.Set("gastos").FirstOrDefault(g => g.I("IdGasto") == body.I("IdGasto"));
             if (gasto == null) return Json.Fail("El gasto no existe");
-            if (Rules.CierreHoy(db, gasto.S("CodigoUsuarioCreador"), gasto.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
             // GastoView edits the date, value and description only; the expense keeps its owner, collector and route
             // (the form sends the editor's own and no route).
             var valores = new JObject { ["FechaGasto"] = body.Get("FechaGasto"), ["ValorGasto"] = body.Get("ValorGasto"), ["DetalleGasto"] = body.Get("DetalleGasto") };
@@ -33,7 +31,6 @@ public static class GastoEndpoints
             var body = await Json.Body(req);
             var gasto = db.Set("gastos").FirstOrDefault(g => g.I("IdGasto") == body.I("IdGasto"));
             if (gasto == null) return Json.Fail("El gasto no existe");
-            if (Rules.CierreHoy(db, gasto.S("CodigoUsuarioCreador"), gasto.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
             db.Delete("gastos", g => g.I("IdGasto") == gasto.I("IdGasto"));
             return Json.Ok(null, "Gasto eliminado correctamente");
         });

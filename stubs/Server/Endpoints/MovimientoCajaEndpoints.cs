@@ -11,8 +11,6 @@ public static class MovimientoCajaEndpoints
         app.MapPost("/crearMovimientoCaja", async (HttpRequest req) =>
         {
             var body = await Json.Body(req);
-            if (body.Dt("Fecha")?.Year > 1 && Rules.CierreHoy(db, body.S("CodigoUsuarioCreador"), body.I("IdCobrador")) is DateTime cierre)
-                return Json.Fail(Rules.MsgCierre(cierre));
             var mov = (JObject)body.DeepClone();
             mov.Remove("IdMovimientoCaja");
             db.Insert("movimientosCaja", mov, "IdMovimientoCaja");

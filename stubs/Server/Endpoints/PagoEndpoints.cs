@@ -36,7 +36,6 @@ public static class PagoEndpoints
             {
                 var pago = db.Set("pagos").FirstOrDefault(p => p.I("IdPago") == body.I("IdPago"));
                 if (pago == null || Rules.Loan(db, pago.I("IdPrestamo")) is not JObject prestamo) return Json.Fail("El pago no existe");
-                if (Rules.CierreHoy(db, pago.S("CodigoUsuarioCreador"), pago.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
                 var values = new JObject();
                 foreach (var f in new[] { "FechaPago", "TipoPago", "ValorPago", "NotaPago", "MetodoPago" }) if (body.Get(f) != null) values[f] = body.Get(f)!.DeepClone();
                 db.Update("pagos", pago, Rules.Values(values));
@@ -51,7 +50,6 @@ public static class PagoEndpoints
             {
                 var pago = db.Set("pagos").FirstOrDefault(p => p.I("IdPago") == body.I("IdPago"));
                 if (pago == null || Rules.Loan(db, pago.I("IdPrestamo")) is not JObject prestamo) return Json.Fail("El pago no existe");
-                if (Rules.CierreHoy(db, pago.S("CodigoUsuarioCreador"), pago.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
                 db.Delete("pagos", p => p.I("IdPago") == pago.I("IdPago"));
                 return PrestamoEndpoints.Saldos(db, prestamo, "Pago eliminado correctamente");
             });

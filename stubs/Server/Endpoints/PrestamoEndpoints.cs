@@ -9,11 +9,9 @@ public static class PrestamoEndpoints
 
     public static void Map(WebApplication app, Db db)
     {
-        // Refused after today's cash closing of that person (PrestamoViewModel shows Message on Success=false).
         app.MapPost("/crearPrestamo", async (HttpRequest req) =>
         {
             var prestamo = Rules.Values(await Json.Body(req), Computed.Append("IdPrestamo").ToArray());
-            if (Rules.CierreHoy(db, prestamo.S("CodigoUsuarioCreador"), prestamo.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
             if (prestamo.D("ValorCapital") == 0) prestamo["ValorCapital"] = prestamo.D("ValorPrestamo");
             int id = db.Tx(() =>
             {
@@ -40,7 +38,6 @@ public static class PrestamoEndpoints
             {
                 var prestamo = Rules.Loan(db, body.I("IdPrestamo"));
                 if (prestamo == null) return Json.Fail("El crédito no existe");
-                if (Rules.CierreHoy(db, prestamo.S("CodigoUsuarioCreador"), prestamo.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
                 db.Update("prestamos", prestamo, Capital(Rules.Values(body, Computed)), "IdPrestamo", "CodigoUsuarioCreador", "IdCobrador");
                 return Saldos(db, prestamo, "Crédito actualizado correctamente");
             });
@@ -66,7 +63,6 @@ public static class PrestamoEndpoints
             {
                 var prestamo = Rules.Loan(db, id);
                 if (prestamo == null) return Json.Fail("El crédito no existe");
-                if (Rules.CierreHoy(db, prestamo.S("CodigoUsuarioCreador"), prestamo.I("IdCobrador")) is DateTime cierre) return Json.Fail(Rules.MsgCierre(cierre));
                 int pagos = db.Delete("pagos", p => p.I("IdPrestamo") == id);
                 DeleteLoan(db, id);
                 return Json.Ok(new JObject

@@ -211,8 +211,9 @@ public static class ReportesEndpoints
                 tot["CreditosEnMora"] = tot.I("CreditosEnMora") + 1;
                 tot["CuotasAtrasadasTotales"] = tot.D("CuotasAtrasadasTotales") + cuotas;
                 tot["SaldoAtrasadoTotal"] = tot.D("SaldoAtrasadoTotal") + atrasado;
-                // Buckets by installments behind (a fraction counts in the bucket it rounds up to).
-                ReportRules.Bucket(tot, cuotas <= 10 ? "1a10" : cuotas <= 20 ? "11a20" : cuotas <= 30 ? "21a30" : "Mas30", atrasado);
+                // Age buckets by days of arrears, as the portfolio balance counts them.
+                int dias = ReportRules.DiasAtraso(db, p);
+                ReportRules.Bucket(tot, dias <= 10 ? "1a10" : dias <= 20 ? "11a20" : dias <= 30 ? "21a30" : "Mas30", atrasado);
             }
             tot["ClientesEnMora"] = detalle.Select(d => ((JObject)d).I("IdCliente")).Distinct().Count();
             return new JObject { ["Totales"] = tot, ["Detalle"] = new JArray(detalle.OrderByDescending(d => ((JObject)d).D("CuotasAtrasadas"))) };

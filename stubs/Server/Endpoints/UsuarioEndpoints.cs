@@ -146,7 +146,9 @@ public static class UsuarioEndpoints
             });
         });
 
-        // Collectors and supervisors log in under the account, so their logins go with it.
+        // Collectors and supervisors log in under the account, so their logins go with it; so does everything stored under
+        // the owner code (the app's warning says the account's data goes): routes, clients and their photos, loans with their
+        // schedules, exceptions and payments, expenses, cash bases and movements, company and logo, configuration.
         app.MapPost("/eliminarCuenta", async (HttpRequest req) =>
         {
             var b = await Json.Body(req);
@@ -159,6 +161,20 @@ public static class UsuarioEndpoints
                 db.Delete("cobradores", o => o.S("CodigoJefe") == codigo);
                 db.Delete("supervisores", o => o.S("CodigoJefe") == codigo);
                 db.Delete("referidos", o => o.S("IdUsuario") == id);
+                bool Suyo(JObject o) => Igual(o.S("CodigoUsuarioCreador"), codigo);
+                var clientes = db.Set("clientes").Where(Suyo).Select(c => c.I("IdCliente")).ToHashSet();
+                var prestamos = db.Set("prestamos").Where(l => Suyo(l) || clientes.Contains(l.I("IdCliente"))).Select(l => l.I("IdPrestamo")).ToHashSet();
+                db.Delete("pagos", p => Suyo(p) || prestamos.Contains(p.I("IdPrestamo")));
+                db.Delete("fechasPago", f => prestamos.Contains(f.I("IdPrestamo")));
+                db.Delete("excepcionesFechaPago", e => prestamos.Contains(e.I("IdPrestamo")));
+                db.Delete("prestamos", l => prestamos.Contains(l.I("IdPrestamo")));
+                string fotos = Path.Combine(db.FilesDir, "Clientes");
+                foreach (var foto in Directory.Exists(fotos) ? Directory.GetFiles(fotos).Where(f => clientes.Contains(int.TryParse(Path.GetFileNameWithoutExtension(f), out int c) ? c : 0)) : [])
+                    File.Delete(foto);
+                foreach (var empresa in db.Set("empresas").Where(Suyo).Select(e => Path.Combine(db.FilesDir, "empresas", e.S("IdEmpresa"))).Where(Directory.Exists))
+                    Directory.Delete(empresa, true);
+                foreach (var nombre in new[] { "clientes", "rutas", "gastos", "bases", "movimientosCaja", "empresas", "configGeneral", "configInicial" })
+                    db.Delete(nombre, Suyo);
                 return Json.Ok(null, "Cuenta eliminada correctamente.");
             });
         });
