@@ -26,7 +26,7 @@ static class HostEssentials
 		typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
 			.Invoke(null, [new Func<bool>(() => !host.Dispatcher.IsDispatchRequired), new Action<Action>(a => host.Dispatcher.Dispatch(a))]);
 		var outside = new HostOutside(host);
-		foreach (var holder in new[] { typeof(Launcher), typeof(Browser), typeof(Share), typeof(Clipboard), typeof(PhoneDialer), typeof(Sms), typeof(Map), typeof(Geolocation), typeof(MediaPicker), typeof(FilePicker) })
+		foreach (var holder in new[] { typeof(Launcher), typeof(Share), typeof(Clipboard), typeof(PhoneDialer), typeof(Sms), typeof(Geolocation), typeof(MediaPicker), typeof(FilePicker) })
 			Set(holder, outside);
 		DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new HostFontSizes());
 		// The phone's pictures folder (Environment.SpecialFolder.MyPictures, where statements are saved as images) is the
@@ -283,7 +283,7 @@ static class HostEssentials
 
 	/// <summary>What leaves the app for other apps or the device: printed at the console; picked files are typed there;
 	/// the location comes from JALRONO_HOST_LOCATION ("latitude,longitude"; unset: no location).</summary>
-	sealed class HostOutside(HostPlatform host) : ILauncher, IBrowser, IShare, IClipboard, IPhoneDialer, ISms, IMap, IGeolocation, IMediaPicker, IFilePicker
+	sealed class HostOutside(HostPlatform host) : ILauncher, IShare, IClipboard, IPhoneDialer, ISms, IGeolocation, IMediaPicker, IFilePicker
 	{
 		string? clipboard;
 
@@ -297,8 +297,6 @@ static class HostEssentials
 		public Task<bool> OpenAsync(Uri uri) => Said($"[Launcher] open {uri}");
 		public Task<bool> OpenAsync(OpenFileRequest request) => Said($"[Launcher] open file {request.File?.FullPath}");
 		public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
-
-		public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Said($"[Browser] open {uri}");
 
 		public Task RequestAsync(ShareTextRequest request) => Said($"[Share] {request.Title}: {request.Subject} {request.Text} {request.Uri}".TrimEnd());
 		public Task RequestAsync(ShareFileRequest request) => Said($"[Share] {request.Title}: file {request.File?.FullPath}");
@@ -319,11 +317,6 @@ static class HostEssentials
 
 		public bool IsComposeSupported => true;
 		public Task ComposeAsync(SmsMessage? message) => Said($"[Sms] to {string.Join(", ", message?.Recipients ?? [])}: {message?.Body}");
-
-		public Task OpenAsync(double latitude, double longitude, MapLaunchOptions options) => Said(FormattableString.Invariant($"[Map] open {latitude},{longitude} {options?.Name}").TrimEnd());
-		public Task OpenAsync(Placemark placemark, MapLaunchOptions options) => Said($"[Map] open {placemark.Thoroughfare} {placemark.Locality} {placemark.CountryName} {options?.Name}".TrimEnd());
-		public Task<bool> TryOpenAsync(double latitude, double longitude, MapLaunchOptions options) => Said(FormattableString.Invariant($"[Map] open {latitude},{longitude} {options?.Name}").TrimEnd());
-		public Task<bool> TryOpenAsync(Placemark placemark, MapLaunchOptions options) => Said($"[Map] open {placemark.Thoroughfare} {placemark.Locality} {placemark.CountryName} {options?.Name}".TrimEnd());
 
 		static Location? Location()
 		{

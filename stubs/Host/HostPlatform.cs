@@ -1,15 +1,14 @@
 // Host stand-in (the phone's part): starts a MAUI app headless on plain net10.0 and does the platform's part.
 using System.Collections.Concurrent;
 using System.Diagnostics.Metrics;
+using System.Globalization;
 
 namespace JALRONO.Host;
 
 /// <summary>
 /// The platform set-up: the UI thread and dispatcher, the Essentials, the app, its handler and MauiContext, its window.
 /// Settings (environment): JALRONO_HOST_DIR (the Host's folder, default &lt;temp&gt;/jalrono-host, holding AppData/ and
-/// Cache/), JALRONO_HOST_PREFERENCES (the JSON file of Preferences and SecureStorage, default &lt;folder&gt;/preferences.json),
-/// JALRONO_HOST_ASSETS (package files, default the program's folder), JALRONO_HOST_WAIT_SECONDS (longest wait for the app
-/// to be idle after a command, default 30), and those that HostEssentials reads.
+/// Cache/), JALRONO_HOST_CULTURE (the phone's language and region, default es-CO), and those that HostEssentials reads.
 /// </summary>
 public sealed class HostPlatform
 {
@@ -25,9 +24,12 @@ public sealed class HostPlatform
 		Folder = Path.GetFullPath(Environment.GetEnvironmentVariable("JALRONO_HOST_DIR") ?? Path.Combine(Path.GetTempPath(), "jalrono-host"));
 		AppDataDirectory = Directory.CreateDirectory(Path.Combine(Folder, "AppData")).FullName;
 		CacheDirectory = Directory.CreateDirectory(Path.Combine(Folder, "Cache")).FullName;
-		PreferencesFile = Path.GetFullPath(Environment.GetEnvironmentVariable("JALRONO_HOST_PREFERENCES") ?? Path.Combine(Folder, "preferences.json"));
-		AssetsDirectory = Path.GetFullPath(Environment.GetEnvironmentVariable("JALRONO_HOST_ASSETS") ?? AppContext.BaseDirectory);
-		WaitLimit = TimeSpan.FromSeconds(double.TryParse(Environment.GetEnvironmentVariable("JALRONO_HOST_WAIT_SECONDS"), out var s) ? s : 30);
+		PreferencesFile = Path.Combine(Folder, "preferences.json");
+		AssetsDirectory = AppContext.BaseDirectory;
+		WaitLimit = TimeSpan.FromSeconds(30);
+		// The phone's language and region: the app's texts, numbers and dates are read and shown in it.
+		CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture =
+			CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo(Environment.GetEnvironmentVariable("JALRONO_HOST_CULTURE") ?? "es-CO");
 		Dispatcher = new HostDispatcher();
 		Dispatcher.Error += ex => Say("[crash] " + ex);
 	}
