@@ -2427,7 +2427,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                 // Reordenar las posiciones
                 for (int i = 0; i < ListaClientes.Count; i++)
                 {
-                    ListaClientes[i].PosicionCliente = i;
+                    ListaClientes[i].PosicionCliente = i + 1;
                     await _clienteService.ActualizarPosicionCliente(ListaClientes[i]);
                 }
             }

@@ -359,12 +359,16 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     {
         string code = app.LogInAsJefe("h7orden").CodigoUsuario;
         var ruta = Route(code, "Ruta Orden");
-        var ids = new[] { "Ana", "Beto", "Ciro", "Dora" }.Select((n, i) => Client(code, ruta.IdRuta, n, i + 1).IdCliente).ToArray();
+        var ids = new[] { "Ana", "Beto", "Ciro" }.Select((n, i) => Client(code, ruta.IdRuta, n, i + 1).IdCliente).ToArray();
         var screen = OpenClients();
-        screen = app.Do($"drag {At(screen, "Item 4 of 4")} {At(screen, "Item 2 of 4")}");
-        Assert.Equal(new[] { "Ana Ruiz", "Dora Ruiz", "Beto Ruiz", "Ciro Ruiz" }, Names(screen));
-        Assert.Equal(new[] { 0, 2, 3, 1 }, ids.Select(id => Stored(code, id).PosicionCliente));
+        screen = app.Do($"drag {At(screen, "Item 3 of 3")} {At(screen, "Item 1 of 3")}");
+        Assert.Equal(new[] { "Ciro Ruiz", "Ana Ruiz", "Beto Ruiz" }, Names(screen));
+        Assert.Equal(new[] { 2, 3, 1 }, ids.Select(id => Stored(code, id).PosicionCliente));
         Assert.Equal(Names(screen), Names(OpenClients()));
+        // The client now first is edited at its position 1.
+        screen = Answer(Tap(Answer(Tap(screen, "Más opciones"), "Editar cliente"), "Guardar cambios"), "fueron actualizados correctamente");
+        Assert.Equal(new[] { "Ciro Ruiz", "Ana Ruiz", "Beto Ruiz" }, Names(screen));
+        Assert.Equal(1, Stored(code, ids[2]).PosicionCliente);
     }
 
     [Fact]
