@@ -349,6 +349,7 @@ public partial class RptListaGastosViewModel : BaseViewModel
             var response = await _gastoService.EliminarGasto(miGasto);
             await ShowMessageHelper.ShowMessage(response.Message);
             ListaGastos.Remove(miGasto);
+            SumaTotal = ListaGastos.Sum(x => x.ValorGasto);
         }
         catch (Exception ex)
         {

@@ -321,6 +321,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Tap("Button: Eliminar");
         Assert.Contains("¿Seguro deseas eliminar este gasto?", Answer());
         Assert.Equal("Gasolina", Assert.Single(vm.ListaGastos).DetalleGasto);
+        Assert.Contains("Label: $ 15.000,00", app.Do(""));
         Assert.Single(Get(new GastoService().ObtenerGastosPorFechasYCodigoUsuarioCreador(book.Codigo, T0.ToString("yyyyMMdd"), T0.ToString("yyyyMMdd"))).Data);
     }
 
