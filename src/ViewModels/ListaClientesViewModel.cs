@@ -2708,15 +2708,15 @@ public partial class ListaClientesViewModel : BaseViewModel
             var rptPrestamo = await _prestamoService.ObtenerPrestamoPorId(_prestamoActivo.IdPrestamo.ToString());
             PrestamoModel _prestamoSeleccionado = rptPrestamo.Data;
 
-            // Interest is a flat percentage of the loan amount, read from the freshly fetched
-            // loan. For example, a loan of 1000 at 20 gives 200 of interest, so the total owed is
-            // 1200.
+            // The total owed is the loan's stored total when it has one (monthly interest gives a
+            // different one); otherwise interest is a flat percentage of the loan amount. For
+            // example, a loan of 1000 at 20 gives 200 of interest, so the total owed is 1200.
             valorInteresDelCredito = _prestamoActivo.ValorPrestamo * Convert.ToDecimal(_prestamoSeleccionado.Interes) / 100;
 
             decimal valorCapital = _prestamoSeleccionado.ValorCapital;
 
             // Enviamos el saldo a la propiedad
-            saldo = _prestamoActivo.ValorPrestamo + valorInteresDelCredito - totalPagado;
+            saldo = (_prestamoSeleccionado.TotalPagarPrestamo > 0 ? _prestamoSeleccionado.TotalPagarPrestamo : _prestamoActivo.ValorPrestamo + valorInteresDelCredito) - totalPagado;
 
             // Guardamos el saldo en el prestamo
             _prestamoActivo.Saldo = saldo;

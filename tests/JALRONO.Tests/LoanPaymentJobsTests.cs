@@ -330,6 +330,20 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     }
 
     [Fact]
+    public void Fast_pay_statement_of_a_monthly_interest_loan_takes_the_balance_from_its_stored_total()
+    {
+        var (_, ruta, cliente) = Owner("h17fastmes");
+        Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
+        Run("pick [Tipo Cobro mensual", "pick [Modalidad Interés mensual", "type [Valor 200000", "type [Cantidad 3", "type [Interés 5", "tap Guardar");
+        Answer();
+        Clientes(ruta);
+        Exec<ListaClientesViewModel>(vm => vm.FastPayCommand, Cliente(ruta));
+        Run("type [Valor 100000", "tap Aceptar");
+        Assert.Contains("Su nuevo saldo es $ 130.000,00", Uri.UnescapeDataString(app.Do("1")));
+        Assert.Equal(130000m, Prestamo(cliente).Saldo);
+    }
+
+    [Fact]
     public void Payments_list_edits_deletes_and_shares_keeping_loan_and_client_balances()
     {
         var (_, ruta, cliente) = Owner("h8pay2");
