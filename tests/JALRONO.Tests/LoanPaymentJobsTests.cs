@@ -278,7 +278,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
         Assert.Contains(AppResources.NoHayPlantillaConfigurada, app.Do("tap Pagaré") + Answer());
 
-        Get(new EmpresaService().ActualizarPlantillaPagare(codigo, "PAGARÉ\nYo, {NOMBRE_CLIENTE}, con documento {NUMERO_DOCUMENTO_CLIENTE}, pagaré el crédito {ID_CREDITO} en {CANTIDAD_CUOTAS} cuotas de {CUOTA_CREDITO}."));
+        Get(new EmpresaService().ActualizarPlantillaPagare(codigo, "PAGARÉ\nYo, {NOMBRE_CLIENTE}, con documento {NUMERO_DOCUMENTO_CLIENTE}, pagaré el crédito {ID_CREDITO} en {CANTIDAD_CUOTAS} cuotas al {PORCENTAJE_INTERES} % de {CUOTA_CREDITO}."));
         int id = Prestamo(cliente).IdPrestamo;
         string pdf = PdfText(Archivo(app.Do("tap PDF"), "[Launcher] open file"));
         foreach (var parte in new[] { "PAGARÉ", "Ana Pérez", "1020", $"crédito {id}", "¤13,750" })
@@ -287,6 +287,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.EndsWith($"Pagare_{id}.docx", word);
         using var doc = WordprocessingDocument.Open(word, false);
         Assert.Contains($"Yo, Ana Pérez, con documento 1020, pagaré el crédito {id}", doc.MainDocumentPart!.Document.Body!.InnerText);
+        Assert.Contains($"crédito {id} en 8 cuotas al 10,0 % de $ 13.750.", doc.MainDocumentPart!.Document.Body!.InnerText);
     }
 
     // ---- Payments ----
