@@ -228,6 +228,21 @@ public class MoreJobsTests(AppFixture app)
     }
 
     [Fact]
+    public void Tutorial_is_marked_seen_from_its_card_and_the_mark_stays_when_the_list_opens_again()
+    {
+        app.LogInAsJefe("h17visto");
+        app.Do("menu Tutoriales");
+        int Marcas() => app.Host.Invoke(() => Page<TutorialesView>().GetVisualTreeDescendants().OfType<ProgressBar>().Count(p => p.IsVisible));
+        app.Do("tap Visto");
+        Assert.Equal(1, Marcas());
+        Behind.BuildMenu(app, "CrearMenuDinamicoRolJefe");
+        app.Do("menu Tutoriales");
+        Assert.Equal(1, Marcas());
+        app.Do("tap Visto");
+        Assert.Equal(0, Marcas());
+    }
+
+    [Fact]
     public void Community_site_opens_and_the_whatsapp_channel_is_refused_on_a_free_licence()
     {
         var jefe = app.LogInAsJefe("h13com");
