@@ -40,7 +40,12 @@ public partial class ConfiguracionViewModel : BaseViewModel
     [RelayCommand]
     private async Task IrConfiguraciones()
     {
-        await RxAlertHelper.ShowAlertAsync(JALRONO.Resources.Languages.AppResources.Información, "Actualmente esta funcionalidad solo está disponible para Android", RxAlertType.Info);
+        if (DeviceInfo.Platform == DevicePlatform.WinUI)
+        {
+            await RxAlertHelper.ShowAlertAsync(JALRONO.Resources.Languages.AppResources.Información, "Actualmente esta funcionalidad solo está disponible para Android", RxAlertType.Info);
+            return;
+        }
+        await Shell.Current.GoToAsync(nameof(JALRONO.Views.ConfiguracionesView));
     }
     [RelayCommand]
     private async Task IrPorcentajeInteresMora()

@@ -69,7 +69,7 @@ public class SettingsJobsTests(AppFixture app)
     // ── Settings hub ──────────────────────────────────────────────────────────────────────────────
 
     [Fact]
-    public void Hub_rows_open_their_pages_for_the_owner_and_the_printer_row_answers_only_android()
+    public void Hub_rows_open_their_pages_for_the_owner()
     {
         app.LogInAsJefe("h12hub");
         Hub();
@@ -79,8 +79,6 @@ public class SettingsJobsTests(AppFixture app)
             Assert.Contains($"({page})", Tap(row));
             Assert.Contains("(ConfiguracionView)", app.Do("back"));
         }
-        Assert.Contains("solo está disponible para Android", Tap("Impresora térmica"));
-        Assert.Contains("(ConfiguracionView)", app.Do("1"));
     }
 
     [Fact]
@@ -422,6 +420,42 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Contains("Label: Host printer", screen);
         Assert.Contains($"{int.Parse(N(screen, "Incluir datos de la empresa")) + 2}. Switch: on", screen);
         Assert.Contains($"{int.Parse(N(screen, "Omitir domingos")) + 2}. Switch: off", screen);
+    }
+
+    [Fact]
+    public void Printer_picked_on_the_printer_screen_prints_a_loan_quote_and_a_payment_ticket()
+    {
+        new UsuarioService().CrearUsuario(new UsuarioModel
+        {
+            NombreUsuario = "h17imprime", Email = "h17imprime@example.com", CodigoUsuario = "h17imprime@example.com", Password = Behind.Hash(), PasswordPlano = Behind.Clave,
+            TieneAcceso = "Y", AccesoRutaX = 1, Device = "", FechaRegistro = DateTime.Today, FechaCorte = DateTime.Today, TipoLicencia = "gratis"
+        }).GetAwaiter().GetResult();
+        void LogIn()
+        {
+            foreach (var command in new[] { "type [Usuario] h17imprime", "type [Contraseña] " + Behind.Clave, "pick Picker Administrador", "tap Iniciar" })
+                app.Do(command);
+            Dismiss();
+        }
+        string Impreso(string said) => File.ReadAllText(Regex.Match(said, @"\[Printer\] Host printer: printed to (\S+)").Groups[1].Value);
+        app.Host.Invoke(() => { Preferences.Set("TerminosAceptados", true); Preferences.Set("PreRecordarCredenciales", false); });
+        app.Open(() => new NavigationPage(new LoginView(new LoginViewModel())));
+        LogIn();
+        Hub("Impresora térmica");
+        Tap("Buscar impresoras Bluetooth");
+        app.Do($"pick {N(app.Driver.Show(), "Picker")} Host printer");
+        Tap("Guardar cambios");
+        Assert.Contains("Configuración actualizada", app.Do("1"));
+        Assert.Contains("(LoginView)", app.Do("1"));
+        LogIn();
+
+        GoTo("PrestamoView", new() { ["miCliente"] = ClienteConCredito("h17imprime@example.com", out _) });
+        foreach (var command in new[] { "pick [Tipo Cobro semanal", "type [Valor 100000", "type [Cantidad 8", "type [Interés 10" })
+            app.Do(command);
+        Assert.Contains("Total a pagar: $ 110.000,00.", Impreso(app.Do("tap Imprimir")));
+        app.Do("tap Guardar");
+        Dismiss();
+        app.Do("tap Registrar");
+        Assert.Contains("Su nuevo saldo es $ 96.250,00.", Impreso(app.Do("tap ticket")));
     }
 
     [Fact]
