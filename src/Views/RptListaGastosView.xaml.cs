@@ -1,3 +1,4 @@
+using JALRONO.Helpers.Window;
 using JALRONO.Models;
 using JALRONO.Resources.Languages;
 using JALRONO.ViewModels;
@@ -13,6 +14,13 @@ public partial class RptListaGastosView : ContentPage
         InitializeComponent();
         _viewModel = viewModel;
         BindingContext = _viewModel;
+    }
+
+    protected override void OnHandlerChanged()
+    {
+        base.OnHandlerChanged();
+        // Done here because the platform handler does not exist yet in the constructor.
+        this.ConfigurarBarraPersonalizada();
     }
 
     protected override void OnAppearing()
