@@ -278,7 +278,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
         Assert.Contains(AppResources.NoHayPlantillaConfigurada, app.Do("tap Pagaré") + Answer());
 
-        Get(new EmpresaService().ActualizarPlantillaPagare(codigo, "PAGARÉ\nYo, {NOMBRE_CLIENTE}, con documento {NUMERO_DOCUMENTO_CLIENTE}, pagaré el crédito {ID_CREDITO} en {CANTIDAD_CUOTAS} cuotas de {CUOTA_CREDITO}."));
+        Get(new EmpresaService().ActualizarPlantillaPagare(codigo, "PAGARÉ\nYo, {NOMBRE_CLIENTE}, con documento {NUMERO_DOCUMENTO_CLIENTE}, pagaré el crédito {ID_CREDITO} en {CANTIDAD_CUOTAS} cuotas al {PORCENTAJE_INTERES} % de {CUOTA_CREDITO}."));
         int id = Prestamo(cliente).IdPrestamo;
         string pdf = PdfText(Archivo(app.Do("tap PDF"), "[Launcher] open file"));
         foreach (var parte in new[] { "PAGARÉ", "Ana Pérez", "1020", $"crédito {id}", "$ 13.750" })
@@ -287,6 +287,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.EndsWith($"Pagare_{id}.docx", word);
         using var doc = WordprocessingDocument.Open(word, false);
         Assert.Contains($"Yo, Ana Pérez, con documento 1020, pagaré el crédito {id}", doc.MainDocumentPart!.Document.Body!.InnerText);
+        Assert.Contains($"crédito {id} en 8 cuotas al 10,0 % de $ 13.750.", doc.MainDocumentPart!.Document.Body!.InnerText);
     }
 
     // ---- Payments ----
@@ -331,6 +332,20 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("$ 90.000,00", Uri.UnescapeDataString(said));
         Assert.Equal(90000m, Saldo(ruta));
         Assert.Equal(90000m, Prestamo(cliente).Saldo);
+    }
+
+    [Fact]
+    public void Fast_pay_statement_of_a_monthly_interest_loan_takes_the_balance_from_its_stored_total()
+    {
+        var (_, ruta, cliente) = Owner("h17fastmes");
+        Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
+        Run("pick [Tipo Cobro mensual", "pick [Modalidad Interés mensual", "type [Valor 200000", "type [Cantidad 3", "type [Interés 5", "tap Guardar");
+        Answer();
+        Clientes(ruta);
+        Exec<ListaClientesViewModel>(vm => vm.FastPayCommand, Cliente(ruta));
+        Run("type [Valor 100000", "tap Aceptar");
+        Assert.Contains("Su nuevo saldo es $ 130.000,00", Uri.UnescapeDataString(app.Do("1")));
+        Assert.Equal(130000m, Prestamo(cliente).Saldo);
     }
 
     [Fact]
