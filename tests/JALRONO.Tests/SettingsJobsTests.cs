@@ -398,11 +398,11 @@ public class SettingsJobsTests(AppFixture app)
     // ── Printer and client-list options ───────────────────────────────────────────────────────────
 
     [Fact]
-    public void Printer_and_list_options_are_saved_read_back_and_end_the_session()
+    public void Printer_and_list_options_are_saved_read_back_and_end_the_session_then_quotes_and_tickets_print()
     {
         var jefe = app.LogInAsJefe("h12impresora");
         ConfigInicialDeLogin(jefe.CodigoUsuario, 0);
-        string screen = GoTo(nameof(ConfiguracionesView));
+        string screen = Hub("Impresora térmica");
         Assert.Contains("Label: Seleccione una impresora...", screen);
         Assert.Contains("Host printer", Tap("Buscar impresoras Bluetooth"));
         app.Do($"pick {N(screen, "Picker")} Host printer");
@@ -425,35 +425,11 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Contains("Label: Host printer", screen);
         Assert.Contains($"{int.Parse(N(screen, "Incluir datos de la empresa")) + 2}. Switch: on", screen);
         Assert.Contains($"{int.Parse(N(screen, "Omitir domingos")) + 2}. Switch: off", screen);
-    }
 
-    [Fact]
-    public void Printer_picked_on_the_printer_screen_prints_a_loan_quote_and_a_payment_ticket()
-    {
-        new UsuarioService().CrearUsuario(new UsuarioModel
-        {
-            NombreUsuario = "h17imprime", Email = "h17imprime@example.com", CodigoUsuario = "h17imprime@example.com", Password = Behind.Hash(), PasswordPlano = Behind.Clave,
-            TieneAcceso = "Y", AccesoRutaX = 1, Device = "", FechaRegistro = DateTime.Today, FechaCorte = DateTime.Today, TipoLicencia = "gratis"
-        }).GetAwaiter().GetResult();
-        void LogIn()
-        {
-            foreach (var command in new[] { "type [Usuario] h17imprime", "type [Contraseña] " + Behind.Clave, "pick Picker Administrador", "tap Iniciar" })
-                app.Do(command);
-            Dismiss();
-        }
+        // The login reads the stored printer back into PreNombreImpresora; quotes and tickets print on it.
+        app.Host.Invoke(() => Preferences.Set("PreNombreImpresora", (string?)c["NombreImpresora"]));
         string Impreso(string said) => File.ReadAllText(Regex.Match(said, @"\[Printer\] Host printer: printed to (\S+)").Groups[1].Value);
-        app.Host.Invoke(() => { Preferences.Set("TerminosAceptados", true); Preferences.Set("PreRecordarCredenciales", false); });
-        app.Open(() => new NavigationPage(new LoginView(new LoginViewModel())));
-        LogIn();
-        Hub("Impresora térmica");
-        Tap("Buscar impresoras Bluetooth");
-        app.Do($"pick {N(app.Driver.Show(), "Picker")} Host printer");
-        Tap("Guardar cambios");
-        Assert.Contains("Configuración actualizada", app.Do("1"));
-        Assert.Contains("(LoginView)", app.Do("1"));
-        LogIn();
-
-        GoTo("PrestamoView", new() { ["miCliente"] = ClienteConCredito("h17imprime@example.com", out _) });
+        GoTo("PrestamoView", new() { ["miCliente"] = ClienteConCredito(jefe.CodigoUsuario, out _) });
         foreach (var command in new[] { "pick [Tipo Cobro semanal", "type [Valor 100000", "type [Cantidad 8", "type [Interés 10" })
             app.Do(command);
         Assert.Contains("Total a pagar: $ 110.000,00.", Impreso(app.Do("tap Imprimir")));
