@@ -71,9 +71,7 @@ public static class ClienteEndpoints
                     return Resultado(false, "El cliente tiene pagos registrados hoy, no se puede eliminar hasta realizar el cierre de caja");
                 var loans = Rules.Loans(db, id).Select(l => l.I("IdPrestamo")).ToHashSet();
                 int pagos = db.Delete("pagos", p => loans.Contains(p.I("IdPrestamo")));
-                db.Delete("fechasPago", f => loans.Contains(f.I("IdPrestamo")));
-                db.Delete("excepcionesFechaPago", e => loans.Contains(e.I("IdPrestamo")));
-                db.Delete("prestamos", l => loans.Contains(l.I("IdPrestamo")));
+                PrestamoEndpoints.DeleteLoans(db, loans);
                 db.Delete("clientes", c => c.I("IdCliente") == id);
                 return Resultado(true, $"Se eliminó el cliente junto con {loans.Count} crédito(s) y {pagos} pago(s)");
             });

@@ -50,7 +50,7 @@ public static class PrestamoEndpoints
             {
                 var prestamo = Rules.Loan(db, id);
                 if (prestamo == null) return Json.Fail("El crédito no existe");
-                DeleteLoan(db, id);
+                DeleteLoans(db, [id]);
                 Rules.RecalcClient(db, prestamo.I("IdCliente"));
                 return Json.Ok(null, "Crédito eliminado correctamente");
             });
@@ -64,7 +64,7 @@ public static class PrestamoEndpoints
                 var prestamo = Rules.Loan(db, id);
                 if (prestamo == null) return Json.Fail("El crédito no existe");
                 int pagos = db.Delete("pagos", p => p.I("IdPrestamo") == id);
-                DeleteLoan(db, id);
+                DeleteLoans(db, [id]);
                 return Json.Ok(new JObject
                 {
                     ["SaldoPrestamo"] = 0m, ["EstadoPrestamo"] = prestamo.I("EstadoPrestamo"), ["FechaLiquidacion"] = prestamo.Get("FechaLiquidacion")?.DeepClone(),
@@ -104,11 +104,12 @@ public static class PrestamoEndpoints
         return values;
     }
 
-    static void DeleteLoan(Db db, int id)
+    /// <summary>The loans with their schedules and exceptions (their payments are the caller's).</summary>
+    internal static void DeleteLoans(Db db, ICollection<int> ids)
     {
-        db.Delete("fechasPago", f => f.I("IdPrestamo") == id);
-        db.Delete("excepcionesFechaPago", e => e.I("IdPrestamo") == id);
-        db.Delete("prestamos", l => l.I("IdPrestamo") == id);
+        db.Delete("fechasPago", f => ids.Contains(f.I("IdPrestamo")));
+        db.Delete("excepcionesFechaPago", e => ids.Contains(e.I("IdPrestamo")));
+        db.Delete("prestamos", l => ids.Contains(l.I("IdPrestamo")));
     }
 
     /// <summary>Recomputes the loan and its client, saves, and answers SaldosActualizadosResponse.</summary>

@@ -165,11 +165,9 @@ public static class UsuarioEndpoints
                 var clientes = db.Set("clientes").Where(Suyo).Select(c => c.I("IdCliente")).ToHashSet();
                 var prestamos = db.Set("prestamos").Where(l => Suyo(l) || clientes.Contains(l.I("IdCliente"))).Select(l => l.I("IdPrestamo")).ToHashSet();
                 db.Delete("pagos", p => Suyo(p) || prestamos.Contains(p.I("IdPrestamo")));
-                db.Delete("fechasPago", f => prestamos.Contains(f.I("IdPrestamo")));
-                db.Delete("excepcionesFechaPago", e => prestamos.Contains(e.I("IdPrestamo")));
-                db.Delete("prestamos", l => prestamos.Contains(l.I("IdPrestamo")));
+                PrestamoEndpoints.DeleteLoans(db, prestamos);
                 string fotos = Path.Combine(db.FilesDir, "Clientes");
-                foreach (var foto in Directory.Exists(fotos) ? Directory.GetFiles(fotos).Where(f => clientes.Contains(int.TryParse(Path.GetFileNameWithoutExtension(f), out int c) ? c : 0)) : [])
+                foreach (var foto in Directory.Exists(fotos) ? clientes.SelectMany(c => Directory.GetFiles(fotos, $"{c}.*")) : [])
                     File.Delete(foto);
                 foreach (var empresa in db.Set("empresas").Where(Suyo).Select(e => Path.Combine(db.FilesDir, "empresas", e.S("IdEmpresa"))).Where(Directory.Exists))
                     Directory.Delete(empresa, true);
