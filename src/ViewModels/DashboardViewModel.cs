@@ -371,7 +371,7 @@ public partial class DashboardViewModel : BaseViewModel
     private async Task ObtenerTotalCobradoPorRuta()
     {
         var response = await _pagoService.ObtenerTotalPagosPorRuta(codUser, RutaSeleccionada.IdRuta.ToString());
-        ValorCobrado = Convert.ToDouble(response.Data.ValorCobradoPorRuta);
+        ValorCobrado = Convert.ToDouble(response.Data.ValorCobradoPorRuta, CultureInfo.InvariantCulture);
     }
 
     /// <summary>

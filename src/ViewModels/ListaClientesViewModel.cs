@@ -744,7 +744,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                 BaseResponse<SaldoModel> depSaldo =
                     await _clienteService.ObtenerSaldoDelCliente(miCliente.IdCliente.ToString());
 
-                ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo);
+                ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
                 await ShowMessageHelper.ShowMessage(AppResources.Saldo_del_cliente_verificado ?? "");
 
@@ -788,7 +788,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                         BaseResponse<SaldoModel> depSaldo =
                             await _clienteService.ObtenerSaldoDelCliente(miCliente.IdCliente.ToString());
 
-                        miCliente.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo);
+                        miCliente.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
                         // Actualizamos el saldo del cliente en la base de datos
                         await _clienteService.ActualizarSaldoEnCliente(miCliente);
@@ -1652,7 +1652,7 @@ public partial class ListaClientesViewModel : BaseViewModel
             BaseResponse<SaldoModel> depSaldo =
                 await _clienteService.ObtenerSaldoDelCliente(ClienteSeleccionado.IdCliente.ToString());
 
-            ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo);
+            ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
             // Actualizamos el saldo del cliente en la base de datos
             await _clienteService.ActualizarSaldoEnCliente(ClienteSeleccionado);

@@ -325,13 +325,13 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
         Clientes(ruta);
         string popup = Exec<ListaClientesViewModel>(vm => vm.FastPayCommand, Cliente(ruta));
         Assert.Contains("Entry [Valor del pago]: 13750.00", popup);
-        Run("type [Valor 20000", "tap Aceptar");
+        Run("type [Valor 20000.50", "tap Aceptar");
         Assert.Contains("Enviar estado de cuenta (Texto)", app.Host.Question!.Text);
         string said = app.Do("1");
         Assert.Contains("[Launcher] open https://api.whatsapp.com/send?phone=573001234567", said);
-        Assert.Contains("$ 90.000,00", Uri.UnescapeDataString(said));
-        Assert.Equal(90000m, Saldo(ruta));
-        Assert.Equal(90000m, Prestamo(cliente).Saldo);
+        Assert.Contains("$ 89.999,50", Uri.UnescapeDataString(said));
+        Assert.Equal(89999.50m, Saldo(ruta));
+        Assert.Equal(89999.50m, Prestamo(cliente).Saldo);
     }
 
     [Fact]

@@ -132,7 +132,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Dashboard_shows_the_figures_of_all_routes_or_one_and_hides_them()
     {
-        Owner("rpdash");
+        var book = Owner("rpdash");
         app.Do("menu Mis rutas");
         app.Do("menu DASHBOARD");
         var vm = Vm<DashboardViewModel>();
@@ -160,6 +160,9 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         // Back on the dashboard the routes are read again, not added twice.
         app.Do("menu Mis rutas");
         Assert.Contains("options: Todas las rutas | Centro | Norte)", app.Do("menu DASHBOARD"));
+        // One route's collected total keeps its cents.
+        Get(new PagoService().CrearActualizarPago(new PagoModel { IdPrestamo = book.Ana, FechaPago = T0, TipoPago = "Pago a cuota", ValorPago = 0.50m, MetodoPago = "Efectivo", CodigoUsuarioCreador = book.Codigo, FechaCreacion = DateTime.Now }));
+        Assert.Contains("Label: 30.000,50", Pick("Picker", "Centro"));
     }
 
     [Fact]

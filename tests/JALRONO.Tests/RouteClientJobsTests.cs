@@ -421,8 +421,8 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         var uno = Client(code, ruta.IdRuta, "Uno", 1);
         var dos = Client(code, ruta.IdRuta, "Dos", 2);
         int prestamo = Loan(code, uno.IdCliente, 1000, DateTime.Today.AddDays(1));
-        Pay(code, prestamo, 300, DateTime.Today.AddDays(-1));
-        Pay(code, Loan(code, dos.IdCliente, 500, DateTime.Today.AddDays(1)), 100, DateTime.Today.AddDays(-1));
+        Pay(code, prestamo, 300.50m, DateTime.Today.AddDays(-1));
+        Pay(code, Loan(code, dos.IdCliente, 500, DateTime.Today.AddDays(1)), 100.25m, DateTime.Today.AddDays(-1));
         var stale = Prestamos.ObtenerPrestamoPorId(prestamo.ToString()).Sync().Data;
         stale.Saldo = 1;
         Prestamos.CrearActualizarPrestamo(stale).Sync();
@@ -430,12 +430,12 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
             Clientes.ActualizarSaldoEnCliente(new ClienteModel { IdCliente = c.IdCliente, Saldo = 7 }).Sync();
         var screen = OpenClients();
         screen = Tap(screen, "Verificar saldo", "Uno Ruiz");
-        Assert.Contains("Saldo: " + 900m.ToString("N2"), screen);
-        Assert.Equal((900m, 7m), (Stored(code, uno.IdCliente).Saldo, Stored(code, dos.IdCliente).Saldo));
+        Assert.Contains("Saldo: " + 899.50m.ToString("N2"), screen);
+        Assert.Equal((899.50m, 7m), (Stored(code, uno.IdCliente).Saldo, Stored(code, dos.IdCliente).Saldo));
         screen = Tap(screen, "RefreshView");
         Assert.DoesNotContain("(refreshing)", screen);
-        Assert.Equal((900m, 500m), (Stored(code, uno.IdCliente).Saldo, Stored(code, dos.IdCliente).Saldo));
-        Assert.Contains("Saldo: " + 500m.ToString("N2"), screen);
+        Assert.Equal((899.50m, 499.75m), (Stored(code, uno.IdCliente).Saldo, Stored(code, dos.IdCliente).Saldo));
+        Assert.Contains("Saldo: " + 499.75m.ToString("N2"), screen);
     }
 
     [Fact]
