@@ -90,7 +90,7 @@ public static class DeviceCountryHelper
             if (Contains(timeZoneId, "Montevideo")) return "UY";
 
             // América del Norte
-            if (Contains(timeZoneId, "Mexico_City")) return "MX";
+            if (Contains(timeZoneId, "Mexico_City") || Contains(timeZoneId, "Bahia_Banderas")) return "MX";
 
             // Brasil / Sao Paulo y otras zonas brasileñas
             if (Contains(timeZoneId, "Sao_Paulo") ||
