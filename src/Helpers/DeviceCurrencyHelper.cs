@@ -91,7 +91,7 @@ public static class DeviceCurrencyHelper
                 Contains(timeZoneId, "Fortaleza") ||
                 Contains(timeZoneId, "Belem") ||
                 Contains(timeZoneId, "Maceio") ||
-                Contains(timeZoneId, "Bahia") ||
+                (Contains(timeZoneId, "Bahia") && !Contains(timeZoneId, "Bahia_Banderas")) ||
                 Contains(timeZoneId, "Campo_Grande") ||
                 Contains(timeZoneId, "Cuiaba") ||
                 Contains(timeZoneId, "Porto_Velho") ||
