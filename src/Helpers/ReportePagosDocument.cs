@@ -101,6 +101,13 @@ public class ReportePagosDocument
 		y += 20f;
 
 		(page, graphics, pageSize, y) = DibujarTablaPagos(document, page, graphics, pageSize, y, fontCelda, fontCeldaBold);
+		if (y + 10f + 24f + fontPie.Height > pageSize.Height)
+		{
+			page = document.Pages.Add();
+			graphics = page.Graphics;
+			pageSize = page.GetClientSize();
+			y = 0f;
+		}
 
 		// Page, graphics and y come back from the table, so the total follows the last row even
 		// after page breaks.

@@ -7,6 +7,9 @@ namespace Syncfusion.Pdf.Graphics;
 public abstract class PdfFont
 {
     internal abstract XFont XFont { get; }
+
+    /// <summary>Line height of the font in points.</summary>
+    public float Height => (float)XFont.GetHeight();
 }
 
 public class PdfStandardFont : PdfFont
