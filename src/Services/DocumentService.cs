@@ -74,8 +74,8 @@ public class DocumentService(
             var rpt = await _reportesService.RptPrestamosPorFechasYCodigoUsuarioCreador(codUser, fechaInicial.Date.ToString("yyyy-MM-dd"), fechaFinal.Date.ToString("yyyy-MM-dd"));
 
             // The collector filter is applied in memory after the service call. A null id or -1
-            // keeps every row. 0 keeps only rows whose collector name is exactly "Admin", so rows
-            // with a null name are dropped. Any other id keeps rows whose name equals
+            // keeps every row. 0 keeps only rows whose collector name is "Admin" or null, both of
+            // which print as Admin. Any other id keeps rows whose name equals
             // nombreCobradorFiltro. The id itself is never compared, so the name must match
             // exactly.
             if (rpt.Success && rpt.Data!=null && idCobrador!=null && ((int)idCobrador)!=-1)
@@ -84,7 +84,7 @@ public class DocumentService(
                 {
                     //quiere decir que estamos dentro del filtro donde se pretende que aparezcan solo prestamos realizados por el admin
 
-                        rpt.Data = rpt.Data.Where(item=>item.NombreCobrador=="Admin").ToList();
+                        rpt.Data = rpt.Data.Where(item=>item.NombreCobrador=="Admin" || item.NombreCobrador==null).ToList();
                 }
                 else
                 {
@@ -319,14 +319,14 @@ public class DocumentService(
             var rpt = await _reportesService.RptPagosPorFechasYCodigoUsuarioCreador(codUser, fechaInicial.Date.ToString("yyyy-MM-dd"), fechaFinal.Date.ToString("yyyy-MM-dd"));
 
             // Same filter rule as the credits report, applied to Cobrador. A null id or -1 keeps
-            // every row, 0 keeps "Admin", and any other id matches by name.
+            // every row, 0 keeps "Admin" or null, and any other id matches by name.
             if (rpt.Success && rpt.Data!=null && idCobrador!=null && ((int)idCobrador)!=-1)
             {
                 if(((int)idCobrador) == 0)
                 {
                     //quiere decir que estamos dentro del filtro donde se pretende que aparezcan solo prestamos realizados por el admin
 
-                        rpt.Data = rpt.Data.Where(item=>item.Cobrador=="Admin").ToList();
+                        rpt.Data = rpt.Data.Where(item=>item.Cobrador=="Admin" || item.Cobrador==null).ToList();
                 }
                 else
                 {
@@ -529,7 +529,7 @@ public class DocumentService(
                 {
                     //quiere decir que estamos dentro del filtro donde se pretende que aparezcan solo prestamos realizados por el admin
 
-                        rpt.Data = rpt.Data.Where(item=>item.Cobrador=="Admin").ToList();
+                        rpt.Data = rpt.Data.Where(item=>item.Cobrador=="Admin" || item.Cobrador==null).ToList();
                 }
                 else
                 {
