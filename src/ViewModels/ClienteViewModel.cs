@@ -237,6 +237,8 @@ public partial class ClienteViewModel : BaseViewModel
                     // example, stops 1, 2 and 5 give 6.
                     if (lista.Count > 0)
                         nuevaPosicion = lista.Max(c => c.PosicionCliente) + 1;
+                    else
+                        nuevaPosicion = 1;
                 }
                 else
                 {
@@ -253,6 +255,8 @@ public partial class ClienteViewModel : BaseViewModel
                         lista = listaClientesRespuesta.Data;
                         if (lista.Count > 0)
                             nuevaPosicion = lista.Max(c => c.PosicionCliente) + 1;
+                        else
+                            nuevaPosicion = 1;
                     }
                     else
                     {
