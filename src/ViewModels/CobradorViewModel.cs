@@ -183,8 +183,13 @@ public partial class CobradorViewModel : BaseViewModel
             };
 
             var response = await _cobradorService.CrearActualizarCobrador(newCobrador);
+            if (!response.Success)
+            {
+                await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", response.Message, RxAlertType.Success);
+                return;
+            }
             await RxAlertHelper.ShowAlertAsync("Registro", response.Message, RxAlertType.Success);
-            // Navigation back happens only after the service call returns without throwing.
+            // Navigation back happens only after the service call returns success without throwing.
             NombreCobrador = string.Empty;
             UsuarioApp = string.Empty;
             PasswordApp = string.Empty;
