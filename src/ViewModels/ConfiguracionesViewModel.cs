@@ -166,6 +166,12 @@ public partial class ConfiguracionesViewModel : BaseViewModel
 
             var response = await _configInicialService.ActualizarConfigInicial(miNuevaConfiguracion);
 
+            if (!response.Success)
+            {
+                await RxAlertHelper.ShowAlertAsync(AppResources.Alerta, response.Message ?? "No se pudo guardar la configuración.", RxAlertType.Warning);
+                return;
+            }
+
             // Actualizamos preferences de impresión
             Preferences.Set("PreHabilitaImpresionEstadoCuenta", miNuevaConfiguracion.ImprimirEstadoCuenta);
             Preferences.Set("PreNombreImpresora", miNuevaConfiguracion.NombreImpresora);
@@ -255,6 +261,12 @@ public partial class ConfiguracionesViewModel : BaseViewModel
             };
 
             var response = await _configGeneralService.ActualizarConfiguracionGeneral(configuracionGeneral);
+
+            if (!response.Success)
+            {
+                await RxAlertHelper.ShowAlertAsync(AppResources.Alerta, response.Message ?? "No se pudo guardar la configuración.", RxAlertType.Warning);
+                return;
+            }
 
             // The rate is stored as text in the current culture and read back as-is into the entry
             // when settings are loaded.
