@@ -99,10 +99,10 @@ namespace JALRONO.ViewModels
                 // the loaded list.
                 if (!_cargaInicialRealizada || debeRefrescar)
                 {
+                    _cargaInicialRealizada = false;
                     await ObtenerRutas();
-                    _cargaInicialRealizada = true;
 
-                    if (debeRefrescar)
+                    if (debeRefrescar && _cargaInicialRealizada)
                     {
                         Preferences.Set("PreRefrescarListaRutas", false);
                     }
@@ -123,6 +123,7 @@ namespace JALRONO.ViewModels
             try
             {
                 IsBusy = true;
+                _cargaInicialRealizada = true;
 
                 // Both lists are emptied before the request, so after a failed or empty response
                 // the screen stays empty rather than showing stale routes.
@@ -205,6 +206,7 @@ namespace JALRONO.ViewModels
             }
             catch (Exception error)
             {
+                _cargaInicialRealizada = false;
                 await ManejoErrores.MostrarMensajeErrorAsync(error);
             }
             finally
