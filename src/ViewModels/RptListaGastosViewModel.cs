@@ -348,6 +348,7 @@ public partial class RptListaGastosViewModel : BaseViewModel
 
             var response = await _gastoService.EliminarGasto(miGasto);
             await ShowMessageHelper.ShowMessage(response.Message);
+            if (!response.Success) return;
             ListaGastos.Remove(miGasto);
             SumaTotal = ListaGastos.Sum(x => x.ValorGasto);
         }
