@@ -86,6 +86,7 @@ namespace JALRONO.ViewModels
         string mUltimoAbonoInteresMoraPng = "0";
         string mUltimoAbonoFechaValor = "0";
         string valorPagoParaSMS;
+        bool valoresCalculados;
 
         private bool _cargandoPagos;
 
@@ -494,6 +495,8 @@ namespace JALRONO.ViewModels
             mUltimoAbonoFechaValor = "0";
             mUltimoAbonoInteresMora = string.Empty;
             mUltimoAbonoInteresMoraPng = "0";
+            mFechaUltimoAbonoInteresMora = string.Empty;
+            valoresCalculados = false;
 
             try
             {
@@ -575,6 +578,7 @@ namespace JALRONO.ViewModels
                 }
 
                 cuotasPagadasDe = $"{cuotasPagadas:N2} de {_prestamoActivo.CantidadCuotasPrestamo}";
+                valoresCalculados = true;
             }
             catch (Exception ex)
             {
@@ -773,7 +777,10 @@ namespace JALRONO.ViewModels
                             {
                                 var prestamoActivo = pResp.Data[0];
                                 await CalcularValores(prestamoActivo);
-                                await EnviarEstadoCuentaWhatsappTexto(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
+                                if (valoresCalculados)
+                                {
+                                    await EnviarEstadoCuentaWhatsappTexto(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
+                                }
                             }
                             else if (pResp.Data.Count > 1)
                             {
@@ -797,7 +804,10 @@ namespace JALRONO.ViewModels
                             {
                                 var prestamoActivo = pResp.Data[0];
                                 await CalcularValores(prestamoActivo);
-                                await EnviarEstadoCuentaWhatsappPng(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
+                                if (valoresCalculados)
+                                {
+                                    await EnviarEstadoCuentaWhatsappPng(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
+                                }
                             }
                             else if (pResp.Data.Count > 1)
                             {
