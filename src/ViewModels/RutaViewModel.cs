@@ -268,8 +268,8 @@ namespace JALRONO.ViewModels
         {
             var preUserNameLogueado = Preferences.Get("PreCodUsuarioLogueado", "");
             var supervisoresResponse = await _supervisorService.ObtenerSupervisoresPorCodigoUsuario(preUserNameLogueado);
-            // Only Success is checked here, not Data.
-            if (supervisoresResponse.Success)
+            // Runs only when the call succeeds and Data is non-null.
+            if (supervisoresResponse.Success && supervisoresResponse.Data != null)
             {
                 // Either list loading successfully makes the pickers visible.
                 this.IsVisibleCobradores = true;
