@@ -134,10 +134,11 @@ public partial class SupervisorViewModel:BaseViewModel
 
             string _codUser = Preferences.Get("PreCodUsuarioLogueado", "");
             // The lookup uses the prefixed name, the form that is stored. A name held by another
-            // boss's supervisor is refused. One owned by the logged-in boss passes, so an edit can
-            // keep its own username.
+            // boss's supervisor is refused. One owned by the logged-in boss passes only when it is
+            // the supervisor being edited, so an edit can keep its own username.
             var busSup = await _supervisorService.ObtenerSupervisorPorUsuario("svr_" + UsuarioApp);
-            if (busSup.Success && busSup.Data != null && busSup.Data.CodigoJefe != _codUser)
+            if (busSup.Success && busSup.Data != null && (busSup.Data.CodigoJefe != _codUser
+                || busSup.Data.IdSupervisor != (Supervisor != null ? Supervisor.IdSupervisor : 0)))
             {
                 await RxAlertHelper.ShowAlertAsync(AppResources.Alerta, "El usuario que ingresaste para este supervisor no está permitido, por favor ingresa otro diferente. También puedes comunicate con nuestro personal de soporte técnico al WhatsApp " + Preferences.Get("PreLineaSoporte", "") + " o al correo contacto@example.com para resolver tu inconveniente.", RxAlertType.Success);
                 return;
@@ -165,6 +166,8 @@ public partial class SupervisorViewModel:BaseViewModel
             var resCreacionSup = await _supervisorService.CrearActualizarSupervisor(objSup);
             await RxAlertHelper.ShowAlertAsync("Registro",
                            resCreacionSup.Message, RxAlertType.Success);
+            if (!resCreacionSup.Success)
+                return;
 
             NombreSupervisor = string.Empty;
             UsuarioApp = string.Empty;
