@@ -13,8 +13,8 @@ namespace JALRONO.ViewModels;
 
     public TerminosYCondicionesViewModel()
     {
-        // Defaults to true when nothing has been stored yet.
-        IsChecked = Preferences.Get("TerminosAceptados", true);
+        // Defaults to false when nothing has been stored yet.
+        IsChecked = Preferences.Get("TerminosAceptados", false);
     }
     [RelayCommand]
         async Task AceptarTerminos()
