@@ -272,7 +272,7 @@ public partial class CierreCajaView : ContentPage
             HorizontalTextAlignment = TextAlignment.Center
         };
         newCashTotal.SetBinding(Label.TextProperty, new Binding("TotalNuevaCaja", stringFormat: "{0:C2}"));
-        newCashTotal.SetValue(Label.TextColorProperty, FindResource("BlancoRX"));
+        newCashTotal.SetValue(Label.TextColorProperty, FindResource("NegroRX"));
         newCashTotal.FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label));
         closingContent.Children.Add(newCashTotal);
 
