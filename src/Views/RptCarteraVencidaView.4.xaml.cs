@@ -22,6 +22,14 @@ public partial class RptCarteraVencidaView : ContentPage
     public string IdSucursalActiva { get; set; } = string.Empty;
 
     private CarteraVencidaConfig? _report;
+    private bool _filtroErrorMostrado;
+
+    private void MostrarErrorFiltro(string mensaje)
+    {
+        if (_filtroErrorMostrado) return;
+        _filtroErrorMostrado = true;
+        MauiPopup.DisplayAlert("ERROR", mensaje, "CERRAR", true);
+    }
 
     public RptCarteraVencidaView()
     {
@@ -122,6 +130,7 @@ public partial class RptCarteraVencidaView : ContentPage
             _report!.EmpleadoSeleccionado = emp;
 
         var data = await _report.ConsultarCarteraVencidaAsync();
+        _filtroErrorMostrado = false;
         var filterData = data
             .AsQueryable()
             .Where(d => GetFilterPredicate(d) == true)
@@ -140,7 +149,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (!Validations.ValidateDecimals(SaldoMinimoEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "EL FORMATO EN SALDO MINIMA ES INCORRECTO", "CERRAR", true);
+                MostrarErrorFiltro("EL FORMATO EN SALDO MINIMA ES INCORRECTO");
                 return false;
             }
 
@@ -152,7 +161,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (!Validations.ValidateDecimals(SaldoMaximoEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "EL FORMATO EN SALDO MAXIMA ES INCORRECTO", "CERRAR", true);
+                MostrarErrorFiltro("EL FORMATO EN SALDO MAXIMA ES INCORRECTO");
                 return false;
             }
 
@@ -164,7 +173,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (string.IsNullOrWhiteSpace(DireccionEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "INGRESE UN TEXTO EN DIRECCION (Sugerencia: Intente con una letra)", "CERRAR", true);
+                MostrarErrorFiltro("INGRESE UN TEXTO EN DIRECCION (Sugerencia: Intente con una letra)");
                 return false;
             }
 
@@ -176,7 +185,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (string.IsNullOrWhiteSpace(NumeroClienteEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "INGRESE UN TEXTO EN NUMERO (Sugerencia: Intente con un numero)", "CERRAR", true);
+                MostrarErrorFiltro("INGRESE UN TEXTO EN NUMERO (Sugerencia: Intente con un numero)");
                 return false;
             }
 
@@ -188,7 +197,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (string.IsNullOrWhiteSpace(RutaEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "INGRESE UN TEXTO EN RUTA (Sugerencia: Intente con una letra)", "CERRAR", true);
+                MostrarErrorFiltro("INGRESE UN TEXTO EN RUTA (Sugerencia: Intente con una letra)");
                 return false;
             }
 
@@ -200,7 +209,7 @@ public partial class RptCarteraVencidaView : ContentPage
         {
             if (string.IsNullOrWhiteSpace(FolioEntry.Text))
             {
-                MauiPopup.DisplayAlert("ERROR", "INGRESE UN TEXTO EN FOLIO (Sugerencia: Intente con un numero)", "CERRAR", true);
+                MostrarErrorFiltro("INGRESE UN TEXTO EN FOLIO (Sugerencia: Intente con un numero)");
                 return false;
             }
 
@@ -214,7 +223,7 @@ public partial class RptCarteraVencidaView : ContentPage
             {
                 if (!int.TryParse(DiasMoraEntry.Text, out int dias) || dias <= 0)
                 {
-                    MauiPopup.DisplayAlert("ERROR", "INGRESE SOLO UN NUMERO POSITIVO EN LA CONSULTA", "CERRAR", true);
+                    MostrarErrorFiltro("INGRESE SOLO UN NUMERO POSITIVO EN LA CONSULTA");
                     return false;
                 }
 
