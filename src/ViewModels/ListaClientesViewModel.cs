@@ -865,7 +865,8 @@ public partial class ListaClientesViewModel : BaseViewModel
                             // run first, for the same loan.
                             await CalcularValores(_prestamoActivo);
 
-                            await EnviarEstadoCuentaWhatsappTexto(_prestamoActivo);
+                            if (valoresCalculados)
+                                await EnviarEstadoCuentaWhatsappTexto(_prestamoActivo);
                         }
                         else if (rptCreditosActivos.Data.Count > 1)
                         {
@@ -896,7 +897,8 @@ public partial class ListaClientesViewModel : BaseViewModel
 
                             await CalcularValores(_prestamoActivo);
 
-                            await EnviarEstadoCuentaWhatsappPng(_prestamoActivo);
+                            if (valoresCalculados)
+                                await EnviarEstadoCuentaWhatsappPng(_prestamoActivo);
                         }
                         else if (rptCreditosActivos.Data.Count > 1)
                         {
@@ -1062,7 +1064,8 @@ public partial class ListaClientesViewModel : BaseViewModel
                                     await CalcularValores(creditoActualizado);
 
                                     // Enviamos el estado de cuenta con el pago ya realizado
-                                    await EnviarEstadoCuentaWhatsappTexto(creditoActualizado);
+                                    if (valoresCalculados)
+                                        await EnviarEstadoCuentaWhatsappTexto(creditoActualizado);
 
                                     ShowAndLoadInterstitial();
                                 }
@@ -1076,7 +1079,8 @@ public partial class ListaClientesViewModel : BaseViewModel
                                     await CalcularValores(creditoActualizado);
 
                                     // Enviamos el estado de cuenta con el pago ya realizado
-                                    await EnviarEstadoCuentaWhatsappPng(creditoActualizado);
+                                    if (valoresCalculados)
+                                        await EnviarEstadoCuentaWhatsappPng(creditoActualizado);
 
                                     ShowAndLoadInterstitial();
                                 }
@@ -2652,6 +2656,7 @@ public partial class ListaClientesViewModel : BaseViewModel
     string fechaUltimoAbonoInteresMora = string.Empty;
     string ultimoAbonoInteresMoraPng = "0";
     string ultimoAbonoFechaValor = "0";
+    bool valoresCalculados;
 
     async Task CalcularValores(PrestamoModel _prestamoActivo)
     {
@@ -2663,6 +2668,8 @@ public partial class ListaClientesViewModel : BaseViewModel
         ultimoAbonoFechaValor = "0";
         ultimoAbonoInteresMora = string.Empty;
         ultimoAbonoInteresMoraPng = "0";
+        fechaUltimoAbonoInteresMora = string.Empty;
+        valoresCalculados = false;
 
         #region Bloque try-catch
         try
@@ -2766,6 +2773,7 @@ public partial class ListaClientesViewModel : BaseViewModel
             #endregion
 
             cuotasPagadasDe = $"{cuotasPagadas:N2} de {_prestamoActivo.CantidadCuotasPrestamo}";
+            valoresCalculados = true;
         }
         #endregion
         catch (Exception ex)
