@@ -311,6 +311,7 @@ namespace JALRONO.ViewModels
                 var response = await _gastoService.EliminarGasto(miGasto);
                 // Mensaje
                 await ShowMessageHelper.ShowMessage(response.Message);
+                if (!response.Success) return;
 
                 ListaGastos.Remove(miGasto);
 
