@@ -136,8 +136,9 @@ namespace JALRONO.ViewModels
                 };
 
                 var respuesta = await _gastoService.CrearActualizarGasto(gastoCrear);
-                // The service's message is shown and the page closes whatever the outcome.
+                // The service's message is shown, and the page closes only when the expense was saved.
                 await ShowMessageHelper.ShowMessage(respuesta.Message);
+                if (!respuesta.Success) return;
 
                 await Shell.Current.GoToAsync("..");
 
