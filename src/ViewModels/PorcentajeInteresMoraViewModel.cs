@@ -56,9 +56,15 @@ namespace JALRONO.ViewModels
                 };
 
 
-                // The preference is written only after this call returns without throwing. It
-                // stores the parsed decimal's text, which can differ from what was typed.
+                // The preference is written only after the server saves the rate. It stores the
+                // parsed decimal's text, which can differ from what was typed.
                 var respuesta = await _configGeneralService.ActualizarConfiguracionGeneral(configuracionGeneral);
+
+                if (!respuesta.Success)
+                {
+                    await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", respuesta.Message, RxAlertType.Warning);
+                    return;
+                }
 
                 // actualizando la preferencia con las nuevas
                 Preferences.Set("PrePorcentajeInteresPorAtraso", configuracionGeneral.InteresPorAtraso.ToString());
