@@ -170,6 +170,12 @@ namespace JALRONO.ViewModels
                     respuestaCrearActualizarRuta = await _rutaService.CrearActualizarRuta(miRuta);
                 }
 
+                if (!respuestaCrearActualizarRuta.Success)
+                {
+                    await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", respuestaCrearActualizarRuta.Message, RxAlertType.Success);
+                    return;
+                }
+
                 // Flag for the route list page to reload when it is shown again.
                 Preferences.Set("PreRefrescarListaRutas", true);
 
