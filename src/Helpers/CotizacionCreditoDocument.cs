@@ -145,6 +145,14 @@ namespace JALRONO.Helpers
                     y += 14;
                 }
 
+                if (y + fontNota.Height > pageSize.Height)
+                {
+                    page = document.Pages.Add();
+                    graphics = page.Graphics;
+                    pageSize = page.GetClientSize();
+                    y = 0;
+                }
+
                 graphics.DrawString("Cotización preliminar. Valores sujetos a condiciones finales.", fontNota, brushGris, new PointF(0, y));
 
                 // Saved inside the document's using block, before the document is disposed.
