@@ -129,8 +129,9 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         // A name held by another owner's collector: the form refuses it and stays open.
         Assert.Contains("no está permitido", Run("type 7 H9AJENO3", "type 9 " + Clave, "tap Guardar") + Answer());
         Assert.Contains("(CobradorView)", app.Do(""));
-        // A name held by one of his own collectors: the server refuses it.
+        // A name held by one of his own collectors: the server refuses it, and the form stays open.
         Assert.Contains("ya existe", Run("type 7 h9propio3", "tap Guardar") + Answer());
+        Assert.Contains("(CobradorView)", app.Do(""));
 
         var suyos = Get(new CobradorService().ObtenerCobradoresPorCodigoJefe(codigo)).Data;
         Assert.Equal(["h9propio3"], suyos.Select(c => c.UsuarioApp));
@@ -211,7 +212,7 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     }
 
     [Fact]
-    public void Supervisor_form_refuses_missing_fields_a_weak_password_and_another_owners_user_name()
+    public void Supervisor_form_refuses_missing_fields_a_weak_password_and_a_user_name_already_taken()
     {
         string codigo = Owner("h9supjefe3", "supervisores");
         Answer();
@@ -225,6 +226,10 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("no está permitido", Run("type 7 " + Clave, "tap Guardar") + Answer());
         Assert.Contains("(SupervisorView)", app.Do(""));
         Assert.False(Get(new SupervisorService().ObtenerSupervisoresPorCodigoUsuario(codigo)).Success);
+        // A name held by another of his own supervisors is refused too.
+        NuevoSupervisor(codigo, "h9propia3");
+        Assert.Contains("no está permitido", Run("type 5 h9propia3", "tap Guardar") + Answer());
+        Assert.Contains("(SupervisorView)", app.Do(""));
     }
 
     [Fact]
