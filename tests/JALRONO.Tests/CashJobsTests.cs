@@ -8,7 +8,7 @@ using JALRONO.ViewModels;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Expenses and cash (issue 10): expenses, the initial cash, entries and exits, the movement history and the cash closing,
+/// Expenses and cash: expenses, the initial cash, entries and exits, the movement history and the cash closing,
 /// through the app's screens against the Server stand-in; then the rules they rest on (the same-day gate, permissions).
 /// </summary>
 [Collection("App")]

@@ -6,7 +6,7 @@ using JALRONO.ViewModels;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Collectors and supervisors (issue 9): the owner's lists and forms, deleting, letting one log in on another device, and
+/// Collectors and supervisors: the owner's lists and forms, deleting, letting one log in on another device, and
 /// what a collector and a supervisor made here then see at the login and behind it.
 /// </summary>
 [Collection("App")]

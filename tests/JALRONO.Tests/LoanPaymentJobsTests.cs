@@ -12,7 +12,7 @@ using UglyToad.PdfPig;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Loans, payment dates and payments (issue 8): from the client list of a route, through the loan form, the loan and
+/// Loans, payment dates and payments: from the client list of a route, through the loan form, the loan and
 /// payment lists, the payment screen and its popups, against the Server stand-in; then the rules they rest on.
 /// </summary>
 [Collection("App")]

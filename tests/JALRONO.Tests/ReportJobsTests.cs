@@ -9,7 +9,7 @@ using JALRONO.Views;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Dashboard and reports (issue 11): the owner's start page, the reports hub and every report with its period chips,
+/// Dashboard and reports: the owner's start page, the reports hub and every report with its period chips,
 /// filters, row actions and Excel export, through the Host against the Server stand-in; then the report rules.
 /// </summary>
 [Collection("App")]

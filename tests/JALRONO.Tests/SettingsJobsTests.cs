@@ -9,7 +9,7 @@ using UglyToad.PdfPig;
 
 namespace JALRONO.Tests;
 
-/// <summary>Settings jobs (issue 12): hub, profile, company and logo, late interest, pagaré template, printer and list options.</summary>
+/// <summary>Settings jobs: hub, profile, company and logo, late interest, pagaré template, printer and list options.</summary>
 [Collection("App")]
 public class SettingsJobsTests(AppFixture app)
 {
