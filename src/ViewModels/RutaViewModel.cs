@@ -170,6 +170,12 @@ namespace JALRONO.ViewModels
                     respuestaCrearActualizarRuta = await _rutaService.CrearActualizarRuta(miRuta);
                 }
 
+                if (!respuestaCrearActualizarRuta.Success)
+                {
+                    await RxAlertHelper.ShowAlertAsync(AppResources.Alerta ?? "", respuestaCrearActualizarRuta.Message, RxAlertType.Success);
+                    return;
+                }
+
                 // Flag for the route list page to reload when it is shown again.
                 Preferences.Set("PreRefrescarListaRutas", true);
 
@@ -268,8 +274,8 @@ namespace JALRONO.ViewModels
         {
             var preUserNameLogueado = Preferences.Get("PreCodUsuarioLogueado", "");
             var supervisoresResponse = await _supervisorService.ObtenerSupervisoresPorCodigoUsuario(preUserNameLogueado);
-            // Only Success is checked here, not Data.
-            if (supervisoresResponse.Success)
+            // Runs only when the call succeeds and Data is non-null.
+            if (supervisoresResponse.Success && supervisoresResponse.Data != null)
             {
                 // Either list loading successfully makes the pickers visible.
                 this.IsVisibleCobradores = true;
