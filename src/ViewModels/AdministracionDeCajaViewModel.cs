@@ -274,8 +274,8 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                                 // Bases fetched by creator code include those the boss created for
                                 // collectors, so only the ones with IdCobrador 0 are kept as the
                                 // boss's own history.
-                                var filtrarBasesConGuiones = responseListaBases.Data.Where(a => a.IdCobrador == 0);
-                                foreach (var item in filtrarBasesConGuiones)
+                                var basesDelJefe = responseListaBases.Data.Where(a => a.IdCobrador == 0);
+                                foreach (var item in basesDelJefe)
                                 {
                                     ListaBases.Add(item);
                                 }
@@ -398,8 +398,8 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
 
                             nombrePersona = "Admin";
 
-                            var filtrarBasesConGuiones = responseListaBases.Data.Where(a => a.IdCobrador == 0);
-                            foreach (var item in filtrarBasesConGuiones)
+                            var basesDelJefe = responseListaBases.Data.Where(a => a.IdCobrador == 0);
+                            foreach (var item in basesDelJefe)
                             {
                                 ListaBases.Add(item);
                             }

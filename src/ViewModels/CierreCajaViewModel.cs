@@ -438,11 +438,11 @@ public partial class CierreCajaViewModel : BaseViewModel
         switch (rechazo.Codigo)
         {
             case "CIERRE_YA_EXISTE":
-                string TEXTO_L_A_4 = "!UPS!";
-                string TEXTO_L_A_5 = "Ya se realizó un cierre de caja en una fecha anterior a alguna de las fechas seleccionadas.\n\nNo es permitido volver a cerrar caja sobre una fecha igual o anterior a la fecha del último cierre de caja.\n\nEn caso de que lo necesites desde la licencia de jefe se pueden eliminar los cierres de caja ingresando en el menú 'ADMINISTRACIÓN DE CAJA', también puedes escribirnos al whatsapp de soporte " + Preferences.Get("PreLineaSoporte", "") + " y te ayudaremos con cualquier inquietud que tengas.";
+                string tituloCierreExistente = "!UPS!";
+                string mensajeCierreExistente = "Ya se realizó un cierre de caja en una fecha anterior a alguna de las fechas seleccionadas.\n\nNo es permitido volver a cerrar caja sobre una fecha igual o anterior a la fecha del último cierre de caja.\n\nEn caso de que lo necesites desde la licencia de jefe se pueden eliminar los cierres de caja ingresando en el menú 'ADMINISTRACIÓN DE CAJA', también puedes escribirnos al whatsapp de soporte " + Preferences.Get("PreLineaSoporte", "") + " y te ayudaremos con cualquier inquietud que tengas.";
                 await RxAlertHelper.ShowAlertAsync(
-                                    title: TEXTO_L_A_4,
-                                    message: $"{TEXTO_L_A_5}",
+                                    title: tituloCierreExistente,
+                                    message: $"{mensajeCierreExistente}",
                                     type: RxAlertType.Success);
                 break;
             case "FECHA_INICIAL_DEBE_SER_EXACTA":
@@ -522,11 +522,11 @@ public partial class CierreCajaViewModel : BaseViewModel
             // After a real closing, both dates must fall after its date.
             if (ultimaBase.TipoBase != "INICIAL" && (ultimaBase.FechaBase >= FechaFinal.Date || ultimaBase.FechaBase >= FechaInicial.Date))
             {
-                string TEXTO_L_A_4 = "!UPS!";
-                string TEXTO_L_A_5 = "Ya se realizó un cierre de caja en una fecha anterior a alguna de las fechas seleccionadas.\n\nNo es permitido volver a cerrar caja sobre una fecha igual o anterior a la fecha del último cierre de caja.\n\nEn caso de que lo necesites desde la licencia de jefe se pueden eliminar los cierres de caja ingresando en el menú 'ADMINISTRACIÓN DE CAJA', también puedes escribirnos al whatsapp de soporte "+ Preferences.Get("PreLineaSoporte", "") +" y te ayudaremos con cualquier inquietud que tengas.";
+                string tituloCierreExistente = "!UPS!";
+                string mensajeCierreExistente = "Ya se realizó un cierre de caja en una fecha anterior a alguna de las fechas seleccionadas.\n\nNo es permitido volver a cerrar caja sobre una fecha igual o anterior a la fecha del último cierre de caja.\n\nEn caso de que lo necesites desde la licencia de jefe se pueden eliminar los cierres de caja ingresando en el menú 'ADMINISTRACIÓN DE CAJA', también puedes escribirnos al whatsapp de soporte "+ Preferences.Get("PreLineaSoporte", "") +" y te ayudaremos con cualquier inquietud que tengas.";
                 await RxAlertHelper.ShowAlertAsync(
-                                    title: TEXTO_L_A_4,
-                                    message: $"{TEXTO_L_A_5}",
+                                    title: tituloCierreExistente,
+                                    message: $"{mensajeCierreExistente}",
                                     type: RxAlertType.Success);
                 return;
             }

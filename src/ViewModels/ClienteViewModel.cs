@@ -337,9 +337,9 @@ public partial class ClienteViewModel : BaseViewModel
                         // 2, 3 and 4, they become 3, 4 and 5.
                         if (clienteNuevo.PosicionCliente < Cliente.PosicionCliente)
                         {
-                            var posicionClienteNuevo = Cliente.PosicionCliente;
+                            var posicionAnterior = Cliente.PosicionCliente;
                             var listaClientesAActualizar = new List<ClienteModel>();
-                            var listaClientesDesdePosNuevaAsc = await _clienteService.ObtenerClientesDesdePosicionNuevaAscendentePorRuta(idRuta.ToString(), clienteNuevo.PosicionCliente, posicionClienteNuevo);
+                            var listaClientesDesdePosNuevaAsc = await _clienteService.ObtenerClientesDesdePosicionNuevaAscendentePorRuta(idRuta.ToString(), clienteNuevo.PosicionCliente, posicionAnterior);
 
                             int posicion = clienteNuevo.PosicionCliente + 1;
 
@@ -352,9 +352,9 @@ public partial class ClienteViewModel : BaseViewModel
                         }
                         else if (clienteNuevo.PosicionCliente > Cliente.PosicionCliente)
                         {
-                            var posicionClienteNuevo = Cliente.PosicionCliente;
+                            var posicionAnterior = Cliente.PosicionCliente;
                             var listaClientesAActualizar = new List<ClienteModel>();
-                            var listaClientesDesdePosNuevaDsc = await _clienteService.ObtenerClientesDesdePosicionNuevaDescendentePorRuta(idRuta.ToString(), clienteNuevo.PosicionCliente, posicionClienteNuevo);
+                            var listaClientesDesdePosNuevaDsc = await _clienteService.ObtenerClientesDesdePosicionNuevaDescendentePorRuta(idRuta.ToString(), clienteNuevo.PosicionCliente, posicionAnterior);
 
                             int posicion = clienteNuevo.PosicionCliente - 1;
 

@@ -186,7 +186,7 @@ public partial class ConfiguracionesViewModel : BaseViewModel
             bool recordarCredenciales = Preferences.Get("PreRecordarCredenciales", false);
             string username = Preferences.Get("PreCredencialUsuario", "");
             string rol = Preferences.Get("PreCredencialRol", "");
-            string password2 = Preferences.Get("PreCredencialClave", "");
+            string claveRecordada = Preferences.Get("PreCredencialClave", "");
 
             // MANTENER este valor pero SIN sobreescribir las opciones de usuario,
             // porque pertenece a la configuración general
@@ -194,13 +194,13 @@ public partial class ConfiguracionesViewModel : BaseViewModel
                 Preferences.Get("PreModalidadInteresCreditoNuevo", "total");
 
             // Guardamos credenciales si el usuario quiere recordar su sesión
-            if (recordarCredenciales && !string.IsNullOrEmpty(password2))
+            if (recordarCredenciales && !string.IsNullOrEmpty(claveRecordada))
             {
                 // A failure to write secure storage removes the stored password rather than
                 // leaving an older one in place.
                 try
                 {
-                    await SecureStorage.Default.SetAsync("PreCredencialClave", password2);
+                    await SecureStorage.Default.SetAsync("PreCredencialClave", claveRecordada);
                 }
                 catch
                 {

@@ -238,7 +238,7 @@ namespace JALRONO.ViewModels
                     // Converts the sum of "Pago a cuota" payments into a count of installments,
                     // which can be fractional. For example, payments of 150 on a loan whose
                     // CuotaPrestamo is 50 count as 3 installments paid.
-                    decimal totalPagadoCliente = todosLosPagos.Data
+                    decimal cuotasPagadas = todosLosPagos.Data
                         .Where(p => p.IdPrestamo == Convert.ToInt32(item.IdPrestamo))
                         .Where(p => p.TipoPago == "Pago a cuota")
                         .Sum(p => p.ValorPago) / item.CuotaPrestamo;
@@ -247,7 +247,7 @@ namespace JALRONO.ViewModels
                     // today is not yet overdue. For example, 5 past dates minus 3.5 installments
                     // paid gives PagosAtrasados = 1.5, and the loan is listed.
                     int pagosARealizarHastaLaFecha = fechasDePago.Select(fecha => Convert.ToDateTime(fecha)).Count(fecha => fecha.Date < DateTime.Now.Date);
-                    item.PagosAtrasados = pagosARealizarHastaLaFecha - totalPagadoCliente;
+                    item.PagosAtrasados = pagosARealizarHastaLaFecha - cuotasPagadas;
 
                     if (item.PagosAtrasados > 0)
                     {

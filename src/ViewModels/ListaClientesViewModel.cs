@@ -400,12 +400,12 @@ public partial class ListaClientesViewModel : BaseViewModel
             return;
         }
 
-        var rpt = Preferences.Get(nameof(AppPreferences.PreFechaUltimoCierreDeCaja), DateTime.MinValue);
-        bool resultado = (rpt.Date != DateTime.Now.Date)
+        var fechaUltimoCierre = Preferences.Get(nameof(AppPreferences.PreFechaUltimoCierreDeCaja), DateTime.MinValue);
+        bool sinCierreHoy = (fechaUltimoCierre.Date != DateTime.Now.Date)
                 ? true // valor cuando la fecha NO es hoy
                 : false; // valor cuando la fecha SÍ es hoy
 
-        if (resultado)
+        if (sinCierreHoy)
         {
             // A null client opens the loan view without the "miCliente" parameter.
             if(_cliente != null )
@@ -487,13 +487,13 @@ public partial class ListaClientesViewModel : BaseViewModel
                 // verificamos si el cliente ya tiene una coordenada marcada
                 if (_cliente.Latitud != 0 && _cliente.Longitud != 0)
                 {
-                    bool rpt = await Shell.Current.DisplayAlertAsync(
+                    bool confirmado = await Shell.Current.DisplayAlertAsync(
                         AppResources.Confirmación ?? "",
                         AppResources.El_cliente_ya_tiene_una_coordenada_marcada__desea_volver_a_obtener_las_coordenadas_del_cliente + " " + _cliente.NombreCompletoCliente + "?",
                         AppResources.Si ?? "",
                         AppResources.No ?? "");
 
-                    if (!rpt)
+                    if (!confirmado)
                     {
                         return;
                     }
@@ -741,10 +741,10 @@ public partial class ListaClientesViewModel : BaseViewModel
 
                 DialogService.ShowLoading(AppResources.Verificando_saldos__ ?? "");
 
-                BaseResponse<SaldoModel> depSaldo =
+                BaseResponse<SaldoModel> respuestaSaldo =
                     await _clienteService.ObtenerSaldoDelCliente(miCliente.IdCliente.ToString());
 
-                ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
+                ClienteSeleccionado.Saldo = Convert.ToDecimal(respuestaSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
                 await ShowMessageHelper.ShowMessage(AppResources.Saldo_del_cliente_verificado ?? "");
 
@@ -785,10 +785,10 @@ public partial class ListaClientesViewModel : BaseViewModel
                     // the loop stays valid.
                     foreach (var miCliente in ListaClientes)
                     {
-                        BaseResponse<SaldoModel> depSaldo =
+                        BaseResponse<SaldoModel> respuestaSaldo =
                             await _clienteService.ObtenerSaldoDelCliente(miCliente.IdCliente.ToString());
 
-                        miCliente.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
+                        miCliente.Saldo = Convert.ToDecimal(respuestaSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
                         // Actualizamos el saldo del cliente en la base de datos
                         await _clienteService.ActualizarSaldoEnCliente(miCliente);
@@ -1001,10 +1001,10 @@ public partial class ListaClientesViewModel : BaseViewModel
                 // New payments and loans are blocked only when the last cash close date equals
                 // today's local date. The default MinValue means no close was ever recorded, which
                 // allows them.
-                var rpt = Preferences.Get(nameof(AppPreferences.PreFechaUltimoCierreDeCaja), DateTime.MinValue);
-                bool resultado = (rpt.Date != DateTime.Now.Date);
+                var fechaUltimoCierre = Preferences.Get(nameof(AppPreferences.PreFechaUltimoCierreDeCaja), DateTime.MinValue);
+                bool sinCierreHoy = (fechaUltimoCierre.Date != DateTime.Now.Date);
 
-                if (resultado)
+                if (sinCierreHoy)
                 {
                     // 1. INICIAR la petición de ubicación en segundo plano (NO esperamos aún)
                     // El sistema operativo comienza a buscar/calibrar el GPS inmediatamente.
@@ -1292,13 +1292,13 @@ public partial class ListaClientesViewModel : BaseViewModel
             using var stream = await photo.OpenReadAsync();
             using var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
-            byte[] editedBytes = ms.ToArray();
+            byte[] bytesOriginales = ms.ToArray();
 
             // The orientation is read from the raw bytes before decoding, because SKBitmap.Decode
             // returns pixels as stored, without the EXIF rotation.
-            var origin = ObtenerOrientacionImagen(editedBytes);
+            var origin = ObtenerOrientacionImagen(bytesOriginales);
 
-            using var bmp = SkiaSharp.SKBitmap.Decode(editedBytes);
+            using var bmp = SkiaSharp.SKBitmap.Decode(bytesOriginales);
             if (bmp == null)
             {
                 await RxAlertHelper.ShowAlertAsync(
@@ -1653,10 +1653,10 @@ public partial class ListaClientesViewModel : BaseViewModel
         try
         {
             // This reads ClienteSeleccionado, which FastPay sets before the payment.
-            BaseResponse<SaldoModel> depSaldo =
+            BaseResponse<SaldoModel> respuestaSaldo =
                 await _clienteService.ObtenerSaldoDelCliente(ClienteSeleccionado.IdCliente.ToString());
 
-            ClienteSeleccionado.Saldo = Convert.ToDecimal(depSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
+            ClienteSeleccionado.Saldo = Convert.ToDecimal(respuestaSaldo.Data.MiSaldo, System.Globalization.CultureInfo.InvariantCulture);
 
             // Actualizamos el saldo del cliente en la base de datos
             await _clienteService.ActualizarSaldoEnCliente(ClienteSeleccionado);
@@ -1792,14 +1792,14 @@ public partial class ListaClientesViewModel : BaseViewModel
                             }
 
                             // Seleccionamos los clientes que NO estan en la lista de los que pagaron
-                            List<int> clientesOcultos = todosLosClientesPorUsuario
+                            List<int> idsClientesSinPagoHoy = todosLosClientesPorUsuario
                                                                             .Select(p => p.IdCliente)
                                                                             .Except(idsClientesConPagosHoy)
                                                                             .ToList();
 
                             // Obtener clientes
                             var clientesQueSiMostraremos = todosLosClientesPorUsuario
-                                                                            .Where(s => clientesOcultos.Contains(s.IdCliente));
+                                                                            .Where(s => idsClientesSinPagoHoy.Contains(s.IdCliente));
 
                             if (FiltroOcultarSinSaldo == false)
                             {
@@ -1956,14 +1956,14 @@ public partial class ListaClientesViewModel : BaseViewModel
                             }
 
                             // Seleccionamos los clientes que NO estan en la lista de los que pagaron
-                            List<int> clientesOcultos = todosLosClientesPorUsuario
+                            List<int> idsClientesSinPagoHoy = todosLosClientesPorUsuario
                                                                             .Select(p => p.IdCliente)
                                                                             .Except(idsClientesConPagosHoy)
                                                                             .ToList();
 
                             // Obtener clientes
                             var clientesQueSiMostraremos = todosLosClientesPorUsuario
-                                                                            .Where(s => clientesOcultos.Contains(s.IdCliente));
+                                                                            .Where(s => idsClientesSinPagoHoy.Contains(s.IdCliente));
 
                             if (FiltroOcultarSinSaldo == false)
                             {
@@ -2164,12 +2164,12 @@ public partial class ListaClientesViewModel : BaseViewModel
                             }
 
                             // Seleccionamos los clientes que NO estan en la lista de los que pagaron
-                            List<int> clientesOcultos = todosLosClientesPorUsuario.Select(p => p.IdCliente)
+                            List<int> idsClientesSinPagoHoy = todosLosClientesPorUsuario.Select(p => p.IdCliente)
                                                                                                 .Except(idsClientesConPagosHoy)
                                                                                                 .ToList();
 
                             // Obtener clientes
-                            var clientesQueSiMostraremos = todosLosClientesPorUsuario.Where(s => clientesOcultos.Contains(s.IdCliente));
+                            var clientesQueSiMostraremos = todosLosClientesPorUsuario.Where(s => idsClientesSinPagoHoy.Contains(s.IdCliente));
 
                             if (FiltroOcultarSinSaldo == false)
                             {
@@ -2320,12 +2320,12 @@ public partial class ListaClientesViewModel : BaseViewModel
                             }
 
                             // Seleccionamos los clientes que NO estan en la lista de los que pagaron
-                            List<int> clientesOcultos = todosLosClientesPorUsuario.Select(p => p.IdCliente)
+                            List<int> idsClientesSinPagoHoy = todosLosClientesPorUsuario.Select(p => p.IdCliente)
                                                                                                 .Except(idsClientesConPagosHoy)
                                                                                                 .ToList();
 
                             // Obtener clientes
-                            var clientesQueSiMostraremos = todosLosClientesPorUsuario.Where(s => clientesOcultos.Contains(s.IdCliente));
+                            var clientesQueSiMostraremos = todosLosClientesPorUsuario.Where(s => idsClientesSinPagoHoy.Contains(s.IdCliente));
 
                             if (FiltroOcultarSinSaldo == false)
                             {
@@ -3108,7 +3108,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                     return;
                 }
 
-                string validarPassJefe = await Shell.Current.DisplayPromptAsync(
+                string passwordIngresado = await Shell.Current.DisplayPromptAsync(
                     AppResources.IMPORTANTE ?? "",
                     AppResources.mensaje1EliminacionCliente + "\n" + "\n" +
                     AppResources.mensaje2EliminacionCliente + "\n" + "\n" +
@@ -3123,13 +3123,13 @@ public partial class ListaClientesViewModel : BaseViewModel
 
                 // DisplayPromptAsync returns null when the user cancels, and nothing is deleted
                 // then.
-                if (validarPassJefe == null) // null si le da cancelar
+                if (passwordIngresado == null) // null si le da cancelar
                     return;
 
                 Utilidades miUtilidad = new Utilidades();
                 // Only hashes are compared. The stored value must be in the same SHA-256 format
                 // that GetSha256 produces.
-                string myPassword = miUtilidad.GetSha256(validarPassJefe);
+                string myPassword = miUtilidad.GetSha256(passwordIngresado);
 
                 string passwordJefeLogueado = await ObtenerPasswordJefeLogueadoAsync();
 

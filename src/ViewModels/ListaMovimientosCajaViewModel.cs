@@ -72,9 +72,9 @@ public partial class ListaMovimientosCajaViewModel : BaseViewModel
 
         try
         {
-            bool _mostrarAlerta = await Shell.Current.DisplayAlertAsync("Eliminación de registro", $"Al eliminar este movimiento de caja no afecta la caja actual, solamente se quita este registro de esta lista.\n\n¿Seguro deseas eliminar este movimiento de caja?", AppResources.Aceptar ?? "", AppResources.Cancelar ?? "");
+            bool confirmado = await Shell.Current.DisplayAlertAsync("Eliminación de registro", $"Al eliminar este movimiento de caja no afecta la caja actual, solamente se quita este registro de esta lista.\n\n¿Seguro deseas eliminar este movimiento de caja?", AppResources.Aceptar ?? "", AppResources.Cancelar ?? "");
 
-            if (_mostrarAlerta == false)
+            if (confirmado == false)
             {
                 return;
             }

@@ -699,12 +699,12 @@ namespace JALRONO.ViewModels
                 IsBusy = true;
 
 
-                var responseDeViewModel = await _prestamoService.ObtenerPrestamosPorIdCliente(Cliente.IdCliente.ToString());
+                var respuestaPrestamos = await _prestamoService.ObtenerPrestamosPorIdCliente(Cliente.IdCliente.ToString());
 
-                if (responseDeViewModel.Success == true)
+                if (respuestaPrestamos.Success == true)
                 {
 
-                    foreach (var item in responseDeViewModel.Data!)
+                    foreach (var item in respuestaPrestamos.Data!)
                     {
                         ListaPrestamos.Add(item);
                     }

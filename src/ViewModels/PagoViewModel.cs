@@ -610,18 +610,18 @@ public partial class PagoViewModel : BaseViewModel
 #if IOS
 		try
 		{
-			var fino = Microsoft.Maui.ApplicationModel.PermissionStatus.Unknown;
+			var permisoFotos = Microsoft.Maui.ApplicationModel.PermissionStatus.Unknown;
 
 			if (OperatingSystem.IsIOSVersionAtLeast(14))
 			{
-				fino = await Permissions.RequestAsync<Permissions.Photos>();
+				permisoFotos = await Permissions.RequestAsync<Permissions.Photos>();
 			}
 			else
 			{
-				fino = await Permissions.RequestAsync<Permissions.Photos>();
+				permisoFotos = await Permissions.RequestAsync<Permissions.Photos>();
 			}
 
-			if (fino != Microsoft.Maui.ApplicationModel.PermissionStatus.Granted)
+			if (permisoFotos != Microsoft.Maui.ApplicationModel.PermissionStatus.Granted)
 			{
 				await RxAlertHelper.ShowAlertAsync("Permisos", "Debes habilitar permisos de galería para poder compartir el estado de cuenta desde la app.", RxAlertType.Success);
 				return;
@@ -849,9 +849,9 @@ public partial class PagoViewModel : BaseViewModel
 			//Pagos
 			var listaPagos = await _pagoService.ObtenerPagosPorIdPrestamo(Prestamo.IdPrestamo.ToString());
 
-			var cvPagos = listaPagos.Success ? listaPagos.Data : new List<PagoModel>();
+			var pagos = listaPagos.Success ? listaPagos.Data : new List<PagoModel>();
 
-			var pagosPorCuota = cvPagos.Where((PagoModel a) => a.TipoPago == "Pago a cuota")
+			var pagosPorCuota = pagos.Where((PagoModel a) => a.TipoPago == "Pago a cuota")
 							  .OrderByDescending((PagoModel a) => a.IdPago);
 
 			decimal totalPagado = pagosPorCuota.Sum((PagoModel pago) => pago.ValorPago);
@@ -865,7 +865,7 @@ public partial class PagoViewModel : BaseViewModel
 				UltimoAbonoFechaValor = string.Format("{0:C2}", Convert.ToDecimal(ultimoAbono)) + " => " + fechaUltimoAbono;
 			}
 
-			var ultimoAbonoMora = cvPagos.Where((PagoModel a) => a.TipoPago == "InteresMora").OrderByDescending((PagoModel a) => a.IdPago).FirstOrDefault();
+			var ultimoAbonoMora = pagos.Where((PagoModel a) => a.TipoPago == "InteresMora").OrderByDescending((PagoModel a) => a.IdPago).FirstOrDefault();
 
 			if (ultimoAbonoMora != null && string.IsNullOrEmpty(ultimoAbonoInteresMora))
 			{
@@ -883,12 +883,12 @@ public partial class PagoViewModel : BaseViewModel
 
 			decimal montoPrestamo = cvPrestamo.TotalPagarPrestamo > 0 ? cvPrestamo.TotalPagarPrestamo : (Prestamo.ValorPrestamo + (Prestamo.ValorPrestamo * Convert.ToDecimal(cvPrestamo.Interes) / 100));
 
-			var currentPrestamo = montoPrestamo - totalPagado;
-			Prestamo.Saldo = currentPrestamo;
+			var saldoActual = montoPrestamo - totalPagado;
+			Prestamo.Saldo = saldoActual;
 
 			ValorPagado = totalPagado;
 			Interes = $"{Prestamo.Interes} % ";
-			ValorSaldo = currentPrestamo;
+			ValorSaldo = saldoActual;
 			CuotaPromedio = Prestamo.CuotaPrestamo.ToString();
 			ValorPago = CuotaPromedio;
 

@@ -411,14 +411,14 @@ namespace JALRONO.ViewModels
                 return;
             }
 
-            var padrePassword = await Shell.Current.DisplayPromptAsync(
+            var passwordIngresado = await Shell.Current.DisplayPromptAsync(
                 AppResources.IMPORTANTE ?? "",
                 AppResources.MensajeEliminacionCuenta ?? "",
                 "OK",
                 "Cancel",
                 AppResources.Contraseña ?? "");
 
-            if (padrePassword == null) return;
+            if (passwordIngresado == null) return;
 
             try
             {
@@ -427,7 +427,7 @@ namespace JALRONO.ViewModels
                 DialogService.ShowLoading(AppResources.Procesando__un_momento_por_favor ?? "", false);
 
                 var utilidades = new Utilidades();
-                var myPassword = utilidades.GetSha256(padrePassword);
+                var myPassword = utilidades.GetSha256(passwordIngresado);
                 var passwordLocal = await ObtenerPasswordJefeLogueadoAsync();
 
                 if (myPassword == passwordLocal)

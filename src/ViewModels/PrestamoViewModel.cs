@@ -932,9 +932,9 @@ public partial class PrestamoViewModel : BaseViewModel
 
         try
         {
-            var valorBooleanoPagoHoy = await _pagoService.VerificarPagosHoyPorIdCredito(Prestamo.IdPrestamo.ToString());
+            var respuestaPagosHoy = await _pagoService.VerificarPagosHoyPorIdCredito(Prestamo.IdPrestamo.ToString());
 
-            if (valorBooleanoPagoHoy.Data.PagosHoy)
+            if (respuestaPagosHoy.Data.PagosHoy)
             {
                 await RxAlertHelper.ShowAlertAsync(
                 AppResources.Alerta ?? "",
@@ -961,11 +961,11 @@ public partial class PrestamoViewModel : BaseViewModel
 
             DialogService.ShowLoading(AppResources.Se_están_eliminando_los_datos_del_crédito_y_recalculando_el_saldo_del_cliente__un_momento_por_favor__ ?? "");
 
-            var mensaje = await _prestamoService.EliminarPrestamoV2(prestamo);
+            var respuestaEliminacion = await _prestamoService.EliminarPrestamoV2(prestamo);
 
-            if (mensaje.Success && mensaje.Data != null && Cliente != null)
+            if (respuestaEliminacion.Success && respuestaEliminacion.Data != null && Cliente != null)
             {
-                Cliente.Saldo = mensaje.Data.SaldoCliente;
+                Cliente.Saldo = respuestaEliminacion.Data.SaldoCliente;
                 //Mensaje para actualizar detalle de cliente en index
                 WeakReferenceMessenger.Default.Send(new SendClienteMessage(Cliente));
             }
@@ -974,7 +974,7 @@ public partial class PrestamoViewModel : BaseViewModel
 
             await RxAlertHelper.ShowAlertAsync(
                 AppResources.Eliminación_de_registro ?? "",
-                mensaje.Message,
+                respuestaEliminacion.Message,
                 RxAlertType.Success);
 
             await Shell.Current.GoToAsync("..");
@@ -1050,21 +1050,21 @@ public partial class PrestamoViewModel : BaseViewModel
     {
         var feedBackFechas = new List<DateTime>();
         var fechaCiclo = fechaInicio;
-        var fechasACobro = fechasAExcluir != null
+        var fechasExcluidas = fechasAExcluir != null
             ? new HashSet<DateTime>(fechasAExcluir.Select(f => f.Date))
             : null;
 
         switch (tipoCobro)
         {
             case "Cobro diario":
-                var f1 = fechaCiclo;
+                var fechaCandidata = fechaCiclo;
                 int intentos = 0;
                 if (fechaInicioEsPrimeraCuota
-                    && !((omitirDomingos && f1.DayOfWeek == DayOfWeek.Sunday)
-                        || (omitirSabados && f1.DayOfWeek == DayOfWeek.Saturday)
-                        || (fechasACobro != null && fechasACobro.Contains(f1.Date))))
+                    && !((omitirDomingos && fechaCandidata.DayOfWeek == DayOfWeek.Sunday)
+                        || (omitirSabados && fechaCandidata.DayOfWeek == DayOfWeek.Saturday)
+                        || (fechasExcluidas != null && fechasExcluidas.Contains(fechaCandidata.Date))))
                 {
-                    feedBackFechas.Add(f1);
+                    feedBackFechas.Add(fechaCandidata);
                 }
 
                 // Daily dates stop after totalCuotas * 3 days past the start have been examined,
@@ -1072,15 +1072,15 @@ public partial class PrestamoViewModel : BaseViewModel
                 // exclude many days, the list can end with fewer than totalCuotas dates.
                 while (feedBackFechas.Count < totalCuotas && intentos < totalCuotas * 3)
                 {
-                    f1 = f1.AddDays(1);
-                    if ((omitirDomingos && f1.DayOfWeek == DayOfWeek.Sunday)
-                        || (omitirSabados && f1.DayOfWeek == DayOfWeek.Saturday)
-                        || (fechasACobro != null && fechasACobro.Contains(f1.Date)))
+                    fechaCandidata = fechaCandidata.AddDays(1);
+                    if ((omitirDomingos && fechaCandidata.DayOfWeek == DayOfWeek.Sunday)
+                        || (omitirSabados && fechaCandidata.DayOfWeek == DayOfWeek.Saturday)
+                        || (fechasExcluidas != null && fechasExcluidas.Contains(fechaCandidata.Date)))
                     {
                         intentos++;
                         continue;
                     }
-                    feedBackFechas.Add(f1);
+                    feedBackFechas.Add(fechaCandidata);
                     intentos++;
                 }
                 break;

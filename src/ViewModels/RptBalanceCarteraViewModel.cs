@@ -232,8 +232,8 @@ public partial class RptBalanceCarteraViewModel : BaseViewModel
         BaseResponse<List<RutaModel>> resp;
         if (Preferences.Get("PreRolLogueado", "") == "Supervisor")
         {
-            int codUsuariSupervisor = Preferences.Get("PreIdUsuario", 0);
-            resp = await _rutaService.ObtenerRutasPorIdSupervisor(codUsuariSupervisor);
+            int idSupervisorLogueado = Preferences.Get("PreIdUsuario", 0);
+            resp = await _rutaService.ObtenerRutasPorIdSupervisor(idSupervisorLogueado);
         }
         else
         {

@@ -392,9 +392,9 @@ public partial class RptListaCreditosViewModel : BaseViewModel
                                         (idsCobradoresAsignados == null || idsCobradoresAsignados.Contains(a.IdCobrador)))
                             .OrderByDescending(a => a.IdPrestamo);
 
-                        foreach (var itemx in creditosParaMostrar)
+                        foreach (var credito in creditosParaMostrar)
                         {
-                            ListaRptPrestamos.Add(itemx);
+                            ListaRptPrestamos.Add(credito);
                         }
                     }
                     else
@@ -403,9 +403,9 @@ public partial class RptListaCreditosViewModel : BaseViewModel
                             .Where(a => a.CodigoUsuarioCreador.Equals(codUser) && a.IdCobrador == idCobrador)
                             .OrderByDescending(a => a.IdPrestamo);
 
-                        foreach (var itemx in creditosParaMostrar)
+                        foreach (var credito in creditosParaMostrar)
                         {
-                            ListaRptPrestamos.Add(itemx);
+                            ListaRptPrestamos.Add(credito);
                         }
                     }
 
@@ -434,9 +434,9 @@ public partial class RptListaCreditosViewModel : BaseViewModel
                         .Where(a => a.CodigoUsuarioCreador.Equals(codJefe) && a.IdCobrador == _idCobrador)
                         .OrderByDescending(a => a.IdPrestamo);
 
-                    foreach (var itemx in creditosParaMostrar)
+                    foreach (var credito in creditosParaMostrar)
                     {
-                        ListaRptPrestamos.Add(itemx);
+                        ListaRptPrestamos.Add(credito);
                     }
 
                     if (!ListaRptPrestamos.Any())

@@ -688,9 +688,9 @@ namespace JALRONO.ViewModels
 
                 // The message is percent-escaped so line breaks and emoji survive in the query
                 // string; the phone number is appended unchanged.
-                Uri uriSms = new Uri("https://api.whatsapp.com/send?phone=" + numContactoCli + "&text=" + Uri.EscapeDataString(msj));
+                Uri uriWhatsapp = new Uri("https://api.whatsapp.com/send?phone=" + numContactoCli + "&text=" + Uri.EscapeDataString(msj));
 
-                await Launcher.OpenAsync(uriSms);
+                await Launcher.OpenAsync(uriWhatsapp);
             }
             catch (Exception ex)
             {
@@ -757,9 +757,9 @@ namespace JALRONO.ViewModels
 
                     if (eleccion == "💬 Escribir mensaje")
                     {
-                        Uri uriSms = new Uri("https://wa.me/" + rptpago.NumeroContactoCliente);
+                        Uri uriWhatsapp = new Uri("https://wa.me/" + rptpago.NumeroContactoCliente);
 
-                        await Launcher.OpenAsync(uriSms);
+                        await Launcher.OpenAsync(uriWhatsapp);
                         return;
                     }
 

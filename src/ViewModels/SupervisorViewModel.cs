@@ -145,7 +145,7 @@ public partial class SupervisorViewModel:BaseViewModel
             }
 
             Utilidades _util = new Utilidades();
-            string _passMD5 = _util.GetSha256(PasswordApp);
+            string hashPassword = _util.GetSha256(PasswordApp);
 
 
             // An edit keeps the received id and a new supervisor sends 0. FechaCorte is midnight
@@ -156,7 +156,7 @@ public partial class SupervisorViewModel:BaseViewModel
                 IdSupervisor = Supervisor != null ? Supervisor.IdSupervisor : 0,
                 NombreSupervisor = NombreSupervisor,
                 UsuarioApp = "svr_" + UsuarioApp,
-                PasswordApp = _passMD5,
+                PasswordApp = hashPassword,
                 TieneAcceso = TieneAcceso == true ? "Y" : "N",
                 CodigoJefe = Preferences.Get("PreCodUsuarioLogueado", ""),
                 FechaCreacion = DateTime.Now,
