@@ -38,17 +38,17 @@ public partial class ConfiguracionesViewModel : BaseViewModel
     private bool isVisibleImpresoras;
     public ObservableCollection<string> ListaDispositivosBluetooth { get; } = [];
     [ObservableProperty]
-    private string msgOption1 = AppResources.Si_activas_esta_opción__en_la_lista_de_clientes_solamente_se_mostrarán_aquellos_que_tienen_fecha_de_pago_el_día_de_hoy_ ?? "";
+    private string msgMostrarClientesQuePaganHoy = AppResources.Si_activas_esta_opción__en_la_lista_de_clientes_solamente_se_mostrarán_aquellos_que_tienen_fecha_de_pago_el_día_de_hoy_ ?? "";
     [ObservableProperty]
-    private string msgOption2 = AppResources.Si_activas_esta_opción__el_cliente_al_que_se_le_realice_un_abono_se_ocultará_de_la_lista__Al_siguiente_día_volverá_a_mostrarse_ ?? "";
+    private string msgOcultarClientesCuandoRealizaPago = AppResources.Si_activas_esta_opción__el_cliente_al_que_se_le_realice_un_abono_se_ocultará_de_la_lista__Al_siguiente_día_volverá_a_mostrarse_ ?? "";
     [ObservableProperty]
-    private string msgOption3 = AppResources.Si_activas_esta_opción__los_clientes_que_no_deben_dinero_o_no_tienen_créditos_activos_no_se_mostrarán_en_la_lista_ ?? "";
+    private string msgOcultarClientesSinSaldo = AppResources.Si_activas_esta_opción__los_clientes_que_no_deben_dinero_o_no_tienen_créditos_activos_no_se_mostrarán_en_la_lista_ ?? "";
     [ObservableProperty]
-    private string msgOption4 = AppResources.Si_activas_esta_opción__cuando_se_crea_un_crédito_de_cobro_diario__no_se_creará_fecha_de_pago_para_los_días_sábados_ ?? "";
+    private string msgOmitirSabadosPagoDiario = AppResources.Si_activas_esta_opción__cuando_se_crea_un_crédito_de_cobro_diario__no_se_creará_fecha_de_pago_para_los_días_sábados_ ?? "";
     [ObservableProperty]
-    private string msgOption5 = AppResources.Si_activas_esta_opción__cuando_se_crea_un_crédito_de_cobro_diario__no_se_creará_fecha_de_pago_para_los_días_domingos__Esta_opción_viene_activada_por_defecto_ ?? "";
+    private string msgOmitirDomingosPagoDiario = AppResources.Si_activas_esta_opción__cuando_se_crea_un_crédito_de_cobro_diario__no_se_creará_fecha_de_pago_para_los_días_domingos__Esta_opción_viene_activada_por_defecto_ ?? "";
     [ObservableProperty]
-    private string msgOption6 = AppResources.Si_activas_esta_opción__los_datos_de_tu_empresa_que_tengas_configurados_en_el_módulo_de__Datos_de_mi_empresa__se_mostraránen_el_encabezado_del_estado_de_cuenta_cuando_lo_imprimas_en_ticket_o_lo_envíes_al_cliente_por_whatsapp_ ?? "";
+    private string msgIncluirEmpresaEnEstadoCuenta = AppResources.Si_activas_esta_opción__los_datos_de_tu_empresa_que_tengas_configurados_en_el_módulo_de__Datos_de_mi_empresa__se_mostraránen_el_encabezado_del_estado_de_cuenta_cuando_lo_imprimas_en_ticket_o_lo_envíes_al_cliente_por_whatsapp_ ?? "";
 
     private readonly ConfigInicialService _configInicialService;
     private readonly ConfiguracionGeneralService _configGeneralService;

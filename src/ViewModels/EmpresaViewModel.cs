@@ -46,7 +46,7 @@ public partial class EmpresaViewModel : BaseViewModel
     Color colorEncabezadoEstadoCuenta = Color.FromArgb(ColorEncabezadoPorDefecto);
 
     [ObservableProperty]
-    string msgOption6 = AppResources.Si_activas_esta_opción__los_datos_de_tu_empresa_que_tengas_configurados_en_el_módulo_de__Datos_de_mi_empresa__se_mostraránen_el_encabezado_del_estado_de_cuenta_cuando_lo_imprimas_en_ticket_o_lo_envíes_al_cliente_por_whatsapp_ ?? string.Empty;
+    string msgIncluirEmpresaEnEstadoCuenta = AppResources.Si_activas_esta_opción__los_datos_de_tu_empresa_que_tengas_configurados_en_el_módulo_de__Datos_de_mi_empresa__se_mostraránen_el_encabezado_del_estado_de_cuenta_cuando_lo_imprimas_en_ticket_o_lo_envíes_al_cliente_por_whatsapp_ ?? string.Empty;
 
     public EmpresaViewModel(EmpresaService empresaService)
     {

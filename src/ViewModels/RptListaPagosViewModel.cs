@@ -68,7 +68,7 @@ namespace JALRONO.ViewModels
         public ObservableCollection<RptPagoModel> ListaRptPagos { get; } = new ObservableCollection<RptPagoModel>();
 
         [ObservableProperty]
-        bool isVisible = true;
+        bool isVisibleVerEnMapa = true;
 
         [ObservableProperty]
         string periodo = "Hoy";
@@ -152,11 +152,11 @@ namespace JALRONO.ViewModels
             {
                 Title = AppResources.Lista_detallada_de_pagos ?? "";
 
-                // A collector only sees their own payments, so the part bound to IsVisible is
+                // A collector only sees their own payments, so the part bound to IsVisibleVerEnMapa is
                 // hidden.
                 if (Preferences.Get("PreRolLogueado", "") == "Cobrador")
                 {
-                    IsVisible = false;
+                    IsVisibleVerEnMapa = false;
                 }
 
                 if (Preferences.Get("PreRolLogueado", "") == "Jefe" ||

@@ -93,10 +93,8 @@ public partial class ListaClientesView : ContentPage
         if (_viewModel == null || _viewModel.IndiceScroll < 0)
             return;
 
-        int index = _viewModel.IndiceScroll;
-
         ListaClientes.ItemsLayout.ScrollToRowIndex(
-            index,
+            _viewModel.IndiceScroll,
             ScrollToPosition.Center,
             true
         );

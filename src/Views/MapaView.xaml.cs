@@ -37,8 +37,8 @@ public partial class MapaView : ContentPage
         // A zero coordinate is treated as no saved location.
         if (_viewModel.Cliente.Latitud == 0 || _viewModel.Cliente.Longitud == 0) return;
 
-        var lat = (double)_viewModel.Cliente.Latitud;
-        var lng = (double)_viewModel.Cliente.Longitud;
+        var lat = _viewModel.Cliente.Latitud;
+        var lng = _viewModel.Cliente.Longitud;
 
         miMapa.Pins.Clear();
         miMapa.Pins.Add(new Pin

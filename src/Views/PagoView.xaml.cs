@@ -16,18 +16,18 @@ public partial class PagoView : ContentPage
         // each return.
         _viewModel.ComandoInicialCommand.Execute(null);
     }
-    private void RadioButton_CheckedChanged(object sender, CheckedChangedEventArgs e)
+    private void TipoPago_CheckedChanged(object sender, CheckedChangedEventArgs e)
     {
         // Unchecking also raises CheckedChanged, so switching options fires twice; only the newly
         // checked button triggers the selection.
         if (!e.Value) return;
-        if (sender is RadioButton rb)
+        if (sender is RadioButton)
         {
             _viewModel.SeleccionarTipoPago();
         }
     }
 
-    private void RadioButton_CheckedChanged_1(object sender, CheckedChangedEventArgs e)
+    private void MetodoPago_CheckedChanged(object sender, CheckedChangedEventArgs e)
     {
         // 1. Convertir el remitente a RadioButton
         var radioButton = sender as RadioButton;

@@ -24,9 +24,9 @@ public partial class RptListaGastosView : ContentPage
         LoadMenu(viewModel);
     }
 
-    void LoadMenu(RptListaGastosViewModel cartasViewModel)
+    void LoadMenu(RptListaGastosViewModel viewModel)
     {
-        var sampleTask = cartasViewModel.LoadMenu();
+        var sampleTask = viewModel.LoadMenu();
     }
 
 

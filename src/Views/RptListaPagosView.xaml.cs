@@ -206,7 +206,7 @@ public partial class RptListaPagosView : ContentPage
         verEnMapa.VerticalOptions = LayoutOptions.Center;
         verEnMapa.ZIndex = 100;
         verEnMapa.SetBinding(ImageButton.CommandProperty, new Binding("VerEnMapaCommand"));
-        verEnMapa.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsVisible"));
+        verEnMapa.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsVisibleVerEnMapa"));
         pie.Children.Add(verEnMapa);
 
         var tarjetaTotales = new Border { Style = paletaStatsCard, Margin = new Thickness(0) };
@@ -286,14 +286,14 @@ public partial class RptListaPagosView : ContentPage
         return etiqueta;
     }
 
-    private VerticalStackLayout CrearFecha(string texto, string ruta, int columna)
+    private VerticalStackLayout CrearFecha(string texto, string propiedad, int columna)
     {
         var contenedor = new VerticalStackLayout { Spacing = 4 };
         Grid.SetColumn(contenedor, columna);
         contenedor.Children.Add(CrearEyebrow(texto));
 
         var selector = new DatePicker();
-        selector.SetBinding(DatePicker.DateProperty, new Binding(ruta));
+        selector.SetBinding(DatePicker.DateProperty, new Binding(propiedad));
         // This pattern applies whatever the device culture is.
         selector.Format = "dd/MM/yyyy";
         selector.Style = (Style)BuscarRecurso("ReporteFechaPicker");
@@ -302,7 +302,7 @@ public partial class RptListaPagosView : ContentPage
         return contenedor;
     }
 
-    private VerticalStackLayout CrearStat(string texto, string ruta, string? formato, int fila, int columna, string? automationId)
+    private VerticalStackLayout CrearStat(string texto, string propiedad, string? formato, int fila, int columna, string? automationId)
     {
         var contenedor = new VerticalStackLayout { Spacing = 2 };
         Grid.SetRow(contenedor, fila);
@@ -315,7 +315,7 @@ public partial class RptListaPagosView : ContentPage
         var valor = new Label();
         // With a null format the raw value is shown, such as a count of 12. "{0:C2}" uses the
         // current culture, so 1234.5 becomes "$1,234.50" under en-US.
-        valor.SetBinding(Label.TextProperty, new Binding(ruta, stringFormat: formato));
+        valor.SetBinding(Label.TextProperty, new Binding(propiedad, stringFormat: formato));
         valor.Style = (Style)BuscarRecurso("ReporteStatValor");
         if (automationId != null)
             valor.AutomationId = automationId;

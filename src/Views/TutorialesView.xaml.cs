@@ -22,7 +22,7 @@ public partial class TutorialesView : ContentPage
 
     private void Miniatura_SizeChanged(object sender, EventArgs e)
     {
-        // RN-TUTORIALES-02(iOS-SAFE): mantener 16:9 sin convertidor ni Grid binding.
+        // Mantener 16:9 sin convertidor ni Grid binding (seguro en iOS).
         if (sender is Grid g && g.Width > 0)
         {
             // Width 320 gives 180.

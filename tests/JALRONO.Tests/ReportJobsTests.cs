@@ -458,7 +458,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         var pagos = Report<RptListaPagosViewModel>(h => h.IrAReporteListaPagosViewCommand);
         Assert.Contains("No se encontraron registros", Answer());
         Assert.Empty(pagos.ListaRptPagos);
-        Assert.False(pagos.IsVisible);
+        Assert.False(pagos.IsVisibleVerEnMapa);
         Assert.DoesNotContain("FontImageSource", app.Do(""));
     }
 }
