@@ -793,15 +793,13 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
 
 
         // Obtenemos lista de ids de los cobradores en la lista de rutas que están asignados al Supervisor.
-        var idsCobradores = responseRutas.Data
+        // Routes without a collector (id 0) are skipped and repeats removed, so routes with
+        // collector ids 5, 5, 0 and 8 give the list 5 and 8.
+        return responseRutas.Data
             .Where(r => r.IdCobrador > 0)
             .Select(r => r.IdCobrador)
             .Distinct()
             .ToList();
-
-        // Routes without a collector (id 0) are skipped and repeats removed, so routes with
-        // collector ids 5, 5, 0 and 8 give the list 5 and 8.
-        return idsCobradores;
     }
 
 }

@@ -534,11 +534,11 @@ public partial class CierreCajaViewModel : BaseViewModel
             if (ultimaBase.TipoBase.Equals("INICIAL"))
             {
                 // Comparar con la última base no final
-                if (FechaInicial.Date != Convert.ToDateTime(ultimaBase.FechaBase))
+                if (FechaInicial.Date != ultimaBase.FechaBase)
                 {
                     await RxAlertHelper.ShowAlertAsync(
                                         title: AppResources.Alerta,
-                                        message: $"Para realizar el cierre de caja, la 'Fecha Inicial', debe ser {Convert.ToDateTime(ultimaBase.FechaBase)}, para que el sistema calcule todos los movimientos realizados hasta hoy.",
+                                        message: $"Para realizar el cierre de caja, la 'Fecha Inicial', debe ser {ultimaBase.FechaBase}, para que el sistema calcule todos los movimientos realizados hasta hoy.",
                                         type: RxAlertType.Success);
                     return;
                 }
@@ -546,11 +546,11 @@ public partial class CierreCajaViewModel : BaseViewModel
             else
             {
                 // Fechas válidas (Igual o 1 día después)
-                if (FechaInicial.Date > Convert.ToDateTime(ultimaBase.FechaBase).AddDays(1))
+                if (FechaInicial.Date > ultimaBase.FechaBase.AddDays(1))
                 {
                     await RxAlertHelper.ShowAlertAsync(
                                         title: AppResources.Alerta,
-                                        message: $"Para realizar el cierre de caja, la 'Fecha Inicial', debe ser {Convert.ToDateTime(ultimaBase.FechaBase).AddDays(1)}, un día después del último cierre de caja, para que el sistema calcule todos los movimientos realizados hasta hoy.",
+                                        message: $"Para realizar el cierre de caja, la 'Fecha Inicial', debe ser {ultimaBase.FechaBase.AddDays(1)}, un día después del último cierre de caja, para que el sistema calcule todos los movimientos realizados hasta hoy.",
                                         type: RxAlertType.Success);
                     return;
                 }
@@ -754,12 +754,10 @@ public partial class CierreCajaViewModel : BaseViewModel
             return [];
 
         // Extraer y filtrar los cobradores
-        var listaIdsCobradores = apiRespRutasSupervisor.Data
+        return apiRespRutasSupervisor.Data
             .Where(r => r.IdCobrador > 0)
             .Select(r => r.IdCobrador)
             .Distinct()
             .ToList();
-
-        return listaIdsCobradores;
     }
 }

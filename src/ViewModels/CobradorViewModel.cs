@@ -130,8 +130,7 @@ public partial class CobradorViewModel : BaseViewModel
             // "abcdef1!" fails because it has no uppercase letter.
             string pattern = @"^(?=.*[a-z])(?=.*[A-Z])(?=.*\d)(?=.*[@#$%&*!?.-])[A-Za-z\d@#$%&*!?.-]{8,}";
             Regex regex = new Regex(pattern);
-            bool isMatch = regex.IsMatch(PasswordApp);
-            if (!isMatch)
+            if (!regex.IsMatch(PasswordApp))
             {
                 await RxAlertHelper.ShowAlertAsync(AppResources.CampoRequerido ?? "", "Nos importa mucho la seguridad de tu información, por eso la contraseña que vas a crear debe cumplir con las siguientes características:\n\n-Por lo menos 8 caracteres\n\n-Contener números y letras\n\n-Por lo menos una letra mayúscula\n\n-Contener alguno de los siguientes caracteres especiales @#$%&*!?-." , RxAlertType.Success);
                 return;

@@ -2718,7 +2718,7 @@ public partial class ListaClientesViewModel : BaseViewModel
             // The total owed is the loan's stored total when it has one (monthly interest gives a
             // different one); otherwise interest is a flat percentage of the loan amount. For
             // example, a loan of 1000 at 20 gives 200 of interest, so the total owed is 1200.
-            valorInteresDelCredito = _prestamoActivo.ValorPrestamo * Convert.ToDecimal(_prestamoSeleccionado.Interes) / 100;
+            valorInteresDelCredito = _prestamoActivo.ValorPrestamo * _prestamoSeleccionado.Interes / 100;
 
             decimal valorCapital = _prestamoSeleccionado.ValorCapital;
 

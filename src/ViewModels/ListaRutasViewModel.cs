@@ -343,9 +343,7 @@ namespace JALRONO.ViewModels
         {
             try
             {
-                int idRuta = miRuta.IdRuta;
-
-                var result = await _reportesService.ObtenerCarteraPorIdRuta(idRuta);
+                var result = await _reportesService.ObtenerCarteraPorIdRuta(miRuta.IdRuta);
 
                 decimal totalPendiente = 0;
 

@@ -361,7 +361,7 @@ public partial class PagoViewModel : BaseViewModel
 
 				if (IsCheckedPagoNormal)
 				{
-					var saldoActualizado = _saldoTotalActual - Convert.ToDecimal(pago.ValorPago);
+					var saldoActualizado = _saldoTotalActual - pago.ValorPago;
 					await ActualizarSaldoEnCliente(saldoActualizado);
 
 					WeakReferenceMessenger.Default
@@ -722,7 +722,7 @@ public partial class PagoViewModel : BaseViewModel
 
 			string[] recipients = [Cliente.NumeroContactoCliente];
 
-			var message = new SmsMessage((string)$"Sr(a) usuario(a), el estado de cuenta de su crédito No.{Prestamo.IdPrestamo} es el siguiente: Fecha inicial {Prestamo.FechaPrestamo.Date}, valor del crédito {Prestamo.ValorPrestamo.ToString("C2")}, último pago realizado el {fechaUltimoAbono} por valor de {Convert.ToDecimal(ultimoAbono).ToString("C2")}, cuotas pagadas {CuotasPagadas}. Su nuevo saldo es {Prestamo.Saldo.ToString("C2")}", recipients);
+			var message = new SmsMessage($"Sr(a) usuario(a), el estado de cuenta de su crédito No.{Prestamo.IdPrestamo} es el siguiente: Fecha inicial {Prestamo.FechaPrestamo.Date}, valor del crédito {Prestamo.ValorPrestamo.ToString("C2")}, último pago realizado el {fechaUltimoAbono} por valor de {Convert.ToDecimal(ultimoAbono).ToString("C2")}, cuotas pagadas {CuotasPagadas}. Su nuevo saldo es {Prestamo.Saldo.ToString("C2")}", recipients);
 
 			await Sms.Default.ComposeAsync(message);
 		}
@@ -881,7 +881,7 @@ public partial class PagoViewModel : BaseViewModel
 
 			var cvPrestamo = prestamoConTotalAPagar;
 
-			decimal montoPrestamo = cvPrestamo.TotalPagarPrestamo > 0 ? cvPrestamo.TotalPagarPrestamo : (Prestamo.ValorPrestamo + (Prestamo.ValorPrestamo * Convert.ToDecimal(cvPrestamo.Interes) / 100));
+			decimal montoPrestamo = cvPrestamo.TotalPagarPrestamo > 0 ? cvPrestamo.TotalPagarPrestamo : (Prestamo.ValorPrestamo + (Prestamo.ValorPrestamo * cvPrestamo.Interes / 100));
 
 			var saldoActual = montoPrestamo - totalPagado;
 			Prestamo.Saldo = saldoActual;
@@ -892,8 +892,7 @@ public partial class PagoViewModel : BaseViewModel
 			CuotaPromedio = Prestamo.CuotaPrestamo.ToString();
 			ValorPago = CuotaPromedio;
 
-			decimal valorCuotaPago = Prestamo.CuotaPrestamo;
-			decimal cuotasParaCalcularValor = totalPagado / Convert.ToDecimal(valorCuotaPago);
+			decimal cuotasParaCalcularValor = totalPagado / Prestamo.CuotaPrestamo;
 			CuotasPagadas = Math.Round(cuotasParaCalcularValor, 2);
 
 			//FechaPago
@@ -925,7 +924,7 @@ public partial class PagoViewModel : BaseViewModel
 				IsVisibleCuotasAtrasadas = false;
 				IsVisibleValorMora = false;
 				IsVisibleGridCheckbox = false;
-				CuotasAtrasadas = (decimal)0;
+				CuotasAtrasadas = 0;
 			}
 
 			CuotasPagadasDe = $"{CuotasPagadas:N2} de {Prestamo.CantidadCuotasPrestamo}";

@@ -849,7 +849,7 @@ public partial class PrestamoViewModel : BaseViewModel
                     // The model just saved is reused with the Id the server returned, so the
                     // following steps work on the new credit.
                     ultimoPrestamo = prestamoParaGuardar;
-                    ultimoPrestamo.IdPrestamo = Convert.ToInt32(resultadoCreacion.Data.IdPrestamo);
+                    ultimoPrestamo.IdPrestamo = resultadoCreacion.Data.IdPrestamo;
 
                     // The base schedule must exist before holidays and puntual exceptions are
                     // applied to it. The maturity query then follows, so the date it reads

@@ -209,7 +209,7 @@ public partial class RptCarteraVencidaViewModel : BaseViewModel
                 NombresCliente = _item.NombresCliente,
                 ApellidosCliente = _item.ApellidosCliente,
                 NumeroContactoCliente = _item.NumeroContactoCliente,
-                IdRuta = _item.IdRuta is null ? 0 : Convert.ToInt32(_item.IdRuta),
+                IdRuta = _item.IdRuta ?? 0,
                 NombreRuta = _item.NombreRuta,
                 CodigoUsuarioCreador = _codigoUsuarioCreadorActual,
                 Saldo = saldo,
@@ -367,8 +367,7 @@ public partial class RptCarteraVencidaViewModel : BaseViewModel
             {
                 codigoUsuarioCreador = Preferences.Get(Constantes.Preferences.PreCodUsuarioLogueado, "");
 
-                int? idRutaSeleccionada = RutaSeleccionada?.IdRuta > 0 ? RutaSeleccionada.IdRuta : null;
-                idRuta = idRutaSeleccionada;
+                idRuta = RutaSeleccionada?.IdRuta > 0 ? RutaSeleccionada.IdRuta : null;
 
                 // A supervisor viewing all routes is scoped by their own user id instead. A Jefe
                 // viewing all routes sends neither id.

@@ -534,7 +534,7 @@ namespace JALRONO.ViewModels
                 // 1000 at 20 gives 1000 + 200 = 1200.
                 var totalPagar = prestamo.TotalPagarPrestamo > 0
                     ? prestamo.TotalPagarPrestamo
-                    : _prestamoActivo.ValorPrestamo + (_prestamoActivo.ValorPrestamo * Convert.ToDecimal(prestamo.Interes) / 100);
+                    : _prestamoActivo.ValorPrestamo + (_prestamoActivo.ValorPrestamo * prestamo.Interes / 100);
 
                 saldoActual = totalPagar - totalPagado;
                 // The computed balance is written back into the loan object passed in by the
