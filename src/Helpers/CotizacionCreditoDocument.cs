@@ -138,7 +138,7 @@ namespace JALRONO.Helpers
                     var resultado = DibujarPlanDePagos(document, page, graphics, pageSize, y,
                         fontCelda, fontCeldaBold);
                     page = resultado.page;
-                    graphics = resultado.g;
+                    graphics = resultado.graphics;
                     pageSize = resultado.size;
                     y = resultado.y;
 
@@ -176,7 +176,7 @@ namespace JALRONO.Helpers
         /// Returns the page, graphics, size and y where drawing ended, so the caller can continue
         /// from there.
         /// </summary>
-        private (PdfPage page, PdfGraphics g, SizeF size, float y) DibujarPlanDePagos(
+        private (PdfPage page, PdfGraphics graphics, SizeF size, float y) DibujarPlanDePagos(
             PdfDocument document, PdfPage page, PdfGraphics graphics, SizeF pageSize,
             float y, PdfFont fontCelda, PdfFont fontHeader)
         {

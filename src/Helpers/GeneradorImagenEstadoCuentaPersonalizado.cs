@@ -66,8 +66,8 @@ namespace JALRONO.Helpers
 
             int alto = alturaBase + alturaDinamica;
 
-            using var surface = new SKBitmap(ancho, alto);
-            using var canvas = new SKCanvas(surface);
+            using var bmp = new SKBitmap(ancho, alto);
+            using var canvas = new SKCanvas(bmp);
 
             canvas.Clear(SKColors.Transparent);
 
@@ -294,7 +294,7 @@ namespace JALRONO.Helpers
             string legalText = AppResources.pieEstadoDeCuenta ?? "";
             canvas.DrawText(legalText, ancho / 2, y, legalPaint);
 
-            using var image = SKImage.FromBitmap(surface);
+            using var image = SKImage.FromBitmap(bmp);
             using var encodedData = image.Encode(SKEncodedImageFormat.Png, 100);
             return encodedData.ToArray();
         }

@@ -155,9 +155,8 @@ public class ReportePagosDocument
 
 		string[] titulos = { "Fecha de pago", "Tipo", "Método", "Nota", "Valor pagado" };
 		float[] anchos = new float[titulos.Length];
-		(float anchoFecha, float anchoTipo, float anchoMetodo, float anchoNota) = (
+		(anchos[0], anchos[1], anchos[2], anchos[3]) = (
 			pageSize.Width * 0.18f, pageSize.Width * 0.16f, pageSize.Width * 0.16f, pageSize.Width * 0.28f);
-		(anchos[0], anchos[1], anchos[2], anchos[3]) = (anchoFecha, anchoTipo, anchoMetodo, anchoNota);
 		// The last column takes the remainder, so the five widths always add up to the page width.
 		// On 500 points the widths are 90, 80, 80, 140 and 110.
 		anchos[4] = pageSize.Width - anchos[0] - anchos[1] - anchos[2] - anchos[3];

@@ -8,6 +8,6 @@ namespace JALRONO.Interfaces
         /// Synchronous, unlike the IDocumentService methods; takes the content type with the
         /// stream.
         /// </summary>
-        string Save(string fileName, string contentType, MemoryStream sm);
+        string Save(string fileName, string contentType, MemoryStream stream);
     }
 }

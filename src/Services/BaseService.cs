@@ -47,8 +47,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(miBase);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointCrearBase, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointCrearBase, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse>(str);
 
@@ -60,8 +60,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(miBase);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointActualizarBase, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointActualizarBase, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse>(str);
 
@@ -129,8 +129,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(miBase);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointEliminarBase, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointEliminarBase, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return str;
 

@@ -57,8 +57,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(_cliente);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(endpoint, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(endpoint, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse<CrearClienteResponse>>(str);
                 
@@ -70,8 +70,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(cliente);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointActualizarSaldoEnCliente, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointActualizarSaldoEnCliente, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse>(str);
 
@@ -83,8 +83,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(cliente);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointActualizarPosicionCliente, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointActualizarPosicionCliente, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse>(str);
                 
@@ -242,8 +242,8 @@ namespace JALRONO.Services
             string json_Object = Newtonsoft.Json.JsonConvert.SerializeObject(cliente);
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
-                using HttpResponseMessage request = await httpClient.PostAsync(EndPointEliminarCliente, json).ConfigureAwait(false);
-                string str = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(EndPointEliminarCliente, json).ConfigureAwait(false);
+                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 return JsonConvert.DeserializeObject<BaseResponse<EliminarClienteResponse>>(str);
                 

@@ -166,21 +166,21 @@ public class DocumentService(
                             // Total paid is derived rather than read: total to pay minus the
                             // remaining balance. With 1,200 to pay and 450 outstanding, the cell
                             // shows 750.
-                            worksheet.Range[$"D{cellsLen}"].Number = (double)(item.TotalPagarPrestamo - item.Saldo); 
-                            worksheet.Range[$"E{cellsLen}"].Number = (double)(item.Saldo); 
+                            worksheet.Range[$"D{cellsLen}"].Number = item.TotalPagarPrestamo - item.Saldo; 
+                            worksheet.Range[$"E{cellsLen}"].Number = item.Saldo; 
                             worksheet.Range[$"F{cellsLen}"].Text = item.FechaVencimiento.Date.ToString("dd/MM/yyyy");
                             worksheet.Range[$"G{cellsLen}"].Text = item.NumDocCliente;
                             worksheet.Range[$"H{cellsLen}"].Text = item.DireccionCliente;
                             worksheet.Range[$"I{cellsLen}"].Text = item.NumeroContactoCliente;
                             worksheet.Range[$"J{cellsLen}"].Text = item.NombreRuta;
                             worksheet.Range[$"K{cellsLen}"].Text = item.FechaPrestamo.Date.ToString("dd/MM/yyyy");
-                            worksheet.Range[$"L{cellsLen}"].Number = (double)item.ValorPrestamo;
-                            worksheet.Range[$"M{cellsLen}"].Number = (double)item.Interes;
-                            worksheet.Range[$"N{cellsLen}"].Number = (double)item.TotalPagarPrestamo;
+                            worksheet.Range[$"L{cellsLen}"].Number = item.ValorPrestamo;
+                            worksheet.Range[$"M{cellsLen}"].Number = item.Interes;
+                            worksheet.Range[$"N{cellsLen}"].Number = item.TotalPagarPrestamo;
                             // The instalment count goes in as text. Columns M and O get no total
                             // below.
                             worksheet.Range[$"O{cellsLen}"].Text = item.CantidadCuotasPrestamo;
-                            worksheet.Range[$"P{cellsLen}"].Number = (double)item.CuotaPrestamo;
+                            worksheet.Range[$"P{cellsLen}"].Number = item.CuotaPrestamo;
 
                             cellsLen++;
                         }
@@ -387,7 +387,7 @@ public class DocumentService(
                         {
                             worksheet.Range[$"A{cellsLen}"].Text = item.FechaPago.Date.ToString("dd/MM/yyyy");
                             worksheet.Range[$"B{cellsLen}"].Text = item.Cliente;
-                            worksheet.Range[$"C{cellsLen}"].Number = (double)item.ValorPago; 
+                            worksheet.Range[$"C{cellsLen}"].Number = item.ValorPago; 
                             worksheet.Range[$"D{cellsLen}"].Text = item.MetodoPago; 
                             worksheet.Range[$"E{cellsLen}"].Text = item.NotaPago; 
                             // FechaCreacionEdited already arrives as a string, so its format is
@@ -588,7 +588,7 @@ public class DocumentService(
                         {
                             worksheet.Range[$"A{cellsLen}"].Text = item.FechaGasto.Date.ToString("dd/MM/yyyy");
                             worksheet.Range[$"B{cellsLen}"].Text = item.DetalleGasto;
-                            worksheet.Range[$"C{cellsLen}"].Number = (double)item.ValorGasto; 
+                            worksheet.Range[$"C{cellsLen}"].Number = item.ValorGasto; 
                             // hh with tt gives a 12-hour clock with the culture's AM/PM marker.
                             // Unlike the other date columns, this one keeps the time.
                             worksheet.Range[$"D{cellsLen}"].Text = item.FechaCreacion.ToString("dd/MM/yyyy hh:mm:ss tt"); 
@@ -1000,7 +1000,7 @@ public class DocumentService(
                         // numerically in Excel. The due date in H goes in as the text the model
                         // holds.
                         worksheet.Range[$"E{cellsLen}"].Number = item.IdPrestamo;
-                        worksheet.Range[$"F{cellsLen}"].Number = (double)item.SaldoPrestamo;
+                        worksheet.Range[$"F{cellsLen}"].Number = item.SaldoPrestamo;
                         worksheet.Range[$"G{cellsLen}"].Number = item.DiasDeMora;
                         worksheet.Range[$"H{cellsLen}"].Text = item.FechaVencimiento;
                         cellsLen++;
@@ -1223,9 +1223,9 @@ public class DocumentService(
                         worksheet.Range[$"C{cellsLen}"].Text = item.NumeroContactoCliente;
                         worksheet.Range[$"D{cellsLen}"].Text = item.NombreRuta;
                         worksheet.Range[$"E{cellsLen}"].Number = item.IdPrestamo;
-                        worksheet.Range[$"F{cellsLen}"].Number = (double)item.CuotasAtrasadas;
-                        worksheet.Range[$"G{cellsLen}"].Number = (double)item.SaldoAtrasado;
-                        worksheet.Range[$"H{cellsLen}"].Number = (double)item.SaldoPrestamo;
+                        worksheet.Range[$"F{cellsLen}"].Number = item.CuotasAtrasadas;
+                        worksheet.Range[$"G{cellsLen}"].Number = item.SaldoAtrasado;
+                        worksheet.Range[$"H{cellsLen}"].Number = item.SaldoPrestamo;
                         cellsLen++;
                     }
 

@@ -129,9 +129,9 @@ namespace JALRONO.Services
 
             // Ids are joined with commas, so ["3", "7"] gives IdsPrestamos=3,7. An empty sequence
             // sends IdsPrestamos= with no value, and an id holding a comma would be split in two.
-            string idsPrestamosSeparator = string.Join(",", idsPrestamos);
+            string idsPrestamosConComas = string.Join(",", idsPrestamos);
             // All ids travel in the query string, so the URL grows with the number of loans.
-            Uri url = new Uri(EndPointObtenerPagosPorIdsPrestamos + "?IdsPrestamos=" + idsPrestamosSeparator);
+            Uri url = new Uri(EndPointObtenerPagosPorIdsPrestamos + "?IdsPrestamos=" + idsPrestamosConComas);
             using HttpResponseMessage response = await httpClient.GetAsync(url).ConfigureAwait(false);
             string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             return JsonConvert.DeserializeObject<BaseResponse<List<PagoModel>>>(json);

@@ -67,7 +67,7 @@ namespace JALRONO.Services
             }
         }
 
-        public async Task<BaseResponse<List<SupervisorModel>>> ObtenerSupervisoresPorCodigoUsuario(string codigoJefe)
+        public async Task<BaseResponse<List<SupervisorModel>>> ObtenerSupervisoresPorCodigoJefe(string codigoJefe)
         {
             httpClient.DefaultRequestHeaders.Accept.Clear();
             httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
@@ -84,8 +84,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> ActualizarDeviceIdSupervisor(SupervisorModel miSupervisor)
         {
-            var xserializar = JsonConvert.SerializeObject(miSupervisor);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(miSupervisor);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(EndPointActualizarDeviceIdSupervisor, json).ConfigureAwait(false))
             {
@@ -97,8 +97,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> BorrarDeviceSupervisor(SupervisorModel miSupervisor)
         {
-            var xserializar = JsonConvert.SerializeObject(miSupervisor);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(miSupervisor);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(BaseUrlBorrarDeviceSupervisor, json).ConfigureAwait(false))
             {
@@ -111,8 +111,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> EliminarSupervisor(SupervisorModel miSupervisor)
         {
-            var xserializar = JsonConvert.SerializeObject(miSupervisor);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(miSupervisor);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(BaseUrlEliminarSupervisor, json).ConfigureAwait(false))
             {

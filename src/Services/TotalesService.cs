@@ -22,8 +22,8 @@ namespace JALRONO.Services
                 FechaHasta = fechaHasta
             };
 
-            string xserializar = JsonConvert.SerializeObject(request);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            string cuerpoJson = JsonConvert.SerializeObject(request);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointObtenerTotales), json).ConfigureAwait(false))
             {

@@ -35,8 +35,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> CrearUsuario(UsuarioModel usuario)
         {
-            var xserializar = JsonConvert.SerializeObject(usuario);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(usuario);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointCrearUsuario), json).ConfigureAwait(false))
             {
@@ -64,8 +64,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> ActualizarUsuario(UsuarioModel usuario)
         {
-            var xserializar = JsonConvert.SerializeObject(usuario);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(usuario);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointActualizarUsuario), json).ConfigureAwait(false))
             {
@@ -92,8 +92,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> ActualizarPerfil(ActualizarPerfilModel perfil)
         {
-            var xserializar = JsonConvert.SerializeObject(perfil);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(perfil);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointActualizarPerfil), json).ConfigureAwait(false))
             {
@@ -144,8 +144,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> SolicitarCambioEmail(SolicitarCambioEmailModel solicitud)
         {
-            var xserializar = JsonConvert.SerializeObject(solicitud);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(solicitud);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointSolicitarCambioEmail), json).ConfigureAwait(false))
             {
@@ -157,8 +157,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> VerificarCambioEmail(VerificarCambioEmailModel verificacion)
         {
-            var xserializar = JsonConvert.SerializeObject(verificacion);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(verificacion);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointVerificarCambioEmail), json).ConfigureAwait(false))
             {
@@ -170,8 +170,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> SolicitarRecuperacionPassword(SolicitarRecuperacionPasswordModel solicitud)
         {
-            var xserializar = JsonConvert.SerializeObject(solicitud);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(solicitud);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointSolicitarRecuperacionPassword), json).ConfigureAwait(false))
             {
@@ -183,8 +183,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> RestablecerPassword(RestablecerPasswordModel restablecimiento)
         {
-            var xserializar = JsonConvert.SerializeObject(restablecimiento);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(restablecimiento);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointRestablecerPassword), json).ConfigureAwait(false))
             {
@@ -196,8 +196,8 @@ namespace JALRONO.Services
 
         public async Task<BaseResponse> EliminarCuenta(UsuarioModel usuario)
         {
-            var xserializar = JsonConvert.SerializeObject(usuario);
-            using var json = new StringContent(xserializar, Encoding.UTF8, "application/json");
+            var cuerpoJson = JsonConvert.SerializeObject(usuario);
+            using var json = new StringContent(cuerpoJson, Encoding.UTF8, "application/json");
 
             using (var response = await httpClient.PostAsync(new Uri(EndPointEliminarCuenta), json).ConfigureAwait(false))
             {

@@ -135,7 +135,7 @@ namespace JALRONO.ViewModels
 
 
                 // Loads only the supervisors of the user code stored in preferences at sign-in.
-                BaseResponse<List<SupervisorModel>> _respuesta = await _supervisorService.ObtenerSupervisoresPorCodigoUsuario(Preferences.Get("PreCodUsuarioLogueado", ""));
+                BaseResponse<List<SupervisorModel>> _respuesta = await _supervisorService.ObtenerSupervisoresPorCodigoJefe(Preferences.Get("PreCodUsuarioLogueado", ""));
 
                 if (_respuesta.Success && _respuesta.Data != null)
                 {

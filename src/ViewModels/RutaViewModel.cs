@@ -273,7 +273,7 @@ namespace JALRONO.ViewModels
         async Task ObtenerSupervisores()
         {
             var preUserNameLogueado = Preferences.Get("PreCodUsuarioLogueado", "");
-            var supervisoresResponse = await _supervisorService.ObtenerSupervisoresPorCodigoUsuario(preUserNameLogueado);
+            var supervisoresResponse = await _supervisorService.ObtenerSupervisoresPorCodigoJefe(preUserNameLogueado);
             // Runs only when the call succeeds and Data is non-null.
             if (supervisoresResponse.Success && supervisoresResponse.Data != null)
             {

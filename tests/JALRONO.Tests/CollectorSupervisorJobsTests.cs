@@ -225,7 +225,7 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("Por lo menos 8 caracteres", Run("type 7 Cl1!", "tap Guardar") + Answer());
         Assert.Contains("no está permitido", Run("type 7 " + Clave, "tap Guardar") + Answer());
         Assert.Contains("(SupervisorView)", app.Do(""));
-        Assert.False(Get(new SupervisorService().ObtenerSupervisoresPorCodigoUsuario(codigo)).Success);
+        Assert.False(Get(new SupervisorService().ObtenerSupervisoresPorCodigoJefe(codigo)).Success);
         // A name held by another of his own supervisors is refused too.
         NuevoSupervisor(codigo, "h9propia3");
         Assert.Contains("no está permitido", Run("type 5 h9propia3", "tap Guardar") + Answer());

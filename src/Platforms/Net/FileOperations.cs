@@ -7,10 +7,10 @@ namespace JALRONO.Platforms.Net
     /// </summary>
     public class FileOperations : IFileOperations
     {
-        public string Save(string fileName, string contentType, MemoryStream sm)
+        public string Save(string fileName, string contentType, MemoryStream stream)
         {
             string path = Path.Combine(FileSystem.CacheDirectory, fileName);
-            File.WriteAllBytes(path, sm.ToArray());
+            File.WriteAllBytes(path, stream.ToArray());
             return path;
         }
     }

@@ -10,26 +10,26 @@ namespace JALRONO.Resources.Shared
         {
             SHA256 sha256Hash = SHA256.Create();
             ASCIIEncoding encoding = new ASCIIEncoding();
-            byte[]? stream = null;
+            byte[]? hash = null;
             StringBuilder sb = new StringBuilder();
-            stream = sha256Hash.ComputeHash(encoding.GetBytes(password));
-            for (int i = 0; i < stream.Length; i++) sb.AppendFormat("{0:x2}", stream[i]);
+            hash = sha256Hash.ComputeHash(encoding.GetBytes(password));
+            for (int i = 0; i < hash.Length; i++) sb.AppendFormat("{0:x2}", hash[i]);
             return sb.ToString();
         }
 
         public static DateTime ObtenerDiasDePagoSinDomingo(int espera, DateTime fechaPrestamo)
         {
-            DateTime xfechaPrestamo = fechaPrestamo;
-            var xitem = 0;
-            while (xitem < espera)
+            DateTime fecha = fechaPrestamo;
+            var diasContados = 0;
+            while (diasContados < espera)
             {
-                while (xfechaPrestamo.DayOfWeek == DayOfWeek.Saturday)
-                    xfechaPrestamo = xfechaPrestamo.AddDays(1);
+                while (fecha.DayOfWeek == DayOfWeek.Saturday)
+                    fecha = fecha.AddDays(1);
 
-                xfechaPrestamo = xfechaPrestamo.AddDays(1);
-                xitem++;
+                fecha = fecha.AddDays(1);
+                diasContados++;
             }
-            return xfechaPrestamo;
+            return fecha;
         }
     }
 }
