@@ -484,8 +484,8 @@ public sealed class ConsoleDriver(HostPlatform host)
 		return "(back not handled: on a phone the app would close)\n";
 	}
 
-	/// <summary>The Shell's flyout: its items and menu items, then the buttons of its header and footer; opens one if <paramref name="number"/>.</summary>
-	string Menu(string? number)
+	/// <summary>The Shell's flyout: its items and menu items, then the buttons of its header and footer; opens one if <paramref name="key"/>.</summary>
+	string Menu(string? key)
 	{
 		if (host.Window.Page is not Shell shell)
 			return "(no Shell menu on this screen)\n";
@@ -499,13 +499,13 @@ public sealed class ConsoleDriver(HostPlatform host)
 				entries.Add(button);
 				text.Append($"{entries.Count,3}. {(button is Button b ? b.Text : button is Label l ? l.Text : button.GetType().Name)}\n");
 			}
-		if (number is null) // the header's texts (name, cut-off date) show as on an open flyout
+		if (key is null) // the header's texts (name, cut-off date) show as on an open flyout
 			return text.ToString() + (shell.FlyoutHeader is View header ? $"  header: {string.Join(" | ", Descendants(header).OfType<Label>()
 				.Where(l => l.IsVisible && !string.IsNullOrEmpty(l.Text)).Select(l => l.Text))}\n" : "");
 		var names = text.ToString().Split('\n').Skip(1).ToList();
-		int index = int.TryParse(number, out var n) ? n - 1 : names.FindIndex(l => l.Contains(number, StringComparison.OrdinalIgnoreCase));
+		int index = int.TryParse(key, out var n) ? n - 1 : names.FindIndex(l => l.Contains(key, StringComparison.OrdinalIgnoreCase));
 		if (index < 0 || index >= entries.Count)
-			return $"(no menu item {number})\n";
+			return $"(no menu item {key})\n";
 		var chosen = entries[index];
 		if (chosen is BaseShellItem or MenuItem)
 			((IShellController)shell).OnFlyoutItemSelected(chosen);

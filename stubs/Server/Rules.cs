@@ -1,4 +1,4 @@
-// Stand-in for the app's REST backend (not available here): shared balance, schedule and scope rules (endpoints.md §5), mirroring the app's own formulas.
+// Stand-in for the app's REST backend (not available here): shared balance, schedule and scope rules, mirroring the app's own formulas.
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 

@@ -5,7 +5,7 @@ public class SfListView : CollectionView
 {
 	public SfListView()
 	{
-		ItemsLayout = new ListViewItemsLayout(this);
+		ItemsLayout = new ListViewLayout(this);
 		SelectionChanged += (_, e) =>
 		{
 			if (e.CurrentSelection.FirstOrDefault() is { } item)
@@ -16,17 +16,17 @@ public class SfListView : CollectionView
 	/// <summary>Raised when an item becomes selected (a tap on the already selected item raises nothing).</summary>
 	public event EventHandler<ItemTappedEventArgs>? ItemTapped;
 
-	public new ListViewItemsLayout ItemsLayout { get; }
+	public new ListViewLayout ItemsLayout { get; }
 }
 
-public class ListViewItemsLayout
+public class ListViewLayout
 {
 	readonly SfListView _listView;
 
-	internal ListViewItemsLayout(SfListView listView) => _listView = listView;
+	internal ListViewLayout(SfListView listView) => _listView = listView;
 
-	public void ScrollToRowIndex(int rowIndex, ScrollToPosition position, bool disableAnimation = false) =>
-		_listView.ScrollTo(rowIndex, position: position, animate: !disableAnimation);
+	public void ScrollToRowIndex(int rowIndex, ScrollToPosition scrollToPosition, bool animated = false) =>
+		_listView.ScrollTo(rowIndex, position: scrollToPosition, animate: animated);
 }
 
 public class ItemTappedEventArgs(object dataItem) : EventArgs

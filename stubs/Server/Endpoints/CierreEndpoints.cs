@@ -21,7 +21,7 @@ public static class CierreEndpoints
             var caja = ReportRules.CashTotals(db, code, idCobrador, ini, fin);
             // CajaInicial is the latest base (the screen shows it as "tu caja inicial / tu último cierre"); the new cash builds on
             // the base the period starts from, so a period a closing already holds is not counted twice.
-            decimal desde = cajas.Select(id => ReportRules.BaseAt(db, code, id, ini)).OfType<JObject>().Sum(b => b.D("ValorBase"));
+            decimal baseInicial = cajas.Select(id => ReportRules.BaseAt(db, code, id, ini)).OfType<JObject>().Sum(b => b.D("ValorBase"));
             return Json.Ok(new JObject
             {
                 ["CajaInicial"] = ultimas.Sum(b => b.D("ValorBase")),
@@ -36,7 +36,7 @@ public static class CierreEndpoints
                 ["TotalSeguros"] = caja.Seguros,
                 ["TotalEfectivo"] = caja.Efectivo,
                 ["TotalTransferencia"] = caja.Transferencia,
-                ["TotalNuevaCaja"] = caja.Nueva(desde),
+                ["TotalNuevaCaja"] = caja.Nueva(baseInicial),
             });
         }));
 

@@ -118,7 +118,7 @@ public static class ClienteEndpoints
         {
             var o = (JObject)c.DeepClone();
             o["NombreRuta"] = db.Set("rutas").FirstOrDefault(r => r.I("IdRuta") == c.I("IdRuta"))?.S("NombreRuta") ?? "";
-            return (JToken)o;
+            return o;
         }).ToList());
 
     static IResult List(Db db, IEnumerable<JObject> clientes, string empty = "No se encontraron registros")

@@ -55,7 +55,7 @@ public static class ConfigEndpoints
 
     /// <summary>
     /// Upsert by boss code. InteresPorAtraso is kept as a JSON number: the app reads it into a decimal and caches its
-    /// text (jobs.md §3.5 #5). An empty code (a collector's settings page has none) is refused rather than stored.
+    /// text. An empty code (a collector's settings page has none) is refused rather than stored.
     /// </summary>
     static IResult GuardarGeneral(Db db, JObject b) => db.Tx(() =>
     {

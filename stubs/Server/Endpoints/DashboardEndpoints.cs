@@ -11,7 +11,7 @@ public static class DashboardEndpoints
         // One row per client of the boss: its balance and registration date (DashboardViewModel counts them).
         app.MapGet("/obtenerInformacionClientes", (HttpRequest req) => Json.List(db.Tx(() => db.Set("clientes")
             .Where(c => ReportRules.SameCode(c, req.Q("CodigoUsuarioCreador")))
-            .Select(c => (JToken)new JObject { ["Saldo"] = Rules.ClientSaldo(db, c.I("IdCliente")), ["FechaCreacion"] = ReportRules.Fecha(c, "FechaRegistroCliente") })
+            .Select(c => new JObject { ["Saldo"] = Rules.ClientSaldo(db, c.I("IdCliente")), ["FechaCreacion"] = ReportRules.Fecha(c, "FechaRegistroCliente") })
             .ToList())));
         // Bodies are camelCase {codigoUsuarioCreador, fechaDesde, fechaHasta, idRuta (text, null = all routes)}.
         app.MapPost("/obtenerInteresesCobrados", async (HttpRequest req) =>
@@ -35,7 +35,7 @@ public static class DashboardEndpoints
             {
                 DateTime fin = mes.AddMonths(1).AddDays(-1);
                 decimal intereses = Intereses(db, code, mes, fin, idRuta), gastos = Gastos(db, code, mes, fin, idRuta);
-                return (JToken)new JObject
+                return new JObject
                 {
                     ["Mes"] = mes.ToString("yyyy-MM", CultureInfo.InvariantCulture),
                     ["Intereses"] = (double)intereses,

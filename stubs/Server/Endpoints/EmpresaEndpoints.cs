@@ -58,7 +58,7 @@ public static class EmpresaEndpoints
             });
         });
 
-        // Callers read Data.PlantillaPagare; the response model puts it at the top level, so it goes in both (endpoints.md §3 #1).
+        // Callers read Data.PlantillaPagare; the response model puts it at the top level, so it goes in both.
         app.MapGet("/obtenerPlantillaPagare", (HttpRequest req) => db.Tx(() =>
         {
             string plantilla = Buscar(db, req.Q("CodigoUsuarioCreador"))?.S("PlantillaPagare") ?? "";

@@ -66,7 +66,7 @@ public static class PagoEndpoints
             });
         });
         app.MapGet("/obtenerPagosPorIdPrestamo", (HttpRequest req) =>
-            Json.List(db.Tx(() => Rules.Payments(db, req.QI("IdPrestamo")).OrderByDescending(p => p.I("IdPago")).Select(p => (JToken)p.DeepClone()).ToList())));
+            Json.List(db.Tx(() => Rules.Payments(db, req.QI("IdPrestamo")).OrderByDescending(p => p.I("IdPago")).Select(p => p.DeepClone()).ToList())));
         // Payments of every listed loan (IdsPrestamos=3,7,…); Data=[] when none (read unchecked).
         app.MapGet("/obtenerPagosPorIdPrestamoMorosos", (HttpRequest req) =>
         {

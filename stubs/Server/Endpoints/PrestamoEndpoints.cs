@@ -93,7 +93,7 @@ public static class PrestamoEndpoints
                 o["Fechas"] = fechas;
                 o["Saldo"] = c.D("Saldo");
                 o["SaldoPrestamo"] = l.D("Saldo");
-                return (JToken)o;
+                return o;
             }).OfType<JToken>().ToList())));
     }
 

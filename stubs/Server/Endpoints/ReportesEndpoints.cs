@@ -21,7 +21,7 @@ public static class ReportesEndpoints
                 Date(o, "FechaPrestamo", p.Dt("FechaPrestamo"));
                 Date(o, "FechaVencimiento", ReportRules.Vence(db, p));
                 Date(o, "FechaCreacion", p.Dt("FechaCreacion") ?? p.Dt("FechaPrestamo"));
-                return (JToken)o;
+                return o;
             }).ToList())));
         app.MapGet("/obtenerListaDetalladaPagosPorFechasYCodigoUsuarioCreador", (HttpRequest req) => Json.List(db.Tx(() =>
             Pagos(db, req).Select(p =>
@@ -38,7 +38,7 @@ public static class ReportesEndpoints
                 o["Longitud"] = (double)p.D("Longitud");
                 Date(o, "FechaPago", p.Dt("FechaPago"));
                 Date(o, "FechaCreacion", p.Dt("FechaCreacion") ?? p.Dt("FechaPago"));
-                return (JToken)o;
+                return o;
             }).ToList())));
 
         // ── Excel rows (DocumentService): the collector's name, "Admin" for the boss, is what it filters on.
@@ -46,7 +46,7 @@ public static class ReportesEndpoints
             Loans(db, req).Select(p =>
             {
                 var c = Rules.Client(db, p.I("IdCliente"));
-                return (JToken)new JObject
+                return new JObject
                 {
                     ["NombreCobrador"] = ReportRules.NombreCobrador(db, p.I("IdCobrador")),
                     ["IdPrestamo"] = p.S("IdPrestamo"),
@@ -71,7 +71,7 @@ public static class ReportesEndpoints
             Pagos(db, req).Select(p =>
             {
                 var c = Rules.ClientOf(db, p);
-                return (JToken)new JObject
+                return new JObject
                 {
                     ["FechaPago"] = ReportRules.Fecha(p, "FechaPago"),
                     ["Cliente"] = ReportRules.NombreCompleto(c),
@@ -85,7 +85,7 @@ public static class ReportesEndpoints
             }).ToList())));
         app.MapGet("/obtenerRptExcelGastosPorFechasYCodigoUsuarioCreador", (HttpRequest req) => Json.List(db.Tx(() =>
             db.Set("gastos").Where(g => Rules.InScope(db, g, req.Q("CodigoUsuarioCreador")) && Rules.InRange(g, "FechaGasto", Desde(req), Hasta(req)))
-                .OrderByDescending(g => g.I("IdGasto")).Select(g => (JToken)new JObject
+                .OrderByDescending(g => g.I("IdGasto")).Select(g => new JObject
                 {
                     ["DetalleGasto"] = g.S("DetalleGasto"),
                     ["ValorGasto"] = (double)g.D("ValorGasto"),

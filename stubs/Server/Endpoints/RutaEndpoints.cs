@@ -47,6 +47,6 @@ public static class RutaEndpoints
         o["NombreSupervisor"] = r.I("IdSupervisor") == 0 ? "Administrador" : db.Set("supervisores").FirstOrDefault(s => s.I("IdSupervisor") == r.I("IdSupervisor"))?.S("NombreSupervisor") ?? "";
         o["CantidadClientes"] = clientes.Count.ToString();
         o["SaldoPorRuta"] = clientes.Sum(c => c.D("Saldo"));
-        return (JToken)o;
+        return o;
     }).ToList()));
 }

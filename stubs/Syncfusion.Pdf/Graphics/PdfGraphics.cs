@@ -15,7 +15,7 @@ public class PdfGraphics
         graphics.TranslateTransform(originX, originY);
     }
 
-    private XGraphics G => graphics ?? throw new InvalidOperationException("The document was saved or closed; the page can no longer be drawn on.");
+    private XGraphics XGraphics => graphics ?? throw new InvalidOperationException("The document was saved or closed; the page can no longer be drawn on.");
 
     /// <summary>Draws the text with its top-left corner at the point; a line break starts a new line.</summary>
     public void DrawString(string s, PdfFont font, PdfBrush brush, PointF point)
@@ -50,14 +50,14 @@ public class PdfGraphics
     }
 
     public void DrawImage(PdfBitmap image, float x, float y, float width, float height) =>
-        G.DrawImage(image.XImage, x, y, width, height);
+        XGraphics.DrawImage(image.XImage, x, y, width, height);
 
     public void DrawLine(PdfPen pen, float x1, float y1, float x2, float y2) =>
-        G.DrawLine(pen.XPen, x1, y1, x2, y2);
+        XGraphics.DrawLine(pen.XPen, x1, y1, x2, y2);
 
     /// <summary>Fills the rectangle with the brush.</summary>
     public void DrawRectangle(PdfBrush brush, float x, float y, float width, float height) =>
-        G.DrawRectangle(brush.XBrush, x, y, width, height);
+        XGraphics.DrawRectangle(brush.XBrush, x, y, width, height);
 
     internal void Close()
     {
@@ -66,7 +66,7 @@ public class PdfGraphics
     }
 
     internal double Measure(string text, PdfFont font) =>
-        text.Length == 0 ? 0 : G.MeasureString(text, font.XFont).Width;
+        text.Length == 0 ? 0 : XGraphics.MeasureString(text, font.XFont).Width;
 
     /// <summary>
     /// Splits the text at line breaks and, when width is positive, wraps each paragraph at spaces so
@@ -141,7 +141,7 @@ public class PdfGraphics
                 double wordX = x;
                 for (int i = 0; i < words.Length; i++)
                 {
-                    G.DrawString(words[i], font.XFont, brush.XBrush, wordX, y, XStringFormats.TopLeft);
+                    XGraphics.DrawString(words[i], font.XFont, brush.XBrush, wordX, y, XStringFormats.TopLeft);
                     wordX += widths[i] + gap;
                 }
                 return;
@@ -155,6 +155,6 @@ public class PdfGraphics
             PdfTextAlignment.Right => x + width - textWidth,
             _ => x,
         };
-        G.DrawString(text, font.XFont, brush.XBrush, left, y, XStringFormats.TopLeft);
+        XGraphics.DrawString(text, font.XFont, brush.XBrush, left, y, XStringFormats.TopLeft);
     }
 }
