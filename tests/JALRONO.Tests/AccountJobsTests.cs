@@ -7,7 +7,7 @@ using JALRONO.Views;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Account jobs (jobs.md §1, §2.1): register, log in by role, saved password, terms, password recovery, change
+/// Account jobs: register, log in by role, saved password, terms, password recovery, change
 /// password, logout and the login screen's links, through the login screen on the Host against the Server stand-in.
 /// </summary>
 [Collection("App")]

@@ -7,7 +7,7 @@ using JALRONO.ViewModels;
 namespace JALRONO.Tests;
 
 /// <summary>
-/// Begins behind the login (DESIGN.md, Licence): the account is made through the app's own registration service, the
+/// Begins behind the login: the account is made through the app's own registration service, the
 /// Preferences are set the way a successful login leaves them, and the role's Shell menu is built with LoginViewModel's
 /// own code. No licence is granted anywhere.
 /// </summary>

@@ -94,7 +94,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_creates_an_expense_on_a_route_and_edits_it_from_the_expense_list()
     {
-        string codigo = Owner("h10gasto1");
+        string codigo = Owner("cajgasto1");
         var ruta = Ruta(codigo);
         app.Do("menu rutas");
         string form = Exec(Current<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta);
@@ -118,13 +118,13 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_lists_expenses_by_dates_and_person()
     {
-        string codigo = Owner("h10gasto2");
-        var c = Cobrador(codigo, "h10gcob2");
+        string codigo = Owner("cajgasto2");
+        var c = Cobrador(codigo, "cajgcob2");
         Gasto(codigo, c.IdCobrador, 8000, "Almuerzo cobrador", Hoy.AddDays(-3));
         Gasto(codigo, 0, 3000, "Papelería jefe", Hoy);
         Assert.Contains("Debes seleccionar una persona de la lista para consultar sus gastos.", Go("ListaGastosView") + Answer());
         Assert.Contains("El cobrador seleccionado no tiene gastos registrados en el rango de fechas seleccionado.",
-            Run("pick [Seleccione Cobrador h10gcob2", "tap Consultar") + Answer());
+            Run("pick [Seleccione Cobrador cajgcob2", "tap Consultar") + Answer());
         string lista = Run($"type DatePicker: {Dia(Hoy.AddDays(-5))}", "tap Consultar");
         Assert.Contains("Almuerzo cobrador", lista);
         Assert.DoesNotContain("Papelería jefe", lista);
@@ -138,7 +138,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_deletes_an_expense_from_the_list()
     {
-        string codigo = Owner("h10gasto3");
+        string codigo = Owner("cajgasto3");
         Gasto(codigo, 0, 3000, "Tinta", Hoy);
         Go("ListaGastosView");
         Assert.Contains("¿Seguro deseas eliminar este gasto?", app.Do("tap Eliminar"));
@@ -154,17 +154,17 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_registers_the_initial_cash_for_himself_and_for_a_collector()
     {
-        string codigo = Owner("h10caja1");
-        var c = Cobrador(codigo, "h10ccob1");
+        string codigo = Owner("cajcaja1");
+        var c = Cobrador(codigo, "cajccob1");
         Assert.Contains("Debes seleccionar una persona de la lista.", app.Do("menu Administración") + Answer());
         Assert.Contains("El jefe aún no tiene caja registrada.", app.Do("pick options: Administrador") + Answer());
         Assert.Contains("Debes ingresar el valor de la caja de Administrador", app.Do("tap Registrar caja") + Answer());
         Assert.Contains("La caja de Administrador fué registrada satisfactoriamente", Run("type [Valor] 100000", "tap Registrar caja") + Answer());
-        Assert.Contains("El cobrador aún no tiene caja registrada.", app.Do("pick options: Cobrador h10ccob1") + Answer());
-        Assert.Contains("La caja inicial del cobrador Cobrador h10ccob1 fué registrada satisfactoriamente", Run("type [Valor] 50000", "tap Registrar caja") + Answer());
+        Assert.Contains("El cobrador aún no tiene caja registrada.", app.Do("pick options: Cobrador cajccob1") + Answer());
+        Assert.Contains("La caja inicial del cobrador Cobrador cajccob1 fué registrada satisfactoriamente", Run("type [Valor] 50000", "tap Registrar caja") + Answer());
         string screen = app.Do("");
-        Assert.Contains("Historial de cierres de caja de Cobrador h10ccob1", screen);
-        Assert.Contains("Eliminar la caja inicial de Cobrador h10ccob1", screen);
+        Assert.Contains("Historial de cierres de caja de Cobrador cajccob1", screen);
+        Assert.Contains("Eliminar la caja inicial de Cobrador cajccob1", screen);
 
         var bases = Bases(codigo);
         Assert.Equal(new[] { (0, 100000m), (c.IdCobrador, 50000m) }, bases.Select(b => (b.IdCobrador, b.ValorBase)).OrderBy(b => b.Item1));
@@ -176,8 +176,8 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Closings_history_shows_each_persons_bases_and_the_collector_sees_his_own()
     {
-        string codigo = Owner("h10hist1");
-        var c = Cobrador(codigo, "h10hcob1");
+        string codigo = Owner("cajhist1");
+        var c = Cobrador(codigo, "cajhcob1");
         Base(codigo, 0, 70000, Hoy.AddDays(-4));
         Base(codigo, c.IdCobrador, 50000, Hoy.AddDays(-3));
         Base(codigo, c.IdCobrador, 46000, Hoy.AddDays(-2), "CIERRE");
@@ -187,12 +187,12 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("70.000,00", jefe);
         Assert.DoesNotContain("46.000,00", jefe);
         Assert.Contains("Eliminar la caja inicial del jefe", jefe);
-        string cobrador = app.Do("pick options: Cobrador h10hcob1");
-        Assert.Contains("Historial de cierres de caja de Cobrador h10hcob1", cobrador);
+        string cobrador = app.Do("pick options: Cobrador cajhcob1");
+        Assert.Contains("Historial de cierres de caja de Cobrador cajhcob1", cobrador);
         Assert.True(cobrador.IndexOf("46.000,00") < cobrador.IndexOf("50.000,00"), cobrador);
-        Assert.Contains("Eliminar último cierre de caja de Cobrador h10hcob1", cobrador);
+        Assert.Contains("Eliminar último cierre de caja de Cobrador cajhcob1", cobrador);
 
-        app.LogInAsCobrador(codigo, "h10hcob1");
+        app.LogInAsCobrador(codigo, "cajhcob1");
         Answer();
         string propio = app.Do("menu HISTORIAL") + Answer();
         Assert.Contains("Historial de cierres de caja", propio);
@@ -204,7 +204,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_deletes_the_last_closing_and_then_the_initial_cash()
     {
-        string codigo = Owner("h10borra1");
+        string codigo = Owner("cajborra1");
         Base(codigo, 0, 90000, Hoy.AddDays(-2));
         Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy.AddDays(-1)).Success);
         app.Do("menu Administración");
@@ -220,7 +220,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_registers_a_cash_entry_and_a_cash_exit_and_sees_them_in_the_history()
     {
-        string codigo = Owner("h10mov1");
+        string codigo = Owner("cajmov1");
         Base(codigo, 0, 100000, Hoy);
         app.Do("menu Administración");
         Assert.Contains("Debes ingresar el valor para registrar la entrada de dinero en la caja de Admin", app.Do("tap entrada") + Answer());
@@ -242,7 +242,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Movement_history_lists_and_deletes_a_movement()
     {
-        string codigo = Owner("h10mov2");
+        string codigo = Owner("cajmov2");
         app.Do("menu Administración");
         Assert.Contains("No se encontraron registros de movimientos de caja", app.Do("tap historial"));
         Assert.Contains("(AdministracionDeCajaView)", app.Do("1"));
@@ -262,8 +262,8 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_computes_the_days_totals_for_himself_and_for_a_collector()
     {
-        string codigo = Owner("h10tot1");
-        var c = Cobrador(codigo, "h10tcob1");
+        string codigo = Owner("cajtot1");
+        var c = Cobrador(codigo, "cajtcob1");
         Ruta(codigo);
         Base(codigo, 0, 100000, Hoy);
         Base(codigo, c.IdCobrador, 50000, Hoy);
@@ -275,7 +275,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         string jefe = Run("pick options: Administrador", "tap Calcular");
         Assert.Equal(("$ 3.000,00", "$ 20.000,00", "$ 117.000,00"), (Figura(jefe, "Total gastos"), Figura(jefe, "Total entradas"), Figura(jefe, "DEBES TENER")));
         Assert.Contains("TU CAJA INICIAL ES", jefe);
-        string cobrador = Run("pick options: Cobrador h10tcob1", "tap Calcular");
+        string cobrador = Run("pick options: Cobrador cajtcob1", "tap Calcular");
         Assert.Equal(("$ 4.000,00", "$ 0,00", "$ 46.000,00"), (Figura(cobrador, "Total gastos"), Figura(cobrador, "Total entradas"), Figura(cobrador, "DEBES TENER")));
         Assert.Contains("CERRAR CAJA", cobrador);
     }
@@ -283,7 +283,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_closes_his_cash_and_a_second_closing_the_same_day_is_refused()
     {
-        string codigo = Owner("h10cierre1");
+        string codigo = Owner("cajcierre1");
         Base(codigo, 0, 100000, Hoy);
         Movimiento(codigo, 0, "SALIDA", 5000, "Taxi", Hoy);
         Assert.Contains("$ 95.000,00", app.Do("menu Cierre"));
@@ -307,8 +307,8 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Collector_computes_his_totals_and_closes_his_cash()
     {
-        string codigo = Owner("h10cierre2");
-        var c = app.LogInAsCobrador(codigo, "h10ccob2");
+        string codigo = Owner("cajcierre2");
+        var c = app.LogInAsCobrador(codigo, "cajccob2");
         Answer();
         Assert.Contains("tu jefe debe registrarte la caja inicial", app.Do("menu Cierre") + Answer());
         Base(codigo, c.IdCobrador, 50000, Hoy);
@@ -328,7 +328,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void After_the_days_closing_expenses_loans_payments_and_movements_are_refused_until_it_is_deleted()
     {
-        string codigo = Owner("h10regla3");
+        string codigo = Owner("cajregla3");
         var ruta = Ruta(codigo);
         Base(codigo, 0, 10000, Hoy);
         Assert.True(Cerrar(codigo, 0, Hoy, Hoy).Success);
@@ -353,17 +353,17 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void A_boss_closing_a_collectors_cash_keeps_his_own_day_open()
     {
-        string codigo = Owner("h10regla4");
-        var c = Cobrador(codigo, "h10rcob4");
+        string codigo = Owner("cajregla4");
+        var c = Cobrador(codigo, "cajrcob4");
         var ruta = Ruta(codigo, c.IdCobrador);
         Base(codigo, c.IdCobrador, 50000, Hoy);
         app.Do("menu Cierre");
-        Run("pick options: Cobrador h10rcob4", "tap Calcular", "tap CERRAR");
+        Run("pick options: Cobrador cajrcob4", "tap Calcular", "tap CERRAR");
         Assert.Contains("realizado correctamente", app.Do("1") + Answer());
         Assert.Equal(DateTime.MinValue, app.Host.Invoke(() => Preferences.Get("PreFechaUltimoCierreDeCaja", DateTime.MinValue)));
         Assert.Contains("Nuevo gasto (GastoView)", Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta));
         // The collector finds his own day closed when he logs in.
-        app.LogInAsCobrador(codigo, "h10rcob4");
+        app.LogInAsCobrador(codigo, "cajrcob4");
         Answer();
         Assert.Equal(Hoy, Relogin());
     }
@@ -371,14 +371,14 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Supervisors_only_read_and_collectors_need_the_expense_permission_and_keep_todays_date()
     {
-        string codigo = Owner("h10regla5");
-        var sinPermiso = Cobrador(codigo, "h10rcob5n", "N");
+        string codigo = Owner("cajregla5");
+        var sinPermiso = Cobrador(codigo, "cajrcob5n", "N");
         var ruta = Ruta(codigo, sinPermiso.IdCobrador);
         Get(new SupervisorService().CrearActualizarSupervisor(new SupervisorModel
         {
-            NombreSupervisor = "Supervisor h10", UsuarioApp = "svr_h10rsup5", PasswordApp = Behind.Hash(), TieneAcceso = "Y", CodigoJefe = codigo, FechaCorte = Hoy.AddDays(7)
+            NombreSupervisor = "Supervisor caj", UsuarioApp = "svr_cajrsup5", PasswordApp = Behind.Hash(), TieneAcceso = "Y", CodigoJefe = codigo, FechaCorte = Hoy.AddDays(7)
         }));
-        var s = Get(new SupervisorService().ObtenerSupervisorPorUsuario("svr_h10rsup5")).Data;
+        var s = Get(new SupervisorService().ObtenerSupervisorPorUsuario("svr_cajrsup5")).Data;
         app.Host.Invoke(() =>
         {
             Preferences.Set("PreCodUsuarioLogueado", codigo);
@@ -396,7 +396,7 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains(sinAcceso, Exec(New<ListaGastosViewModel>(), vm => vm.EliminarGastoCommand, new GastoModel()) + Answer());
         Assert.Contains(sinAcceso, Exec(New<ListaRutasViewModel>(), vm => vm.IrAGastoViewCommand, ruta) + Answer());
 
-        app.LogInAsCobrador(codigo, "h10rcob5n", registraGastos: "N");
+        app.LogInAsCobrador(codigo, "cajrcob5n", registraGastos: "N");
         Answer();
         Relogin();
         Assert.Contains("Para poder registrar gastos, debes solicitar al administrador que te habilite el permiso.",

@@ -15,7 +15,7 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     const string Clave = "Clave123!";
 
 
-    new string Run(params string[] commands)
+    new string RunToLast(params string[] commands)
     {
         string screen = "";
         foreach (var command in commands)
@@ -69,7 +69,7 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
         app.Host.Invoke(() => Preferences.Set("TerminosAceptados", true));
         app.Open(() => new NavigationPage(new LoginView(new LoginViewModel())));
         Answer();
-        Run($"type [Usuario] {usuario}", $"type [Contraseña] {clave}", $"pick Selecciona {rol}");
+        RunToLast($"type [Usuario] {usuario}", $"type [Contraseña] {clave}", $"pick Selecciona {rol}");
         return app.Do("tap Iniciar") + Answer();
     }
 
@@ -78,17 +78,17 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_lists_and_creates_a_collector_with_access_permissions_and_limits()
     {
-        string codigo = Owner("h9cobjefe1", "cobradores");
+        string codigo = Owner("cscobjefe1", "cobradores");
         Assert.Contains("Aún no tienes cobradores creados", Answer());
-        Run("tap Nuevo", "type 3 Pedro Pérez", "type 5 3001234567", "type 7 h9pedro1", "type 9 " + Clave,
+        RunToLast("tap Nuevo", "type 3 Pedro Pérez", "type 5 3001234567", "type 7 cspedro1", "type 9 " + Clave,
             "type 11 10", "type 13 500000", "type 15 20", "tick 19", "tick 23");
         Assert.Contains("Cobrador registrado correctamente.", app.Do("tap Guardar") + Answer());
 
         string lista = app.Do("");
         Assert.Contains("(ListaCobradoresView)", lista);
         Assert.Contains("Pedro Pérez", lista);
-        Assert.Contains("Usuario: h9pedro1", lista);
-        var c = Cobrador("h9pedro1");
+        Assert.Contains("Usuario: cspedro1", lista);
+        var c = Cobrador("cspedro1");
         Assert.Equal((codigo, "Y", "Y", "N", "Y"), (c.CodigoJefe, c.TieneAcceso, c.EditaCliente, c.EliminaPagosDiaActual, c.RegistraGastos));
         Assert.Equal((10, "500000", "20", "3001234567"), (c.PorcentajeComision, c.ValorMaximoPrestamo, c.PorcentajeInteres, c.NumeroContactoCobrador));
         Assert.Equal(DateTime.Today.AddDays(7), c.FechaCorte.Date);
@@ -97,81 +97,81 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_edits_a_collector_with_a_new_password_and_permissions()
     {
-        string codigo = app.LogInAsJefe("h9cobjefe2").CodigoUsuario;
-        var antes = NuevoCobrador(codigo, "h9pedro2");
+        string codigo = app.LogInAsJefe("cscobjefe2").CodigoUsuario;
+        var antes = NuevoCobrador(codigo, "cspedro2");
         Answer();
         app.Do("menu cobradores");
-        string form = app.Do("tap h9pedro2");
+        string form = app.Do("tap cspedro2");
         Assert.Contains("Actualizar cobrador (CobradorView)", form);
-        Assert.Contains("Entry: h9pedro2", form);
-        Run("type 3 Pedro Pablo", "type 9 Clave456!", "tick 17", "tick 21");
+        Assert.Contains("Entry: cspedro2", form);
+        RunToLast("type 3 Pedro Pablo", "type 9 Clave456!", "tick 17", "tick 21");
         Assert.Contains("Cobrador actualizado correctamente.", app.Do("tap Guardar") + Answer());
 
         Assert.Contains("Pedro Pablo", app.Do(""));
-        var c = Cobrador("h9pedro2");
+        var c = Cobrador("cspedro2");
         Assert.Equal((antes.IdCobrador, "N", "Y", "N"), (c.IdCobrador, c.TieneAcceso, c.EliminaPagosDiaActual, c.RegistraGastos));
-        Assert.True(Get(new CobradorService().ObtenerCobrador(new CobradorModel { UsuarioApp = "h9pedro2", PasswordApp = Behind.Hash("Clave456!") })).Success);
+        Assert.True(Get(new CobradorService().ObtenerCobrador(new CobradorModel { UsuarioApp = "cspedro2", PasswordApp = Behind.Hash("Clave456!") })).Success);
     }
 
     [Fact]
     public void Collector_form_refuses_missing_fields_a_weak_password_and_a_user_name_already_taken()
     {
-        string codigo = Owner("h9cobjefe3", "cobradores");
+        string codigo = Owner("cscobjefe3", "cobradores");
         Answer();
-        NuevoCobrador("otro-h9@example.com", "h9ajeno3");
-        NuevoCobrador(codigo, "h9propio3");
+        NuevoCobrador("otro-cs@example.com", "csajeno3");
+        NuevoCobrador(codigo, "cspropio3");
         app.Do("tap Nuevo");
         Assert.Contains("Debes ingresar el nombre del cobrador", app.Do("tap Guardar") + Answer());
-        Assert.Contains("Debes ingresar el usuario para el cobrador", Run("type 3 Repetido", "tap Guardar") + Answer());
-        Assert.Contains("mínimo 5 caracteres", Run("type 7 h9ab", "tap Guardar") + Answer());
-        Assert.Contains("Debes ingresar una contraseña", Run("type 7 h9nuevo3", "tap Guardar") + Answer());
-        Assert.Contains("Por lo menos una letra mayúscula", Run("type 9 clave123!", "tap Guardar") + Answer());
+        Assert.Contains("Debes ingresar el usuario para el cobrador", RunToLast("type 3 Repetido", "tap Guardar") + Answer());
+        Assert.Contains("mínimo 5 caracteres", RunToLast("type 7 csab", "tap Guardar") + Answer());
+        Assert.Contains("Debes ingresar una contraseña", RunToLast("type 7 csnuevo3", "tap Guardar") + Answer());
+        Assert.Contains("Por lo menos una letra mayúscula", RunToLast("type 9 clave123!", "tap Guardar") + Answer());
         // A name held by another owner's collector: the form refuses it and stays open.
-        Assert.Contains("no está permitido", Run("type 7 H9AJENO3", "type 9 " + Clave, "tap Guardar") + Answer());
+        Assert.Contains("no está permitido", RunToLast("type 7 CSAJENO3", "type 9 " + Clave, "tap Guardar") + Answer());
         Assert.Contains("(CobradorView)", app.Do(""));
         // A name held by one of his own collectors: the server refuses it, and the form stays open.
-        Assert.Contains("ya existe", Run("type 7 h9propio3", "tap Guardar") + Answer());
+        Assert.Contains("ya existe", RunToLast("type 7 cspropio3", "tap Guardar") + Answer());
         Assert.Contains("(CobradorView)", app.Do(""));
 
         var suyos = Get(new CobradorService().ObtenerCobradoresPorCodigoJefe(codigo)).Data;
-        Assert.Equal(["h9propio3"], suyos.Select(c => c.UsuarioApp));
-        Assert.Equal("otro-h9@example.com", Cobrador("h9ajeno3").CodigoJefe);
+        Assert.Equal(["cspropio3"], suyos.Select(c => c.UsuarioApp));
+        Assert.Equal("otro-cs@example.com", Cobrador("csajeno3").CodigoJefe);
     }
 
     [Fact]
     public void Deleting_a_collector_is_refused_while_a_route_is_assigned()
     {
-        string codigo = app.LogInAsJefe("h9cobjefe4").CodigoUsuario;
-        var c = NuevoCobrador(codigo, "h9pedro4");
+        string codigo = app.LogInAsJefe("cscobjefe4").CodigoUsuario;
+        var c = NuevoCobrador(codigo, "cspedro4");
         var ruta = NuevaRuta(codigo, c.IdCobrador);
         Answer();
         app.Do("menu cobradores");
-        Assert.Contains("¿Realmente deseas eliminar el cobrador Cobrador h9pedro4", app.Do("tap Eliminar"));
+        Assert.Contains("¿Realmente deseas eliminar el cobrador Cobrador cspedro4", app.Do("tap Eliminar"));
         app.Do("2");
-        Assert.Contains("asociar su ruta a otro cobrador o al jefe", Run("tap Eliminar", "1") + Answer());
-        Assert.NotNull(Cobrador("h9pedro4"));
+        Assert.Contains("asociar su ruta a otro cobrador o al jefe", RunToLast("tap Eliminar", "1") + Answer());
+        Assert.NotNull(Cobrador("cspedro4"));
 
         // The route goes to the owner, as the message asks: now the collector goes.
         ruta.IdCobrador = 0;
         Get(new RutaService().CrearActualizarRuta(ruta));
-        Assert.Contains("Cobrador eliminado correctamente.", Run("tap Eliminar", "1") + Answer());
-        Assert.DoesNotContain("h9pedro4", app.Do(""));
-        Assert.False(Get(new CobradorService().ObtenerCobradorPorUsuario("h9pedro4")).Success);
+        Assert.Contains("Cobrador eliminado correctamente.", RunToLast("tap Eliminar", "1") + Answer());
+        Assert.DoesNotContain("cspedro4", app.Do(""));
+        Assert.False(Get(new CobradorService().ObtenerCobradorPorUsuario("cspedro4")).Success);
     }
 
     [Fact]
     public void Owner_lets_a_collector_log_in_on_another_device()
     {
-        string codigo = app.LogInAsJefe("h9cobjefe5").CodigoUsuario;
-        var c = NuevoCobrador(codigo, "h9pedro5");
+        string codigo = app.LogInAsJefe("cscobjefe5").CodigoUsuario;
+        var c = NuevoCobrador(codigo, "cspedro5");
         c.Device = "telefono-anterior";
         Get(new CobradorService().ActualizarDeviceIdCobrador(c));
-        Assert.Equal("telefono-anterior", Cobrador("h9pedro5").Device);
+        Assert.Equal("telefono-anterior", Cobrador("cspedro5").Device);
         Answer();
         app.Do("menu cobradores");
 
         Assert.Contains("Ahora el cobrador puede acceder en un dispositivo distinto al actual", app.Do("tap Cambiar") + Answer());
-        Assert.Equal("", Cobrador("h9pedro5").Device);
+        Assert.Equal("", Cobrador("cspedro5").Device);
     }
 
     // ---- Supervisors ----
@@ -179,77 +179,77 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_lists_and_creates_a_supervisor_stored_with_the_svr_prefix()
     {
-        string codigo = Owner("h9supjefe1", "supervisores");
+        string codigo = Owner("cssupjefe1", "supervisores");
         Assert.Contains("Aún no tienes supervisores creados", Answer());
-        Run("tap Nuevo", "type 3 Sara Soto", "type 5 h9sara1", "type 7 " + Clave);
+        RunToLast("tap Nuevo", "type 3 Sara Soto", "type 5 cssara1", "type 7 " + Clave);
         Assert.Contains("Supervisor registrado correctamente.", app.Do("tap Guardar") + Answer());
 
         string lista = app.Do("");
         Assert.Contains("(ListaSupervisoresView)", lista);
         Assert.Contains("Sara Soto", lista);
-        Assert.Contains("Usuario: h9sara1", lista);
-        var s = Supervisor("h9sara1");
-        Assert.Equal(("svr_h9sara1", codigo, "Y", DateTime.Today.AddDays(7)), (s.UsuarioApp, s.CodigoJefe, s.TieneAcceso, s.FechaCorte));
+        Assert.Contains("Usuario: cssara1", lista);
+        var s = Supervisor("cssara1");
+        Assert.Equal(("svr_cssara1", codigo, "Y", DateTime.Today.AddDays(7)), (s.UsuarioApp, s.CodigoJefe, s.TieneAcceso, s.FechaCorte));
     }
 
     [Fact]
     public void Owner_edits_a_supervisor_keeping_one_prefix()
     {
-        string codigo = app.LogInAsJefe("h9supjefe2").CodigoUsuario;
-        var antes = NuevoSupervisor(codigo, "h9sara2");
+        string codigo = app.LogInAsJefe("cssupjefe2").CodigoUsuario;
+        var antes = NuevoSupervisor(codigo, "cssara2");
         Answer();
         app.Do("menu supervisores");
-        string form = app.Do("tap h9sara2");
+        string form = app.Do("tap cssara2");
         Assert.Contains("Actualizar supervisor (SupervisorView)", form);
-        Assert.Contains("Entry: h9sara2\n", form);
-        Run("type 3 Sara Sofía", "type 7 Clave456!", "tick 9");
+        Assert.Contains("Entry: cssara2\n", form);
+        RunToLast("type 3 Sara Sofía", "type 7 Clave456!", "tick 9");
         Assert.Contains("Supervisor actualizado correctamente.", app.Do("tap Guardar") + Answer());
 
         Assert.Contains("Sara Sofía", app.Do(""));
-        var s = Supervisor("h9sara2");
-        Assert.Equal((antes.IdSupervisor, "svr_h9sara2", "N"), (s.IdSupervisor, s.UsuarioApp, s.TieneAcceso));
-        Assert.True(Get(new SupervisorService().ObtenerSupervisor(new SupervisorModel { UsuarioApp = "svr_h9sara2", PasswordApp = Behind.Hash("Clave456!") })).Success);
+        var s = Supervisor("cssara2");
+        Assert.Equal((antes.IdSupervisor, "svr_cssara2", "N"), (s.IdSupervisor, s.UsuarioApp, s.TieneAcceso));
+        Assert.True(Get(new SupervisorService().ObtenerSupervisor(new SupervisorModel { UsuarioApp = "svr_cssara2", PasswordApp = Behind.Hash("Clave456!") })).Success);
     }
 
     [Fact]
     public void Supervisor_form_refuses_missing_fields_a_weak_password_and_a_user_name_already_taken()
     {
-        string codigo = Owner("h9supjefe3", "supervisores");
+        string codigo = Owner("cssupjefe3", "supervisores");
         Answer();
-        NuevoSupervisor("otro-h9@example.com", "h9ajena3");
+        NuevoSupervisor("otro-cs@example.com", "csajena3");
         app.Do("tap Nuevo");
         Assert.Contains("Debes ingresar el nombre del supervisor", app.Do("tap Guardar") + Answer());
-        Assert.Contains("Debes ingresar el usuario para el supervisor", Run("type 3 Repetida", "tap Guardar") + Answer());
-        Assert.Contains("mínimo 5 caracteres", Run("type 5 h9ab", "tap Guardar") + Answer());
-        Assert.Contains("Debes ingresar una contraseña", Run("type 5 h9ajena3", "tap Guardar") + Answer());
-        Assert.Contains("Por lo menos 8 caracteres", Run("type 7 Cl1!", "tap Guardar") + Answer());
-        Assert.Contains("no está permitido", Run("type 7 " + Clave, "tap Guardar") + Answer());
+        Assert.Contains("Debes ingresar el usuario para el supervisor", RunToLast("type 3 Repetida", "tap Guardar") + Answer());
+        Assert.Contains("mínimo 5 caracteres", RunToLast("type 5 csab", "tap Guardar") + Answer());
+        Assert.Contains("Debes ingresar una contraseña", RunToLast("type 5 csajena3", "tap Guardar") + Answer());
+        Assert.Contains("Por lo menos 8 caracteres", RunToLast("type 7 Cl1!", "tap Guardar") + Answer());
+        Assert.Contains("no está permitido", RunToLast("type 7 " + Clave, "tap Guardar") + Answer());
         Assert.Contains("(SupervisorView)", app.Do(""));
         Assert.False(Get(new SupervisorService().ObtenerSupervisoresPorCodigoJefe(codigo)).Success);
         // A name held by another of his own supervisors is refused too.
-        NuevoSupervisor(codigo, "h9propia3");
-        Assert.Contains("no está permitido", Run("type 5 h9propia3", "tap Guardar") + Answer());
+        NuevoSupervisor(codigo, "cspropia3");
+        Assert.Contains("no está permitido", RunToLast("type 5 cspropia3", "tap Guardar") + Answer());
         Assert.Contains("(SupervisorView)", app.Do(""));
     }
 
     [Fact]
     public void Deleting_a_supervisor_is_refused_while_he_watches_a_route()
     {
-        string codigo = app.LogInAsJefe("h9supjefe4").CodigoUsuario;
-        var s = NuevoSupervisor(codigo, "h9sara4");
+        string codigo = app.LogInAsJefe("cssupjefe4").CodigoUsuario;
+        var s = NuevoSupervisor(codigo, "cssara4");
         var ruta = NuevaRuta(codigo, 0, s.IdSupervisor);
         Answer();
         app.Do("menu supervisores");
-        Assert.Contains("¿Realmente deseas eliminar el supervisor Supervisor h9sara4", app.Do("tap Eliminar"));
+        Assert.Contains("¿Realmente deseas eliminar el supervisor Supervisor cssara4", app.Do("tap Eliminar"));
         app.Do("2");
-        Assert.Contains("asociar sus rutas a otro supervisor o al jefe", Run("tap Eliminar", "1") + Answer());
-        Assert.NotNull(Supervisor("h9sara4"));
+        Assert.Contains("asociar sus rutas a otro supervisor o al jefe", RunToLast("tap Eliminar", "1") + Answer());
+        Assert.NotNull(Supervisor("cssara4"));
 
         ruta.IdSupervisor = 0;
         Get(new RutaService().CrearActualizarRuta(ruta));
-        Assert.Contains("Supervisor eliminado correctamente.", Run("tap Eliminar", "1") + Answer());
-        Assert.DoesNotContain("h9sara4", app.Do(""));
-        Assert.False(Get(new SupervisorService().ObtenerSupervisorPorUsuario("svr_h9sara4")).Success);
+        Assert.Contains("Supervisor eliminado correctamente.", RunToLast("tap Eliminar", "1") + Answer());
+        Assert.DoesNotContain("cssara4", app.Do(""));
+        Assert.False(Get(new SupervisorService().ObtenerSupervisorPorUsuario("svr_cssara4")).Success);
     }
 
     // ---- What they then see ----
@@ -257,41 +257,41 @@ public class CollectorSupervisorJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void A_supervisor_made_here_logs_in_on_one_device_until_the_owner_lets_him_change()
     {
-        Owner("h9supjefe5", "supervisores");
+        Owner("cssupjefe5", "supervisores");
         Answer();
-        Run("tap Nuevo", "type 3 Luis Lara", "type 5 h9luis5", "type 7 " + Clave, "tap Guardar");
+        RunToLast("tap Nuevo", "type 3 Luis Lara", "type 5 csluis5", "type 7 " + Clave, "tap Guardar");
         Answer();
         // He logged in first on another phone.
-        var s = Supervisor("h9luis5");
+        var s = Supervisor("csluis5");
         s.Device = "telefono-anterior";
         Get(new SupervisorService().ActualizarDeviceIdSupervisor(s));
-        Assert.Contains("¡Licencia en uso!", LogIn("h9luis5", Clave, "Supervisor"));
+        Assert.Contains("¡Licencia en uso!", LogIn("csluis5", Clave, "Supervisor"));
 
         Behind.BuildMenu(app, "CrearMenuDinamicoRolJefe");
         Answer();
         app.Do("menu supervisores");
         Assert.Contains("Ahora el supervisor puede acceder en un dispositivo distinto al actual", app.Do("tap Cambiar") + Answer());
 
-        LogIn("h9luis5", Clave, "Supervisor");
+        LogIn("csluis5", Clave, "Supervisor");
         string menu = app.Do("menu");
-        foreach (var item in new[] { "MIS RUTAS", "Reportes", "Cierre de caja", "Administración de caja", "svr_h9luis5" })
+        foreach (var item in new[] { "MIS RUTAS", "Reportes", "Cierre de caja", "Administración de caja", "svr_csluis5" })
             Assert.Contains(item, menu);
         Assert.DoesNotContain("Mis cobradores", menu);
         Assert.Equal("Supervisor", app.Host.Invoke(() => Preferences.Get("PreRolLogueado", "")));
-        Assert.Equal(app.Host.Invoke(() => Preferences.Get("PreDeviceId", "")), Supervisor("h9luis5").Device);
+        Assert.Equal(app.Host.Invoke(() => Preferences.Get("PreDeviceId", "")), Supervisor("csluis5").Device);
     }
 
     [Fact]
     public void Permissions_given_to_a_collector_gate_client_edit_payment_delete_and_expenses()
     {
-        string codigo = Owner("h9permjefe", "cobradores");
+        string codigo = Owner("cspermjefe", "cobradores");
         Answer();
         // One collector made in the form, whose permission switches stay off; one given all three.
-        Run("tap Nuevo", "type 3 Sin Permisos", "type 7 h9sinperm", "type 9 " + Clave, "tap Guardar");
+        RunToLast("tap Nuevo", "type 3 Sin Permisos", "type 7 cssinperm", "type 9 " + Clave, "tap Guardar");
         Answer();
-        NuevoCobrador(codigo, "h9conperm", "Y");
+        NuevoCobrador(codigo, "csconperm", "Y");
 
-        foreach (var (usuario, puede) in new[] { ("h9sinperm", false), ("h9conperm", true) })
+        foreach (var (usuario, puede) in new[] { ("cssinperm", false), ("csconperm", true) })
         {
             int idCobrador = Cobrador(usuario).IdCobrador;
             var ruta = NuevaRuta(codigo, idCobrador);

@@ -105,7 +105,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_creates_a_daily_loan_skipping_sundays_holidays_and_a_chosen_day_and_lands_on_its_payment_screen()
     {
-        var (codigo, ruta, cliente) = Owner("h8loan1");
+        var (codigo, ruta, cliente) = Owner("lploan1");
         Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
         Run("type DatePicker: 2027-12-05", "pick [Tipo Cobro diario", "type [Cantidad 10", "type [Interés 20");
         Assert.Contains(AppResources.Debes_ingresar_el_valor_del_crédito, app.Do("tap Guardar") + Answer());
@@ -134,8 +134,8 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Collector_lends_at_his_fixed_interest_only_up_to_his_maximum()
     {
-        var (codigo, ruta, cliente) = Owner("h8loan2");
-        var cobrador = app.LogInAsCobrador(codigo, "h8cob2");
+        var (codigo, ruta, cliente) = Owner("lploan2");
+        var cobrador = app.LogInAsCobrador(codigo, "lpcob2");
         Clientes(ruta);
         Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
         string form = app.Do("");
@@ -156,7 +156,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Owner_lists_a_clients_loans_sees_their_dates_and_edits_one_with_monthly_interest()
     {
-        var (_, ruta, cliente) = Owner("h8loan3");
+        var (_, ruta, cliente) = Owner("lploan3");
         Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
         Assert.Contains(AppResources.No_existen_créditos_registrados_para_este_cliente, Answer());
 
@@ -184,7 +184,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void A_loan_with_payments_today_cannot_be_deleted_and_without_them_goes_with_its_payments()
     {
-        var (_, ruta, cliente) = Owner("h8loan4");
+        var (_, ruta, cliente) = Owner("lploan4");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         app.Do("tap Registrar");
         Clientes(ruta);
@@ -214,7 +214,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Holidays_saturdays_and_chosen_days_on_an_existing_daily_loan_compute_its_schedule_again()
     {
-        var (_, ruta, cliente) = Owner("h8loan5");
+        var (_, ruta, cliente) = Owner("lploan5");
         NuevoCredito(cliente, "Cobro diario", "100000", "20", "10", new DateTime(2027, 12, 5));
         int id = Prestamo(cliente).IdPrestamo;
         Assert.Equal(Dias("2027-12-06", "2027-12-07", "2027-12-08", "2027-12-09", "2027-12-10", "2027-12-11", "2027-12-13", "2027-12-14", "2027-12-15", "2027-12-16"), Fechas(id));
@@ -245,7 +245,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Loan_quote_prints_shares_and_opens_as_pdf_once_the_form_is_complete()
     {
-        var (_, _, cliente) = Owner("h8quote");
+        var (_, _, cliente) = Owner("lpquote");
         Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
         Run("pick [Tipo Cobro mensual", "pick [Modalidad Interés mensual");
         Assert.DoesNotContain("Imprimir", app.Do(""));
@@ -272,7 +272,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Promissory_note_comes_from_the_stored_template_as_pdf_and_word()
     {
-        var (codigo, ruta, cliente) = Owner("h8pagare");
+        var (codigo, ruta, cliente) = Owner("lppagare");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         Clientes(ruta);
         Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
@@ -295,7 +295,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Payment_screen_shows_arrears_and_late_interest_and_takes_an_installment_and_a_late_interest_payment()
     {
-        var (_, ruta, cliente) = Owner("h8pay1");
+        var (_, ruta, cliente) = Owner("lppay1");
         string pago = NuevoCredito(cliente, "Cobro diario", "100000", "20", "30", DateTime.Today.AddDays(-40));
         Assert.Contains("30,00 = $ 120.000,00", pago);
         Assert.Contains("$ 12.000,00", pago);
@@ -320,7 +320,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Fast_pay_from_the_client_list_pays_the_active_loan_and_sends_the_statement()
     {
-        var (_, ruta, cliente) = Owner("h8fast");
+        var (_, ruta, cliente) = Owner("lpfast");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         Clientes(ruta);
         string popup = Exec<ListaClientesViewModel>(vm => vm.FastPayCommand, Cliente(ruta));
@@ -337,7 +337,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Fast_pay_statement_of_a_monthly_interest_loan_takes_the_balance_from_its_stored_total()
     {
-        var (_, ruta, cliente) = Owner("h17fastmes");
+        var (_, ruta, cliente) = Owner("lpfastmes");
         Exec<ListaClientesViewModel>(vm => vm.IrAPrestamoViewCommand, cliente);
         Run("pick [Tipo Cobro mensual", "pick [Modalidad Interés mensual", "type [Valor 200000", "type [Cantidad 3", "type [Interés 5", "tap Guardar");
         Answer();
@@ -351,7 +351,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Payments_list_edits_deletes_and_shares_keeping_loan_and_client_balances()
     {
-        var (_, ruta, cliente) = Owner("h8pay2");
+        var (_, ruta, cliente) = Owner("lppay2");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         Run("tap Registrar", "tap Registrar");
         Clientes(ruta);
@@ -381,7 +381,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void Statement_goes_by_whatsapp_as_text_and_image_by_sms_and_as_a_printed_ticket()
     {
-        var (_, _, cliente) = Owner("h8stmt");
+        var (_, _, cliente) = Owner("lpstmt");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         app.Do("tap Registrar");
         string texto = app.Do("tap (texto)");
@@ -405,7 +405,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void A_payment_above_the_balance_is_refused_and_one_that_settles_the_loan_ends_it_and_clears_the_client_balance()
     {
-        var (_, ruta, cliente) = Owner("h8rule1");
+        var (_, ruta, cliente) = Owner("lprule1");
         NuevoCredito(cliente, "Cobro mensual", "100000", "10", "2");
         Run("type [Valor 110001");
         Assert.Contains("El valor del pago no puede ser mayor al saldo total del crédito", app.Do("tap Registrar") + Answer());
@@ -423,7 +423,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void The_days_cash_closing_blocks_new_loans_payments_and_changes_to_payments()
     {
-        var (_, ruta, cliente) = Owner("h8rule2");
+        var (_, ruta, cliente) = Owner("lprule2");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         app.Do("tap Registrar");
         app.Host.Invoke(() => Preferences.Set("PreFechaUltimoCierreDeCaja", DateTime.Now));
@@ -452,7 +452,7 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
     [Fact]
     public void A_collector_deletes_only_todays_payments_and_only_with_the_permission_and_a_supervisor_neither_lends_nor_collects()
     {
-        var (codigo, ruta, cliente) = Owner("h8rule3");
+        var (codigo, ruta, cliente) = Owner("lprule3");
         NuevoCredito(cliente, "Cobro semanal", "100000", "10", "8");
         Run("tap Registrar", "type DatePicker: " + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), "tap Registrar");
         int id = Prestamo(cliente).IdPrestamo;
@@ -464,11 +464,11 @@ public class LoanPaymentJobsTests(AppFixture app) : AppTests(app)
             Exec<ListaClientesViewModel>(vm => vm.IrAListaPrestamosViewCommand, cliente);
             app.Do("tap pagos");
         }
-        app.LogInAsCobrador(codigo, "h8cob3n", eliminaPagos: "N");
+        app.LogInAsCobrador(codigo, "lpcob3n", eliminaPagos: "N");
         Lista();
         Assert.Contains(AppResources.Para_poder_eliminar_pagos__debes_solicitar_al_administrador_que_te_habilite_el_permiso, app.Do("tap Eliminar") + Answer());
 
-        app.LogInAsCobrador(codigo, "h8cob3y", eliminaPagos: "Y");
+        app.LogInAsCobrador(codigo, "lpcob3y", eliminaPagos: "Y");
         Lista();
         Assert.Contains(AppResources.Solo_puedes_eliminar_pagos_del_día_de_hoy, app.Do("tap Eliminar") + Answer());
         var hoy = app.Host.Invoke(() => ((ListaPagosViewModel)Shell.Current.CurrentPage.BindingContext).ListaPagos[1]);

@@ -54,7 +54,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_intro_shows_the_prize_and_the_menu_item_is_new_until_the_first_visit()
     {
-        var jefe = app.LogInAsJefe("h13intro");
+        var jefe = app.LogInAsJefe("masintro");
         Assert.Contains("Programa de referidos  [Nuevo]", app.Do("menu"));
         Assert.Contains("Gana $20.000 COP por cada referido que pague su licencia.", app.Do("menu Referidos"));
         Assert.DoesNotContain("[Nuevo]", app.Do("menu"));
@@ -66,7 +66,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_terms_must_be_ticked_then_accepting_gives_the_owner_a_code_on_the_dashboard()
     {
-        var jefe = app.LogInAsJefe("h13terms");
+        var jefe = app.LogInAsJefe("masterms");
         app.Do("menu Referidos");
         Assert.Contains("(ProgramaReferidosTerminosView)", app.Do("tap Programa"));
         Assert.Contains("Debes aceptar los términos y condiciones para continuar", app.Do("tap Aceptar"));
@@ -88,9 +88,9 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_code_typed_at_sign_up_is_checked_and_counts_on_the_owners_dashboard()
     {
-        string codigo = Dashboard("h13dash").Codigo;
+        string codigo = Dashboard("masdash").Codigo;
         app.Open(() => new NavigationPage(new RegistroView(new RegistroViewModel())));
-        foreach (var (n, text) in new[] { (4, "h13ref"), (7, "Secreta1!"), (11, "Secreta1!"), (15, "h13ref@example.com"), (19, "h13ref@example.com"), (22, "NOPE99") })
+        foreach (var (n, text) in new[] { (4, "masref"), (7, "Secreta1!"), (11, "Secreta1!"), (15, "masref@example.com"), (19, "masref@example.com"), (22, "NOPE99") })
             app.Do($"type {n} {text}");
         Thread.Sleep(800);
         Assert.Contains("Código no válido", app.Do(""));
@@ -99,7 +99,7 @@ public class MoreJobsTests(AppFixture app)
         Assert.Contains("Código válido", app.Do(""));
         Assert.Contains("Registro exitoso", app.Do("tap Registrar"));
         app.Do("1");
-        Assert.Equal(codigo, Store.Set("usuarios").Single(u => u.S("NombreUsuario") == "h13ref").S("CodigoReferido"));
+        Assert.Equal(codigo, Store.Set("usuarios").Single(u => u.S("NombreUsuario") == "masref").S("CodigoReferido"));
         Behind.BuildMenu(app, "CrearMenuDinamicoRolJefe");
         app.Do("menu Referidos");
         string screen = app.Do("tap Programa");
@@ -109,7 +109,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_dashboard_shares_the_invitation_and_copies_the_code()
     {
-        string codigo = Dashboard("h13share").Codigo;
+        string codigo = Dashboard("masshare").Codigo;
         Assert.Contains($"[Share] Compartir invitación:  Te invito a usar la app para administrar tus rutas de cobro. Al registrarte, usa mi código de referido: {codigo}", app.Do("tap Compartir"));
         string copied = app.Do("tap Copiar");
         Assert.Contains($"[Clipboard] {codigo}", copied);
@@ -120,9 +120,9 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_withdrawal_opens_support_on_whatsapp_once_the_balance_reaches_the_minimum()
     {
-        var (_, codigo, screen) = Dashboard("h13retiro");
+        var (_, codigo, screen) = Dashboard("masretiro");
         Assert.Contains("Button: Retirar saldo (disabled)", screen);
-        foreach (var n in new[] { "h13retiroa", "h13retirob", "h13retiroc" })
+        foreach (var n in new[] { "masretiroa", "masretirob", "masretiroc" })
         {
             Registra(n, codigo);
             PagaLicencia(n);
@@ -147,17 +147,17 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Referral_balance_is_the_prizes_of_paid_referrals_less_the_withdrawals_paid_out_and_pending_are_the_unpaid()
     {
-        var (jefe, codigo, _) = Dashboard("h13saldo");
-        foreach (var n in new[] { "h13saldoa", "h13saldob", "h13saldoc" })
+        var (jefe, codigo, _) = Dashboard("massaldo");
+        foreach (var n in new[] { "massaldoa", "massaldob", "massaldoc" })
             Registra(n, codigo);
-        Registra("h13saldox", "ZZZZZZ");
-        Assert.Equal("", Store.Set("usuarios").Single(u => u.S("NombreUsuario") == "h13saldox").S("CodigoReferido"));
+        Registra("massaldox", "ZZZZZZ");
+        Assert.Equal("", Store.Set("usuarios").Single(u => u.S("NombreUsuario") == "massaldox").S("CodigoReferido"));
         var vm = Cargar();
         Assert.Equal((3, 3, "$0 COP", 0d, false), (vm.TotalReferidos, vm.ReferidosPendientes, vm.SaldoFormateado, vm.ProgresoRetiro, vm.PuedeRetirar));
         Assert.False(vm.HayMovimientos);
 
-        PagaLicencia("h13saldoa");
-        PagaLicencia("h13saldob");
+        PagaLicencia("massaldoa");
+        PagaLicencia("massaldob");
         vm = Cargar();
         Assert.Equal((3, 1, "$40.000 COP", 0.8, false), (vm.TotalReferidos, vm.ReferidosPendientes, vm.SaldoFormateado, vm.ProgresoRetiro, vm.PuedeRetirar));
         Assert.Equal(new[] { "abono", "abono" }, vm.Movimientos.Select(m => m.Tipo));
@@ -180,7 +180,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Tutorials_load_in_order_filter_as_typed_and_open_the_video()
     {
-        app.LogInAsJefe("h13tut");
+        app.LogInAsJefe("mastut");
         string screen = app.Do("menu Tutoriales");
         var vm = (TutorialesViewModel)Page<TutorialesView>().BindingContext;
         Assert.Equal(vm.Tutoriales.OrderBy(t => t.Orden).Select(t => t.Id), vm.Tutoriales.Select(t => t.Id));
@@ -197,7 +197,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Tutorial_search_ignores_case_and_accents_links_outside_youtube_are_refused_and_seen_marks_stay()
     {
-        app.LogInAsJefe("h13tut2");
+        app.LogInAsJefe("mastut2");
         app.Do("menu Tutoriales");
         var vm = (TutorialesViewModel)Page<TutorialesView>().BindingContext;
         app.Do("type SearchBar CREDITO");
@@ -230,7 +230,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Tutorial_is_marked_seen_from_its_card_and_the_mark_stays_when_the_list_opens_again()
     {
-        app.LogInAsJefe("h17visto");
+        app.LogInAsJefe("masvisto");
         app.Do("menu Tutoriales");
         int Marcas() => app.Host.Invoke(() => Page<TutorialesView>().GetVisualTreeDescendants().OfType<ProgressBar>().Count(p => p.IsVisible));
         app.Do("tap Visto");
@@ -245,7 +245,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Community_site_opens_and_the_whatsapp_channel_is_refused_on_a_free_licence()
     {
-        var jefe = app.LogInAsJefe("h13com");
+        var jefe = app.LogInAsJefe("mascom");
         app.Do("menu Comunidad");
         Assert.Contains("[Launcher] open https://sitio-oficial.example", app.Do("tap Visitar"));
         string refused = app.Do("tap 9");
@@ -254,7 +254,7 @@ public class MoreJobsTests(AppFixture app)
         app.Do("1");
 
         // A collector of a free boss inherits the free licence at login (TipoLicenciaAdmin): refused as well.
-        var cobrador = app.LogInAsCobrador(jefe.CodigoUsuario, "h13comcob");
+        var cobrador = app.LogInAsCobrador(jefe.CodigoUsuario, "mascomcob");
         string tipo = new CobradorService().ObtenerCobrador(new CobradorModel { UsuarioApp = cobrador.UsuarioApp, PasswordApp = Behind.Hash() })
             .GetAwaiter().GetResult().Data.TipoLicenciaAdmin;
         Assert.Equal("gratis", tipo);
@@ -285,7 +285,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void About_shows_the_version_and_its_links_open_support_terms_and_privacy()
     {
-        app.LogInAsJefe("h13about");
+        app.LogInAsJefe("masabout");
         app.Do("menu Configuraciones");
         string screen = app.Do("tap Acerca de");
         Assert.Matches(@"Label: Versión de la app\n *\d+\. Label: 1\.0\n", screen);
@@ -308,7 +308,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Map_shows_the_client_pin_and_switches_its_type_and_a_client_without_coordinates_is_refused()
     {
-        app.LogInAsJefe("h13mapa");
+        app.LogInAsJefe("masmapa");
         var lista = app.Host.Invoke(() => app.Host.MauiContext.Services.GetRequiredService<ListaClientesConCreditosVencidosViewModel>());
         var cliente = new ClienteModel { NombresCliente = "Ana", ApellidosCliente = "Ruiz", DireccionCliente = "Calle 1 # 2-3", Latitud = 4.6097, Longitud = -74.0817 };
         app.Host.Invoke(() => lista.VerEnMapaCommand.Execute(cliente));
@@ -330,7 +330,7 @@ public class MoreJobsTests(AppFixture app)
     [Fact]
     public void Payments_map_from_the_payments_report_pins_each_payment_where_it_was_taken()
     {
-        var jefe = app.LogInAsJefe("h13pagos");
+        var jefe = app.LogInAsJefe("maspagos");
         string codigo = jefe.CodigoUsuario;
         int idCliente = new ClienteService().CrearActualizarCliente(new ClienteModel { NombresCliente = "Marta", DireccionCliente = "Cra 7", IdRuta = 1, CodigoUsuarioCreador = codigo, IdCobrador = -1 })
             .GetAwaiter().GetResult().Data.IdCliente;

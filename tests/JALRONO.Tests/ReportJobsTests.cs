@@ -15,7 +15,7 @@ namespace JALRONO.Tests;
 [Collection("App")]
 public class ReportJobsTests(AppFixture app) : AppTests(app)
 {
-    static readonly DateTime T0 = DateTime.Today;
+    static readonly DateTime Hoy = DateTime.Today;
 
     /// <summary>An owner's book: routes Centro (owner) and Norte (collector Pedro), three clients, a loan each, today's payments and expenses.</summary>
     sealed record Book(string Codigo, int Centro, int Norte, int Cobrador, int Ana, int Luis, int Eva);
@@ -34,7 +34,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Get(cobradores.CrearActualizarCobrador(new CobradorModel
         {
             NombreCobrador = "Pedro " + usuario, UsuarioApp = "c" + usuario, PasswordApp = Behind.Hash(), TieneAcceso = "Y", CodigoJefe = codigo,
-            EditaCliente = "Y", EliminaPagosDiaActual = "Y", RegistraGastos = "Y", ValorMaximoPrestamo = "1000000", PorcentajeInteres = "20", FechaCreacion = DateTime.Now, FechaCorte = T0
+            EditaCliente = "Y", EliminaPagosDiaActual = "Y", RegistraGastos = "Y", ValorMaximoPrestamo = "1000000", PorcentajeInteres = "20", FechaCreacion = DateTime.Now, FechaCorte = Hoy
         }));
         int cob = Get(cobradores.ObtenerCobradorPorUsuario("c" + usuario)).Data.IdCobrador;
         var rutas = new RutaService();
@@ -46,29 +46,29 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         int luis = Prestamo(codigo, cob, Cliente(codigo, cob, norte, "Luis", "Gómez", "102", -10), 200000, 10, 11, -6, -5);
         int eva = Prestamo(codigo, 0, Cliente(codigo, 0, centro, "Eva", "Ríos", "103", 0), 50000, 20, 6, 0, 1);
         var pagos = new PagoService();
-        Get(pagos.CrearActualizarPago(new PagoModel { IdPrestamo = ana, FechaPago = T0, TipoPago = "Pago a cuota", ValorPago = 30000, MetodoPago = "Efectivo", CodigoUsuarioCreador = codigo, FechaCreacion = DateTime.Now }));
-        Get(pagos.CrearActualizarPago(new PagoModel { IdPrestamo = luis, FechaPago = T0, TipoPago = "Pago a cuota", ValorPago = 40000, MetodoPago = "Transferencia", CodigoUsuarioCreador = codigo, IdCobrador = cob, FechaCreacion = DateTime.Now }));
+        Get(pagos.CrearActualizarPago(new PagoModel { IdPrestamo = ana, FechaPago = Hoy, TipoPago = "Pago a cuota", ValorPago = 30000, MetodoPago = "Efectivo", CodigoUsuarioCreador = codigo, FechaCreacion = DateTime.Now }));
+        Get(pagos.CrearActualizarPago(new PagoModel { IdPrestamo = luis, FechaPago = Hoy, TipoPago = "Pago a cuota", ValorPago = 40000, MetodoPago = "Transferencia", CodigoUsuarioCreador = codigo, IdCobrador = cob, FechaCreacion = DateTime.Now }));
         var gastos = new GastoService();
-        Get(gastos.CrearActualizarGasto(new GastoModel { FechaGasto = T0, ValorGasto = 15000, DetalleGasto = "Gasolina", CodigoUsuarioCreador = codigo, IdRuta = centro }));
-        Get(gastos.CrearActualizarGasto(new GastoModel { FechaGasto = T0, ValorGasto = 5000, DetalleGasto = "Almuerzo", CodigoUsuarioCreador = codigo, IdCobrador = cob, IdRuta = norte }));
-        Get(new BaseService().CrearBase(new BaseModel { ValorBase = 500000, FechaBase = T0.AddDays(-40), TipoBase = "INICIAL", CodigoUsuarioCreador = codigo }));
+        Get(gastos.CrearActualizarGasto(new GastoModel { FechaGasto = Hoy, ValorGasto = 15000, DetalleGasto = "Gasolina", CodigoUsuarioCreador = codigo, IdRuta = centro }));
+        Get(gastos.CrearActualizarGasto(new GastoModel { FechaGasto = Hoy, ValorGasto = 5000, DetalleGasto = "Almuerzo", CodigoUsuarioCreador = codigo, IdCobrador = cob, IdRuta = norte }));
+        Get(new BaseService().CrearBase(new BaseModel { ValorBase = 500000, FechaBase = Hoy.AddDays(-40), TipoBase = "INICIAL", CodigoUsuarioCreador = codigo }));
         return new Book(codigo, centro, norte, cob, ana, luis, eva);
     }
 
-    static int Cliente(string codigo, int cob, int ruta, string nombre, string apellido, string doc, int registro) =>
+    static int Cliente(string codigo, int cob, int ruta, string nombre, string apellido, string doc, int diasRegistro) =>
         Get(new ClienteService().CrearActualizarCliente(new ClienteModel
         {
             NombresCliente = nombre, ApellidosCliente = apellido, NumDocCliente = doc, NumeroContactoCliente = "57300" + doc, DireccionCliente = "Calle " + doc,
-            IdRuta = ruta, CodigoUsuarioCreador = codigo, IdCobrador = cob, FechaRegistroCliente = T0.AddDays(registro)
+            IdRuta = ruta, CodigoUsuarioCreador = codigo, IdCobrador = cob, FechaRegistroCliente = Hoy.AddDays(diasRegistro)
         })).Data.IdCliente;
 
-    static int Prestamo(string codigo, int cob, int cliente, decimal valor, decimal interes, int cuotas, int fecha, int primerCobro)
+    static int Prestamo(string codigo, int cob, int cliente, decimal valor, decimal interes, int cuotas, int diasPrestamo, int diasPrimerCobro)
     {
         decimal total = valor * (1 + interes / 100);
-        var fechas = Enumerable.Range(primerCobro, cuotas).Select(d => T0.AddDays(d)).ToList();
+        var fechas = Enumerable.Range(diasPrimerCobro, cuotas).Select(d => Hoy.AddDays(d)).ToList();
         int id = Get(new PrestamoService().CrearActualizarPrestamo(new PrestamoModel
         {
-            IdCliente = cliente, ModalidadPrestamo = "Cobro diario", TipoCobro = "Diario", FechaPrestamo = T0.AddDays(fecha), ValorPrestamo = valor, Interes = interes,
+            IdCliente = cliente, ModalidadPrestamo = "Cobro diario", TipoCobro = "Diario", FechaPrestamo = Hoy.AddDays(diasPrestamo), ValorPrestamo = valor, Interes = interes,
             CantidadCuotasPrestamo = cuotas, CuotaPrestamo = total / cuotas, TotalPagarPrestamo = total, Saldo = total, CodigoUsuarioCreador = codigo, IdCobrador = cob,
             FechaVencimiento = fechas[^1]
         })).Data.IdPrestamo;
@@ -161,7 +161,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         app.Do("menu Mis rutas");
         Assert.Contains("options: Todas las rutas | Centro | Norte)", app.Do("menu DASHBOARD"));
         // One route's collected total keeps its cents.
-        Get(new PagoService().CrearActualizarPago(new PagoModel { IdPrestamo = book.Ana, FechaPago = T0, TipoPago = "Pago a cuota", ValorPago = 0.50m, MetodoPago = "Efectivo", CodigoUsuarioCreador = book.Codigo, FechaCreacion = DateTime.Now }));
+        Get(new PagoService().CrearActualizarPago(new PagoModel { IdPrestamo = book.Ana, FechaPago = Hoy, TipoPago = "Pago a cuota", ValorPago = 0.50m, MetodoPago = "Efectivo", CodigoUsuarioCreador = book.Codigo, FechaCreacion = DateTime.Now }));
         Assert.Contains("Label: 30.000,50", Pick("Picker", "Centro"));
     }
 
@@ -174,18 +174,18 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         var vm = Vm<DashboardViewModel>();
         Pick("Picker", "Norte");
         Assert.Equal((3636.36m, 5000m), (vm.InteresesCobrados, vm.Gastos));
-        var previo = T0.AddDays(1 - T0.Day).AddMonths(-1);
+        var previo = Hoy.AddDays(1 - Hoy.Day).AddMonths(-1);
         Tap("Button: ‹");
         Assert.Equal((previo, 0m, 0m, true), (vm.MesReferencia, vm.InteresesCobrados, vm.Gastos, vm.PuedeAvanzarMes));
         Assert.Equal(6, vm.TendenciaRentabilidad.Count);
         Assert.Equal(previo.ToString("yyyy-MM"), vm.TendenciaRentabilidad[^1].Mes);
         Tap("Button: ›");
         Assert.Equal((3636.36m, false), (vm.InteresesCobrados, vm.PuedeAvanzarMes));
-        Assert.Equal(T0.ToString("yyyy-MM"), vm.TendenciaRentabilidad[^1].Mes);
+        Assert.Equal(Hoy.ToString("yyyy-MM"), vm.TendenciaRentabilidad[^1].Mes);
         Assert.Equal(-1363.64, vm.TendenciaRentabilidad[^1].UtilidadNeta, 2);
         app.Host.Invoke(() => vm.MesSiguienteCommand.Execute(null));
         app.Do("");
-        Assert.Equal(T0.AddDays(1 - T0.Day), vm.MesReferencia);
+        Assert.Equal(Hoy.AddDays(1 - Hoy.Day), vm.MesReferencia);
     }
 
     // ── Hub ──────────────────────────────────────────────────────────────────
@@ -259,11 +259,11 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Equal(new[] { "Eva" }, vm.ListaRptPrestamos.Select(p => p.NombresCliente));
         Tap("Label: Filtros");
         Tap("Button: Mes");
-        Assert.Equal(T0.Day > 6 ? 2 : 1, vm.ListaRptPrestamos.Count);
+        Assert.Equal(Hoy.Day > 6 ? 2 : 1, vm.ListaRptPrestamos.Count);
         Tap("Label: Filtros");
         Pick("Picker", "Pedro rpcred");
         Tap("Button: Personalizado");
-        app.Do($"type {Number("DatePicker")} {T0.AddDays(-40):yyyy-MM-dd}");
+        app.Do($"type {Number("DatePicker")} {Hoy.AddDays(-40):yyyy-MM-dd}");
         Tap("Button: Buscar");
         Assert.Equal(new[] { book.Luis }, vm.ListaRptPrestamos.Select(p => p.IdPrestamo));
         Assert.Equal(200000m, vm.SumaTotalCreditos);
@@ -325,7 +325,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("¿Seguro deseas eliminar este gasto?", Answer());
         Assert.Equal("Gasolina", Assert.Single(vm.ListaGastos).DetalleGasto);
         Assert.Contains("Label: $ 15.000,00", app.Do(""));
-        Assert.Single(Get(new GastoService().ObtenerGastosPorFechasYCodigoUsuarioCreador(book.Codigo, T0.ToString("yyyyMMdd"), T0.ToString("yyyyMMdd"))).Data);
+        Assert.Single(Get(new GastoService().ObtenerGastosPorFechasYCodigoUsuarioCreador(book.Codigo, Hoy.ToString("yyyyMMdd"), Hoy.ToString("yyyyMMdd"))).Data);
     }
 
     [Fact]
@@ -355,7 +355,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains("(options: Ver todo | Centro | Norte)", screen);
         Assert.Equal(("Personalizado", true, 1), (vm.Periodo, vm.IsFiltroExpandido, vm.CantidadCreditos));
         Pick("Picker", "Norte");
-        app.Do($"type {Number("DatePicker")} {T0.AddDays(-10):yyyy-MM-dd}");
+        app.Do($"type {Number("DatePicker")} {Hoy.AddDays(-10):yyyy-MM-dd}");
         Tap("Button: Buscar");
         Assert.Equal((1, 200000m, 40000m, 5000m, 1, 180000m), (vm.CantidadCreditos, vm.TotalColocado, vm.TotalRecaudado, vm.TotalGastos, vm.TotalClientes, vm.SaldoTotalCartera));
         var rows = Export("Exportar a Excel");
@@ -363,7 +363,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         Assert.Contains(rows, r => r[0] == "Cantidad de créditos" && r[1] == "1");
 
         Tap("Label: ▼");
-        app.Host.Invoke(() => { vm.FechaInicial = T0.AddDays(1); vm.FechaFinal = T0; });
+        app.Host.Invoke(() => { vm.FechaInicial = Hoy.AddDays(1); vm.FechaFinal = Hoy; });
         Tap("Button: Buscar");
         Assert.Equal((0, 0, 0m, 1), (vm.CantidadCreditos, vm.CantidadPagos, vm.TotalGastos, vm.CantidadCreditosActivos));
     }
@@ -449,7 +449,7 @@ public class ReportJobsTests(AppFixture app) : AppTests(app)
         var book = Owner("rprol");
         var cob = app.LogInAsCobrador(book.Codigo, "rprolc");
         Answer();
-        Get(new GastoService().CrearActualizarGasto(new GastoModel { FechaGasto = T0, ValorGasto = 7000, DetalleGasto = "Taxi", CodigoUsuarioCreador = book.Codigo, IdCobrador = cob.IdCobrador, IdRuta = book.Norte }));
+        Get(new GastoService().CrearActualizarGasto(new GastoModel { FechaGasto = Hoy, ValorGasto = 7000, DetalleGasto = "Taxi", CodigoUsuarioCreador = book.Codigo, IdCobrador = cob.IdCobrador, IdRuta = book.Norte }));
         var gastos = Report<RptListaGastosViewModel>(h => h.IrAReporteListaGastosViewCommand);
         Assert.Equal(new[] { "Taxi" }, gastos.ListaGastos.Select(g => g.DetalleGasto));
         Assert.Contains("No tienes permiso", Tap("ImageButton"));

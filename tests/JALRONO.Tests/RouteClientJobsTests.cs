@@ -150,20 +150,20 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Owner_creates_a_route_with_its_collector_and_supervisor_searches_it_and_a_free_licence_stops_at_one()
     {
-        string code = app.LogInAsJefe("h7rutas").CodigoUsuario;
-        NewCobrador(code, "h7rutascob");
-        NewSupervisor(code, "h7rutassup");
+        string code = app.LogInAsJefe("rcrutas").CodigoUsuario;
+        NewCobrador(code, "rcrutascob");
+        NewSupervisor(code, "rcrutassup");
         var screen = Answer(app.Do("menu Mis rutas"), "Aún no tienes rutas registradas");
         screen = Tap(screen, "Nueva ruta");
         screen = Answer(Tap(screen, "Guardar"), "Debes ingresar el nombre de la ruta");
         // The form starts again each time it appears: its pickers are filled anew, not appended to.
         app.Host.Invoke(() => ((ViewModels.RutaViewModel)Shell.Current.CurrentPage.BindingContext).ComandoInicialCommand.Execute(null));
-        Assert.Single(System.Text.RegularExpressions.Regex.Matches(app.Do(""), "Cobrador h7rutascob"));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(app.Do(""), "Cobrador rcrutascob"));
         Type(screen, "Nombre de la ruta", "Ruta Centro");
-        app.Do($"pick {At(screen, "[Cobrador]")} Cobrador h7rutascob");
-        app.Do($"pick {At(screen, "[Supervisor]")} Supervisor h7rutassup");
+        app.Do($"pick {At(screen, "[Cobrador]")} Cobrador rcrutascob");
+        app.Do($"pick {At(screen, "[Supervisor]")} Supervisor rcrutassup");
         screen = Answer(Tap(screen, "Guardar"), "Ruta registrada correctamente");
-        foreach (var shown in new[] { "Ruta Centro", "Cobrador: Cobrador h7rutascob", "Supervisor: Supervisor h7rutassup", "Clientes: 0" })
+        foreach (var shown in new[] { "Ruta Centro", "Cobrador: Cobrador rcrutascob", "Supervisor: Supervisor rcrutassup", "Clientes: 0" })
             Assert.Contains(shown, screen);
         var ruta = Rutas.ObtenerRutasPorCodigoUsuarioCreador(code).Sync().Data.Single();
         Assert.True(ruta.IdCobrador > 0 && ruta.IdSupervisor > 0);
@@ -176,22 +176,22 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Owner_edits_a_route_and_deletes_it_only_once_it_has_no_clients()
     {
-        string code = app.LogInAsJefe("h7editruta").CodigoUsuario;
-        int cob = NewCobrador(code, "h7editrutacob");
+        string code = app.LogInAsJefe("rceditruta").CodigoUsuario;
+        int cob = NewCobrador(code, "rceditrutacob");
         var ruta = Route(code, "Ruta Vieja");
         var cliente = Client(code, ruta.IdRuta, "Lola", 1);
         var screen = Tap(app.Do("menu Mis rutas"), "Editar");
         Assert.Contains("Actualizar ruta", screen);
         Type(screen, "Nombre de la ruta", "Ruta Nueva");
-        app.Do($"pick {At(screen, "[Cobrador]")} Cobrador h7editrutacob");
+        app.Do($"pick {At(screen, "[Cobrador]")} Cobrador rceditrutacob");
         screen = Answer(Answer(Tap(screen, "Guardar cambios"), "Realmente deseas modificar"), "Ruta actualizada correctamente");
-        Assert.Contains("Cobrador: Cobrador h7editrutacob", screen);
+        Assert.Contains("Cobrador: Cobrador rceditrutacob", screen);
         Assert.Equal(("Ruta Nueva", cob), Rutas.ObtenerRutasPorCodigoUsuarioCreador(code).Sync().Data.Select(r => (r.NombreRuta, r.IdCobrador)).Single());
 
         screen = Answer(Answer(Tap(screen, "Eliminar"), "Seguro deseas eliminar esta ruta"), "no debe tener clientes");
         Assert.Contains("Ruta Nueva", screen);
         Clientes.EliminarClientePrestamosYPagos(cliente).Sync();
-        app.LogInAsJefe("h7editruta");
+        app.LogInAsJefe("rceditruta");
         screen = Tap(app.Do("menu Mis rutas"), "Editar");
         screen = Answer(Answer(Tap(screen, "Eliminar"), "Seguro deseas eliminar esta ruta"), "Ruta eliminada correctamente");
         Assert.Null(Rutas.ObtenerRutasPorCodigoUsuarioCreador(code).Sync().Data);
@@ -201,7 +201,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Route_shows_its_balance_opens_its_reports_and_an_expense_form()
     {
-        string code = app.LogInAsJefe("h7saldoruta").CodigoUsuario;
+        string code = app.LogInAsJefe("rcsaldoruta").CodigoUsuario;
         var ruta = Route(code, "Ruta Saldo");
         int prestamo = Loan(code, Client(code, ruta.IdRuta, "Mia", 1).IdCliente, 1000, DateTime.Today.AddDays(1), DateTime.Today.AddDays(2));
         Pay(code, prestamo, 200, DateTime.Today.AddDays(-1));
@@ -220,20 +220,20 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Collector_sees_only_his_route_and_a_supervisor_is_refused_where_the_code_says_so()
     {
-        string code = app.LogInAsJefe("h7roles").CodigoUsuario;
-        int cob = NewCobrador(code, "h7rolescob");
-        int sup = NewSupervisor(code, "h7rolessup");
+        string code = app.LogInAsJefe("rcroles").CodigoUsuario;
+        int cob = NewCobrador(code, "rcrolescob");
+        int sup = NewSupervisor(code, "rcrolessup");
         var ruta = Route(code, "Ruta Roles", cob, sup);
         Client(code, ruta.IdRuta, "Rita", 1);
 
-        app.LogInAsCobrador(code, "h7rolescob");
+        app.LogInAsCobrador(code, "rcrolescob");
         var screen = app.Do("");
         Assert.Contains("MI RUTA", screen);
         Assert.Contains("Ruta Roles", screen);
         Assert.DoesNotContain("Button: Editar", screen);
         Assert.Contains("Rita Ruiz", Tap(screen, "Ver clientes"));
 
-        screen = LogInAsSupervisor(code, sup, "h7rolessup");
+        screen = LogInAsSupervisor(code, sup, "rcrolessup");
         Assert.Contains("MIS RUTAS", screen);
         foreach (var action in new[] { "Editar", "Eliminar", "Nuevo cliente", "Nuevo gasto" })
             Answer(Tap(screen, action), "¡Acceso Restringido!");
@@ -244,7 +244,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Adding_a_client_keeps_the_free_limit_of_clients_a_route()
     {
-        string code = app.LogInAsJefe("h7limite").CodigoUsuario;
+        string code = app.LogInAsJefe("rclimite").CodigoUsuario;
         int limite = app.Host.Invoke(() => Preferences.Get("PreLimiteClientesGratis", 0));
         Assert.True(limite > 0);
         var ruta = Route(code, "Ruta Llena");
@@ -253,7 +253,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         var form = Tap(app.Do("menu Mis rutas"), "Nuevo cliente");
         Assert.Contains("Nuevo cliente en Ruta Llena", form);
         Client(code, ruta.IdRuta, "C" + limite, limite);
-        app.LogInAsJefe("h7limite");
+        app.LogInAsJefe("rclimite");
         Answer(Tap(Routes(), "Nuevo cliente"), "límite de clientes de la licencia gratuita");
     }
 
@@ -262,7 +262,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Owner_creates_a_client_in_the_route_and_edits_it()
     {
-        string code = app.LogInAsJefe("h7nuevocli").CodigoUsuario;
+        string code = app.LogInAsJefe("rcnuevocli").CodigoUsuario;
         var ruta = Route(code, "Ruta Alta");
         Client(code, ruta.IdRuta, "Primero", 1);
         var form = Tap(app.Do("menu Mis rutas"), "Nuevo cliente");
@@ -293,8 +293,8 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void A_new_client_is_refused_past_the_route_cap_and_a_collector_without_permission_cannot_edit()
     {
-        string code = app.LogInAsJefe("h7tope").CodigoUsuario;
-        var ruta = Route(code, "Ruta Tope", NewCobrador(code, "h7topecob", editaCliente: "N"));
+        string code = app.LogInAsJefe("rctope").CodigoUsuario;
+        var ruta = Route(code, "Ruta Tope", NewCobrador(code, "rctopecob", editaCliente: "N"));
         Client(code, ruta.IdRuta, "Uno", 1);
         string tope = app.Host.Invoke(() => Preferences.Get("PreMaximoClientesPorRuta", "0"));
         try
@@ -311,14 +311,14 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
         }
         finally { app.Host.Invoke(() => Preferences.Set("PreMaximoClientesPorRuta", tope)); }
 
-        app.LogInAsCobrador(code, "h7topecob");
+        app.LogInAsCobrador(code, "rctopecob");
         Answer(Answer(Tap(Tap(app.Do(""), "Ver clientes"), "Más opciones"), "Editar cliente"), "debes solicitar a tu jefe que te habilite el permiso");
     }
 
     [Fact]
     public void Client_list_filters_all_pay_today_hide_paid_today_and_hide_without_balance()
     {
-        string code = app.LogInAsJefe("h7filtros").CodigoUsuario;
+        string code = app.LogInAsJefe("rcfiltros").CodigoUsuario;
         var ruta = Route(code, "Ruta Filtros");
         var hoy = DateTime.Today;
         Loan(code, Client(code, ruta.IdRuta, "Debe", 1).IdCliente, 500, hoy, hoy.AddDays(1));
@@ -343,7 +343,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Search_finds_clients_in_the_route_and_says_when_none_matches()
     {
-        string code = app.LogInAsJefe("h7buscar").CodigoUsuario;
+        string code = app.LogInAsJefe("rcbuscar").CodigoUsuario;
         var ruta = Route(code, "Ruta Buscar");
         Client(code, ruta.IdRuta, "Bruno", 1, "Diaz");
         Client(code, ruta.IdRuta, "Alba", 2, "Brunet");
@@ -357,7 +357,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Dragging_a_client_onto_another_saves_the_new_order_of_the_route()
     {
-        string code = app.LogInAsJefe("h7orden").CodigoUsuario;
+        string code = app.LogInAsJefe("rcorden").CodigoUsuario;
         var ruta = Route(code, "Ruta Orden");
         var ids = new[] { "Ana", "Beto", "Ciro" }.Select((n, i) => Client(code, ruta.IdRuta, n, i + 1).IdCliente).ToArray();
         var screen = OpenClients();
@@ -374,7 +374,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Client_location_is_saved_from_the_phone_and_asked_again_before_replacing_it()
     {
-        string code = app.LogInAsJefe("h7gps").CodigoUsuario;
+        string code = app.LogInAsJefe("rcgps").CodigoUsuario;
         int id = Client(code, Route(code, "Ruta GPS").IdRuta, "Geo", 1).IdCliente;
         try
         {
@@ -394,7 +394,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Client_is_called_and_gets_the_statement_by_whatsapp_as_text_and_as_png()
     {
-        string code = app.LogInAsJefe("h7whats").CodigoUsuario;
+        string code = app.LogInAsJefe("rcwhats").CodigoUsuario;
         var ruta = Route(code, "Ruta Whats");
         var cliente = Client(code, ruta.IdRuta, "Wendy", 1);
         Pay(code, Loan(code, cliente.IdCliente, 1000, DateTime.Today.AddDays(-2), DateTime.Today.AddDays(5)), 600, DateTime.Today.AddDays(-1));
@@ -416,7 +416,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Balances_are_verified_one_at_a_time_and_all_at_once_from_loans_and_payments()
     {
-        string code = app.LogInAsJefe("h7saldos").CodigoUsuario;
+        string code = app.LogInAsJefe("rcsaldos").CodigoUsuario;
         var ruta = Route(code, "Ruta Saldos");
         var uno = Client(code, ruta.IdRuta, "Uno", 1);
         var dos = Client(code, ruta.IdRuta, "Dos", 2);
@@ -441,9 +441,9 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Client_photo_is_uploaded_served_viewed_and_deleted()
     {
-        string code = app.LogInAsJefe("h7foto").CodigoUsuario;
+        string code = app.LogInAsJefe("rcfoto").CodigoUsuario;
         int id = Client(code, Route(code, "Ruta Foto").IdRuta, "Foto", 1).IdCliente;
-        string file = Path.Combine(AppFixture.Folder, "h7foto.png");
+        string file = Path.Combine(AppFixture.Folder, "rcfoto.png");
         using (var bmp = new SKBitmap(80, 40))
         {
             bmp.Erase(SKColors.Teal);
@@ -468,7 +468,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Owner_deletes_a_client_with_its_loans_payments_and_photo_after_his_password()
     {
-        string code = app.LogInAsJefe("h7borrar").CodigoUsuario;
+        string code = app.LogInAsJefe("rcborrar").CodigoUsuario;
         var ruta = Route(code, "Ruta Borrar");
         var hoy = Client(code, ruta.IdRuta, "Hoy", 1);
         var ayer = Client(code, ruta.IdRuta, "Ayer", 2);
@@ -494,7 +494,7 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
     [Fact]
     public void Rating_a_client_and_seeing_it_on_the_map_are_coming_soon()
     {
-        string code = app.LogInAsJefe("h7pronto").CodigoUsuario;
+        string code = app.LogInAsJefe("rcpronto").CodigoUsuario;
         Client(code, Route(code, "Ruta Pronto").IdRuta, "Pia", 1);
         var screen = OpenClients();
         Answer(Answer(Tap(screen, "Más opciones"), "Calificar cliente", "2"), "disponible próximamente");

@@ -16,17 +16,17 @@ public class SettingsJobsTests(AppFixture app)
     static readonly string ServerDir = Path.Combine(AppFixture.Folder, "server");
 
     /// <summary>The number of the <paramref name="nth"/> screen line that contains <paramref name="text"/>.</summary>
-    static string N(string screen, string text, int nth = 1) =>
+    static string Number(string screen, string text, int nth = 1) =>
         Regex.Matches(screen, @"^\s*(\d+)\. (.*)$", RegexOptions.Multiline).Where(m => m.Groups[2].Value.Contains(text)).ElementAt(nth - 1).Groups[1].Value;
 
     /// <summary>The number of the element right after the line that contains <paramref name="label"/>.</summary>
-    static string After(string screen, string label) => (int.Parse(N(screen, label)) + 1).ToString();
+    static string After(string screen, string label) => (int.Parse(Number(screen, label)) + 1).ToString();
 
     static JArray Stored(string set) => File.Exists(Path.Combine(ServerDir, set + ".json")) ? JArray.Parse(File.ReadAllText(Path.Combine(ServerDir, set + ".json"))) : new JArray();
     static JObject? Stored(string set, string field, string value) => Stored(set).OfType<JObject>().FirstOrDefault(o => (string?)o[field] == value);
 
     /// <summary>Taps the element whose screen line holds <paramref name="text"/> (a Host key is one word).</summary>
-    string Tap(string text) => app.Do("tap " + N(app.Driver.Show(), text));
+    string Tap(string text) => app.Do("tap " + Number(app.Driver.Show(), text));
 
     string Pref(string key) => app.Host.Invoke(() => Preferences.Get(key, "(none)"));
     T Vm<T>() => app.Host.Invoke(() => (T)Shell.Current.CurrentPage.BindingContext);
@@ -71,7 +71,7 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Hub_rows_open_their_pages_for_the_owner()
     {
-        app.LogInAsJefe("h12hub");
+        app.LogInAsJefe("cfghub");
         Hub();
         foreach (var (row, page) in new[] { ("Perfil", nameof(PerfilView)), ("Seguridad", nameof(RestaurarContraView)), ("Mi empresa", nameof(EmpresaView)),
             ("Intereses de mora", nameof(PorcentajeInteresMoraView)), ("Documentos", nameof(DocumentosView)), ("Acerca de", nameof(AcercaDeView)) })
@@ -84,8 +84,8 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Collector_hub_hides_the_owner_rows_and_documents_are_refused()
     {
-        var jefe = app.LogInAsJefe("h12hubjefe");
-        app.LogInAsCobrador(jefe.CodigoUsuario, "h12hubcob");
+        var jefe = app.LogInAsJefe("cfghubjefe");
+        app.LogInAsCobrador(jefe.CodigoUsuario, "cfghubcob");
         Dismiss();
         string hub = Hub();
         foreach (var row in new[] { "Impresora térmica", "Intereses de mora", "Acerca de" })
@@ -102,7 +102,7 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Profile_loads_the_server_fields_on_start_and_saves_an_edit()
     {
-        var jefe = app.LogInAsJefe("h12perfil");
+        var jefe = app.LogInAsJefe("cfgperfil");
         new UsuarioService().ActualizarPerfil(new ActualizarPerfilModel
         {
             IdUsuario = jefe.IdUsuario, CodigoUsuario = jefe.CodigoUsuario, TitularCuenta = "Ana Pérez", NumeroContacto = "3001112222", FechaNacimiento = "1985-05-20"
@@ -117,7 +117,7 @@ public class SettingsJobsTests(AppFixture app)
         screen = Tap("Guardar cambios");
         Assert.Contains("Perfil actualizado", screen);
         app.Do("1");
-        var u = Stored("usuarios", "NombreUsuario", "h12perfil")!;
+        var u = Stored("usuarios", "NombreUsuario", "cfgperfil")!;
         Assert.Equal("3209998888", (string?)u["NumeroContacto"]);
         Assert.Equal("Ana Pérez", (string?)u["TitularCuenta"]);
     }
@@ -125,32 +125,32 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Profile_user_name_rules_empty_short_taken_and_cancel()
     {
-        app.LogInAsJefe("h12otro");
-        app.LogInAsJefe("h12nombre");
+        app.LogInAsJefe("cfgotro");
+        app.LogInAsJefe("cfgnombre");
         Hub("Perfil");
         string screen = app.Do("tap Editar");
         string usuario = After(screen, "Label: Usuario");
-        foreach (var (nombre, alerta) in new[] { ("", "no puede quedar vacío"), ("abc", "mínimo 5 caracteres"), ("h12otro", "ya se encuentra registrado") })
+        foreach (var (nombre, alerta) in new[] { ("", "no puede quedar vacío"), ("abc", "mínimo 5 caracteres"), ("cfgotro", "ya se encuentra registrado") })
         {
             app.Do($"type {usuario} {nombre}");
             Assert.Contains(alerta, Tap("Guardar cambios"));
             app.Do("1");
         }
-        Assert.Equal("h12nombre", (string?)Stored("usuarios", "Email", "h12nombre@example.com")!["NombreUsuario"]);
-        Assert.Contains("Entry: h12nombre (disabled)", app.Do("tap Cancelar"));
+        Assert.Equal("cfgnombre", (string?)Stored("usuarios", "Email", "cfgnombre@example.com")!["NombreUsuario"]);
+        Assert.Contains("Entry: cfgnombre (disabled)", app.Do("tap Cancelar"));
     }
 
     [Fact]
     public void Email_changes_with_the_code_from_the_outbox_after_the_owner_password()
     {
-        var jefe = app.LogInAsJefe("h12correo");
+        var jefe = app.LogInAsJefe("cfgcorreo");
         string screen = Hub("Perfil");
-        screen = app.Do($"tap {N(screen, "Button: Editar", 2)}");
+        screen = app.Do($"tap {Number(screen, "Button: Editar", 2)}");
         string nuevo = After(screen, "Label: Nuevo correo");
         app.Do($"type {nuevo} Mayus@Example.com");
         Assert.Contains("correo electrónico válido", Tap("Solicitar cambio"));
         app.Do("1");
-        app.Do($"type {nuevo} h12correo.nuevo@example.com");
+        app.Do($"type {nuevo} cfgcorreo.nuevo@example.com");
         Assert.Contains("PROMPT", Tap("Solicitar cambio"));
         Assert.Contains("no es correcta", app.Do("Mala123"));
         app.Do("1");
@@ -158,9 +158,9 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Contains("Revisa tu correo", app.Do(Behind.Clave));
         screen = app.Do("1");
 
-        string mail = Directory.GetFiles(Path.Combine(ServerDir, "outbox")).Select(File.ReadAllText).Last(m => m.StartsWith("To: h12correo.nuevo@example.com"));
+        string mail = Directory.GetFiles(Path.Combine(ServerDir, "outbox")).Select(File.ReadAllText).Last(m => m.StartsWith("To: cfgcorreo.nuevo@example.com"));
         string codigo = Regex.Match(mail, @"\b\d{4}\b").Value;
-        string campo = After(screen, "Label: Ingresa el código de 4 dígitos que enviamos a h12correo.nuevo@example.com");
+        string campo = After(screen, "Label: Ingresa el código de 4 dígitos que enviamos a cfgcorreo.nuevo@example.com");
         app.Do($"type {campo} {(codigo == "0000" ? "1111" : "0000")}");
         Assert.Contains("El código no es válido", Tap("Verificar código"));
         app.Do("1");
@@ -168,28 +168,28 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Contains("Correo actualizado", Tap("Verificar código"));
         app.Do("1");
 
-        Assert.Equal("h12correo.nuevo@example.com", Pref("PreEmailActual"));
-        var u = Stored("usuarios", "NombreUsuario", "h12correo")!;
-        Assert.Equal("h12correo.nuevo@example.com", (string?)u["Email"]);
+        Assert.Equal("cfgcorreo.nuevo@example.com", Pref("PreEmailActual"));
+        var u = Stored("usuarios", "NombreUsuario", "cfgcorreo")!;
+        Assert.Equal("cfgcorreo.nuevo@example.com", (string?)u["Email"]);
         Assert.Equal(jefe.CodigoUsuario, (string?)u["CodigoUsuario"]);
     }
 
     [Fact]
     public void Delete_account_asks_the_owner_password_then_ends_the_session()
     {
-        string codigo = app.LogInAsJefe("h12borrar").CodigoUsuario;
-        new RutaService().CrearActualizarRuta(new RutaModel { NombreRuta = "Ruta h12borrar", CodigoUsuarioCreador = codigo }).GetAwaiter().GetResult();
+        string codigo = app.LogInAsJefe("cfgborrar").CodigoUsuario;
+        new RutaService().CrearActualizarRuta(new RutaModel { NombreRuta = "Ruta cfgborrar", CodigoUsuarioCreador = codigo }).GetAwaiter().GetResult();
         new GastoService().CrearActualizarGasto(new GastoModel { ValorGasto = 100, FechaGasto = DateTime.Today, CodigoUsuarioCreador = codigo }).GetAwaiter().GetResult();
         Hub("Perfil");
         Tap("Eliminar mi cuenta");
         Assert.Contains("no es correcta", app.Do("Mala123"));
         app.Do("1");
-        Assert.NotNull(Stored("usuarios", "NombreUsuario", "h12borrar"));
+        Assert.NotNull(Stored("usuarios", "NombreUsuario", "cfgborrar"));
 
         Tap("Eliminar mi cuenta");
         Assert.Contains("Cuenta eliminada", app.Do(Behind.Clave));
         Assert.Contains("(LoginView)", app.Do("1"));
-        Assert.Null(Stored("usuarios", "NombreUsuario", "h12borrar"));
+        Assert.Null(Stored("usuarios", "NombreUsuario", "cfgborrar"));
         // The account's data goes with it.
         Assert.Null(Stored("rutas", "CodigoUsuarioCreador", codigo));
         Assert.Null(Stored("gastos", "CodigoUsuarioCreador", codigo));
@@ -202,12 +202,12 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Company_data_is_saved_to_the_server_and_the_statement_preferences()
     {
-        var jefe = app.LogInAsJefe("h12empresa");
+        var jefe = app.LogInAsJefe("cfgempresa");
         LoginStep("ObtenerDatosDeEmpresa");
         string screen = Hub("Mi empresa");
         app.Do($"type {After(screen, "Label: Nombre")} Créditos Ana");
         app.Do($"type {After(screen, "Label: Teléfono")} 6011234");
-        app.Do($"tick {N(screen, "Switch")}");
+        app.Do($"tick {Number(screen, "Switch")}");
         Assert.Contains("dirección de la empresa", app.Do("tap Guardar"));
         app.Do("1");
         app.Do($"type {After(screen, "Label: Dirección")} Calle 1 # 2-3");
@@ -228,7 +228,7 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Header_colour_from_the_server_is_shown_and_reset_to_the_default_on_save()
     {
-        var jefe = app.LogInAsJefe("h12color");
+        var jefe = app.LogInAsJefe("cfgcolor");
         new EmpresaService().CrearActualizarEmpresa(new EmpresaModel
         {
             NombreEmpresa = "Color SAS", DireccionEmpresa = "Av 1", MostrarEmpresaEnEstadoCuenta = "N", ColorEncabezadoEstadoCuenta = "#112233", CodigoUsuarioCreador = jefe.CodigoUsuario
@@ -247,9 +247,9 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Statement_logo_is_picked_within_3_MB_uploaded_on_save_and_removed()
     {
-        var jefe = app.LogInAsJefe("h12logo");
+        var jefe = app.LogInAsJefe("cfglogo");
         LoginStep("ObtenerDatosDeEmpresa");
-        string folder = Directory.CreateTempSubdirectory("h12logo").FullName;
+        string folder = Directory.CreateTempSubdirectory("cfglogo").FullName;
         string grande = Path.Combine(folder, "grande.png"), logo = Path.Combine(folder, "logo.png");
         File.WriteAllBytes(grande, new byte[3 * 1024 * 1024 + 1]);
         using (var bmp = new SkiaSharp.SKBitmap(800, 400))
@@ -289,11 +289,11 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Late_interest_is_saved_and_read_back_as_the_login_stores_it()
     {
-        var jefe = app.LogInAsJefe("h12mora");
+        var jefe = app.LogInAsJefe("cfgmora");
         // First login of a new account: the login creates the record with 0 and stores the text "0".
         LoginStep("ObtenerInteresPorAtraso");
         string screen = Hub("Intereses de mora");
-        string campo = N(screen, "Entry");
+        string campo = Number(screen, "Entry");
         Assert.Contains($"{campo}. Entry [0]: 0\n", screen);
 
         app.Do($"type {campo} 5,5");
@@ -311,8 +311,8 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Late_interest_empty_or_not_a_number_is_not_saved()
     {
-        var jefe = app.LogInAsJefe("h12moramal");
-        string campo = N(Hub("Intereses de mora"), "Entry");
+        var jefe = app.LogInAsJefe("cfgmoramal");
+        string campo = Number(Hub("Intereses de mora"), "Entry");
         app.Do($"type {campo} ");
         Assert.Contains("Debes ingresar el porcentaje", app.Do("tap Guardar"));
         app.Do("1");
@@ -327,7 +327,7 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Pagare_template_is_edited_with_variables_saved_and_used_by_a_loan_pagare()
     {
-        var jefe = app.LogInAsJefe("h12pagare");
+        var jefe = app.LogInAsJefe("cfgpagare");
         new EmpresaService().CrearActualizarEmpresa(new EmpresaModel
         {
             NombreEmpresa = "Pagarés Ana", DireccionEmpresa = "Av 10 # 20-30", TelefonoEmpresa = "6017654", CodigoUsuarioCreador = jefe.CodigoUsuario
@@ -341,7 +341,7 @@ public class SettingsJobsTests(AppFixture app)
         Hub("Documentos");
         string screen = app.Do("tap Pagaré");
         Assert.Contains("Editor: PAGARÉ", screen);
-        app.Do($"type {N(screen, "Editor")} Yo, {{NOMBRE_CLIENTE}}, pagaré a {{NOMBRE_EMPRESA}} ({{DIRECCION_EMPRESA}}) la suma de {{TOTAL_PAGAR}}. Firma:");
+        app.Do($"type {Number(screen, "Editor")} Yo, {{NOMBRE_CLIENTE}}, pagaré a {{NOMBRE_EMPRESA}} ({{DIRECCION_EMPRESA}}) la suma de {{TOTAL_PAGAR}}. Firma:");
         screen = app.Do("tap {NOMBRE_CLIENTE}");
         Assert.Contains("la suma de {TOTAL_PAGAR}. Firma:{NOMBRE_CLIENTE}\n", screen);
         Assert.Contains("Plantilla guardada", app.Do("tap Guardar"));
@@ -363,9 +363,9 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Pagare_template_empty_is_refused_and_the_base_text_restored_only_on_confirm()
     {
-        app.LogInAsJefe("h12base");
+        app.LogInAsJefe("cfgbase");
         Hub("Documentos");
-        string editor = N(app.Do("tap Pagaré"), "Editor");
+        string editor = Number(app.Do("tap Pagaré"), "Editor");
         app.Do($"type {editor} ");
         Assert.Contains("no puede estar vacía", app.Do("tap Guardar"));
         app.Do("1");
@@ -400,15 +400,15 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Printer_and_list_options_are_saved_read_back_and_end_the_session_then_quotes_and_tickets_print()
     {
-        var jefe = app.LogInAsJefe("h12impresora");
+        var jefe = app.LogInAsJefe("cfgimpresora");
         ConfigInicialDeLogin(jefe.CodigoUsuario, 0);
         string screen = Hub("Impresora térmica");
         Assert.Contains("Label: Seleccione una impresora...", screen);
         Assert.Contains("Host printer", Tap("Buscar impresoras Bluetooth"));
-        app.Do($"pick {N(screen, "Picker")} Host printer");
-        app.Do($"tick {int.Parse(N(screen, "Incluir datos de la empresa")) + 2}");
-        app.Do($"tick {int.Parse(N(screen, "Mostrar solo los clientes que pagan hoy")) + 2}");
-        app.Do($"tick {int.Parse(N(screen, "Omitir domingos")) + 2}");
+        app.Do($"pick {Number(screen, "Picker")} Host printer");
+        app.Do($"tick {int.Parse(Number(screen, "Incluir datos de la empresa")) + 2}");
+        app.Do($"tick {int.Parse(Number(screen, "Mostrar solo los clientes que pagan hoy")) + 2}");
+        app.Do($"tick {int.Parse(Number(screen, "Omitir domingos")) + 2}");
         Assert.Contains("Se cerrará la sesión", Tap("Guardar cambios"));
         Assert.Contains("(ConfiguracionesView)", app.Do("2"));
         Tap("Guardar cambios");
@@ -420,11 +420,11 @@ public class SettingsJobsTests(AppFixture app)
         Assert.Equal(("Host printer", "Y", "Y", "N", "N"), ((string?)c["NombreImpresora"], (string?)c["MostrarEmpresaEnTicket"], (string?)c["VerSoloClientesPaganHoy"], (string?)c["OmitirDomingos"], (string?)c["OcultarClientesPago"]));
         Assert.Equal(0, (int)c["IdCobrador"]!);
 
-        app.LogInAsJefe("h12impresora");
+        app.LogInAsJefe("cfgimpresora");
         screen = GoTo(nameof(ConfiguracionesView));
         Assert.Contains("Label: Host printer", screen);
-        Assert.Contains($"{int.Parse(N(screen, "Incluir datos de la empresa")) + 2}. Switch: on", screen);
-        Assert.Contains($"{int.Parse(N(screen, "Omitir domingos")) + 2}. Switch: off", screen);
+        Assert.Contains($"{int.Parse(Number(screen, "Incluir datos de la empresa")) + 2}. Switch: on", screen);
+        Assert.Contains($"{int.Parse(Number(screen, "Omitir domingos")) + 2}. Switch: off", screen);
 
         // The login reads the stored printer back into PreNombreImpresora; quotes and tickets print on it.
         app.Host.Invoke(() => Preferences.Set("PreNombreImpresora", (string?)c["NombreImpresora"]));
@@ -442,18 +442,18 @@ public class SettingsJobsTests(AppFixture app)
     [Fact]
     public void Collector_options_hide_the_general_settings_and_missing_settings_are_reported()
     {
-        var jefe = app.LogInAsJefe("h12opcjefe");
+        var jefe = app.LogInAsJefe("cfgopcjefe");
         string screen = GoTo(nameof(ConfiguracionesView));
         Assert.Contains("No se encontraron registros", screen);
         app.Do("1");
-        var cobrador = app.LogInAsCobrador(jefe.CodigoUsuario, "h12opccob");
+        var cobrador = app.LogInAsCobrador(jefe.CodigoUsuario, "cfgopccob");
         Dismiss();
         ConfigInicialDeLogin(jefe.CodigoUsuario, cobrador.IdCobrador);
         screen = GoTo(nameof(ConfiguracionesView));
         Assert.Contains("Guardar cambios", screen);
         Assert.DoesNotContain("Intereses de mora", screen);
         Assert.False(Vm<ConfiguracionesViewModel>().IsVisibleOpcionesGenerales);
-        app.Do($"tick {int.Parse(N(screen, "Ocultar clientes sin saldo")) + 2}");
+        app.Do($"tick {int.Parse(Number(screen, "Ocultar clientes sin saldo")) + 2}");
         Tap("Guardar cambios");
         app.Do("1");
         Dismiss();
