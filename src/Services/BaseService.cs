@@ -130,9 +130,7 @@ namespace JALRONO.Services
             using (var json = new StringContent(json_Object, System.Text.Encoding.UTF8, "application/json"))
             {
                 using HttpResponseMessage response = await httpClient.PostAsync(EndPointEliminarBase, json).ConfigureAwait(false);
-                string str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-
-                return str;
+                return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
             }
         }

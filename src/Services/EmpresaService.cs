@@ -53,10 +53,8 @@ namespace JALRONO.Services
                 .PostAsync(new Uri(EndPointSubirLogoEmpresa), form)
                 .ConfigureAwait(false);
 
-            var json = JsonConvert.DeserializeObject<BaseResponse<SubirLogoEmpresaResponse>>(
-                await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return json!;
+            return JsonConvert.DeserializeObject<BaseResponse<SubirLogoEmpresaResponse>>(
+                await response.Content.ReadAsStringAsync().ConfigureAwait(false))!;
         }
 
         protected string EndPointEliminarLogoEmpresa { get; } = App.BaseUrl + "eliminarLogoEmpresa";
@@ -74,10 +72,8 @@ namespace JALRONO.Services
                 .PostAsync(new Uri(EndPointEliminarLogoEmpresa), form)
                 .ConfigureAwait(false);
 
-            var json = JsonConvert.DeserializeObject<BaseResponse<EliminarLogoEmpresaResponse>>(
-                await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return json!;
+            return JsonConvert.DeserializeObject<BaseResponse<EliminarLogoEmpresaResponse>>(
+                await response.Content.ReadAsStringAsync().ConfigureAwait(false))!;
         }
 
         protected string EndPointActualizarPlantillaPagare
@@ -147,10 +143,8 @@ namespace JALRONO.Services
                 .GetAsync(uri)
                 .ConfigureAwait(false);
 
-            var misEmpresas = JsonConvert.DeserializeObject<BaseResponse<EmpresaModel>>(
+            return JsonConvert.DeserializeObject<BaseResponse<EmpresaModel>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return misEmpresas;
         }
 
 

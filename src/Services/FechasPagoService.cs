@@ -36,10 +36,8 @@ namespace JALRONO.Services
                 .PostAsync(EndPointCrearFechasPago, content)
                 .ConfigureAwait(false);
 
-            var createResponse = JsonConvert.DeserializeObject<BaseResponse>(
+            return JsonConvert.DeserializeObject<BaseResponse>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return createResponse;
         }
 
         public async Task<BaseResponse> ActualizarFechasPago(FechasPagoModel misFechasPago)
@@ -51,10 +49,8 @@ namespace JALRONO.Services
                 .PostAsync(EndPointActualizarFechasPago, content)
                 .ConfigureAwait(false);
 
-            var updateResponse = JsonConvert.DeserializeObject<BaseResponse>(
+            return JsonConvert.DeserializeObject<BaseResponse>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return updateResponse;
         }
 
         public async Task<BaseResponse<FechasPagoModel>> ObtenerFechasPagoPorIdPrestamo(int IdPrestamo)
@@ -69,10 +65,8 @@ namespace JALRONO.Services
                 .GetAsync(uri)
                 .ConfigureAwait(false);
 
-            var fechasPago = JsonConvert.DeserializeObject<BaseResponse<FechasPagoModel>>(
+            return JsonConvert.DeserializeObject<BaseResponse<FechasPagoModel>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return fechasPago;
         }
 
         public async Task<BaseResponse<ExcepcionFechaPagoResultado>> AgregarExcepcionFechaPago(ExcepcionFechaPagoModel excepcion)
@@ -84,10 +78,8 @@ namespace JALRONO.Services
                 .PostAsync(EndPointAgregarExcepcionFechaPago, content)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
+            return JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<InfoCronogramaCreditoModel>> ObtenerFestivosDelCredito(
@@ -103,10 +95,8 @@ namespace JALRONO.Services
                 .GetAsync(uri)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<InfoCronogramaCreditoModel>>(
+            return JsonConvert.DeserializeObject<BaseResponse<InfoCronogramaCreditoModel>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<List<ExcepcionFechaPagoGuardadaModel>>> ObtenerExcepcionesFechaPago(int idPrestamo)
@@ -121,10 +111,8 @@ namespace JALRONO.Services
                 .GetAsync(uri)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<List<ExcepcionFechaPagoGuardadaModel>>>(
+            return JsonConvert.DeserializeObject<BaseResponse<List<ExcepcionFechaPagoGuardadaModel>>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<ExcepcionFechaPagoResultado>> QuitarExcepcionFechaPago(
@@ -145,10 +133,8 @@ namespace JALRONO.Services
                 .PostAsync(EndPointQuitarExcepcionFechaPago, content)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
+            return JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<ExcepcionFechaPagoResultado>> ActualizarOmitirFestivosCredito(
@@ -172,10 +158,8 @@ namespace JALRONO.Services
                 .PostAsync(EndPointActualizarOmitirFestivosCredito, content)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
+            return JsonConvert.DeserializeObject<BaseResponse<ExcepcionFechaPagoResultado>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<CuentaMigradaModel>> ObtenerCuentaMigrada(string codigoUsuario)
@@ -190,10 +174,8 @@ namespace JALRONO.Services
                 .GetAsync(uri)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<CuentaMigradaModel>>(
+            return JsonConvert.DeserializeObject<BaseResponse<CuentaMigradaModel>>(
                 await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse<FestivosEnRangoModel>> ObtenerFestivosEnRango(
@@ -213,10 +195,8 @@ namespace JALRONO.Services
                 .GetAsync(uri, cancellationToken)
                 .ConfigureAwait(false);
 
-            var result = JsonConvert.DeserializeObject<BaseResponse<FestivosEnRangoModel>>(
+            return JsonConvert.DeserializeObject<BaseResponse<FestivosEnRangoModel>>(
                 await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
-
-            return result;
         }
 
         public async Task<BaseResponse> ActualizarPaisCuenta(

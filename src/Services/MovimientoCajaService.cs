@@ -90,8 +90,7 @@ namespace JALRONO.Services
             Uri url = new Uri($"{EndPointObtenerMovimientosCajaPorCodigoUsuarioCreadorYFecha}?CodigoUsuarioCreador={CodigoUsuarioCreador}&FechaInicial={FechaInicial}&FechaFinal={FechaFinal}");
             using HttpResponseMessage response = await httpClient.GetAsync(url).ConfigureAwait(false);
             string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var resultado = JsonConvert.DeserializeObject<BaseResponse<List<MovimientoCajaModel>>>(json);
-            return resultado;
+            return JsonConvert.DeserializeObject<BaseResponse<List<MovimientoCajaModel>>>(json);
         }
 
         public async Task<BaseResponse<List<MovimientoCajaModel>>> ObtenerMovimientosCajaPorIdCobradorYFecha(int _idCobrador, string FechaInicial, string FechaFinal)
@@ -103,8 +102,7 @@ namespace JALRONO.Services
             Uri url = new Uri($"{EndPointObtenerMovimientosCajaPorIdCobradorYFecha}?IdCobrador={_idCobrador}&FechaInicial={FechaInicial}&FechaFinal={FechaFinal}");
             using HttpResponseMessage response = await httpClient.GetAsync(url).ConfigureAwait(false);
             string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var resultado = JsonConvert.DeserializeObject<BaseResponse<List<MovimientoCajaModel>>>(json);
-            return resultado;
+            return JsonConvert.DeserializeObject<BaseResponse<List<MovimientoCajaModel>>>(json);
         }
 
         #endregion

@@ -65,8 +65,7 @@ namespace JALRONO.Services
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
             // The HTTP status code is never checked here. Whatever body comes back is parsed as a
             // BaseResponse, and a body that is not valid JSON makes DeserializeObject throw.
-            BaseResponse<CrearPrestamoResponse> data = JsonConvert.DeserializeObject<BaseResponse<CrearPrestamoResponse>>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse<CrearPrestamoResponse>>(response);
         }
 
         /// <summary>
@@ -80,8 +79,7 @@ namespace JALRONO.Services
             using var httpResponse = await httpClient.PostAsync(new Uri(EndPointActualizarPrestamoV2), buffer).ConfigureAwait(false);
             using var content = httpResponse.Content;
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<SaldosActualizadosResponse> data = JsonConvert.DeserializeObject<BaseResponse<SaldosActualizadosResponse>>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse<SaldosActualizadosResponse>>(response);
         }
 
         /// <summary>
@@ -95,8 +93,7 @@ namespace JALRONO.Services
             using var httpResponse = await httpClient.PostAsync(new Uri(EndPointEliminarPrestamoV2), buffer).ConfigureAwait(false);
             using var content = httpResponse.Content;
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<SaldosActualizadosResponse> data = JsonConvert.DeserializeObject<BaseResponse<SaldosActualizadosResponse>>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse<SaldosActualizadosResponse>>(response);
         }
 
         public async Task<BaseResponse> EliminarPrestamo(PrestamoModel prestamo)
@@ -108,8 +105,7 @@ namespace JALRONO.Services
             using var httpResponse = await httpClient.PostAsync(EndPointEliminarPrestamo, buffer).ConfigureAwait(false);
             using var content = httpResponse.Content;
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse data = JsonConvert.DeserializeObject<BaseResponse>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse>(response);
         }
 
         /// <summary>
@@ -122,8 +118,7 @@ namespace JALRONO.Services
             using var httpResponse = await httpClient.PostAsync(EndPointActualizarSaldoEnPrestamo, buffer).ConfigureAwait(false);
             using var content = httpResponse.Content;
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse data = JsonConvert.DeserializeObject<BaseResponse>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse>(response);
         }
 
         public async Task<BaseResponse> ActualizarFechaVencimientoPrestamo(PrestamoModel prestamo)
@@ -133,8 +128,7 @@ namespace JALRONO.Services
             using var httpResponse = await httpClient.PostAsync(EndPointActualizarFechaVencimientoPrestamo, buffer).ConfigureAwait(false);
             using var content = httpResponse.Content;
             string response = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse data = JsonConvert.DeserializeObject<BaseResponse>(response);
-            return data;
+            return JsonConvert.DeserializeObject<BaseResponse>(response);
         }
 
         public async Task<BaseResponse<List<PrestamoModel>>> ObtenerPrestamosPorIdCliente(string IdCliente)
@@ -149,8 +143,7 @@ namespace JALRONO.Services
             using var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
             using var content = response.Content;
             string data = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<List<PrestamoModel>> list = JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
-            return list;
+            return JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
         }
 
         public async Task<BaseResponse<List<PrestamoModel>>> ObtenerPrestamosActivosPorIdCliente(string IdCliente)
@@ -161,8 +154,7 @@ namespace JALRONO.Services
             using var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
             using var content = response.Content;
             string data = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<List<PrestamoModel>> list = JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
-            return list;
+            return JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
         }
 
         /// <summary>
@@ -177,8 +169,7 @@ namespace JALRONO.Services
             using var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
             using var content = response.Content;
             string data = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<PrestamoModel> prestamo = JsonConvert.DeserializeObject<BaseResponse<PrestamoModel>>(data);
-            return prestamo;
+            return JsonConvert.DeserializeObject<BaseResponse<PrestamoModel>>(data);
         }
 
         public async Task<BaseResponse<List<PrestamoModel>>> ObtenerPrestamosPorFechasYCodigoUsuarioCreador(string CodigoUsuarioCreador, string FechaDesde, string FechaHasta)
@@ -191,8 +182,7 @@ namespace JALRONO.Services
             using var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
             using var content = response.Content;
             string data = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<List<PrestamoModel>> prestamos = JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
-            return prestamos;
+            return JsonConvert.DeserializeObject<BaseResponse<List<PrestamoModel>>>(data);
         }
 
 
@@ -206,8 +196,7 @@ namespace JALRONO.Services
             using var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
             using var content = response.Content;
             string data = await content.ReadAsStringAsync().ConfigureAwait(false);
-            BaseResponse<List<PrestamosYFechasDePagoModel>> prestamos = JsonConvert.DeserializeObject<BaseResponse<List<PrestamosYFechasDePagoModel>>>(data);
-            return prestamos;
+            return JsonConvert.DeserializeObject<BaseResponse<List<PrestamosYFechasDePagoModel>>>(data);
         }
     }
 }

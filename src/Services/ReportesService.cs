@@ -59,8 +59,7 @@ public class ReportesService
         // into a string.
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RptPrestamoModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RptPrestamoModel>>>(_results);
     }
 
 
@@ -74,8 +73,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RptPagoModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RptPagoModel>>>(_results);
     }
 
 
@@ -93,8 +91,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<TotalPagarPrestamosActivosModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<TotalPagarPrestamosActivosModel>>(_results);
     }
 
 
@@ -109,8 +106,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RptPrestamoExcelModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RptPrestamoExcelModel>>>(_results);
     }
 
     public async Task<BaseResponse<List<RptPagoExcelModel>>> RptPagosPorFechasYCodigoUsuarioCreador(string CodigoUsuarioCreador, string FechaDesde, string FechaHasta)
@@ -123,8 +119,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RptPagoExcelModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RptPagoExcelModel>>>(_results);
     }
 
     public async Task<BaseResponse<List<RptGastoExcelModel>>> RptGastosPorFechasYCodigoUsuarioCreador(string CodigoUsuarioCreador, string FechaDesde, string FechaHasta)
@@ -137,8 +132,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RptGastoExcelModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RptGastoExcelModel>>>(_results);
     }
 
     public async Task<BaseResponse<ValorACobrarModel>> ObtenerValorEstimadoCobrarGeneral(string CodigoUsuarioCreador, string FechaActual)
@@ -151,8 +145,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<ValorACobrarModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<ValorACobrarModel>>(_results);
     }
 
     /// <summary>
@@ -169,8 +162,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<ValorACobrarModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<ValorACobrarModel>>(_results);
     }
 
     /// <summary>
@@ -196,8 +188,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<RptResumenFinancieroModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<RptResumenFinancieroModel>>(_results);
     }
 
     /// <summary>
@@ -220,8 +211,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<RptCarteraVencidaModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<RptCarteraVencidaModel>>(_results);
     }
 
     public async Task<BaseResponse<RptBalanceCarteraModel>> ObtenerBalanceCartera(string CodigoUsuarioCreador, int? IdRuta = null, int? IdCobrador = null, int? IdSupervisor = null)
@@ -239,8 +229,7 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<RptBalanceCarteraModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<RptBalanceCarteraModel>>(_results);
     }
 
     public async Task<BaseResponse<RptCuotasAtrasadasModel>> ObtenerCuotasAtrasadas(string CodigoUsuarioCreador, int? IdRuta = null, int? IdCobrador = null, int? IdSupervisor = null)
@@ -258,7 +247,6 @@ public class ReportesService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<RptCuotasAtrasadasModel>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<RptCuotasAtrasadasModel>>(_results);
     }
 }

@@ -42,8 +42,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse>(_results);
     }
 
     public async Task<BaseResponse<List<RutaModel>>> ObtenerRutasPorCodigoUsuarioCreador(string CodigoUsuarioCreador)
@@ -58,8 +57,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
     }
 
     public async Task<BaseResponse<List<RutaModel>>> ObtenerRutasPorIdCobrador(int _idCobrador)
@@ -72,8 +70,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
     }
 
     /// <summary>
@@ -89,8 +86,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
     }
 
     public async Task<BaseResponse<List<RutaModel>>> ObtenerRutasPorIdSupervisor(int _idSupervisor)
@@ -103,9 +99,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
-
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse<List<RutaModel>>>(_results);
     }
 
     /// <summary>
@@ -122,8 +116,7 @@ public class RutaService
 
         using var _httpContent = response;
         var _results = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var _data = JsonConvert.DeserializeObject<BaseResponse>(_results);
-        return _data;
+        return JsonConvert.DeserializeObject<BaseResponse>(_results);
     }
 
 }

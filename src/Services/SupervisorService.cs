@@ -31,8 +31,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(url, json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -47,8 +46,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<SupervisorModel>?>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse<SupervisorModel>?>(respuesta)!;
             }
         }
 
@@ -62,8 +60,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<SupervisorModel>?>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse<SupervisorModel>?>(respuesta)!;
             }
         }
 
@@ -77,8 +74,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<List<SupervisorModel>>?>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse<List<SupervisorModel>>?>(respuesta)!;
             }
         }
 
@@ -90,8 +86,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(EndPointActualizarDeviceIdSupervisor, json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -103,8 +98,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(BaseUrlBorrarDeviceSupervisor, json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
 
         }
@@ -117,8 +111,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(BaseUrlEliminarSupervisor, json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 

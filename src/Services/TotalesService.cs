@@ -28,8 +28,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointObtenerTotales), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<TotalesModel>?>(respuesta);
-                return objRespuesta;
+                return JsonConvert.DeserializeObject<BaseResponse<TotalesModel>?>(respuesta);
             }
         }
     }

@@ -41,8 +41,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointCrearUsuario), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -57,8 +56,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<UsuarioModel>?>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse<UsuarioModel>?>(respuesta)!;
             }
         }
 
@@ -70,8 +68,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointActualizarUsuario), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -85,8 +82,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var objRespuesta = JsonConvert.DeserializeObject<BaseResponse<UsuarioWrapperResponse>?>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse<UsuarioWrapperResponse>?>(respuesta)!;
             }
         }
 
@@ -98,8 +94,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointActualizarPerfil), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -150,8 +145,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointSolicitarCambioEmail), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -163,8 +157,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointVerificarCambioEmail), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -176,8 +169,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointSolicitarRecuperacionPassword), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -189,8 +181,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointRestablecerPassword), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
@@ -202,8 +193,7 @@ namespace JALRONO.Services
             using (var response = await httpClient.PostAsync(new Uri(EndPointEliminarCuenta), json).ConfigureAwait(false))
             {
                 string respuesta = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                BaseResponse? objRespuesta = JsonConvert.DeserializeObject<BaseResponse>(respuesta);
-                return objRespuesta!;
+                return JsonConvert.DeserializeObject<BaseResponse>(respuesta)!;
             }
         }
 
