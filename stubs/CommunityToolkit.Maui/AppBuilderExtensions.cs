@@ -12,6 +12,4 @@ public static class AppBuilderExtensions
 		options?.Invoke(new Options());
 		return builder;
 	}
-
-	public static MauiAppBuilder UseMauiCommunityToolkitCore(this MauiAppBuilder builder) => builder;
 }
