@@ -136,7 +136,7 @@ public class DocumentService(
 
                     // This is the first record row. Row 7 holds the column headers, and rows 5 and
                     // 6 stay empty.
-                    int cellsLen = 8;
+                    int fila = 8;
 
                     worksheet.Range[$"A7"].Text = "AGENTE DE COBRO";
                     worksheet.Range[$"B7"].Text = "ID CRÉDITO";
@@ -160,35 +160,35 @@ public class DocumentService(
                         {
                             // A null collector name prints as "Admin", the same name the 0 filter
                             // selects by.
-                            worksheet.Range[$"A{cellsLen}"].Text = item.NombreCobrador!= null ? item.NombreCobrador : "Admin";
-                            worksheet.Range[$"B{cellsLen}"].Text = item.IdPrestamo;
-                            worksheet.Range[$"C{cellsLen}"].Text = item.Cliente;
+                            worksheet.Range[$"A{fila}"].Text = item.NombreCobrador!= null ? item.NombreCobrador : "Admin";
+                            worksheet.Range[$"B{fila}"].Text = item.IdPrestamo;
+                            worksheet.Range[$"C{fila}"].Text = item.Cliente;
                             // Total paid is derived rather than read: total to pay minus the
                             // remaining balance. With 1,200 to pay and 450 outstanding, the cell
                             // shows 750.
-                            worksheet.Range[$"D{cellsLen}"].Number = item.TotalPagarPrestamo - item.Saldo; 
-                            worksheet.Range[$"E{cellsLen}"].Number = item.Saldo; 
-                            worksheet.Range[$"F{cellsLen}"].Text = item.FechaVencimiento.Date.ToString("dd/MM/yyyy");
-                            worksheet.Range[$"G{cellsLen}"].Text = item.NumDocCliente;
-                            worksheet.Range[$"H{cellsLen}"].Text = item.DireccionCliente;
-                            worksheet.Range[$"I{cellsLen}"].Text = item.NumeroContactoCliente;
-                            worksheet.Range[$"J{cellsLen}"].Text = item.NombreRuta;
-                            worksheet.Range[$"K{cellsLen}"].Text = item.FechaPrestamo.Date.ToString("dd/MM/yyyy");
-                            worksheet.Range[$"L{cellsLen}"].Number = item.ValorPrestamo;
-                            worksheet.Range[$"M{cellsLen}"].Number = item.Interes;
-                            worksheet.Range[$"N{cellsLen}"].Number = item.TotalPagarPrestamo;
+                            worksheet.Range[$"D{fila}"].Number = item.TotalPagarPrestamo - item.Saldo; 
+                            worksheet.Range[$"E{fila}"].Number = item.Saldo; 
+                            worksheet.Range[$"F{fila}"].Text = item.FechaVencimiento.Date.ToString("dd/MM/yyyy");
+                            worksheet.Range[$"G{fila}"].Text = item.NumDocCliente;
+                            worksheet.Range[$"H{fila}"].Text = item.DireccionCliente;
+                            worksheet.Range[$"I{fila}"].Text = item.NumeroContactoCliente;
+                            worksheet.Range[$"J{fila}"].Text = item.NombreRuta;
+                            worksheet.Range[$"K{fila}"].Text = item.FechaPrestamo.Date.ToString("dd/MM/yyyy");
+                            worksheet.Range[$"L{fila}"].Number = item.ValorPrestamo;
+                            worksheet.Range[$"M{fila}"].Number = item.Interes;
+                            worksheet.Range[$"N{fila}"].Number = item.TotalPagarPrestamo;
                             // The instalment count goes in as text. Columns M and O get no total
                             // below.
-                            worksheet.Range[$"O{cellsLen}"].Text = item.CantidadCuotasPrestamo;
-                            worksheet.Range[$"P{cellsLen}"].Number = item.CuotaPrestamo;
+                            worksheet.Range[$"O{fila}"].Text = item.CantidadCuotasPrestamo;
+                            worksheet.Range[$"P{fila}"].Number = item.CuotaPrestamo;
 
-                            cellsLen++;
+                            fila++;
                         }
 
-                    // The compound assignment moves cellsLen two rows past the last record before
-                    // the label is written. From here on, cellsLen means the Total row. With three
-                    // records, cellsLen is 11 after the loop and 13 here.
-                    worksheet.Range[$"C{cellsLen+=2}"].Text = "Total";
+                    // The compound assignment moves fila two rows past the last record before
+                    // the label is written. From here on, fila means the Total row. With three
+                    // records, fila is 11 after the loop and 13 here.
+                    worksheet.Range[$"C{fila+=2}"].Text = "Total";
 
 
                     //APLICAMOS ESTILOS
@@ -200,44 +200,44 @@ public class DocumentService(
                     // also covers the two empty spacer rows left by the jump of two. With three
                     // credits in rows 8 to 10, Total sits in row 13 and each formula reads rows 8
                     // to 12. With no records it reads rows 8 and 9 and shows 0.
-                    worksheet.Range[$"D{cellsLen}"].Formula = $"=SUM(D8:D{cellsLen-1})";
-                    worksheet.Range[$"E{cellsLen}"].Formula = $"=SUM(E8:E{cellsLen-1})";
-                    worksheet.Range[$"L{cellsLen}"].Formula = $"=SUM(L8:L{cellsLen-1})";
-                    worksheet.Range[$"N{cellsLen}"].Formula = $"=SUM(N8:N{cellsLen-1})";
-                    worksheet.Range[$"P{cellsLen}"].Formula = $"=SUM(P8:P{cellsLen-1})";
+                    worksheet.Range[$"D{fila}"].Formula = $"=SUM(D8:D{fila-1})";
+                    worksheet.Range[$"E{fila}"].Formula = $"=SUM(E8:E{fila-1})";
+                    worksheet.Range[$"L{fila}"].Formula = $"=SUM(L8:L{fila-1})";
+                    worksheet.Range[$"N{fila}"].Formula = $"=SUM(N8:N{fila-1})";
+                    worksheet.Range[$"P{fila}"].Formula = $"=SUM(P8:P{fila-1})";
 
-                    //Bordes de los registros -> Aquí en vez de aplicarlos a cellsLen+3 los aplicamos a cellsLen porque ya se incrementó
-                    worksheet.Range[$"A8:P{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:P{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:P{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
-                    worksheet.Range[$"A8:P{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
+                    //Bordes de los registros -> Aquí en vez de aplicarlos a fila+3 los aplicamos a fila porque ya se incrementó
+                    worksheet.Range[$"A8:P{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:P{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:P{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
+                    worksheet.Range[$"A8:P{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
 
                     //Bordes de el total
-                    worksheet.Range[$"A{cellsLen}:P{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:P{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:P{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
-                    worksheet.Range[$"A{cellsLen}:P{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:P{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:P{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:P{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:P{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
 
 
                     //Enunciados de las columnas -> color de fondo y de letra, y alineación de los registros
                     worksheet.Range["A7:P7"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A7:P7"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    // The alignment ranges end at cellsLen, so they cover the Total row as well as
+                    // The alignment ranges end at fila, so they cover the Total row as well as
                     // the records.
-                    worksheet.Range[$"A8:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"B8:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"C8:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"D8:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"E8:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"F8:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"G8:G{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"J8:J{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"K8:K{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"L8:L{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"M8:M{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"N8:N{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"O8:O{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"P8:P{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"A8:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"B8:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"C8:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"D8:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"E8:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"F8:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"G8:G{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"J8:J{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"K8:K{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"L8:L{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"M8:M{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"N8:N{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"O8:O{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"P8:P{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
 
 
                     //Aplicar tamaño de columnas
@@ -370,7 +370,7 @@ public class DocumentService(
                     worksheet.Range["A3:B3"].CellStyle.Font.Color = ExcelKnownColors.White;
                     worksheet.Range["A4:B4"].CellStyle.Font.Bold = true;
 
-                    int cellsLen = 8;
+                    int fila = 8;
 
                     worksheet.Range[$"A7"].Text = "FECHA PAGO";
                     worksheet.Range[$"B7"].Text = "CLIENTE";
@@ -385,41 +385,41 @@ public class DocumentService(
                     if (rpt.Data!=null)
                         foreach (var item in rpt.Data)
                         {
-                            worksheet.Range[$"A{cellsLen}"].Text = item.FechaPago.Date.ToString("dd/MM/yyyy");
-                            worksheet.Range[$"B{cellsLen}"].Text = item.Cliente;
-                            worksheet.Range[$"C{cellsLen}"].Number = item.ValorPago; 
-                            worksheet.Range[$"D{cellsLen}"].Text = item.MetodoPago; 
-                            worksheet.Range[$"E{cellsLen}"].Text = item.NotaPago; 
+                            worksheet.Range[$"A{fila}"].Text = item.FechaPago.Date.ToString("dd/MM/yyyy");
+                            worksheet.Range[$"B{fila}"].Text = item.Cliente;
+                            worksheet.Range[$"C{fila}"].Number = item.ValorPago; 
+                            worksheet.Range[$"D{fila}"].Text = item.MetodoPago; 
+                            worksheet.Range[$"E{fila}"].Text = item.NotaPago; 
                             // FechaCreacionEdited already arrives as a string, so its format is
                             // whatever the model provides.
-                            worksheet.Range[$"F{cellsLen}"].Text = item.FechaCreacionEdited; 
-                            worksheet.Range[$"G{cellsLen}"].Text = item.Cobrador!=null?item.Cobrador:"Admin"; 
-                            worksheet.Range[$"H{cellsLen}"].Text = item.NombreRuta;
+                            worksheet.Range[$"F{fila}"].Text = item.FechaCreacionEdited; 
+                            worksheet.Range[$"G{fila}"].Text = item.Cobrador!=null?item.Cobrador:"Admin"; 
+                            worksheet.Range[$"H{fila}"].Text = item.NombreRuta;
                             
 
-                            cellsLen++;
+                            fila++;
                         }
 
                     //aquí guardamos la última fila de los registros realizados
-                    int lastRowRegisters = cellsLen-1;
+                    int lastRowRegisters = fila-1;
 
                     //incrementamos 2 para agregar la fícticia y fila que va después -> se usará para colocar el texto total
-                    worksheet.Range[$"B{cellsLen+=2}"].Text = "Total"; 
+                    worksheet.Range[$"B{fila+=2}"].Text = "Total"; 
 
                     // lastRowRegisters is captured before the jump of two, so both SUMIF ranges
                     // stop at the last payment. The breakdown takes the two rows under Total. With
                     // three payments in rows 8 to 10, Total is row 13, Efectivo row 14 and
                     // Transferencia row 15, each summing C8:C10 where column D holds that label.
-                    worksheet.Range[$"B{cellsLen+1}"].Text = "Efectivo";
+                    worksheet.Range[$"B{fila+1}"].Text = "Efectivo";
                     // SUMIF compares the whole payment-method cell with the label. A payment whose
                     // method has any other wording is counted in Total but in neither breakdown
                     // line.
-                    worksheet.Range[$"C{cellsLen+1}"].Formula = $"=SUMIF(D8:D{lastRowRegisters},\"Efectivo\",C8:C{lastRowRegisters})";
+                    worksheet.Range[$"C{fila+1}"].Formula = $"=SUMIF(D8:D{lastRowRegisters},\"Efectivo\",C8:C{lastRowRegisters})";
 
-                    worksheet.Range[$"B{cellsLen+2}"].Text = "Transferencia";
-                    worksheet.Range[$"C{cellsLen+2}"].Formula = $"=SUMIF(D8:D{lastRowRegisters},\"Transferencia\",C8:C{lastRowRegisters})";
+                    worksheet.Range[$"B{fila+2}"].Text = "Transferencia";
+                    worksheet.Range[$"C{fila+2}"].Formula = $"=SUMIF(D8:D{lastRowRegisters},\"Transferencia\",C8:C{lastRowRegisters})";
 
-                    worksheet.Range[$"B{cellsLen+1}:B{cellsLen+2}"].CellStyle.Font.Bold=true;
+                    worksheet.Range[$"B{fila+1}:B{fila+2}"].CellStyle.Font.Bold=true;
 
                     //APLICAMOS ESTILOS
                     //Enunciados de las columnas
@@ -429,33 +429,33 @@ public class DocumentService(
                     // Same shape as the other date-range reports. It reads from row 8 to the row
                     // above Total, so the two spacer rows are included. With no payments it shows
                     // 0.
-                    worksheet.Range[$"C{cellsLen}"].Formula = $"=SUM(C8:C{cellsLen-1})";
+                    worksheet.Range[$"C{fila}"].Formula = $"=SUM(C8:C{fila-1})";
 
 
-                    //Bordes de los registros -> Aquí en vez de aplicarlos a cellsLen+3 los aplicamos a cellsLen porque ya se incrementó
-                    worksheet.Range[$"A8:H{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:H{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:H{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
-                    worksheet.Range[$"A8:H{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
+                    //Bordes de los registros -> Aquí en vez de aplicarlos a fila+3 los aplicamos a fila porque ya se incrementó
+                    worksheet.Range[$"A8:H{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:H{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:H{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
+                    worksheet.Range[$"A8:H{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
 
                     //Bordes de el total
-                    worksheet.Range[$"A{cellsLen}:H{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:H{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:H{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
-                    worksheet.Range[$"A{cellsLen}:H{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:H{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:H{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:H{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:H{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
 
 
                     //Enunciados de las columnas -> color de fondo y de letra, y alineación de los registros
                     worksheet.Range["A7:H7"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A7:H7"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    worksheet.Range[$"A8:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"B8:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"C8:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"D8:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"E8:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"F8:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"G8:G{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"H8:H{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"A8:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"B8:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"C8:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"D8:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"E8:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"F8:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"G8:G{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"H8:H{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                    
 
                     //Aplicar tamaño de columnas
@@ -573,7 +573,7 @@ public class DocumentService(
                     worksheet.Range["A3:B3"].CellStyle.Font.Color = ExcelKnownColors.White;
                     worksheet.Range["A4:B4"].CellStyle.Font.Bold = true;
 
-                    int cellsLen = 8;
+                    int fila = 8;
 
                     worksheet.Range[$"A7"].Text = "FECHA GASTO";
                     worksheet.Range[$"B7"].Text = "DETALLE";
@@ -586,22 +586,22 @@ public class DocumentService(
                     if (rpt.Data!=null)
                         foreach (var item in rpt.Data)
                         {
-                            worksheet.Range[$"A{cellsLen}"].Text = item.FechaGasto.Date.ToString("dd/MM/yyyy");
-                            worksheet.Range[$"B{cellsLen}"].Text = item.DetalleGasto;
-                            worksheet.Range[$"C{cellsLen}"].Number = item.ValorGasto; 
+                            worksheet.Range[$"A{fila}"].Text = item.FechaGasto.Date.ToString("dd/MM/yyyy");
+                            worksheet.Range[$"B{fila}"].Text = item.DetalleGasto;
+                            worksheet.Range[$"C{fila}"].Number = item.ValorGasto; 
                             // hh with tt gives a 12-hour clock with the culture's AM/PM marker.
                             // Unlike the other date columns, this one keeps the time.
-                            worksheet.Range[$"D{cellsLen}"].Text = item.FechaCreacion.ToString("dd/MM/yyyy hh:mm:ss tt"); 
-                            worksheet.Range[$"E{cellsLen}"].Text = item.Cobrador!=null?item.Cobrador:"Admin"; 
-                            worksheet.Range[$"F{cellsLen}"].Text = item.NombreRuta;
+                            worksheet.Range[$"D{fila}"].Text = item.FechaCreacion.ToString("dd/MM/yyyy hh:mm:ss tt"); 
+                            worksheet.Range[$"E{fila}"].Text = item.Cobrador!=null?item.Cobrador:"Admin"; 
+                            worksheet.Range[$"F{fila}"].Text = item.NombreRuta;
                             
 
-                            cellsLen++;
+                            fila++;
                         }
 
-                    // cellsLen jumps two rows past the last expense. With four expenses in rows 8
+                    // fila jumps two rows past the last expense. With four expenses in rows 8
                     // to 11, Total is row 14.
-                    worksheet.Range[$"B{cellsLen+=2}"].Text = "Total";
+                    worksheet.Range[$"B{fila+=2}"].Text = "Total";
 
 
                     //APLICAMOS ESTILOS
@@ -611,31 +611,31 @@ public class DocumentService(
 
                     // The sum reads from row 8 to the row above Total, including the two spacer
                     // rows. With no expenses it reads C8:C9 and shows 0.
-                    worksheet.Range[$"C{cellsLen}"].Formula = $"=SUM(C8:C{cellsLen-1})";
+                    worksheet.Range[$"C{fila}"].Formula = $"=SUM(C8:C{fila-1})";
 
 
-                    //Bordes de los registros -> Aquí en vez de aplicarlos a cellsLen+3 los aplicamos a cellsLen porque ya se incrementó
-                    worksheet.Range[$"A8:F{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:F{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A8:F{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
-                    worksheet.Range[$"A8:F{cellsLen - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
+                    //Bordes de los registros -> Aquí en vez de aplicarlos a fila+3 los aplicamos a fila porque ya se incrementó
+                    worksheet.Range[$"A8:F{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:F{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A8:F{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Grey_25_percent;
+                    worksheet.Range[$"A8:F{fila - 1}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Grey_25_percent;
 
                     //Bordes de el total
-                    worksheet.Range[$"A{cellsLen}:F{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:F{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
-                    worksheet.Range[$"A{cellsLen}:F{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
-                    worksheet.Range[$"A{cellsLen}:F{cellsLen}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:F{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:F{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].LineStyle =  Syncfusion.XlsIO.ExcelLineStyle.Thin;
+                    worksheet.Range[$"A{fila}:F{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeTop].Color =  ExcelKnownColors.Black;
+                    worksheet.Range[$"A{fila}:F{fila}"].CellStyle.Borders[Syncfusion.XlsIO.ExcelBordersIndex.EdgeBottom].Color =  ExcelKnownColors.Black;
 
 
                     //Enunciados de las columnas -> color de fondo y de letra, y alineación de los registros
                     worksheet.Range["A7:F7"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A7:F7"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    worksheet.Range[$"A8:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"B8:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"C8:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-                    worksheet.Range[$"D8:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"E8:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                    worksheet.Range[$"F8:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"A8:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"B8:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"C8:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+                    worksheet.Range[$"D8:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"E8:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                    worksheet.Range[$"F8:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                    
 
                     //Aplicar tamaño de columnas
@@ -760,42 +760,42 @@ public class DocumentService(
                     // one empty row before each later section. Créditos takes rows 8 to 11,
                     // Cobranza 13 to 17, Gastos 19 to 21, Clientes 23 to 25 and Caja 27 to 29.
                     // Adding a row to one section shifts every section below it.
-                    int cellsLen = 8;
+                    int fila = 8;
 
                     // CRÉDITOS
-                    CrearSeccionResumen(ref cellsLen, worksheet, "CRÉDITOS (colocación del período)");
-                    CrearFilaResumen(ref cellsLen, worksheet, "Cantidad de créditos", data.Creditos.CantidadCreditos.ToString());
+                    CrearSeccionResumen(ref fila, worksheet, "CRÉDITOS (colocación del período)");
+                    CrearFilaResumen(ref fila, worksheet, "Cantidad de créditos", data.Creditos.CantidadCreditos.ToString());
                     // Amounts are formatted with "C2" in the device's current culture and stored
                     // as text. The sheet shows currency symbols and separators, but these cells
                     // cannot be summed or re-formatted in Excel.
-                    CrearFilaResumen(ref cellsLen, worksheet, "Total colocado", data.Creditos.TotalColocado.ToString("C2"));
-                    CrearFilaResumen(ref cellsLen, worksheet, "Total seguros", data.Creditos.TotalSeguros.ToString("C2"));
+                    CrearFilaResumen(ref fila, worksheet, "Total colocado", data.Creditos.TotalColocado.ToString("C2"));
+                    CrearFilaResumen(ref fila, worksheet, "Total seguros", data.Creditos.TotalSeguros.ToString("C2"));
 
                     // COBRANZA
-                    cellsLen++;
-                    CrearSeccionResumen(ref cellsLen, worksheet, "COBRANZA (recaudo del período)");
-                    CrearFilaResumen(ref cellsLen, worksheet, "Cantidad de pagos", data.Cobranza.CantidadPagos.ToString());
-                    CrearFilaResumen(ref cellsLen, worksheet, "Total recaudado", data.Cobranza.TotalRecaudado.ToString("C2"));
-                    CrearFilaResumen(ref cellsLen, worksheet, "Efectivo", data.Cobranza.TotalEfectivo.ToString("C2"));
-                    CrearFilaResumen(ref cellsLen, worksheet, "Transferencia", data.Cobranza.TotalTransferencia.ToString("C2"));
+                    fila++;
+                    CrearSeccionResumen(ref fila, worksheet, "COBRANZA (recaudo del período)");
+                    CrearFilaResumen(ref fila, worksheet, "Cantidad de pagos", data.Cobranza.CantidadPagos.ToString());
+                    CrearFilaResumen(ref fila, worksheet, "Total recaudado", data.Cobranza.TotalRecaudado.ToString("C2"));
+                    CrearFilaResumen(ref fila, worksheet, "Efectivo", data.Cobranza.TotalEfectivo.ToString("C2"));
+                    CrearFilaResumen(ref fila, worksheet, "Transferencia", data.Cobranza.TotalTransferencia.ToString("C2"));
 
                     // GASTOS
-                    cellsLen++;
-                    CrearSeccionResumen(ref cellsLen, worksheet, "GASTOS (del período)");
-                    CrearFilaResumen(ref cellsLen, worksheet, "Cantidad de gastos", data.Gastos.CantidadGastos.ToString());
-                    CrearFilaResumen(ref cellsLen, worksheet, "Total gastos", data.Gastos.TotalGastos.ToString("C2"));
+                    fila++;
+                    CrearSeccionResumen(ref fila, worksheet, "GASTOS (del período)");
+                    CrearFilaResumen(ref fila, worksheet, "Cantidad de gastos", data.Gastos.CantidadGastos.ToString());
+                    CrearFilaResumen(ref fila, worksheet, "Total gastos", data.Gastos.TotalGastos.ToString("C2"));
 
                     // CLIENTES
-                    cellsLen++;
-                    CrearSeccionResumen(ref cellsLen, worksheet, "CLIENTES");
-                    CrearFilaResumen(ref cellsLen, worksheet, "Clientes activos", data.Clientes.TotalClientes.ToString());
-                    CrearFilaResumen(ref cellsLen, worksheet, "Clientes nuevos en el período", data.Clientes.ClientesNuevos.ToString());
+                    fila++;
+                    CrearSeccionResumen(ref fila, worksheet, "CLIENTES");
+                    CrearFilaResumen(ref fila, worksheet, "Clientes activos", data.Clientes.TotalClientes.ToString());
+                    CrearFilaResumen(ref fila, worksheet, "Clientes nuevos en el período", data.Clientes.ClientesNuevos.ToString());
 
                     // CAJA
-                    cellsLen++;
-                    CrearSeccionResumen(ref cellsLen, worksheet, "CAJA (movimientos del período)");
-                    CrearFilaResumen(ref cellsLen, worksheet, "Entradas", data.Caja.TotalEntradas.ToString("C2"));
-                    CrearFilaResumen(ref cellsLen, worksheet, "Salidas", data.Caja.TotalSalidas.ToString("C2"));
+                    fila++;
+                    CrearSeccionResumen(ref fila, worksheet, "CAJA (movimientos del período)");
+                    CrearFilaResumen(ref fila, worksheet, "Entradas", data.Caja.TotalEntradas.ToString("C2"));
+                    CrearFilaResumen(ref fila, worksheet, "Salidas", data.Caja.TotalSalidas.ToString("C2"));
 
                     // Anchos de columna
                     worksheet.Range["A1"].ColumnWidth = 12;
@@ -863,7 +863,7 @@ public class DocumentService(
                     worksheet.Range["B1"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     worksheet.Range["B1"].CellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
 
-                    int cellsLen = 4;
+                    int fila = 4;
 
                     worksheet.Range["A3"].Text = "CLIENTE";
                     worksheet.Range["B3"].Text = "DOCUMENTO";
@@ -875,27 +875,27 @@ public class DocumentService(
 
                     foreach (var cliente in clientes)
                     {
-                        worksheet.Range[$"A{cellsLen}"].Text = cliente.NombreCompletoCliente;
-                        worksheet.Range[$"B{cellsLen}"].Text = cliente.NumDocCliente;
-                        worksheet.Range[$"C{cellsLen}"].Text = cliente.DireccionCliente;
-                        worksheet.Range[$"D{cellsLen}"].Text = cliente.NumeroContactoCliente;
-                        worksheet.Range[$"E{cellsLen}"].Text = cliente.NombreRuta;
-                        worksheet.Range[$"F{cellsLen}"].Number = (double)cliente.Saldo;
-                        worksheet.Range[$"G{cellsLen}"].Text = cliente.FechaRegistroEdited;
+                        worksheet.Range[$"A{fila}"].Text = cliente.NombreCompletoCliente;
+                        worksheet.Range[$"B{fila}"].Text = cliente.NumDocCliente;
+                        worksheet.Range[$"C{fila}"].Text = cliente.DireccionCliente;
+                        worksheet.Range[$"D{fila}"].Text = cliente.NumeroContactoCliente;
+                        worksheet.Range[$"E{fila}"].Text = cliente.NombreRuta;
+                        worksheet.Range[$"F{fila}"].Number = (double)cliente.Saldo;
+                        worksheet.Range[$"G{fila}"].Text = cliente.FechaRegistroEdited;
 
-                        cellsLen++;
+                        fila++;
                     }
 
-                    // lastRowRegisters is fixed before cellsLen moves, so the sum and the grey
+                    // lastRowRegisters is fixed before fila moves, so the sum and the grey
                     // borders stop at the last client. The guard above ensures at least one
                     // client, so this value is at least 4.
-                    int lastRowRegisters = cellsLen - 1;
+                    int lastRowRegisters = fila - 1;
 
                     // Only one empty row separates the records from Total here, while the
                     // date-range reports skip two. With three clients in rows 4 to 6, Total lands
                     // in row 8 and sums F4:F6.
-                    worksheet.Range[$"A{cellsLen += 1}"].Text = "Total";
-                    worksheet.Range[$"F{cellsLen}"].Formula = $"=SUM(F4:F{lastRowRegisters})";
+                    worksheet.Range[$"A{fila += 1}"].Text = "Total";
+                    worksheet.Range[$"F{fila}"].Formula = $"=SUM(F4:F{lastRowRegisters})";
 
                     worksheet.Range["A3:G3"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     worksheet.Range["A3:G3"].CellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
@@ -907,13 +907,13 @@ public class DocumentService(
 
                     worksheet.Range["A3:G3"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A3:G3"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    worksheet.Range[$"A4:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
-                    worksheet.Range[$"B4:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // documento
-                    worksheet.Range[$"C4:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // direccion
-                    worksheet.Range[$"D4:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
-                    worksheet.Range[$"E4:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
-                    worksheet.Range[$"F4:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo
-                    worksheet.Range[$"G4:G{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // fecha
+                    worksheet.Range[$"A4:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
+                    worksheet.Range[$"B4:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // documento
+                    worksheet.Range[$"C4:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // direccion
+                    worksheet.Range[$"D4:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
+                    worksheet.Range[$"E4:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
+                    worksheet.Range[$"F4:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo
+                    worksheet.Range[$"G4:G{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // fecha
 
                     worksheet.Range["A1"].RowHeight = 47;
                     worksheet.Range["A2"].RowHeight = 15;
@@ -980,7 +980,7 @@ public class DocumentService(
                     worksheet.Range["B2"].Text = string.IsNullOrWhiteSpace(nombreRutaFiltro) ? "Todas" : nombreRutaFiltro;
                     worksheet.Range["A2"].CellStyle.Font.Bold = true;
 
-                    int cellsLen = 4;
+                    int fila = 4;
                     worksheet.Range["A3"].Text = "CLIENTE";
                     worksheet.Range["B3"].Text = "DIRECCIÓN";
                     worksheet.Range["C3"].Text = "TELÉFONO";
@@ -992,26 +992,26 @@ public class DocumentService(
 
                     foreach (var item in detalle)
                     {
-                        worksheet.Range[$"A{cellsLen}"].Text = item.NombreCompletoCliente;
-                        worksheet.Range[$"B{cellsLen}"].Text = item.DireccionCliente;
-                        worksheet.Range[$"C{cellsLen}"].Text = item.NumeroContactoCliente;
-                        worksheet.Range[$"D{cellsLen}"].Text = item.NombreRuta;
+                        worksheet.Range[$"A{fila}"].Text = item.NombreCompletoCliente;
+                        worksheet.Range[$"B{fila}"].Text = item.DireccionCliente;
+                        worksheet.Range[$"C{fila}"].Text = item.NumeroContactoCliente;
+                        worksheet.Range[$"D{fila}"].Text = item.NombreRuta;
                         // The credit id and days overdue are written as numbers, so they sort
                         // numerically in Excel. The due date in H goes in as the text the model
                         // holds.
-                        worksheet.Range[$"E{cellsLen}"].Number = item.IdPrestamo;
-                        worksheet.Range[$"F{cellsLen}"].Number = item.SaldoPrestamo;
-                        worksheet.Range[$"G{cellsLen}"].Number = item.DiasDeMora;
-                        worksheet.Range[$"H{cellsLen}"].Text = item.FechaVencimiento;
-                        cellsLen++;
+                        worksheet.Range[$"E{fila}"].Number = item.IdPrestamo;
+                        worksheet.Range[$"F{fila}"].Number = item.SaldoPrestamo;
+                        worksheet.Range[$"G{fila}"].Number = item.DiasDeMora;
+                        worksheet.Range[$"H{fila}"].Text = item.FechaVencimiento;
+                        fila++;
                     }
 
-                    int lastRowRegisters = cellsLen - 1;
+                    int lastRowRegisters = fila - 1;
 
                     // Same one-row gap as the client list. Only the overdue balance in column F is
                     // totalled. With two items in rows 4 and 5, Total is row 7 and sums F4:F5.
-                    worksheet.Range[$"A{cellsLen += 1}"].Text = "Total";
-                    worksheet.Range[$"F{cellsLen}"].Formula = $"=SUM(F4:F{lastRowRegisters})";
+                    worksheet.Range[$"A{fila += 1}"].Text = "Total";
+                    worksheet.Range[$"F{fila}"].Formula = $"=SUM(F4:F{lastRowRegisters})";
 
                     worksheet.Range["A3:H3"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     worksheet.Range["A3:H3"].CellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
@@ -1023,14 +1023,14 @@ public class DocumentService(
 
                     worksheet.Range["A3:H3"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A3:H3"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    worksheet.Range[$"A4:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
-                    worksheet.Range[$"B4:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft; // dirección
-                    worksheet.Range[$"C4:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
-                    worksheet.Range[$"D4:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
-                    worksheet.Range[$"E4:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // ID crédito
-                    worksheet.Range[$"F4:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo vencido
-                    worksheet.Range[$"G4:G{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // días mora
-                    worksheet.Range[$"H4:H{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // fecha venc.
+                    worksheet.Range[$"A4:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
+                    worksheet.Range[$"B4:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft; // dirección
+                    worksheet.Range[$"C4:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
+                    worksheet.Range[$"D4:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
+                    worksheet.Range[$"E4:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // ID crédito
+                    worksheet.Range[$"F4:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo vencido
+                    worksheet.Range[$"G4:G{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // días mora
+                    worksheet.Range[$"H4:H{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // fecha venc.
 
                     worksheet.Range["A1"].RowHeight = 47;
                     worksheet.Range["A2"].RowHeight = 15;
@@ -1108,35 +1108,35 @@ public class DocumentService(
                     // Layout from row 6: the Cartera activa header is at 6 with rows 7 to 10,
                     // Cartera en riesgo at 12 with rows 13 and 14, and the arrears breakdown at 16
                     // with rows 17 to 24.
-                    int cellsLen = 6;
+                    int fila = 6;
 
                     // CARTERA ACTIVA
-                    CrearSeccionBalance(ref cellsLen, worksheet, "CARTERA ACTIVA (foto a hoy)");
-                    CrearFilaBalance(ref cellsLen, worksheet, "Créditos activos", data.TotalCreditosActivos.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "Saldo total cartera", data.SaldoTotalCartera.ToString("C2"));
-                    CrearFilaBalance(ref cellsLen, worksheet, "Créditos al día", data.CreditosAlDia.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "Saldo al día", data.SaldoAlDia.ToString("C2"));
+                    CrearSeccionBalance(ref fila, worksheet, "CARTERA ACTIVA (foto a hoy)");
+                    CrearFilaBalance(ref fila, worksheet, "Créditos activos", data.TotalCreditosActivos.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "Saldo total cartera", data.SaldoTotalCartera.ToString("C2"));
+                    CrearFilaBalance(ref fila, worksheet, "Créditos al día", data.CreditosAlDia.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "Saldo al día", data.SaldoAlDia.ToString("C2"));
 
                     // CARTERA EN RIESGO
-                    cellsLen++;
-                    CrearSeccionBalance(ref cellsLen, worksheet, "CARTERA EN RIESGO");
-                    CrearFilaBalance(ref cellsLen, worksheet, "Saldo en riesgo", data.SaldoEnRiesgo.ToString("C2"));
+                    fila++;
+                    CrearSeccionBalance(ref fila, worksheet, "CARTERA EN RIESGO");
+                    CrearFilaBalance(ref fila, worksheet, "Saldo en riesgo", data.SaldoEnRiesgo.ToString("C2"));
                     // The value is printed as received, with one decimal and a percent sign
                     // appended, so it must already be on a 0 to 100 scale. For example, 12.345
                     // becomes "12.3%". The decimal separator follows the current culture.
-                    CrearFilaBalance(ref cellsLen, worksheet, "Porcentaje en riesgo", data.PorcentajeEnRiesgo.ToString("0.0") + "%");
+                    CrearFilaBalance(ref fila, worksheet, "Porcentaje en riesgo", data.PorcentajeEnRiesgo.ToString("0.0") + "%");
 
                     // DESCOMPOSICIÓN POR DÍAS DE MORA
-                    cellsLen++;
-                    CrearSeccionBalance(ref cellsLen, worksheet, "DESGLOSE POR RANGO DE MORA");
-                    CrearFilaBalance(ref cellsLen, worksheet, "1 a 30 días · créditos", data.Creditos1a30.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "1 a 30 días · saldo", data.Saldo1a30.ToString("C2"));
-                    CrearFilaBalance(ref cellsLen, worksheet, "31 a 60 días · créditos", data.Creditos31a60.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "31 a 60 días · saldo", data.Saldo31a60.ToString("C2"));
-                    CrearFilaBalance(ref cellsLen, worksheet, "61 a 90 días · créditos", data.Creditos61a90.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "61 a 90 días · saldo", data.Saldo61a90.ToString("C2"));
-                    CrearFilaBalance(ref cellsLen, worksheet, "Más de 90 días · créditos", data.CreditosMas90.ToString());
-                    CrearFilaBalance(ref cellsLen, worksheet, "Más de 90 días · saldo", data.SaldoMas90.ToString("C2"));
+                    fila++;
+                    CrearSeccionBalance(ref fila, worksheet, "DESGLOSE POR RANGO DE MORA");
+                    CrearFilaBalance(ref fila, worksheet, "1 a 30 días · créditos", data.Creditos1a30.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "1 a 30 días · saldo", data.Saldo1a30.ToString("C2"));
+                    CrearFilaBalance(ref fila, worksheet, "31 a 60 días · créditos", data.Creditos31a60.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "31 a 60 días · saldo", data.Saldo31a60.ToString("C2"));
+                    CrearFilaBalance(ref fila, worksheet, "61 a 90 días · créditos", data.Creditos61a90.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "61 a 90 días · saldo", data.Saldo61a90.ToString("C2"));
+                    CrearFilaBalance(ref fila, worksheet, "Más de 90 días · créditos", data.CreditosMas90.ToString());
+                    CrearFilaBalance(ref fila, worksheet, "Más de 90 días · saldo", data.SaldoMas90.ToString("C2"));
 
                     // Anchos de columna
                     worksheet.Range["A1"].ColumnWidth = 22;
@@ -1206,7 +1206,7 @@ public class DocumentService(
                     worksheet.Range["B2"].Text = string.IsNullOrWhiteSpace(nombreRutaFiltro) ? "Todas" : nombreRutaFiltro;
                     worksheet.Range["A2"].CellStyle.Font.Bold = true;
 
-                    int cellsLen = 4;
+                    int fila = 4;
                     worksheet.Range["A3"].Text = "CLIENTE";
                     worksheet.Range["B3"].Text = "DIRECCIÓN";
                     worksheet.Range["C3"].Text = "TELÉFONO";
@@ -1218,24 +1218,24 @@ public class DocumentService(
 
                     foreach (var item in detalle)
                     {
-                        worksheet.Range[$"A{cellsLen}"].Text = item.NombreCompletoCliente;
-                        worksheet.Range[$"B{cellsLen}"].Text = item.DireccionCliente;
-                        worksheet.Range[$"C{cellsLen}"].Text = item.NumeroContactoCliente;
-                        worksheet.Range[$"D{cellsLen}"].Text = item.NombreRuta;
-                        worksheet.Range[$"E{cellsLen}"].Number = item.IdPrestamo;
-                        worksheet.Range[$"F{cellsLen}"].Number = item.CuotasAtrasadas;
-                        worksheet.Range[$"G{cellsLen}"].Number = item.SaldoAtrasado;
-                        worksheet.Range[$"H{cellsLen}"].Number = item.SaldoPrestamo;
-                        cellsLen++;
+                        worksheet.Range[$"A{fila}"].Text = item.NombreCompletoCliente;
+                        worksheet.Range[$"B{fila}"].Text = item.DireccionCliente;
+                        worksheet.Range[$"C{fila}"].Text = item.NumeroContactoCliente;
+                        worksheet.Range[$"D{fila}"].Text = item.NombreRuta;
+                        worksheet.Range[$"E{fila}"].Number = item.IdPrestamo;
+                        worksheet.Range[$"F{fila}"].Number = item.CuotasAtrasadas;
+                        worksheet.Range[$"G{fila}"].Number = item.SaldoAtrasado;
+                        worksheet.Range[$"H{fila}"].Number = item.SaldoPrestamo;
+                        fila++;
                     }
 
-                    int lastRowRegisters = cellsLen - 1;
+                    int lastRowRegisters = fila - 1;
 
                     // Same one-row gap as the other list reports. The total goes only on the
                     // overdue amount in G. The instalment count in F and the loan balance in H get
                     // no total.
-                    worksheet.Range[$"A{cellsLen += 1}"].Text = "Total";
-                    worksheet.Range[$"G{cellsLen}"].Formula = $"=SUM(G4:G{lastRowRegisters})";
+                    worksheet.Range[$"A{fila += 1}"].Text = "Total";
+                    worksheet.Range[$"G{fila}"].Formula = $"=SUM(G4:G{lastRowRegisters})";
 
                     worksheet.Range["A3:H3"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     worksheet.Range["A3:H3"].CellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
@@ -1247,14 +1247,14 @@ public class DocumentService(
 
                     worksheet.Range["A3:H3"].CellStyle.Color = Color.FromArgb(8, 127, 26);
                     worksheet.Range["A3:H3"].CellStyle.Font.Color = ExcelKnownColors.White;
-                    worksheet.Range[$"A4:A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
-                    worksheet.Range[$"B4:B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft; // dirección
-                    worksheet.Range[$"C4:C{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
-                    worksheet.Range[$"D4:D{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
-                    worksheet.Range[$"E4:E{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // ID crédito
-                    worksheet.Range[$"F4:F{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cuotas atras.
-                    worksheet.Range[$"G4:G{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // atrasado
-                    worksheet.Range[$"H4:H{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo
+                    worksheet.Range[$"A4:A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // nombre
+                    worksheet.Range[$"B4:B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignLeft; // dirección
+                    worksheet.Range[$"C4:C{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // telefono
+                    worksheet.Range[$"D4:D{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cartera
+                    worksheet.Range[$"E4:E{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // ID crédito
+                    worksheet.Range[$"F4:F{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter; // cuotas atras.
+                    worksheet.Range[$"G4:G{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // atrasado
+                    worksheet.Range[$"H4:H{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight; // saldo
 
                     worksheet.Range["A1"].RowHeight = 47;
                     worksheet.Range["A2"].RowHeight = 15;
@@ -1290,51 +1290,51 @@ public class DocumentService(
     }
 
     // Helpers para llenar los reportes de resumen financiero y balance de cartera
-    private static void CrearSeccionResumen(ref int cellsLen, IWorksheet worksheet, string titulo)
+    private static void CrearSeccionResumen(ref int fila, IWorksheet worksheet, string titulo)
     {
         // Merges A and B on the current row for the section title, then leaves the caller's
         // counter on the next free row through ref.
-        worksheet.Range[$"A{cellsLen}:B{cellsLen}"].Merge();
-        worksheet.Range[$"A{cellsLen}"].Text = titulo;
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Font.Bold = true;
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Color = Color.FromArgb(8, 127, 26);
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Font.Color = ExcelKnownColors.White;
+        worksheet.Range[$"A{fila}:B{fila}"].Merge();
+        worksheet.Range[$"A{fila}"].Text = titulo;
+        worksheet.Range[$"A{fila}"].CellStyle.Font.Bold = true;
+        worksheet.Range[$"A{fila}"].CellStyle.Color = Color.FromArgb(8, 127, 26);
+        worksheet.Range[$"A{fila}"].CellStyle.Font.Color = ExcelKnownColors.White;
         // Fill and alignment are set on A, the top-left cell of the merge, which is the cell the
         // merged area displays.
-        worksheet.Range[$"A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-        cellsLen++;
+        worksheet.Range[$"A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+        fila++;
     }
 
-    private static void CrearFilaResumen(ref int cellsLen, IWorksheet worksheet, string concepto, string valor)
+    private static void CrearFilaResumen(ref int fila, IWorksheet worksheet, string concepto, string valor)
     {
         // Writes one label and value pair as text, right-aligns the value, and advances the
         // caller's row by one.
-        worksheet.Range[$"A{cellsLen}"].Text = concepto;
-        worksheet.Range[$"B{cellsLen}"].Text = valor;
-        worksheet.Range[$"B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-        cellsLen++;
+        worksheet.Range[$"A{fila}"].Text = concepto;
+        worksheet.Range[$"B{fila}"].Text = valor;
+        worksheet.Range[$"B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+        fila++;
     }
 
-    private static void CrearSeccionBalance(ref int cellsLen, IWorksheet worksheet, string titulo)
+    private static void CrearSeccionBalance(ref int fila, IWorksheet worksheet, string titulo)
     {
         // Merges A and B on the current row for the section title, then moves the caller's counter
         // to the next row.
-        worksheet.Range[$"A{cellsLen}:B{cellsLen}"].Merge();
-        worksheet.Range[$"A{cellsLen}"].Text = titulo;
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Font.Bold = true;
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Color = Color.FromArgb(8, 127, 26);
-        worksheet.Range[$"A{cellsLen}"].CellStyle.Font.Color = ExcelKnownColors.White;
-        worksheet.Range[$"A{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-        cellsLen++;
+        worksheet.Range[$"A{fila}:B{fila}"].Merge();
+        worksheet.Range[$"A{fila}"].Text = titulo;
+        worksheet.Range[$"A{fila}"].CellStyle.Font.Bold = true;
+        worksheet.Range[$"A{fila}"].CellStyle.Color = Color.FromArgb(8, 127, 26);
+        worksheet.Range[$"A{fila}"].CellStyle.Font.Color = ExcelKnownColors.White;
+        worksheet.Range[$"A{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+        fila++;
     }
 
-    private static void CrearFilaBalance(ref int cellsLen, IWorksheet worksheet, string concepto, string valor)
+    private static void CrearFilaBalance(ref int fila, IWorksheet worksheet, string concepto, string valor)
     {
         // Writes one label and value pair as text and advances the caller's row by one. Values
         // arrive already formatted.
-        worksheet.Range[$"A{cellsLen}"].Text = concepto;
-        worksheet.Range[$"B{cellsLen}"].Text = valor;
-        worksheet.Range[$"B{cellsLen}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
-        cellsLen++;
+        worksheet.Range[$"A{fila}"].Text = concepto;
+        worksheet.Range[$"B{fila}"].Text = valor;
+        worksheet.Range[$"B{fila}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
+        fila++;
     }
 }
