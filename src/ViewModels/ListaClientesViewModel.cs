@@ -863,9 +863,7 @@ public partial class ListaClientesViewModel : BaseViewModel
 
                             // CalcularValores fills the fields that the sender reads, so it must
                             // run first, for the same loan.
-                            await CalcularValores(_prestamoActivo);
-
-                            if (valoresCalculados)
+                            if (await CalcularValores(_prestamoActivo))
                                 await EnviarEstadoCuentaWhatsappTexto(_prestamoActivo);
                         }
                         else if (rptCreditosActivos.Data.Count > 1)
@@ -895,9 +893,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                         {
                             PrestamoModel _prestamoActivo = rptCreditosActivos.Data[0];
 
-                            await CalcularValores(_prestamoActivo);
-
-                            if (valoresCalculados)
+                            if (await CalcularValores(_prestamoActivo))
                                 await EnviarEstadoCuentaWhatsappPng(_prestamoActivo);
                         }
                         else if (rptCreditosActivos.Data.Count > 1)
@@ -1061,10 +1057,8 @@ public partial class ListaClientesViewModel : BaseViewModel
                                     var rptPrestamoActualizado = await _prestamoService.ObtenerPrestamoPorId(_prestamoActivo.IdPrestamo.ToString());
                                     PrestamoModel creditoActualizado = rptPrestamoActualizado.Data;
 
-                                    await CalcularValores(creditoActualizado);
-
                                     // Enviamos el estado de cuenta con el pago ya realizado
-                                    if (valoresCalculados)
+                                    if (await CalcularValores(creditoActualizado))
                                         await EnviarEstadoCuentaWhatsappTexto(creditoActualizado);
 
                                     ShowAndLoadInterstitial();
@@ -1076,10 +1070,8 @@ public partial class ListaClientesViewModel : BaseViewModel
                                     var rptPrestamoActualizado = await _prestamoService.ObtenerPrestamoPorId(_prestamoActivo.IdPrestamo.ToString());
                                     PrestamoModel creditoActualizado = rptPrestamoActualizado.Data;
 
-                                    await CalcularValores(creditoActualizado);
-
                                     // Enviamos el estado de cuenta con el pago ya realizado
-                                    if (valoresCalculados)
+                                    if (await CalcularValores(creditoActualizado))
                                         await EnviarEstadoCuentaWhatsappPng(creditoActualizado);
 
                                     ShowAndLoadInterstitial();
@@ -2656,9 +2648,8 @@ public partial class ListaClientesViewModel : BaseViewModel
     string fechaUltimoAbonoInteresMora = string.Empty;
     string ultimoAbonoInteresMoraPng = "0";
     string ultimoAbonoFechaValor = "0";
-    bool valoresCalculados;
 
-    async Task CalcularValores(PrestamoModel _prestamoActivo)
+    async Task<bool> CalcularValores(PrestamoModel _prestamoActivo)
     {
         // These fields are shared with the statement senders. They are reset on every call so that
         // one loan's last payment never appears on another loan's statement. The senders therefore
@@ -2669,7 +2660,6 @@ public partial class ListaClientesViewModel : BaseViewModel
         ultimoAbonoInteresMora = string.Empty;
         ultimoAbonoInteresMoraPng = "0";
         fechaUltimoAbonoInteresMora = string.Empty;
-        valoresCalculados = false;
 
         #region Bloque try-catch
         try
@@ -2773,12 +2763,13 @@ public partial class ListaClientesViewModel : BaseViewModel
             #endregion
 
             cuotasPagadasDe = $"{cuotasPagadas:N2} de {_prestamoActivo.CantidadCuotasPrestamo}";
-            valoresCalculados = true;
+            return true;
         }
         #endregion
         catch (Exception ex)
         {
             await ManejoErrores.MostrarMensajeErrorAsync(ex);
+            return false;
         }
     }
     #endregion

@@ -86,7 +86,6 @@ namespace JALRONO.ViewModels
         string mUltimoAbonoInteresMoraPng = "0";
         string mUltimoAbonoFechaValor = "0";
         string valorPagoParaSMS;
-        bool valoresCalculados;
 
         private bool _cargandoPagos;
 
@@ -488,7 +487,7 @@ namespace JALRONO.ViewModels
         /// Fills the fields that the statement senders read, so it must run before either sender.
         /// It resets the last-payment fields first so a previous client's values are not reused.
         /// </summary>
-        async Task CalcularValores(PrestamoModel _prestamoActivo)
+        async Task<bool> CalcularValores(PrestamoModel _prestamoActivo)
         {
             mUltimoAbono = "0";
             mFechaUltimoAbono = string.Empty;
@@ -496,7 +495,6 @@ namespace JALRONO.ViewModels
             mUltimoAbonoInteresMora = string.Empty;
             mUltimoAbonoInteresMoraPng = "0";
             mFechaUltimoAbonoInteresMora = string.Empty;
-            valoresCalculados = false;
 
             try
             {
@@ -578,11 +576,12 @@ namespace JALRONO.ViewModels
                 }
 
                 cuotasPagadasDe = $"{cuotasPagadas:N2} de {_prestamoActivo.CantidadCuotasPrestamo}";
-                valoresCalculados = true;
+                return true;
             }
             catch (Exception ex)
             {
                 await ManejoErrores.MostrarMensajeErrorAsync(ex);
+                return false;
             }
         }
 
@@ -776,8 +775,7 @@ namespace JALRONO.ViewModels
                             if (pResp.Data.Count == 1)
                             {
                                 var prestamoActivo = pResp.Data[0];
-                                await CalcularValores(prestamoActivo);
-                                if (valoresCalculados)
+                                if (await CalcularValores(prestamoActivo))
                                 {
                                     await EnviarEstadoCuentaWhatsappTexto(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
                                 }
@@ -803,8 +801,7 @@ namespace JALRONO.ViewModels
                             if (pResp.Data.Count == 1)
                             {
                                 var prestamoActivo = pResp.Data[0];
-                                await CalcularValores(prestamoActivo);
-                                if (valoresCalculados)
+                                if (await CalcularValores(prestamoActivo))
                                 {
                                     await EnviarEstadoCuentaWhatsappPng(prestamoActivo, rptpago.NombresCliente, rptpago.NumeroContactoCliente);
                                 }
