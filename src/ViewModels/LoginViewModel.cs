@@ -790,16 +790,13 @@ namespace JALRONO.ViewModels
                         UsuarioApp = "svr" + "_" + Username.Trim(),
                         PasswordApp = myPassword
                     };
-                        // Credentials are remembered right after the call, before the result is
-                        // checked, so even a failed supervisor login stores them when remembering
-                        // is on.
                         var rptSup = await _supervisorService.ObtenerSupervisor(supervisor);
-                        await VerificarCredenciales(passwordParaLogin);
 
                     // A failed call or missing data falls through to the generic wrong-credentials
                     // alert.
                     if (rptSup.Success && rptSup.Data != null)
                     {
+                        await VerificarCredenciales(passwordParaLogin);
                         var item = rptSup.Data;
                         listaSupervisores.Add(item);
 

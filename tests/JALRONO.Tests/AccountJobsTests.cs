@@ -178,8 +178,11 @@ public class AccountJobsTests(AppFixture app)
         guardado.Device = "otro-telefono";
         servicio.ActualizarDeviceIdSupervisor(guardado).Wait();
         OpenLogin();
+        // With remembering on, a refused password is not kept.
+        app.Do("tick CheckBox");
         Assert.Contains("Datos incorrectos, también es posible", LogIn("sup6no", "Otra#1234", "Supervisor"));
         app.Do("1");
+        Assert.NotEqual("Otra#1234", app.Host.Invoke(() => SecureStorage.Default.GetAsync("PreCredencialClave").Result));
         Assert.Contains("¡Licencia en uso!", LogIn("sup6no", Clave, "Supervisor"));
         app.Do("1");
         servicio.BorrarDeviceSupervisor(guardado).Wait();
