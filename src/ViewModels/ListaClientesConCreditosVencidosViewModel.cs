@@ -218,10 +218,17 @@ namespace JALRONO.ViewModels
                 if (location != null)
                 {
                     // The client object from the list is changed in place before it is sent to the
-                    // service, so the list holds the new coordinates.
+                    // service, so the list holds the new coordinates once they are saved.
+                    (double latitud, double longitud) = (_cliente.Latitud, _cliente.Longitud);
                     _cliente.Latitud = location.Latitude;
                     _cliente.Longitud = location.Longitude;
                     BaseResponse<CrearClienteResponse> response = await _clienteService.CrearActualizarCliente(_cliente);
+                    if (!response.Success)
+                    {
+                        (_cliente.Latitud, _cliente.Longitud) = (latitud, longitud);
+                        await RxAlertHelper.ShowAlertAsync(AppResources.Error ?? "", response.Message ?? "", RxAlertType.Error);
+                        return;
+                    }
 
                     await RxAlertHelper.ShowAlertAsync(AppResources.Ubicación_Actual ?? "", $"La ubicación actual del cliente fué almacenada correctamente.\n\nLatitud: {location.Latitude}\nLongitud: {location.Longitude} \n\nAhora puedes ver este punto en el mapa mediante el botón 'Mapa'." + $"\n\nSi ves que el punto en el mapa no es muy exacto, puedes volver a marcar la coordenada para mejorar su exactitud.", RxAlertType.Success);
                 }

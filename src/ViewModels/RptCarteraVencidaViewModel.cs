@@ -480,7 +480,12 @@ public partial class RptCarteraVencidaViewModel : BaseViewModel
 
                 // Saves the full client record fetched by route with the new coordinates, not a
                 // record built from the report row.
-                await _clienteService.CrearActualizarCliente(_cliente);
+                var response = await _clienteService.CrearActualizarCliente(_cliente);
+                if (!response.Success)
+                {
+                    await RxAlertHelper.ShowAlertAsync(AppResources.Error ?? "", response.Message ?? "", Enums.RX.Helpers.RxAlertType.Error);
+                    return;
+                }
 
                 await RxAlertHelper.ShowAlertAsync(AppResources.Ubicación_Actual ?? "", $"La ubicación actual del cliente fué almacenada correctamente.\n\n" + $"Latitud: {location.Latitude}\n" + $"Longitud: {location.Longitude} \n\n" + $"Ahora puedes ver este punto en el mapa mediante el botón 'Mapa'.\n\n" + $"Si ves que el punto en el mapa no es muy exacto, puedes volver a marcar la coordenada para mejorar su exactitud.", Enums.RX.Helpers.RxAlertType.Success);
             }

@@ -387,6 +387,10 @@ public class RouteClientJobsTests(AppFixture app) : IDisposable
             Environment.SetEnvironmentVariable("JALRONO_HOST_LOCATION", "4.7,-74.1");
             Answer(Tap(screen, "Ubicación"), "El cliente ya tiene una coordenada marcada", "2");
             Assert.Equal(4.6097, Stored(code, id).Latitud);
+            // A location the server does not store is reported, and the list keeps the stored one.
+            Clientes.EliminarClientePrestamosYPagos(new ClienteModel { IdCliente = id }).Sync();
+            Answer(Answer(Tap(screen, "Ubicación"), "El cliente ya tiene una coordenada marcada"), "El cliente no existe");
+            Assert.Equal(4.6097, app.Host.Invoke(() => ((ListaClientesViewModel)Shell.Current.CurrentPage.BindingContext).ListaClientes.Single().Latitud));
         }
         finally { Environment.SetEnvironmentVariable("JALRONO_HOST_LOCATION", null); }
     }
