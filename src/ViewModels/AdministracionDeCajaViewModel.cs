@@ -384,7 +384,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                         var codUsuario = Preferences.Get("PreCodUsuarioLogueado", "");
 
                         var responseListaBases = await _baseService.ObtenerBasesPorCodigoUsuarioCreador(codUsuario);
-                        if (responseListaBases.Success)
+                        if (responseListaBases.Success && responseListaBases.Data.Any(a => a.IdCobrador == 0))
                         {
                             IsVisibleLabelHistorial = true;
                             TextoLabelHistorial = AppResources.Historial_cierres_de_caja_de_Jefe;
@@ -392,7 +392,7 @@ public partial class AdministracionDeCajaViewModel : BaseViewModel
                             IsVisibleBtnRegistrarCaja = false;
                             IsVisibleBotonesMovimientos = true;
                             IsVisibleBtnEliminarBase = true;
-                            _ultimoCierreDeCaja = responseListaBases.Data.First();
+                            _ultimoCierreDeCaja = responseListaBases.Data.First(a => a.IdCobrador == 0);
 
                             TextoBtnEliminarCaja = AppResources.Eliminar_último_cierre_de_caja_de_jefe;
 

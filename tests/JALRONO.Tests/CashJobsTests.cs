@@ -207,13 +207,15 @@ public class CashJobsTests(AppFixture app) : AppTests(app)
         string codigo = Owner("cajborra1");
         Base(codigo, 0, 90000, Hoy.AddDays(-2));
         Assert.True(Cerrar(codigo, 0, Hoy.AddDays(-2), Hoy.AddDays(-1)).Success);
+        // The newest base belongs to a collector the owner no longer has: it is not the owner's to delete.
+        Base(codigo, 99, 30000, Hoy);
         app.Do("menu Administración");
         Assert.Contains("¿Realmente deseas eliminar el último cierre de caja de Admin?", app.Do("tap Eliminar"));
         Assert.Contains("se eliminó correctamente.", app.Do("1") + Answer());
-        Assert.Equal("INICIAL", Assert.Single(Bases(codigo)).TipoBase);
+        Assert.Equal(new[] { "INICIAL", "INICIAL" }, Bases(codigo).Select(b => b.TipoBase));
         Assert.Contains("¿Realmente deseas eliminar la caja inicial de Admin?", app.Do("tap Eliminar"));
         Assert.Contains("La caja inicial de Admin se eliminó correctamente.", app.Do("1") + Answer());
-        Assert.Empty(Bases(codigo));
+        Assert.Equal(99, Assert.Single(Bases(codigo)).IdCobrador);
         Assert.Contains("Registrar caja (Dinero en mano)", app.Do(""));
     }
 
