@@ -1168,6 +1168,11 @@ public partial class ListaClientesViewModel : BaseViewModel
             };
 
             BaseResponse rpt = await _pagoService.CrearActualizarPago(_nuevoPago);
+            if (!rpt.Success)
+            {
+                await ShowMessageHelper.ShowMessage(rpt.Message);
+                return;
+            }
 
             // The new balance is the loan balance minus the amount. For example, 500 - 120 leaves
             // 380. ActualizarPrestamo then derives the loan state from it.
@@ -1752,7 +1757,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                     // Today's payments are fetched for the whole creator code. The route limit
                     // comes only from the second query.
                     var rptClientesPagosHoy = await _clienteService.ObtenerClientesConPagosHoy(codUser);
-                    if (rptClientesPagosHoy.Success == true)
+                    if (rptClientesPagosHoy.Success == true && rptClientesPagosHoy.Data.Count != 0)
                     {
                         // Obtener IDs de clientes que pagaron hoy
                         var idsClientesConPagosHoyLocal = rptClientesPagosHoy.Data
@@ -1918,7 +1923,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                     List<int> idsClientesConPagosHoy = new List<int>(); // <- para comparar fácil
 
                     var rptClientesPagosHoy = await _clienteService.ObtenerClientesConPagosHoy(codUser);
-                    if (rptClientesPagosHoy.Success == true)
+                    if (rptClientesPagosHoy.Success == true && rptClientesPagosHoy.Data.Count != 0)
                     {
                         // Obtener IDs de clientes que pagaron hoy
                         var idsClientesConPagosHoyLocal = rptClientesPagosHoy.Data
@@ -2125,7 +2130,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                     List<int> idsClientesConPagosHoy = new List<int>(); // <- para comparar fácil
 
                     var rptClientesPagosHoy = await _clienteService.ObtenerClientesConPagosHoy(codUser);
-                    if (rptClientesPagosHoy.Success == true)
+                    if (rptClientesPagosHoy.Success == true && rptClientesPagosHoy.Data.Count != 0)
                     {
                         // Obtener IDs de clientes que pagaron hoy
                         var idsClientesConPagosHoyLocal = rptClientesPagosHoy.Data
@@ -2282,7 +2287,7 @@ public partial class ListaClientesViewModel : BaseViewModel
                     List<int> idsClientesConPagosHoy = new List<int>(); // <- para comparar fácil
 
                     var rptClientesPagosHoy = await _clienteService.ObtenerClientesConPagosHoy(codUser);
-                    if (rptClientesPagosHoy.Success == true)
+                    if (rptClientesPagosHoy.Success == true && rptClientesPagosHoy.Data.Count != 0)
                     {
                         // Obtener IDs de clientes que pagaron hoy
                         var idsClientesConPagosHoyLocal = rptClientesPagosHoy.Data
@@ -2463,10 +2468,17 @@ public partial class ListaClientesViewModel : BaseViewModel
             // With no fix, nothing is saved and no message is shown.
             if (location != null)
             {
+                (double latitud, double longitud) = (_cliente.Latitud, _cliente.Longitud);
                 _cliente.Latitud = location.Latitude;
                 _cliente.Longitud = location.Longitude;
 
-                await _clienteService.CrearActualizarCliente(_cliente);
+                var response = await _clienteService.CrearActualizarCliente(_cliente);
+                if (!response.Success)
+                {
+                    (_cliente.Latitud, _cliente.Longitud) = (latitud, longitud);
+                    await RxAlertHelper.ShowAlertAsync(AppResources.Error ?? "", response.Message ?? "", RxAlertType.Error);
+                    return;
+                }
                 await RxAlertHelper.ShowAlertAsync(
                     AppResources.Ubicación_Actual ?? "",
                     $"La ubicación actual del cliente fué almacenada correctamente.\n\nLatitud: {location.Latitude}\nLongitud: {location.Longitude} \n\nAhora puedes ver este punto en el mapa mediante el botón 'Mapa'.\n\nSi ves que el punto en el mapa no es muy exacto, puedes volver a marcar la coordenada para mejorar su exactitud.",
