@@ -346,6 +346,11 @@ public partial class PagoViewModel : BaseViewModel
 				valorPagoParaSMS = pago.ValorPago.ToString();
 
 				var result = await _pagoService.CrearActualizarPago(pago);
+				if (!result.Success)
+				{
+					await ShowMessageHelper.ShowMessage(result.Message);
+					return;
+				}
 
 				if (IsCheckedPagoNormal)
 					enviarMensajeCredito = true;
@@ -974,7 +979,7 @@ public partial class PagoViewModel : BaseViewModel
 
 			Cliente.Saldo = string.IsNullOrEmpty(miSaldoCliente.Data.MiSaldo)
 				? 0
-				: Convert.ToDecimal(miSaldoCliente.Data.MiSaldo.Replace(".", ",").Replace(",", ","));
+				: Convert.ToDecimal(miSaldoCliente.Data.MiSaldo.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 
 			await _clienteService.ActualizarSaldoEnCliente(Cliente);
 		}
