@@ -135,7 +135,7 @@ namespace JALRONO.ViewModels
         /// <summary>
         /// Order matters: the loan goes first, then its payments by the same id, then the client
         /// balance from the saldo values still held in _prestamo. The list reloads only after all
-        /// three calls.
+        /// three calls; when the server does not delete the loan, the other two don't run.
         /// </summary>
         [RelayCommand]
         async Task EliminarPrestamo(PrestamoModel _prestamo)
@@ -165,6 +165,12 @@ namespace JALRONO.ViewModels
                     DialogService.ShowLoading(AppResources.Se_están_eliminando_los_datos_del_crédito_y_recalculando_el_saldo_del_cliente__un_momento_por_favor__ ?? "", false);
                     // Eliminar el préstamo
                     var rpt = await _prestamoService.EliminarPrestamo(prestamo);
+                    if (!rpt.Success)
+                    {
+                        DialogService.HideLoading();
+                        await RxAlertHelper.ShowAlertAsync("Eliminación", rpt.Message, RxAlertType.Error);
+                        return;
+                    }
 
                     var rptEliminarPagos = await _pagoService.EliminarPagosPorIdPrestamo(prestamo);
 
