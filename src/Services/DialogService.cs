@@ -19,6 +19,9 @@ namespace JALRONO.Services
 
             MainThread.BeginInvokeOnMainThread(() =>
             {
+                if (_popup != null)
+                    return;
+
                 _popup = new LoadingPopupSF("Cargando...", sinAnimacion)
                 {
                     Mensaje = mensaje
@@ -30,10 +33,11 @@ namespace JALRONO.Services
         // Cierra el popup
         public static void HideLoading()
         {
-            if (_popup is null) return;
-
             MainThread.BeginInvokeOnMainThread(() =>
             {
+                // Checked on the main thread, after a ShowLoading queued before this call has run.
+                if (_popup is null) return;
+
                 try
                 {
                     _popup.IsOpen = false;
